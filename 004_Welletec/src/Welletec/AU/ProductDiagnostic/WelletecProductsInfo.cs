@@ -1,0 +1,535 @@
+using System;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using System.Xml;
+using NLog;
+using Welletec.GARVANEX.SystemDiagnostic;
+using Microsoft.Deployment.WindowsInstaller.Package;
+using Microsoft.Deployment.WindowsInstaller;
+
+namespace Welletec.AU.ProductDiagnostic
+{
+    /// <summary>
+    /// Класс для Header-а каталога
+    /// </summary>
+    public class WelletecProductsInfo: INotifyPropertyChanged
+    {
+        private ObservableCollection<WelletecDirectoryInfo> directories;
+        private ObservableCollection<WelletecProductInfo> products;
+        private ObservableCollection<WelletecProductInfo> favoriteproducts;
+        private ProductTypes currenttype;
+        private string RootDirectory;
+        /// <summary>
+        /// При первом открытии в каталог Избранное попадают следующие исполняемые файлы
+        /// </summary>
+        private static readonly string[] DefaultProducts = new string[] { "KOMPAS.exe", "kViewer.exe", "kHome.exe", "kStudy.exe", "kActivation.exe", "ProductLogo.ico", "Polynom.exe", "Loodsman.exe", "Vertical.exe" };
+        /// <summary>
+        /// Полный путь к файлу избранного
+        /// </summary>
+        public static readonly string FavoriteFileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Welletec.AU.MetaData", "Start_Favorite.xml");
+
+        /// <summary>
+        /// Для чтения пути каталога ProgramData
+        /// </summary>
+        /// <param name="hwndOwner"></param>
+        /// <param name="lpszPath"></param>
+        /// <param name="nFolder"></param>
+        /// <param name="fCreate"></param>
+        /// <returns></returns>
+        [System.Runtime.InteropServices.DllImport("shell32.dll")]
+        public static extern bool SHGetSpecialFolderPath(IntPtr hwndOwner, [System.Runtime.InteropServices.Out] StringBuilder lpszPath, int nFolder, bool fCreate);
+        /// <summary>
+        /// Список установленных продуктов на ПК
+        /// </summary>
+        public ObservableCollection<WelletecProductInfo> Products
+        {
+            get => products; set
+            {
+                products = value;
+                NotifyPropertyChanged();
+            }
+        }
+        /// <summary>
+        /// Список Избранных продуктов
+        /// </summary>
+        public ObservableCollection<WelletecProductInfo> FavoriteProducts
+        {
+            get => favoriteproducts; set
+            {
+                favoriteproducts = value;
+                NotifyPropertyChanged();
+            }
+        }
+        /// <summary>
+        /// Список Избранных продуктов, который обновляется при старте
+        /// </summary>
+        public static ObservableCollection<WelletecProductInfo> PreLoadFavoriteItems { get; }
+        /// <summary>
+        /// Список каталогов в каталоге OCE
+        /// </summary>
+        public ObservableCollection<WelletecDirectoryInfo> Directories { get => directories; set { directories = value; NotifyPropertyChanged(); } }
+        /// <summary>
+        /// Переменная, отвечающая за выбранный вид каталога
+        /// </summary>
+        public ProductTypes CurrentType { get => currenttype; set { currenttype = value; foreach (var pr in Products) { pr.IsProductVisible = pr.ProductType == value; } foreach (var dr in Directories) { dr.IsDirectoryVisible = dr.HasVisibleChildren(); } NotifyPropertyChanged(); } }
+        /// <summary>
+        /// Событие изменения свойства
+        /// </summary>
+        public event PropertyChangedEventHandler PropertyChanged;
+        /// <summary>
+        /// Метод, отвечающий за поднятие флага о том, что свойство изменилось
+        /// </summary>
+        /// <param name="propertyName"></param>
+        protected void NotifyPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = "")
+        {
+            // CallerMemberName fills in the calling property's name.
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+        /// <summary>
+        /// Конструктор, отвечающий за считывание элементов фаворитов при загрузке программы
+        /// </summary>
+        static WelletecProductsInfo()
+        {
+            // Runs once per process. When the file is missing or unreadable, PreLoadFavoriteItems
+            // stays null.
+            if (TryParseFavoriteXml(FavoriteFileName, out ObservableCollection<WelletecProductInfo> UserFavorite, out ObservableCollection<WelletecProductInfo> DefaultFavoriteExculded))
+            {
+                // User favorites without the defaults the user removed.
+                PreLoadFavoriteItems = new ObservableCollection<WelletecProductInfo>(UserFavorite.Except(DefaultFavoriteExculded, new WelletecProductComparer()));
+            }
+        }
+        /// <summary>
+        /// Метод собирает информацию об установленных продуктах, каталогах и Избранном
+        /// </summary>
+        /// <returns></returns>
+        public async Task<WelletecProductsInfo> GetWelletecProductsInfo()
+        {
+            return await Task.Run(() =>
+            {
+                try
+                {
+                    // The folder is created up front so the favorites file can later be written
+                    // there.
+                    var directoryPath = Path.GetDirectoryName(FavoriteFileName);
+
+                    if (!Directory.Exists(directoryPath))
+                    {
+                        Directory.CreateDirectory(directoryPath);
+                    }
+
+                    // The result is built on a new instance and returned; the caller's own lists
+                    // aren't changed.
+                    WelletecProductsInfo targetapi = new WelletecProductsInfo();
+
+                    // Определение корня для поиска файлов
+                    //ppszPath  - путь к папке
+                    var sb = new StringBuilder(260);
+                    var b = SHGetSpecialFolderPath(IntPtr.Zero, sb, (int)23, false);
+                    // All Start-menu folder names from the packages are combined with this root.
+                    targetapi.RootDirectory = sb.ToString();
+                    // Инициализация объекта
+                    targetapi.Products = new ObservableCollection<WelletecProductInfo>();
+                    targetapi.FavoriteProducts = new ObservableCollection<WelletecProductInfo>();
+                    targetapi.Directories = new ObservableCollection<WelletecDirectoryInfo>();
+                    // Получение ответа от WI
+                    var products = INSTALLED_PRODUCTS_Extrenal.GetInstalledProducts();
+                    // Выбор собственных продуктов
+                    var welletecProducts = products.Items.Where(c => c.IsWelletecProduct);
+                    // Получение структуры каталогов                   
+                    foreach (INSTALLED_PRODUCT prod in welletecProducts)
+                    {
+                        // An exception from any package aborts the whole load and is logged and
+                        // rethrown below; Refresh skips that package instead.
+                        targetapi.GetDirectories(prod.LocalPackage);
+                    }
+                    // Очистка каталогов от неиспользуемых
+                    targetapi.Directories = CleanDirectories(targetapi.Directories);
+                    // Получение списка продуктов
+                    foreach (WelletecDirectoryInfo adi in targetapi.Directories)
+                    {
+                        targetapi.GetProducts(adi);
+                    }
+                    //Получение элементов из Избранного, которые являются элементами "по умолчанию"
+                    var DefaultFavorite = new ObservableCollection<WelletecProductInfo>(targetapi.Products.Where(c => DefaultProducts.Any(x => c.TargetPath.IndexOf(x, StringComparison.OrdinalIgnoreCase) >= 0)));
+                    // Snapshot taken before exclusions, so IsDefault stays set on a default the
+                    // user removed from Favorites.
+                    var AllDefaultFavorite = new ObservableCollection<WelletecProductInfo>(DefaultFavorite);
+                    //Если нашли файл с пользовательскими настройками
+                    if (TryParseFavoriteXml(FavoriteFileName, out ObservableCollection<WelletecProductInfo> UserFavorite, out ObservableCollection<WelletecProductInfo> DefFavoriteExcluded))
+                    {
+                        if (DefFavoriteExcluded.Count > 0)
+                        {
+                            DefaultFavorite = new ObservableCollection<WelletecProductInfo>(DefaultFavorite.Except(DefFavoriteExcluded, new WelletecProductComparer()));
+                            // User favorites keep only extras: excluded defaults and defaults
+                            // still shown are removed. Example: defaults {A, B}, excluded {B},
+                            // user file {A, B, C} gives DefaultFavorite {A} and UserFavorite {C}.
+                            UserFavorite = new ObservableCollection<WelletecProductInfo>(UserFavorite.Except(DefFavoriteExcluded, new WelletecProductComparer()).Except(DefaultFavorite, new WelletecProductComparer()));
+                        }
+                    }
+
+                    foreach (var item in targetapi.Products)
+                    {
+                        //Если элемент входит в список "по умолчанию", то выставляем флаг и для Избранного (потом поменяем часть флагов)
+                        if (AllDefaultFavorite.Any(c => c.Equals(item)))
+                        {
+                            item.IsDefault = true;
+                            if (DefaultFavorite.Any(c => c.Equals(item))) item.IsFavorite = true;
+                        }
+                        //Если существует пользовательский список, то ставим флаг на нужных элементах
+                        if (UserFavorite.Count > 0)
+                        {
+                            if (UserFavorite.Any(c => c.Equals(item)))
+                            {
+                                item.IsFavorite = true;
+                            }
+                        }
+                    }
+
+                    // Favorites are listed in order of Name.
+                    targetapi.FavoriteProducts = new ObservableCollection<WelletecProductInfo>(targetapi.Products.Where(c => c.IsFavorite).OrderBy(c => c.Name));
+                    foreach (WelletecProductInfo pr in targetapi.Products)
+                    {
+                        // Visibility follows this instance's CurrentType, not the new instance's,
+                        // so the chosen tab carries over.
+                        pr.IsProductVisible = pr.ProductType == CurrentType;
+                    }
+                    foreach (WelletecDirectoryInfo dr in targetapi.Directories)
+                    {
+                        // Directories are updated after products, the same order the CurrentType
+                        // setter uses.
+                        dr.IsDirectoryVisible = dr.HasVisibleChildren();
+                    }
+
+                    return targetapi;
+                }
+                catch (Exception ex)
+                {
+                    LogManager.GetCurrentClassLogger().Error(ex.Message + ex.StackTrace);
+                    throw ex;
+                }
+            });
+        }
+        /// <summary>
+        /// Метод для обновления данных без перезагрузки программы
+        /// </summary>
+        /// <returns></returns>
+        public async Task<bool> Refresh()
+        {
+            // Определение корня для поиска файлов
+            //ppszPath  - путь к папке
+            var sb = new StringBuilder(260);
+            var b = SHGetSpecialFolderPath(IntPtr.Zero, sb, (int)23, false);
+            // The root is stored on this instance as well as on the temporary one.
+            RootDirectory = sb.ToString();
+
+            // A temporary instance is filled first and its lists are copied into this one only at
+            // the end.
+            WelletecProductsInfo targetapi = new WelletecProductsInfo();
+            // Инициализация объекта
+            targetapi.Products = new ObservableCollection<WelletecProductInfo>();
+            targetapi.FavoriteProducts = new ObservableCollection<WelletecProductInfo>();
+            targetapi.Directories = new ObservableCollection<WelletecDirectoryInfo>();
+            targetapi.RootDirectory = sb.ToString();
+            // Получение ответа от WI
+            var products = await Task.FromResult(INSTALLED_PRODUCTS_Extrenal.GetInstalledProducts());
+            // Выбор собственных продуктов
+            var welletecProducts = products.Items.Where(c => c.IsWelletecProduct);
+            // Получение структуры каталогов                   
+            foreach (INSTALLED_PRODUCT prod in welletecProducts)
+            {
+                // A package that fails to open or read is skipped and the rest still load.
+                try
+                {
+                    targetapi.GetDirectories(prod.LocalPackage);
+                }
+                catch { }
+            }
+            // Очистка каталогов от неиспользуемых
+            targetapi.Directories = targetapi.CleanDirectories(targetapi.Directories);
+            // Получение списка продуктов
+            foreach (WelletecDirectoryInfo adi in targetapi.Directories)
+            {
+                targetapi.GetProducts(adi);
+            }
+            //Получение элементов из Избранного, которые являются элементами "по умолчанию"
+            var DefaultFavorite = new ObservableCollection<WelletecProductInfo>(targetapi.Products.Where(c => DefaultProducts.Any(x => c.TargetPath.IndexOf(x, StringComparison.OrdinalIgnoreCase) >= 0)));
+            var AllDefaultFavorite = new ObservableCollection<WelletecProductInfo>(DefaultFavorite);
+            //Если нашли файл с пользовательскими настройками
+            if (TryParseFavoriteXml(FavoriteFileName, out ObservableCollection<WelletecProductInfo> UserFavorite, out ObservableCollection<WelletecProductInfo> DefFavoriteExcluded))
+            {
+                if (DefFavoriteExcluded.Count > 0)
+                {
+                    DefaultFavorite = new ObservableCollection<WelletecProductInfo>(DefaultFavorite.Except(DefFavoriteExcluded, new WelletecProductComparer()));
+                    UserFavorite = new ObservableCollection<WelletecProductInfo>(UserFavorite.Except(DefFavoriteExcluded, new WelletecProductComparer()).Except(DefaultFavorite, new WelletecProductComparer()));
+                }
+            }
+
+            foreach (var item in targetapi.Products)
+            {
+                //Если элемент входит в список "по умолчанию", то выставляем флаг и для Избранного (потом поменяем часть флагов)
+                if (AllDefaultFavorite.Any(c => c.Equals(item)))
+                {
+                    item.IsDefault = true;
+                    if (DefaultFavorite.Any(c => c.Equals(item))) item.IsFavorite = true;
+                }
+                //Если существует пользовательский список, то ставим флаг на нужных элементах
+                if (UserFavorite.Count > 0)
+                {
+                    if (UserFavorite.Any(c => c.Equals(item)))
+                    {
+                        item.IsFavorite = true;
+                    }
+                }
+            }
+            targetapi.FavoriteProducts = new ObservableCollection<WelletecProductInfo>(targetapi.Products.Where(c => c.IsFavorite).OrderBy(c => c.Name));
+
+            //update current tab
+            foreach (var pr in targetapi.Products)
+            {
+                pr.IsProductVisible = pr.ProductType == CurrentType;
+            }
+            foreach (var dr in targetapi.Directories)
+            {
+                dr.IsDirectoryVisible = dr.HasVisibleChildren();
+            }
+            // Assigning new collections raises PropertyChanged for each list, so bound views pick
+            // up the refreshed data.
+            Products = new ObservableCollection<WelletecProductInfo>(targetapi.Products);
+            FavoriteProducts = new ObservableCollection<WelletecProductInfo>(targetapi.FavoriteProducts);
+            Directories = new ObservableCollection<WelletecDirectoryInfo>(targetapi.Directories);
+            return true;
+        }
+        /// <summary>
+        /// Метод заполняет информацию о каталогах
+        /// </summary>
+        /// <param name="LocalPackage"></param>
+        private void GetDirectories(string LocalPackage)
+        {
+            using (var db = new InstallPackage(LocalPackage, DatabaseOpenMode.ReadOnly))
+            {
+                var dt = db.ExecuteQuery("SELECT `Directory`, `DefaultDir` FROM `Directory` WHERE `Directory_Parent`='ProgramMenuFolder'");
+                // The query result is a flat list of field values, two per row, so i steps by 2:
+                // dt[i] is the Directory key and dt[i + 1] is its DefaultDir.
+                for (int i = 0; i < dt.Count; i = i + 2)
+                {
+                    var value = dt[i + 1].ToString();
+                    // A Windows Installer DefaultDir may hold "short|long" names; only the long
+                    // name matches the folder on disk, e.g. "PRODUC~1|Product Name" gives "Product
+                    // Name".
+                    if (value.Contains('|'))
+                    {
+                        value = value.Split('|')[1];
+                    }
+                    var dir = System.IO.Path.Combine(RootDirectory, value);
+                    if (Directory.Exists(dir))
+                    {
+                        try
+                        {
+                            // The first package that names a Start-menu folder adds it; a later
+                            // package that names the same folder only adds its own subfolders
+                            // under the existing entry.
+                            if (Directories.Count(c => c.DirectoryPath == dir) == 0)
+                            {
+                                Directories.Add(
+                                            new WelletecDirectoryInfo().GetWelletecDirectoryInfo(db,
+                                                                                       dt[i].ToString(),
+                                                                                       dir,
+                                                                                       null)
+                                                                                           );
+                            }
+                            else
+                            {
+                                var tempdir = Directories.First(c => c.DirectoryPath == dir);
+                                // Reads the child folders of the current row's Directory key,
+                                // passed as a query parameter through the Record.
+                                var ldt = db.ExecuteQuery("SELECT `Directory`, `DefaultDir` FROM `Directory` WHERE `Directory_Parent`=?", new Record(dt[i].ToString()));
+                                if (ldt.Count > 0)
+                                {
+                                    for (int j = 0; j < ldt.Count; j = j + 2)
+                                    {
+                                        var lvalue = ldt[j + 1].ToString();
+                                        if (lvalue.Contains('|'))
+                                        {
+                                            lvalue = lvalue.Split('|')[1];
+                                        }
+                                        var ldir = System.IO.Path.Combine(dir, lvalue);
+                                        if (Directory.Exists(ldir))
+                                        {
+                                            tempdir.Directories.Add(
+                                                    new WelletecDirectoryInfo().GetWelletecDirectoryInfo(db,
+                                                                                           System.IO.Path.Combine(dt[i].ToString(), ldt[j].ToString()),
+                                                                                           ldir,
+                                                                                           Products)
+                                                                                               );
+                                        }
+                                    }
+
+                                }
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            // A failure in one folder is logged and the remaining rows still run.
+                            LogManager.GetCurrentClassLogger().Error(ex.Message + ex.StackTrace);
+                        }
+                    }
+                }
+            }
+        }
+        /// <summary>
+        /// Метод заполняет информацию о продуктах
+        /// </summary>
+        /// <param name="adi"></param>
+        private void GetProducts(WelletecDirectoryInfo adi)
+        {
+            foreach (WelletecProductInfo pr in adi.Products)
+            {
+                Products.Add(pr);
+            }
+            foreach (WelletecDirectoryInfo _adi in adi.Directories)
+            {
+                GetProducts(_adi);
+            }
+        }
+        /// <summary>
+        /// Метод очищает дубликаты
+        /// </summary>
+        /// <param name="UncleanDirectories">Директории для очистки</param>
+        /// <returns></returns>
+        private ObservableCollection<WelletecDirectoryInfo> CleanDirectories(ObservableCollection<WelletecDirectoryInfo> UncleanDirectories)
+        {
+            // Keeps the first directory for each path; paths are compared as exact, case-sensitive
+            // strings. Then does the same for each child list, skipping null lists.
+            var CleanDirectories = new ObservableCollection<WelletecDirectoryInfo>(UncleanDirectories.GroupBy(c => c.DirectoryPath).Select(c => c.First()));
+            foreach (var CleanDir in CleanDirectories)
+            {
+                if (CleanDir.Directories != null)
+                {
+                    CleanDir.Directories = this.CleanDirectories(CleanDir.Directories);
+                }
+            }
+            return CleanDirectories;
+        }
+        /// <summary>
+        /// Метод считывает список избранных
+        /// </summary>
+        /// <returns></returns>
+        private ObservableCollection<WelletecProductInfo> ReadFavoriteFromXml()
+        {
+            var ListOfInstalledProductsinFavorite = new ObservableCollection<WelletecProductInfo>();
+            if (File.Exists(FavoriteFileName))
+            {
+                XmlDocument xDoc = new XmlDocument();
+                xDoc.Load(FavoriteFileName);
+                // Same assumption as in TryParseFavoriteXml: the second child node is the root
+                // element.
+                var root = xDoc.ChildNodes[1];
+                var nodes = root.ChildNodes.Cast<XmlNode>().ToList();
+                foreach (XmlNode node in nodes)
+                {
+                    var method = new WelletecProductInfo().FromXml(node);
+                    if (method != null)
+                    {
+                        ListOfInstalledProductsinFavorite.Add(method);
+                    }
+                }
+            }
+            // An empty list when the file doesn't exist; the result is sorted by Name.
+            return new ObservableCollection<WelletecProductInfo>(ListOfInstalledProductsinFavorite.OrderBy(c => c.Name));
+        }
+        /// <summary>
+        /// Метод считывает выбранные и отвергнутые элементы из Избранного
+        /// </summary>
+        /// <param name="FileName"></param>
+        /// <param name="UserFavorite"></param>
+        /// <param name="DefaultFavoriteExculded"></param>
+        /// <returns></returns>
+        public static Boolean TryParseFavoriteXml(String FileName, out ObservableCollection<WelletecProductInfo> UserFavorite, out ObservableCollection<WelletecProductInfo> DefaultFavoriteExculded)
+        {
+            UserFavorite = new ObservableCollection<WelletecProductInfo>();
+            DefaultFavoriteExculded = new ObservableCollection<WelletecProductInfo>();
+            try
+            {
+                XmlDocument FavoriteDocument = new XmlDocument();
+                FavoriteDocument.Load(FileName);
+                //Если файл 1.0, то просто считываем элементы пользовательского списка
+                if (FavoriteDocument.DocumentElement.Name == "Favorites")
+                {
+                    // ChildNodes[1] assumes the first child is the XML declaration and the second
+                    // is the root element.
+                    var root = FavoriteDocument.ChildNodes[1];
+                    var nodes = root.ChildNodes.Cast<XmlNode>().ToList();
+                    foreach (XmlNode node in nodes)
+                    {
+                        var method = new WelletecProductInfo().FromXml(node);
+                        if (method != null)
+                        {
+                            UserFavorite.Add(method);
+                        }
+                    }
+                    UserFavorite = new ObservableCollection<WelletecProductInfo>(UserFavorite.OrderBy(c => c.Name));
+                    //А затем перезаписываем в файле для последующих запусков
+                    FavoriteDocument.RemoveChild(root);
+                    var doc = FavoriteDocument.CreateElement("Start");
+                    doc.AppendChild(root);
+                    var RemovedDefs = FavoriteDocument.CreateElement("RemovedDefaults");
+                    doc.AppendChild(RemovedDefs);
+                    FavoriteDocument.AppendChild(doc);
+                    // The converted document replaces the old file in place.
+                    FavoriteDocument.Save(FileName);
+                }
+                //В файле со структурой 2.0
+                else
+                {
+                    var Start = FavoriteDocument.DocumentElement.ChildNodes.Cast<XmlNode>().ToList();
+
+                    XmlNode Favorites = null;
+                    XmlNode RemDefs = null;
+
+                    // A section is read only when it appears exactly once; a missing or repeated
+                    // section leaves its list empty.
+                    if (Start.Count(c => c.Name == "Favorites") == 1)
+                    {
+                        Favorites = Start.First(c => c.Name == "Favorites");
+                        var nodes = Favorites.ChildNodes.Cast<XmlNode>().ToList();
+                        foreach (XmlNode node in nodes)
+                        {
+                            var method = new WelletecProductInfo().FromXml(node);
+                            if (method != null)
+                            {
+                                UserFavorite.Add(method);
+                            }
+                        }
+                        UserFavorite = new ObservableCollection<WelletecProductInfo>(UserFavorite.OrderBy(c => c.Name));
+                    }
+                    if (Start.Count(c => c.Name == "RemovedDefaults") == 1)
+                    {
+                        RemDefs = Start.First(c => c.Name == "RemovedDefaults");
+                        var nodes = RemDefs.ChildNodes.Cast<XmlNode>().ToList();
+                        foreach (XmlNode node in nodes)
+                        {
+                            var method = new WelletecProductInfo().FromXml(node);
+                            if (method != null)
+                            {
+                                DefaultFavoriteExculded.Add(method);
+                            }
+                        }
+                        DefaultFavoriteExculded = new ObservableCollection<WelletecProductInfo>(DefaultFavoriteExculded.OrderBy(c => c.Name));
+                    }
+                }
+                // True even when neither section was found. False when the file is missing or
+                // can't be parsed or saved; both lists are then empty.
+                return true;
+            }
+            catch (Exception ex)
+            {
+                LogManager.GetCurrentClassLogger().Error(ex.Message + ex.StackTrace);
+                return false;
+            }
+        }
+    }
+}

@@ -1,0 +1,285 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+
+namespace Welletec.GARVANEX.SystemDiagnostic
+{
+    public class PropertyList
+    {
+        /// <summary>
+        ///  Объект для которого собираются данные
+        /// </summary>
+        public object sourceObject;
+
+        /// <summary>
+        /// Список всех данных внутри объекта <see cref="sourceObject"/>
+        /// включая типы числовых и строковых данных, а также пользовательских классов
+        /// </summary>
+        public List<PropertyData> Data { get; set; }
+
+        /// <summary>
+        /// Дополнительная нформация
+        /// </summary>
+        public string infa { get; set; } = "";
+        /// <summary>
+        /// Collects the rows for source at level 0, using sourceName as the root name and an empty
+        /// parent path.
+        /// </summary>
+        public PropertyList(object source, string sourceName)
+        {
+            Data = new List<PropertyData>();
+            // Data is filled before sourceObject is assigned. GetPropertiesInfo reads
+            // sourceObject, so the source must be non-null for it to work.
+            Data.AddRange(GetPropertyList(source, sourceName, ""));
+            sourceObject = source;
+        }
+
+        /// <summary>
+        /// Рекурсивно собирает все данные объекта source
+        /// включая типы числовых и строковых данных, а также пользовательских классов
+        /// </summary>
+        /// <param name="source">Исходный объект</param>
+        /// <param name="sourceName">Настоящее название свойства объекта</param>
+        /// <param name="parentInfo">название родительского свойства</param>
+        /// <param name="level">Уровень рекурсии</param>
+        /// <returns></returns>
+        public List<PropertyData> GetPropertyList(object source, string sourceName, string parentInfo, int level = 0)
+        {
+            var all = new List<PropertyData>();
+            // A null source yields an empty list, so the caller adds nothing for it.
+            if(source == null) return all;
+            Type sourceType = source.GetType();
+
+            Type objRealType = null;
+
+            // This row serves as the entry for the source itself when it is simple, a list or an
+            // array. In the class branch it is replaced per property and never added.
+            PropertyData a = new PropertyData(sourceName);
+            a.Header = sourceName;
+
+            // infa grows with every visited path and marker; it is diagnostic text only and never
+            // cleared.
+            infa += "\n" + parentInfo + "/" + sourceName;
+
+            // A simple root value produces exactly one row, and no properties are walked.
+            if (PropertyQuestion.IsSimpleType(sourceType))
+            {
+                infa += " IsValueType ";
+                a.StrValue = source.ToString();
+                a.Level = level;
+                // Indentation is two spaces per level, so level 3 gives six leading spaces.
+                a.PropInfo = "".PadLeft(level * 2) + sourceName + "(" + sourceType.ToString() + ")";
+                all.Add(a);
+                return all;
+            }
+
+            bool bList = sourceType.IsGenericType && sourceType.GetGenericTypeDefinition() == typeof(List<>);
+            bool bEnumerable = sourceType.GetInterface("IEnumerable", true) != null;
+
+            if (source.GetType() == typeof(List<>))
+            {
+                if (bList) infa += "  !LIST!";
+                foreach (var item in (IEnumerable)source)
+                {
+                    objRealType = item.GetType();
+                    break;
+                }
+
+                if (PropertyQuestion.IsSimpleType(objRealType))
+                {
+                    string str = "";
+                    foreach (var item in (IEnumerable)source)
+                    {
+                        str += item.ToString() + ";";
+                    }
+                    a.PropInfo = "".PadLeft(level * 2) + sourceName + "(" + sourceType.ToString() + ")";
+                    a.StrValue = str;
+                    a.Level = level;
+                    all.Add(a);
+                }
+                else
+                {
+                    a.Headline = true;
+                    all.Add(a);
+                    foreach (var item in (IEnumerable)source)
+                    {
+                        all.AddRange(GetPropertyList(item, sourceName, a.PropInfo, level + 1));
+                    }
+                }
+            }
+            else
+            {
+                infa += " NOT LIST";
+                if (source.GetType().IsArray)
+                {
+                    infa += " ARRAY";
+                    /// тут код на случай обработки массива
+
+                    a.PropInfo = "".PadLeft(level * 2) + sourceName + "(" + sourceType.ToString() + ")";
+                    a.Level = level;
+
+                    all.Add(a);
+                }
+                else if (sourceType.IsClass)
+                {
+                    infa += " CLASS";
+                    // DeclaredOnly means inherited public properties are not collected; only those
+                    // declared on the runtime type itself are walked.
+                    var sourceProperties = sourceType.GetProperties(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.GetProperty);
+                    foreach (var prop in sourceProperties)
+                    {
+                        a = new PropertyData(prop.Name);
+                        Type propType = prop.PropertyType;
+
+                        // Once the parent path grows past 300 characters, only its last 100 are
+                        // kept, so a 350-character path shrinks to its final 100. This bounds the
+                        // length of the path text appended to infa at deep nesting.
+                        if (parentInfo.Length > 300) parentInfo = parentInfo.Substring(parentInfo.Length - 100);
+
+                        a.PropInfo = "".PadLeft(level * 2) + prop.Name + "(" + propType.ToString() + ")";
+                        infa += "\n" + parentInfo + "/" + prop.Name + "(" + propType.ToString() + ")";
+                        
+                        a.Header = PropertyQuestion.GetPropertyHeader(prop);
+
+                        a.Level = level;
+
+                        if (PropertyQuestion.IsSimpleType(propType))
+                        {
+                            object obj = prop.GetValue(source);
+
+                            // A null simple value is stored as an empty string, so the row keeps
+                            // its place.
+                            a.StrValue = (obj == null) ? "" : obj.ToString();
+
+                            a.Level = level;
+                            all.Add(a);
+                            continue;
+                        }
+
+                        if (propType.IsClass)
+                        {
+                            a.StrValue = "";
+                            // Only a closed List<T> counts as a list here. Arrays, dictionaries
+                            // and other enumerable classes fall through to the generic recursion
+                            // below.
+                            bool bPropList = propType.IsGenericType && propType.GetGenericTypeDefinition() == typeof(List<>);
+                            bool bPropEnumerable = propType.GetInterface("IEnumerable", true) != null;
+
+                            if (bPropList)
+                            {
+                                infa += "  !LIST!";
+                                a.PropInfo += " LIST";
+                            }
+
+                            if (bPropList)
+                            {
+                                var objList = (System.Collections.IList)prop.GetValue(source, null);
+                                if (objList != null)
+                                {
+                                    // The item kind is decided by the declared generic argument,
+                                    // not by each element's runtime type.
+                                    Type itemType = propType.GetGenericArguments()[0];
+                                    infa += " itemType: " + itemType.ToString();
+
+                                    if (PropertyQuestion.IsSimpleType(itemType))
+                                    {
+                                        // Элементы списка - простые типы значений
+                                        string str = "";
+                                        foreach (var item in objList)
+                                        {
+                                            // Simple list items are joined with ", " here, while
+                                            // the root-list case uses ";". Both leave a trailing
+                                            // separator.
+                                            str += item.ToString() + ", ";
+                                        }
+                                        a.StrValue = str;
+                                        all.Add(a);
+                                    }
+                                    else
+                                    {
+                                        // Элементы списка - объекты сложных классов
+                                        a.Headline = true;
+                                        all.Add(a);
+                                        foreach (var item in objList)
+                                        {
+                                            all.AddRange(GetPropertyList(item, prop.Name, a.PropInfo, level + 1));
+                                        }
+                                    }
+                                }
+                                else
+                                {
+                                    infa += " objList = NULL!!";
+                                    // A null list still gets a row, marked with "????", so it
+                                    // stays visible in the summary.
+                                    a.StrValue = "????";
+                                    all.Add(a);
+                                }
+                            }
+                            else
+                            {
+                                // A class property that is not a List<T> gets a headline row and
+                                // its value is walked one level deeper. A null value adds only the
+                                // headline, because the recursive call returns an empty list for
+                                // null.
+                                a.Headline = true;
+                                all.Add(a);
+                                var fff = prop.GetValue(source, null);
+                                all.AddRange(GetPropertyList(fff, prop.Name, a.PropInfo, level + 1));
+                            }
+                            continue;
+                        }
+                        // This row is for properties that are neither simple types nor classes,
+                        // such as interfaces or non-simple structs. They are recorded with a
+                        // marker and their value is not read.
+                        infa += " NOT CLASS/NOT VALUE TYPE (Х/З?) ";
+                        a.PropInfo += " NOT CLASS/NOT VALUE TYPE (Х/З?) ";
+                        all.Add(a);
+                    }
+                }
+                else
+                {
+
+                    infa += " NOT CLASS/NOT VALUE TYPE (Х/З?) ";
+                    a.StrValue = " NOT CLASS/NOT VALUE TYPE (Х/З?) ";
+                    a.PropInfo += " NOT CLASS/NOT VALUE TYPE (Х/З?) ";
+                    all.Add(a);
+                }
+            }
+
+            return all;
+
+          
+        }
+
+        public string GetPropertiesInfo()
+        {
+            string ret = "Тип: " + sourceObject.GetType().ToString();
+            if (Data.Count() > 0)
+            {
+                foreach (var item in Data)
+                {
+                    if (item.Headline)
+                        ret += "\n" + "".PadLeft(item.Level * 2) + (item.Header == "" ? item.PropertyName : item.Header + ":");
+                    else
+                        ret += "\n" + "".PadLeft(item.Level * 2) + (item.Header == "" ? item.PropertyName : item.Header + " = " + item.StrValue);
+
+                    // The summary stops once it passes 1000 characters. The entry that crosses the
+                    // limit is still included, so the result can run somewhat over 1000.
+                    if (ret.Length > 1000)
+                    {
+                        break;
+                    }
+                }
+            }
+            else
+            {
+                // An empty Data list, for example from a null source, is reported as NO DATA after
+                // the type name.
+                ret += " NO DATA";
+            }
+            return ret;
+        }
+    }
+}

@@ -1,0 +1,25 @@
+using Welletec.SysDiagnostic.Sender.Utils;
+
+namespace Welletec.SysDiagnostic.Sender.Service.Impls;
+
+public static class AppVersionServiceImpl {
+    /// <summary>
+    /// Create file with app version info
+    /// </summary>
+    /// <param name="executableForApp">Path to executable</param>
+    /// <param name="distDirPath">Directory for file with app version info</param>
+    public static async Task MakeVersionFile(string executableForApp, string distDirPath) {
+        try {
+            // Relative path, resolved against the current working directory and not the executable
+            // location.
+            var getter = "./Welletec.Coredump.VersionGetter.Console";
+            // Arguments are joined with a space and not quoted, so a path containing spaces splits
+            // into several arguments.
+            var command = $"{executableForApp} {distDirPath}";
+            // Any failure or timeout is swallowed, so a missing version file never stops the
+            // caller.
+            _ = await FileUtils.RunProcessAndLogAsync(getter, command, TimeSpan.FromSeconds(3), true);
+        }
+        catch (Exception) { }
+    }
+}

@@ -1,0 +1,48 @@
+using Welletec.SysDiagnostic.Sender.Models;
+using Welletec.SysDiagnostic.Sender.Utils;
+
+namespace Welletec.SysDiagnostic.Sender.Service.Impls;
+
+/// <inheritdoc />
+internal class BuildIdGetterImpl : IBuildIdGetter {
+    private static readonly Serilog.ILogger Logger = Log.ForContext<BuildIdGetterImpl>();
+    private readonly ISharedLibraryProxy _sharedLibraryProxy;
+
+    public BuildIdGetterImpl(ISharedLibraryProxy sharedLibraryProxy) {
+        this._sharedLibraryProxy = sharedLibraryProxy;
+    }
+
+    /// <summary>
+    /// Keeps only the lines mentioning ELF, case-insensitively; null or empty input is returned
+    /// unchanged.
+    /// </summary>
+    public static string FilterOnlyElfFiles(string inputText) {
+        if (string.IsNullOrEmpty(inputText)) {
+            return inputText;
+        }
+        // Aggregate without a seed throws when no line matches, so non-empty input with no ELF
+        // line raises.
+        return inputText
+            .ReplaceLineEndings("\n")
+            .Split("\n")
+            .Where(line => line.Contains("ELF", StringComparison.OrdinalIgnoreCase))
+            .Aggregate((a,b) => a + "\n" + b);
+    }
+
+    public async Task MakeBuildIds(CoredumpctlInfo coredumpctlInfo, TemporaryDirectory temporaryDirectory) {
+        var sharedLibraries = await this._sharedLibraryProxy.GetSharedLibraries(coredumpctlInfo.Executable, coredumpctlInfo.Storage, temporaryDirectory.TmpDirPath);
+        // Logged but not fatal; with no libraries the command still inspects the executable alone.
+        if(sharedLibraries.Count == 0) {
+            Logger.Warning("No shared libraries found.");
+        }
+
+        // Paths are joined unquoted, so a path with spaces becomes several arguments to file.
+        var cmdLine = "-L " + string.Join(" ", sharedLibraries) + " " + coredumpctlInfo.Executable;
+        var outputText = (await FileUtils.RunProcessAndLogAsync("file", cmdLine, TimeSpan.FromSeconds(3), true)).Item1;
+
+        var path = Path.Combine(temporaryDirectory.DirInfo.FullName, "build_ids.txt");
+        // A trailing newline is appended, so the file ends with one line break even when the
+        // filtered text is empty.
+        await File.WriteAllTextAsync(path, FilterOnlyElfFiles(outputText)+"\n");
+    }
+}

@@ -1,0 +1,13 @@
+using System.Threading.Tasks;
+
+namespace Welletec.Coredump.VersionGetter.Console.Service;
+
+public interface IVersionService
+{
+    public Task SaveVersionContentToFileAsync(string fullPath, string versionContent);
+    
+    /// <summary>
+    /// Program passes this result straight to SaveVersionContentToFileAsync.
+    /// </summary>
+    public Task<string> GetAppVersionAsync(string executableForApp);
+}
