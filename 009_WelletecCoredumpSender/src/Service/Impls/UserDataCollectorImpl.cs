@@ -119,7 +119,7 @@ namespace Welletec.Coredump.Sender.Service.Impls
         private static DateTime GetCrashTime(CoredumpctlInfo coredumpctlInfo)
         {
             if (long.TryParse(coredumpctlInfo.Timestamp, out var javaUnixTimeStamp))
-                return DateTimeOffset.FromUnixTimeMilliseconds(javaUnixTimeStamp / 1000).DateTime;
+                return DateTimeOffset.FromUnixTimeMilliseconds(javaUnixTimeStamp / 1000).LocalDateTime;
             throw new ValidationException("Failed to parse timestamp: " + coredumpctlInfo.Timestamp + ".");
         }
 

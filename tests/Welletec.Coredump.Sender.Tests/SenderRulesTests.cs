@@ -1,0 +1,46 @@
+using Welletec.Coredump.Sender.Service.Impls;
+
+namespace Welletec.Coredump.Sender.Tests;
+
+public class SenderRulesTests
+{
+    [Theory]
+    [InlineData("", "")]
+    [InlineData("/opt/app/kompas", "/opt/app/kompas")]
+    [InlineData("/opt/app/kompas  /home/ivan/part.m3d -v", "/opt/app/kompas *****.m3d -v")]
+    [InlineData("kompas ivan --mode=x.y", "kompas ***** *****.y")]
+    public void CommandLineKeepsProgramAndFlagsButHidesNamesAndPaths(string input, string expected)
+    {
+        Assert.Equal(expected, new CommandLineAnonymizer().AnonymizeUserData(input));
+    }
+
+    [Fact]
+    public void OnlyLogsOfThePidWrittenWithinTheWindowAreCopied()
+    {
+        var pid = Random.Shared.Next(100000000, 999999999).ToString();
+        var crash = DateTime.Now;
+        Directory.CreateDirectory(SenderJobTests.LogDir);
+        string Log(string name, double minutesBefore)
+        {
+            var path = Path.Combine(SenderJobTests.LogDir, name);
+            File.WriteAllText(path, name);
+            File.SetLastWriteTime(path, crash.AddMinutes(-minutesBefore));
+            return path;
+        }
+        var logs = new[] { Log($"recent_{pid}.log", 9), Log($"old_{pid}.log", 11), Log($"other_{pid}0x.log", 1), Log("other_1.log", 1) };
+        var dest = Directory.CreateTempSubdirectory("logs-").FullName;
+        try
+        {
+            new AppLogServiceImpl().FindAndCopyLogs(pid, dest, crash);
+            new AppLogServiceImpl().FindAndCopyLogs(pid, dest, crash.AddHours(1), TimeSpan.FromMinutes(70));
+
+            Assert.Equal(new[] { $"other_{pid}0x.log", $"recent_{pid}.log" },
+                Directory.GetFiles(dest).Select(Path.GetFileName).Order());
+        }
+        finally
+        {
+            foreach (var log in logs) File.Delete(log);
+            Directory.Delete(dest, true);
+        }
+    }
+}
