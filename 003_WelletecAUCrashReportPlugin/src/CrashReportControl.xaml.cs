@@ -5,11 +5,13 @@ namespace Welletec.AU.CrashReportPlugin
     using System.IO;
     using System.Threading;
     using Welletec.AU.PluginConnector;
+    using System.ComponentModel.Composition;
     using System.Windows;
 
     /// <summary>
     /// Interaction logic for CrashReportControl.xaml
     /// </summary>
+    [Export(typeof(IPlugin))]
     public partial class CrashReportControl : System.Windows.Controls.UserControl, IPlugin
     {
         #region IPlugin member
@@ -79,6 +81,7 @@ namespace Welletec.AU.CrashReportPlugin
         /// </summary>
         public void Initialize()
         {
+            ReadReports();
         }
 
         /// <summary>
@@ -86,6 +89,7 @@ namespace Welletec.AU.CrashReportPlugin
         /// </summary>
         public void UpdateCommand()
         {
+            ReadReports();
         }
 
         /// <summary>
@@ -93,6 +97,10 @@ namespace Welletec.AU.CrashReportPlugin
         /// </summary>
         public void ExpressPanelCommand()
         {
+            var settings = new SettingsControl();
+            var window = new Window { Title = Properties.Resources.ExpressPanelDescription, Content = settings, SizeToContent = SizeToContent.WidthAndHeight };
+            window.Closed += (s, e) => settings.ViewModel.Save();
+            window.Show();
         }
 
         /// <summary>
@@ -222,7 +230,7 @@ namespace Welletec.AU.CrashReportPlugin
             {
                 try
                 {
-                    var dumpsDir = GetDumpsDir(process);
+                    var dumpsDir = DumpFolders.GetDumpsDir(process);
                     if (!string.IsNullOrEmpty(dumpsDir) && !processed.Contains(dumpsDir))
                     {
                         var watcher = new DirectoryMonitor(dumpsDir, process);
@@ -239,7 +247,21 @@ namespace Welletec.AU.CrashReportPlugin
             // The watchers are started before the UI is built; their callbacks go through the
             // application dispatcher, not through this control.
             this.InitializeComponent();
+            ViewModel.Owner = this;
+            DataContext = ViewModel;
         }
+
+        /// <summary>
+        /// Reads the reports for the dates and the count chosen on the page.
+        /// </summary>
+        private void ReadReports()
+        {
+            ViewModel.StartReportDateTime = start_dtpckr.SelectedDate ?? ViewModel.StartReportDateTime;
+            ViewModel.EndReportDateTime = end_dtpckr.SelectedDate ?? ViewModel.EndReportDateTime;
+            ViewModel.ReadDatabaseReports((period_cmbbx.SelectedItem as PeriodContainer)?.Period ?? -1);
+        }
+
+        private static DiagnosticReportContainer ReportOf(object sender) => (sender as System.Windows.Controls.Button)?.CommandParameter as DiagnosticReportContainer;
 
         private static void ProcessNewDump(string path, string processName)
         {
@@ -262,32 +284,6 @@ namespace Welletec.AU.CrashReportPlugin
         }
 
         /// <summary>
-        /// Returns the expanded DumpFolder for this process under WER LocalDumps, or null if the
-        /// key or value is missing or unreadable. For example, "%LOCALAPPDATA%\CrashDumps" becomes
-        /// the full path of the current user.
-        /// </summary>
-        private static string GetDumpsDir(string processName)
-        {
-            try
-            {
-                // The default registry view is used, so from a 32-bit process on 64-bit Windows
-                // the lookup is redirected to WOW6432Node.
-                using (var key = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Default)
-                    .OpenSubKey($@"SOFTWARE\Microsoft\Windows\Windows Error Reporting\LocalDumps\{processName}.exe", false))
-                {
-                    var folder = key?.GetValue("DumpFolder")?.ToString();
-                    if(!string.IsNullOrEmpty(folder))
-                    {
-                        return Environment.ExpandEnvironmentVariables(folder);
-                    }
-                }
-            }
-            catch {}
-
-            return null;
-        }
-
-        /// <summary>
         /// Обработчик события наведения курсора мыши внутри окна плагина.
         /// </summary>
         /// <param name="sender">Объект, инициировавший событие.</param>
@@ -303,6 +299,7 @@ namespace Welletec.AU.CrashReportPlugin
         /// <param name="e">Данные о событии.</param>
         private void Collect_Diag_btn_Click(object sender, System.Windows.RoutedEventArgs e)
         {
+            ViewModel.CollectDiagnosticUponRequest();
         }
 
         /// <summary>
@@ -312,6 +309,7 @@ namespace Welletec.AU.CrashReportPlugin
         /// <param name="e">Данные о событии.</param>
         private void period_cmbbx_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
+            ReadReports();
         }
 
         /// <summary>
@@ -321,6 +319,7 @@ namespace Welletec.AU.CrashReportPlugin
         /// <param name="e">Данные о событии.</param>
         private void start_dtpckr_SelectedDateChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
+            ReadReports();
         }
 
         /// <summary>
@@ -339,6 +338,16 @@ namespace Welletec.AU.CrashReportPlugin
         /// <param name="e">Данные о событии.</param>
         private void deletereport_btn_Click(object sender, System.Windows.RoutedEventArgs e)
         {
+            var report = ReportOf(sender);
+            try
+            {
+                ReportFolder.Delete(report);
+                ViewModel.RemoveReport(report);
+            }
+            catch (Exception exc)
+            {
+                MessageBox.Show(exc.Message);
+            }
         }
 
         /// <summary>
@@ -348,6 +357,7 @@ namespace Welletec.AU.CrashReportPlugin
         /// <param name="e">Данные о событии.</param>
         private void openreportfolder_btn_Click(object sender, System.Windows.RoutedEventArgs e)
         {
+            ViewModel.OpenReportFolder(ReportOf(sender));
         }
 
         /// <summary>
@@ -357,6 +367,7 @@ namespace Welletec.AU.CrashReportPlugin
         /// <param name="e">Данные о событии.</param>
         private void sendreport_btn_Click(object sender, RoutedEventArgs e)
         {
+            ViewModel.SendReport(ReportOf(sender));
         }
 
         /// <summary>
@@ -366,6 +377,8 @@ namespace Welletec.AU.CrashReportPlugin
         /// <param name="e">Данные о событии.</param>
         private void sln_link_Click(object sender, System.Windows.RoutedEventArgs e)
         {
+            var report = (sender as FrameworkContentElement)?.DataContext as DiagnosticReportContainer;
+            new ExpressSolutionWindow(report?.ReportInformation, null, Properties.Resources.Dialog_UtilTitleExp).Show();
         }
         
         /// <summary>

@@ -226,6 +226,8 @@ namespace Welletec.AU.CrashReportPlugin
             Logger.Info("Инициализация класса " + this.GetType().Name + "...");
 
             InProgress = false;
+            StartReportDateTime = DateTime.Today.AddMonths(-1);
+            EndReportDateTime = DateTime.Today;
             // Enabled is set to false after InProgress, overriding the true that InProgress=false
             // implies; it is restored later only by GetDxDiagAsync or by its failure path.
             Enabled = false;
@@ -438,7 +440,7 @@ namespace Welletec.AU.CrashReportPlugin
 
             // A new collection is assigned instead of being cleared, so bindings switch over
             // through the Reports notification.
-            Reports = new System.Collections.ObjectModel.ObservableCollection<DiagnosticReportContainer>();
+            Reports = new System.Collections.ObjectModel.ObservableCollection<DiagnosticReportContainer>(ReportFolder.Read(ReportFolder.GetPath(), StartReportDateTime, EndReportDateTime, LimitSize));
 
             Logger.Info("Чтение отчетов завершено.");
         }
@@ -452,6 +454,11 @@ namespace Welletec.AU.CrashReportPlugin
         {
             try
             {
+                System.Diagnostics.Process.Start("explorer.exe", "/select,\"" + Report.MinidumpPath + "\"");
+            }
+            catch (Exception exc)
+            {
+                Logger.Error(exc.Message + exc.StackTrace);
             }
             finally
             {
@@ -491,6 +498,11 @@ namespace Welletec.AU.CrashReportPlugin
         {
             try
             {
+                ReportFolder.MarkSent(Report);
+            }
+            catch (Exception exc)
+            {
+                Logger.Error(exc.Message + exc.StackTrace);
             }
             finally
             {

@@ -189,8 +189,6 @@ namespace Welletec.AU.CrashReportPlugin
             }
         }
 
-        static string senderDirName = "Sender";
-
         private void CloseSendWindow()
         {
             NLog.LogManager.GetCurrentClassLogger().Info("Закрытие окна оправки отчета...");
@@ -209,52 +207,24 @@ namespace Welletec.AU.CrashReportPlugin
         }
 
         /// <summary>
-        /// The helper reads this file. DataContractJsonSerializer uses the field names as JSON
-        /// keys, so renaming a field changes the file format.
+        /// Runs the sender console on the JSON file and tells the user when it fails: exit code 3
+        /// means sending failed and the report was kept locally, any other non-zero code gets a
+        /// generic message. A failure to start the helper is swallowed, so the user sees no
+        /// message. Returns true when the console exits with 0.
         /// </summary>
-        [DataContract]
-        class JsonData
+        private static bool SendReport(string pathToJson)
         {
-            [DataMember]
-            public string agentId;
-            [DataMember]
-            public string comment;
-            [DataMember]
-            public string appName;
-            [DataMember]
-            public string minidumpPath;
-
-        }
-
-        /// <summary>
-        /// Runs the helper from the Sender folder beside this assembly, with the JSON file path as
-        /// its only argument. The calling UI thread is blocked until the helper exits. Exit code 3
-        /// means sending failed and the report was kept locally. Any other non-zero code gets a
-        /// generic failure message, and 0 shows nothing.
-        /// </summary>
-        private static void SendReport(string pathToJson)
-        {
-            string basedir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            ProcessStartInfo startinfo = new ProcessStartInfo()
-            {
-                FileName = $@"{basedir}\{senderDirName}\Welletec.SysDiagnostic.Sender.Console.exe",
-                Arguments = pathToJson,
-                CreateNoWindow = true,
-                WindowStyle = ProcessWindowStyle.Hidden,
-                UseShellExecute = false
-            };
-            // A failure to start the helper is swallowed, so the user sees no message.
             try
             {
-                var p = Process.Start(startinfo);
-                p.WaitForExit();
-                if (p.ExitCode == 3)
-                    MessageBox.Show("Не удалось отправить отчет, проверьте соединение с сетью.\nОтчет был сохранен локально.");
-                else if (p.ExitCode != 0)
-                    MessageBox.Show("Не удалось отправить отчет.");
+                var exitCode = SenderConsole.Run(pathToJson);
+                var message = SenderConsole.ExitMessage(exitCode);
+                if (message != null)
+                    MessageBox.Show(message);
+                return exitCode == 0;
             }
             catch (Exception)
             { }
+            return false;
         }
 
         private bool IsUponClick { get; set; }
@@ -278,41 +248,9 @@ namespace Welletec.AU.CrashReportPlugin
         {
             // Gives the minidump up to 5 s to appear; sending goes ahead whether or not it does.
             Wait(() => File.Exists(dlgModel.ReportContainer.MinidumpPath));
-            var reg = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default);
-            var subkey = reg?.OpenSubKey(@"SOFTWARE\WELLETEC\GARVANEX3.0", false);
-            var agentId = subkey?.GetValue("AgentSupervisor")?.ToString();
-
-            // Without the registry value the agent id is a fixed all-'f' GUID, so the field is
-            // never empty.
-            if (string.IsNullOrEmpty(agentId))
-                agentId = "ffffffff-ffff-ffff-ffff-ffffffffffff";
-
-            var serializer = new DataContractJsonSerializer(typeof(JsonData));
-            var jsonData = new JsonData
-            {
-                agentId = agentId,
-                comment = ProblemDetails ,
-                appName = dlgModel.ReportContainer.ProcessName,
-                minidumpPath = dlgModel.ReportContainer.MinidumpPath
-            };
-
-
-            var utfData = string.Empty;
-            using (var jsonStream = new MemoryStream())
-            {
-                serializer.WriteObject(jsonStream, jsonData);
-                utfData = System.Text.Encoding.UTF8.GetString(jsonStream.ToArray());
-            }
-
-            // ChangeExtension replaces the extension of the random 8.3 name, e.g. "a1b2c3d4.e5f"
-            // becomes "a1b2c3d4.json".
-            var pathToJson = Path.ChangeExtension(Path.Combine(Path.GetTempPath(),Path.GetRandomFileName()), ".json");
-            // WriteAllText writes UTF-8 without a byte order mark.
-            File.WriteAllText(pathToJson, utfData);
-            SendReport(pathToJson);
-            // Closes directly instead of through CloseSendWindow, so IsSent is not set on this
-            // path.
-            Close();
+            var pathToJson = SenderConsole.WriteJson(dlgModel.ReportContainer, ProblemDetails);
+            ReportSended = SendReport(pathToJson);
+            CloseSendWindow();
         }
 
         private void CloseButton_Click(object sender, RoutedEventArgs e)
