@@ -5,6 +5,7 @@ using Welletec.AU.ViewModels;
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using PatchInformationCollection = Welletec.AU.Models.PatchInformationCollection;
 
 namespace Welletec.AU
 {
