@@ -6,7 +6,7 @@ namespace Welletec.Coredump.Sender.Models;
 /// <summary>
 /// Property names map to the snake_case keys of the crash record JSON, such as proc_name.
 /// </summary>
-internal record CoredumpctlInfo
+public record CoredumpctlInfo
 {
     /// <summary>
     /// Required rejects the empty default, so an unset PID fails validation; digits only, no sign

@@ -3,7 +3,7 @@ using Serilog;
 
 namespace Welletec.Coredump.Sender.Service;
 
-internal interface IBuildIdGetter
+public interface IBuildIdGetter
 {
     /// <summary>
     /// Returns no value; callers can only await completion or failure.

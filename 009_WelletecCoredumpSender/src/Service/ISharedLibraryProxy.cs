@@ -1,6 +1,6 @@
 namespace Welletec.Coredump.Sender.Service;
 
-internal interface ISharedLibraryProxy
+public interface ISharedLibraryProxy
 {
     /// <summary>
     /// A HashSet ensures each shared library path appears at most once.

@@ -1,4 +1,6 @@
+using Welletec.Coredump.Sender.Models;
 using Welletec.SysDiagnostic.Sender.Models;
+using Welletec.Coredump.Sender.Service;
 using Welletec.SysDiagnostic.Sender.Utils;
 
 namespace Welletec.SysDiagnostic.Sender.Service.Impls;
@@ -20,13 +22,11 @@ internal class BuildIdGetterImpl : IBuildIdGetter {
         if (string.IsNullOrEmpty(inputText)) {
             return inputText;
         }
-        // Aggregate without a seed throws when no line matches, so non-empty input with no ELF
-        // line raises.
-        return inputText
+        // Non-empty input with no ELF line gives an empty string.
+        return string.Join("\n", inputText
             .ReplaceLineEndings("\n")
             .Split("\n")
-            .Where(line => line.Contains("ELF", StringComparison.OrdinalIgnoreCase))
-            .Aggregate((a,b) => a + "\n" + b);
+            .Where(line => line.Contains("ELF", StringComparison.OrdinalIgnoreCase)));
     }
 
     public async Task MakeBuildIds(CoredumpctlInfo coredumpctlInfo, TemporaryDirectory temporaryDirectory) {

@@ -2,6 +2,7 @@ using System.Net.Security;
 
 using FluentFTP;
 
+using Welletec.Coredump.Sender.Models;
 using Welletec.SysDiagnostic.Sender.Models;
 
 namespace Welletec.SysDiagnostic.Sender.Service.Impls;

@@ -63,7 +63,9 @@ internal static class MinidumpAnalysisService
         // text, so WhenAll only faults on cancellation.
         await Task.WhenAll(phase2Task, phase3Task).ConfigureAwait(false);
 
-        return DumpTextParser.Parse(phase2Task.Result, phase3Task.Result);
+        // The raw output keeps both phases' text; ntPath is the native stack text.
+        var (report, nativeText, _) = DumpTextParser.Parse(phase2Task.Result, phase3Task.Result);
+        return (report, phase2Task.Result + "\n" + phase3Task.Result, nativeText);
     }
 
     private static async Task<string> RunPhase2Async(

@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 
 
 namespace Welletec.Coredump.Sender.Service.Impls;
-internal static class CoredumpctlParser
+public static class CoredumpctlParser
 {
     /// <summary>
     /// Relaxed escaping leaves non-ASCII text, such as Cyrillic paths, readable in the written
@@ -22,7 +22,7 @@ internal static class CoredumpctlParser
         Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
     };
 
-    internal static CoredumpctlInfo ReadAndValidateCoredumpctlInfo(string filePath)
+    public static CoredumpctlInfo ReadAndValidateCoredumpctlInfo(string filePath)
     {
         var data = FileUtils.ReadFile(filePath);
         // ReadFile returns empty on any read error, so a missing file and an empty file both end
@@ -48,7 +48,7 @@ internal static class CoredumpctlParser
         return coredumpctlInfo;
     }
 
-    internal static async Task WriteCoredumpctlInfoToFile(string filePath, CoredumpctlInfo coredumpctlInfo)
+    public static async Task WriteCoredumpctlInfoToFile(string filePath, CoredumpctlInfo coredumpctlInfo)
     {
         string json = JsonSerializer.Serialize(coredumpctlInfo, _options);
         await File.WriteAllTextAsync(filePath, json);

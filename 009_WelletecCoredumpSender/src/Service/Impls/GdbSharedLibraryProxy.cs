@@ -6,7 +6,7 @@ using Welletec.Coredump.Sender.Utils;
 
 namespace Welletec.Coredump.Sender.Service.Impls
 {
-    internal partial class GdbSharedLibraryProxy : ISharedLibraryProxy
+    public partial class GdbSharedLibraryProxy : ISharedLibraryProxy
     {
         /// <summary>
         /// Пример команды для извлечения списка разделяемых объектов из coredump файла и исполняемого кода

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using Welletec.SysDiagnostic.Sender.Models;
-using Hardware.Info;
 using Microsoft.Win32;
 using Serilog;
 
