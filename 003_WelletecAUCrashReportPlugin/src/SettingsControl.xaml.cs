@@ -46,6 +46,14 @@ namespace Welletec.AU.CrashReportPlugin
 
         private void btn_OpenFolder_Click(object sender, RoutedEventArgs e)
         {
+            using (var dialog = new Forms.FolderBrowserDialog { SelectedPath = ViewModel.LocalPath })
+            {
+                if (dialog.ShowDialog() == Forms.DialogResult.OK)
+                {
+                    ViewModel.LocalPath = dialog.SelectedPath;
+                    ViewModel.Save();
+                }
+            }
         }
 
         /// <summary>
@@ -150,8 +158,23 @@ namespace Welletec.AU.CrashReportPlugin
             IsDisk = true;
         }
 
+        /// <summary>
+        /// Writes the destination, and the report folder while it is valid, where the constructor
+        /// reads them. Writing under HKLM needs administrator rights; without them nothing changes.
+        /// </summary>
         public void Save()
         {
+            try
+            {
+                using (var key = Registry.LocalMachine.CreateSubKey(RegistryData.RootKey + @"\DiagnosticSettings"))
+                {
+                    key.SetValue("DestinationType", ServerType, RegistryValueKind.DWord);
+                    if (IsValid)
+                        key.SetValue("ReportsPath", LocalPath);
+                }
+            }
+            catch (Exception)
+            { }
         }
     }
 }
