@@ -49,6 +49,10 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             {
                 registryHive = RegistryHive.LocalMachine;
             }
+            else if (registryKey.Contains("HKEY_USERS"))
+            {
+                registryHive = RegistryHive.Users;
+            }
             // Both lists are created before the registry is opened, so a key that cannot be read
             // still has empty lists for ToXml, ToString and Validate.
             RegistryValues = new List<RegistryItemInfo>();

@@ -37,7 +37,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
         /// <param name="Mask">Массив с названиями искомых файлов</param>
         /// <param name="Path">Конечный путь, внутри которого будет осуществляться поиск</param>
         /// <param name="IsRecursive">Указывает на то, будет ли осуществляться поиск по Path рекурсивно</param>
-        public SearchPatternStorage(string[] Mask, string Path, bool IsRecursive)
+        public SearchPatternStorage(string[] Mask, string Path, bool IsRecursive = false)
         {
             // The mask array is copied, so later changes to the caller's array do not affect this
             // search. A null mask throws here.
@@ -59,7 +59,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
         /// <param name="GetContent">Указывает, возвращать ли содержимое файла (файлов)</param>
         /// <param name="GetVersion">Указывает, возвращать ли версию файла (файлов), если это возможно</param>
         /// <param name="GetChangeDate">Указывает, возвращать ли последнюю дату записи в файл (файлы)</param>
-        public SearchPatternStorage(string[] Mask, string Path, bool IsRecursive, bool GetContent, bool GetVersion, bool GetChangeDate) : this(Mask, Path, IsRecursive)
+        public SearchPatternStorage(string[] Mask, string Path, bool IsRecursive, bool GetContent, bool GetVersion = false, bool GetChangeDate = false) : this(Mask, Path, IsRecursive)
         {
             this.GetContent = GetContent;
             this.GetVersion = GetVersion;

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
 
 namespace Welletec.GARVANEX.SystemDiagnostic
 {
@@ -17,5 +19,12 @@ namespace Welletec.GARVANEX.SystemDiagnostic
 
         public Boolean HasWarning { get; set; }
         public String Message { get; set; }
+
+        /// <summary>
+        /// Раздел отчета, его родительский раздел и ошибки проверки свойств.
+        /// </summary>
+        public String SectionName { get; set; }
+        public String SectionParentName { get; set; }
+        public IEnumerable<ValidationResult> Errors { get; set; }
     }
 }
