@@ -276,6 +276,7 @@ namespace Welletec.AU.CrashReportPlugin
                         ProcessName = processName,
                         MinidumpPath = path
                     };
+                    ViewModel.AddReport(viewModel);
                     var window = new SendSDReportWindow(viewModel,false);
                     window.Show();
                 }));

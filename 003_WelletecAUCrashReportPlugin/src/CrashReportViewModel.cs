@@ -331,8 +331,10 @@ namespace Welletec.AU.CrashReportPlugin
         {
             try
             {
-                // Only logs the timeout; InProgress and the mutex in onwork are left as they are.
+                // Ends the collection: the page is enabled again and the work mutex released.
                 Logger.Error(string.Format("Истекло время ожидания сбора отчета ({0} мсек.)", Timer.Interval));              
+                InProgress = false;
+                Welletec.AU.PluginConnector.PluginMutex.RemoveWorkMutex(onwork);
             }
             catch (Exception exc)
             {               
