@@ -1,0 +1,85 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Welletec.AU.DiagnosticServiceManagement;
+using Xunit;
+
+/// <summary>
+/// Runs against a fake "sc" put first on PATH: it records its arguments, prints SC_OUT and exits
+/// with SC_EXIT.
+/// </summary>
+public class DiagnosticServiceManagerTests : IDisposable
+{
+    readonly string Dir = Path.Combine(Path.GetTempPath(), "sc-" + Guid.NewGuid().ToString("N"));
+    string ScLog => Path.Combine(Dir, "sc.log");
+    string[] ScCalls => File.Exists(ScLog) ? File.ReadAllLines(ScLog) : new string[0];
+
+    public DiagnosticServiceManagerTests()
+    {
+        Directory.CreateDirectory(Dir);
+        File.WriteAllText(Path.Combine(Dir, "sc"), "#!/bin/sh\necho \"$*\" >> \"$SC_LOG\"\nprintf '%s' \"$SC_OUT\"\nexit ${SC_EXIT:-0}\n");
+        Process.Start("chmod", "+x " + Path.Combine(Dir, "sc")).WaitForExit();
+        Environment.SetEnvironmentVariable("PATH", Dir + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        Environment.SetEnvironmentVariable("SC_LOG", ScLog);
+    }
+
+    public void Dispose() => Directory.Delete(Dir, true);
+
+    static void Sc(int exitCode, string output)
+    {
+        Environment.SetEnvironmentVariable("SC_EXIT", exitCode.ToString());
+        Environment.SetEnvironmentVariable("SC_OUT", output);
+    }
+
+    [Fact]
+    public void ServiceChecks_ReadScExitCodeAndState()
+    {
+        Sc(0, "[SC] GetServiceDisplayName SUCCESS");
+        Assert.True(DiagnosticServiceManager.IsServiceInstalled());
+        Sc(1060, "[SC] OpenService FAILED 1060");
+        Assert.False(DiagnosticServiceManager.IsServiceInstalled());
+
+        // interrogate answers by its text: RUNNING counts whatever the exit code.
+        Sc(1061, "STATE : 4  RUNNING");
+        Assert.True(DiagnosticServiceManager.IsServiceStarted());
+        Sc(0, "STATE : 1  STOPPED");
+        Assert.False(DiagnosticServiceManager.IsServiceStarted());
+
+        Assert.Equal(new[] { "GetDisplayName WelletecGARVANEXDiagnostic", "GetDisplayName WelletecGARVANEXDiagnostic",
+            "interrogate WelletecGARVANEXDiagnostic", "interrogate WelletecGARVANEXDiagnostic" }, ScCalls);
+    }
+
+    int Updater(params string[] args)
+    {
+        Sc(0, "");
+        var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Welletec.AU.Updater.exe");
+        using (var process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
+        { UseShellExecute = false }))
+        {
+            process.WaitForExit();
+            return process.ExitCode;
+        }
+    }
+
+    [Fact]
+    public void Updater_Diag_RegistersTheServiceAnew()
+    {
+        Assert.Equal(0, Updater("/diag"));
+        Assert.Equal(new[] { "stop WelletecGARVANEXDiagnostic", "delete WelletecGARVANEXDiagnostic", "start WelletecGARVANEXDiagnostic" }, ScCalls);
+    }
+
+    [Fact]
+    public void Updater_Update_StopsTheServiceOnlyForAnExistingPackage()
+    {
+        Assert.Equal(0, Updater("/update", Path.Combine(Dir, "missing.msi")));
+        Assert.Empty(ScCalls);
+        Assert.Equal(0, Updater("/diag-no"));
+        Assert.Empty(ScCalls);
+
+        var package = Path.Combine(Dir, "Welletec Services.msi");
+        File.WriteAllText(package, "");
+        Assert.Equal(0, Updater("/update", package));
+        Assert.Equal(new[] { "stop WelletecGARVANEXDiagnostic", "delete WelletecGARVANEXDiagnostic" }, ScCalls);
+    }
+}
