@@ -160,8 +160,18 @@ namespace Welletec.AU.ControlCenter
 			(System.Windows.Application.Current.MainWindow as MainWindow)?.OpenMainWindow(sender, e);
 		}
 
+		/// <summary>
+		/// A left click opens the launcher beside the tray. The launcher closes when it loses focus,
+		/// so a click that has just closed it this way does not open it again.
+		/// </summary>
 		private void TaskbarIconClick(object sender, MouseEventArgs e)
 		{
+			if (e.Button != MouseButtons.Left)
+				return;
+			if (App.LWindow != null && App.LWindow.IsDeactivated && Environment.TickCount - App.LWindow.LastDeactivationTick < 500)
+				return;
+			App.LWindow = new Launcher.LauncherWindow((System.Windows.Application.Current.MainWindow as MainWindow).Model.ProductModel, App.PluginManager.GetActivePlugins());
+			App.LWindow.Show();
 		}
 
 		private void NotifyIcon_BalloonTipClosed(object sender, EventArgs e)

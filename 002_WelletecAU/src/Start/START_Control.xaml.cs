@@ -189,8 +189,8 @@ namespace Welletec.AU.Start
         #region дизайн
         #region работа с хедером кнопок показать все, для кнопок показать для корпоративных групп
         /// <summary>
-        /// Each header button's Tag holds a ProductTypes value from XAML (All, Desktop, Server); it
-        /// becomes the model's current product group.
+        /// Each header button's Tag holds a ProductTypes value from XAML (Application, Administration,
+        /// Documentation); it becomes the model's current product group.
         /// </summary>
         private void CurrentApplication_Click(object sender, RoutedEventArgs e)
         {

@@ -21,6 +21,13 @@ namespace Welletec.AU.WhatsNew {
 		public string Description { get; set; } = "Что нового";
 		public string PluginID { get; set; } = "WhatsNewPlugin";
 		public string HelpLink { get; set; } = "watsnew.html";
+		public string UpdateCommandDescription { get; set; }
+		public string ExpressPanelCommandDescription { get; set; }
+		public string Command1Description { get; set; }
+		public string Command2Description { get; set; }
+		public string Command3Description { get; set; }
+		public string Command4Description { get; set; }
+		public string Command5Description { get; set; }
 		#endregion
 
 		public WhatsNewControl() {
@@ -84,6 +91,21 @@ namespace Welletec.AU.WhatsNew {
 			NewsTimer.Tick += NewsTimer_Tick;
 			NewsTimer.Start();
 			await GetModel();
+		}
+		/// <summary>
+		/// Обновить новости, как пункт 1 меню
+		/// </summary>
+		public void UpdateCommand() {
+			Command1();
+		}
+		public void ExpressPanelCommand() {
+
+		}
+		/// <summary>
+		/// Остановить таймер проверки новостей
+		/// </summary>
+		public void Terminate() {
+			NewsTimer?.Stop();
 		}
 		#endregion
 		private async void NewsTimer_Tick(object sender, EventArgs e) {

@@ -278,7 +278,7 @@ namespace Welletec.AU.WhatsNew {
 			ServerAddress = AURegistryKey.GetValue("ServerAddress", "https://update.example").ToString();
 			RegistryKey ProxyKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Default)
 								   .CreateSubKey(@"SOFTWARE\WELLETEC\Welletec.Services");
-			IsUseProxy = Convert.ToBoolean(ProxyKey.GetValue("IsUseProxy"));
+			IsUseProxy = Convert.ToBoolean(ProxyKey.GetValue("UseProxy"));
 			Proxy = ProxySettings.GetSettings(IsUseProxy, ProxyKey);
 		}
 		/// <summary>
