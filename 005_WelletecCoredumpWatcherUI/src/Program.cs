@@ -59,8 +59,8 @@ namespace Welletec.Coredump.Watcher.UI
         /// </summary>
         static Program()
         {
-            _logger = Log.ForContext(typeof(Program));
             LoggingConfig.ConfigureForUI(Environment.GetEnvironmentVariable("WELLETEC_SYSDIAGCOLLECTOR_LOG_DEBUG") == "1");
+            _logger = Log.ForContext(typeof(Program));
         }
     }
 }
