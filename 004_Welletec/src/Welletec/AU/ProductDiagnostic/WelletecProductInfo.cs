@@ -398,13 +398,13 @@ namespace Welletec.AU.ProductDiagnostic
                     XmlNode rmdefaults = null;
                     if (nodes.Count(c => c.Name == "Favorites") == 0)
                     {
-                        doc.DocumentElement.AppendChild(doc.CreateElement("Favorites"));
+                        nodes.Add(doc.DocumentElement.AppendChild(doc.CreateElement("Favorites")));
                     }
                     favnode = nodes.First(c => c.Name == "Favorites");
 
                     if (nodes.Count(c => c.Name == "RemovedDefaults") == 0)
                     {
-                        doc.DocumentElement.AppendChild(doc.CreateElement("RemovedDefaults"));
+                        nodes.Add(doc.DocumentElement.AppendChild(doc.CreateElement("RemovedDefaults")));
                     }
                     rmdefaults = nodes.First(c => c.Name == "RemovedDefaults");
 
