@@ -2,10 +2,13 @@ using System.Text.Json.Serialization;
 
 namespace Welletec.SysDiagnostic.Sender.Models;
 
+[JsonConverter(typeof(JsonStringEnumConverter<OsFamily>))]
 public enum OsFamily { Unknown, Windows, Linux }
 
+[JsonConverter(typeof(JsonStringEnumConverter<DepPolicy>))]
 public enum DepPolicy { Enabled, Disabled }
 
+[JsonConverter(typeof(JsonStringEnumConverter<DriveTypeInfo>))]
 public enum DriveTypeInfo { Unknown, HardDisk, SolidState }
 
 /// <summary>

@@ -52,6 +52,11 @@ public static class LoggingConfig
     }
 
     /// <summary>
+    /// Where a report that could not be sent is kept: "reports" beside the "logs" folder.
+    /// </summary>
+    public static string GetLocalReportsPath() => Path.GetFullPath(GetLogPath("..", "reports"));
+
+    /// <summary>
     /// Windows: LocalApplicationData\WELLETEC\sys-diagnostic-collector\logs\&lt;subDir&gt;;
     /// elsewhere: /tmp/welletec/coredump-watcher/logs/&lt;subDir&gt;.
     /// </summary>
