@@ -205,28 +205,38 @@ namespace Welletec.AU.ViewModels
         {
             try
             {
-                using (PowerShell scriptInvoker = PowerShell.Create())
+                var (valid, signed) = GetAuthenticodeSignature(FileName);
+                if (!valid)
                 {
-                    Signature signature = (Signature)scriptInvoker.AddScript($"Get-AuthenticodeSignature -LiteralPath '{CodeGeneration.EscapeSingleQuotedStringContent(FileName)}'").Invoke()[0].BaseObject;
-                    if (signature.Status != SignatureStatus.Valid)
-                    {
-                        SignatuireStatus = PatchSignCheckStatus.SignatureFailed;
-                        SignatuireInfo = signature.SignerCertificate != null ? "недействительна." : "не обнаружена.";
-                    }
-                    else
-                    {
-                        X509Certificate2 x509v2 = new X509Certificate2(X509Certificate.CreateFromSignedFile(FileName));
-                        // The first Subject component without "CN=": "CN=WELLETEC JSC, O=..." gives "WELLETEC JSC".
-                        string X509DN = x509v2.Subject.Split(',')[0].Trim().Substring(3);
-                        SignatuireInfo = X509DN;
-                        SignatuireStatus = X509DN.Contains("WELLETEC") && X509DN.Contains("JSC") ? PatchSignCheckStatus.SignatureOK : PatchSignCheckStatus.SignatureNotWelletec;
-                    }
+                    SignatuireStatus = PatchSignCheckStatus.SignatureFailed;
+                    SignatuireInfo = signed ? "недействительна." : "не обнаружена.";
+                }
+                else
+                {
+                    X509Certificate2 x509v2 = new X509Certificate2(X509Certificate.CreateFromSignedFile(FileName));
+                    // The first Subject component without "CN=": "CN=WELLETEC JSC, O=..." gives "WELLETEC JSC".
+                    string X509DN = x509v2.Subject.Split(',')[0].Trim().Substring(3);
+                    SignatuireInfo = X509DN;
+                    SignatuireStatus = X509DN.Contains("WELLETEC") && X509DN.Contains("JSC") ? PatchSignCheckStatus.SignatureOK : PatchSignCheckStatus.SignatureNotWelletec;
                 }
             }
             catch
             {
                 SignatuireStatus = PatchSignCheckStatus.SignatureFailed;
                 SignatuireInfo = "не обнаружена.";
+            }
+        }
+
+        /// <summary>
+        /// Whether the file's signature is valid, and whether it has a signer at all. Apart, so
+        /// that a missing PowerShell fails inside GetSignature's catch.
+        /// </summary>
+        private static (bool Valid, bool Signed) GetAuthenticodeSignature(string FileName)
+        {
+            using (PowerShell scriptInvoker = PowerShell.Create())
+            {
+                Signature signature = (Signature)scriptInvoker.AddScript($"Get-AuthenticodeSignature -LiteralPath '{CodeGeneration.EscapeSingleQuotedStringContent(FileName)}'").Invoke()[0].BaseObject;
+                return (signature.Status == SignatureStatus.Valid, signature.SignerCertificate != null);
             }
         }
 
