@@ -871,18 +871,16 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                     }
                 }
 
-            // After the list sections pass, the result is true when any one of the remaining
-            // non-null sections matches.
-            return ((e1.KOMPAS3DX64 != null) && (e1.KOMPAS3DX64 == e2.KOMPAS3DX64)) ||
-                    ((e1.KOMPAS3DX86 != null) && (e1.KOMPAS3DX86 == e2.KOMPAS3DX86)) ||
-                    ((e1.Registry != null) && (e1.Registry == e2.Registry)) ||
-                    ((e1.InstalledProducts != null) && (e1.InstalledProducts == e2.InstalledProducts))
+            // After the list sections pass, every remaining non-null section must match.
+            return ((e1.KOMPAS3DX64 == null) || (e1.KOMPAS3DX64 == e2.KOMPAS3DX64)) &&
+                    ((e1.KOMPAS3DX86 == null) || (e1.KOMPAS3DX86 == e2.KOMPAS3DX86)) &&
+                    ((e1.Registry == null) || (e1.Registry == e2.Registry)) &&
+                    ((e1.InstalledProducts == null) || (e1.InstalledProducts == e2.InstalledProducts))
             ;
         }
 
         /// <summary>
-        /// The inequality checks mirror those in ==, with the final sections combined in the same
-        /// pattern.
+        /// The inequality checks mirror those in ==, with the result reversed.
         /// </summary>
         public static bool operator !=(EnvironmentInfo e1, EnvironmentInfo e2)
         {

@@ -1025,22 +1025,21 @@ namespace Welletec.GARVANEX.SystemDiagnostic
         /// <returns>Результат сравнения</returns>
         public static bool operator ==(Report r1, Report r2)
         {
-            // Two reports are equal when any one section that is non-null in r1 compares equal to
-            // r2's section. This is not the exact negation of !=, which is true when any one
-            // section differs, so both can be true for the same pair.
+            // Two reports are equal when every section that is non-null in r1 compares equal to
+            // r2's section, the exact negation of !=.
             if (r2 is null)
                 return r1 is null;
             else if (r1 is null)
                 return r2 is null;
             else
                 return
-                    r1.Identification != null && r1.Identification == r2.Identification ||
-                    r1.OperatingSystem != null && r1.OperatingSystem == r2.OperatingSystem ||
-                    r1.Environment != null && r1.Environment == r2.Environment ||
-                    r1.Hardware != null && r1.Hardware == r2.Hardware ||
-                    r1.User != null && r1.User == r2.User ||
-                    r1.FileSystem != null && r1.FileSystem == r2.FileSystem ||
-                    r1.FileSystemSystemLogs != null && r1.FileSystemSystemLogs == r2.FileSystemSystemLogs;
+                    (r1.Identification == null || r1.Identification == r2.Identification) &&
+                    (r1.OperatingSystem == null || r1.OperatingSystem == r2.OperatingSystem) &&
+                    (r1.Environment == null || r1.Environment == r2.Environment) &&
+                    (r1.Hardware == null || r1.Hardware == r2.Hardware) &&
+                    (r1.User == null || r1.User == r2.User) &&
+                    (r1.FileSystem == null || r1.FileSystem == r2.FileSystem) &&
+                    (r1.FileSystemSystemLogs == null || r1.FileSystemSystemLogs == r2.FileSystemSystemLogs);
         }
         /// <summary>
         /// Сравнение
