@@ -160,7 +160,7 @@ namespace Welletec.AU.WhatsNew {
 				//Получить идентификатор агента
 				Model.AgentID = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default)
 								?.OpenSubKey("SOFTWARE\\WELLETEC\\GARVANEX3.0", false)
-								?.GetValue("AgentSupervisor").ToString();
+								?.GetValue("AgentSupervisor")?.ToString();
 				//Получить параметры подключения к серверу новостей из реестра
 				Model.GetConnectionOptions();
 				try {

@@ -1,0 +1,194 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.Serialization;
+using System.Text;
+using System.Threading;
+using Microsoft.Win32;
+using Welletec.AU.PluginConnector;
+using Welletec.AU.WhatsNew;
+using Xunit;
+
+namespace Welletec.AU.ControlCenter.Tests
+{
+    /// <summary>
+    /// A loopback update and news server: each request is recorded with its body and answered by
+    /// the test's handler (null answers 404).
+    /// </summary>
+    sealed class UpdateServer : IDisposable
+    {
+        readonly HttpListener listener = new HttpListener();
+        public readonly string Address;
+        public readonly List<(string Method, string Path, string UserAgent, string Body)> Requests = new List<(string, string, string, string)>();
+
+        public UpdateServer(Func<string, string, string> handler)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            Address = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
+            probe.Stop();
+            listener.Prefixes.Add(Address + "/");
+            listener.Start();
+            new Thread(() =>
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext context;
+                    try { context = listener.GetContext(); } catch { return; }
+                    string body = new StreamReader(context.Request.InputStream).ReadToEnd();
+                    lock (Requests) Requests.Add((context.Request.HttpMethod, context.Request.Url.AbsolutePath, context.Request.UserAgent, body));
+                    string answer = handler(context.Request.Url.AbsolutePath, body);
+                    byte[] bytes = Encoding.UTF8.GetBytes(answer ?? "not found");
+                    context.Response.StatusCode = answer == null ? 404 : 200;
+                    context.Response.ContentLength64 = bytes.Length;
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    context.Response.Close();
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        public void Dispose() => listener.Close();
+    }
+
+    /// <summary>
+    /// The test run's HOME is its output folder (test.runsettings), so the registry and the local
+    /// application data written here are the tests' own.
+    /// </summary>
+    public class ControlCenterTests
+    {
+        static RegistryKey ServicesKey => Registry.CurrentUser.CreateSubKey(@"SOFTWARE\WELLETEC\Welletec.Services");
+        static readonly string MetaData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Welletec.AU.MetaData");
+
+        static object Call(object target, string method, params object[] args) =>
+            target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
+
+        [Fact]
+        public void ConnectionCheckPostsToTheServerAndKeepsOnlyTheLastError()
+        {
+            bool up = false;
+            using (var server = new UpdateServer((path, body) => up ? "ok" : null))
+            {
+                Assert.False(HTTPCommands.GetConnection(server.Address, "agent-1"));
+                Assert.Contains("404", HTTPCommands.HTTPLastError);
+
+                up = true;
+                Assert.True(HTTPCommands.GetConnection(server.Address, "agent-1"));
+                Assert.Null(HTTPCommands.HTTPLastError);
+                var request = server.Requests.Last();
+                Assert.Equal(("POST", "Operation=GetConnection"), (request.Method, request.Body));
+                Assert.StartsWith("WelletecServices/", request.UserAgent);
+            }
+        }
+
+        /// <summary>
+        /// The steps of the SelfUpdate constructor before Windows Installer is asked for the
+        /// installed version: settings from the registry, the newest offered version, its download.
+        /// </summary>
+        [Fact]
+        public void SelfUpdatePicksTheNewestVersionAndDownloadsIt()
+        {
+            string offered = "*AUControl2.0.0.9.msi*AUControl2.0.0.10.msi*AUControl2.0.0.2.msi";
+            using (var server = new UpdateServer((path, body) =>
+                body.Contains("Operation=GetSelfUpdate") ? offered
+                : path == "/patchstorage/welletec.cc.updates/AUControl2.0.0.10.msi" ? "msi bytes" : null))
+            {
+                using (var au = ServicesKey.CreateSubKey("AU")) au.SetValue("ServerAddress", server.Address);
+                ServicesKey.SetValue("UseProxy", false);
+                var update = (SelfUpdate)FormatterServices.GetUninitializedObject(typeof(SelfUpdate));
+                update.AgentID = "";
+                Call(update, "GetConnectionOptions");
+                Assert.Equal(server.Address, update.ServerAddress);
+
+                string name = (string)Call(update, "GetUpdate");
+                Assert.Equal("AUControl2.0.0.10.msi", name);
+                Assert.Equal("AgentID=&Operation=GetSelfUpdate", server.Requests[0].Body);
+
+                var local = new FileInfo(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".msi"));
+                try
+                {
+                    Assert.True((bool)Call(update, "GetPatch", server.Address + "/patchstorage/welletec.cc.updates/" + name, local));
+                    Assert.Equal("msi bytes", File.ReadAllText(local.FullName));
+                    Assert.False((bool)Call(update, "GetPatch", server.Address + "/patchstorage/welletec.cc.updates/missing.msi", local));
+                }
+                finally { local.Delete(); }
+
+                offered = "";
+                Assert.Equal("", (string)Call(update, "GetUpdate"));
+            }
+        }
+
+        [Fact]
+        public void WhatsNewSyncsTheServersNewsAndMarksOnlyUnseenOnesAsLatest()
+        {
+            string News(string title, string time) =>
+                $"{{\"Title\":\"{title}\",\"CreationTime\":\"{time}\",\"ContentType\":\"text/plain\",\"Body\":\"Body of {title}\",\"Link\":\"https://example.com/{title}\"}}";
+            var files = new Dictionary<string, string>
+            {
+                ["/news/older.json"] = News("Older", "01.02.2024 10:00 +03:00"),
+                ["/news/newer.json"] = News("Newer", "15.03.2024 09:30 +03:00"),
+            };
+            using (var server = new UpdateServer((path, body) =>
+                body.Contains("Operation=GetConnection") ? "ok"
+                : body.Contains("Operation=GetNews") ? string.Join("*", files.Keys)
+                : files.TryGetValue(path, out var json) ? json : null))
+            {
+                using (var au = ServicesKey.CreateSubKey("AU")) au.SetValue("ServerAddress", server.Address);
+                ServicesKey.SetValue("UseProxy", false);
+                // A machine with the agent's key but no agent identifier yet.
+                Registry.LocalMachine.CreateSubKey(@"SOFTWARE\WELLETEC\GARVANEX3.0").Dispose();
+                Directory.CreateDirectory(Path.Combine(MetaData, "News"));
+                File.Delete(Path.Combine(MetaData, "news.cache"));
+                string stale = Path.Combine(MetaData, "News", "withdrawn.json");
+                File.WriteAllText(stale, News("Withdrawn", "01.01.2024 00:00 +03:00"));
+
+                WhatsNewModel model = new WhatsNewModel().GetWhatsNewModel().Result;
+                Assert.False(model.IsHTTPError);
+                Assert.Equal(new[] { "Newer", "Older" }, model.News.Select(n => n.Title));
+                Assert.All(model.News, n => Assert.True(n.IsLatest));
+                Assert.Equal(new DateTime(2024, 3, 15, 6, 30, 0), model.News[0].CreationTime.ToUniversalTime());
+                Assert.False(File.Exists(stale));
+
+                model = new WhatsNewModel().GetWhatsNewModel().Result;
+                Assert.False(model.HasLatestNews);
+            }
+        }
+
+        [Fact]
+        public void UserSettingsAreSavedToTheRegistryAndReadBack()
+        {
+            foreach (var name in new[] { "Name", "Organisation", "Email" }) ServicesKey.SetValue(name, "");
+            var settings = new UserSettingsControlModel { Name = "Ivan", Organisation = "Works", Email = "not a mail", UseProxy = true };
+            Assert.False(settings.Emailvalid);
+            settings.Email = "ivan@example.com";
+            Assert.True(settings.Emailvalid);
+
+            var read = new UserSettingsControlModel();
+            Assert.Equal(("Ivan", "Works", "ivan@example.com", true), (read.Name, read.Organisation, read.Email, read.UseProxy));
+            // What's new reads the same switch.
+            var news = new WhatsNewModel();
+            news.GetSettings(ServicesKey.CreateSubKey("AU"));
+            Assert.True(news.IsUseProxy);
+            read.UseProxy = false;
+        }
+
+        [Fact]
+        public void ToastsQueuedBeforeTheTrayIconIsReadyAreShownOnceItIs()
+        {
+            var queue = new ToastNotifcationQueue<ToastNotificationObject>();
+            int shown = 0;
+            queue.Enqueued += (s, e) => shown++;
+            queue.Enqueue(new ToastNotificationObject());
+            queue.Enqueue(new ToastNotificationObject());
+            Assert.Equal((0, 0), (shown, queue.Count));
+
+            queue.SetIconReadiness();
+            Assert.Equal((2, 2), (shown, queue.Count));
+            queue.Dequeue();
+            Assert.Equal(1, queue.Count);
+        }
+    }
+}
