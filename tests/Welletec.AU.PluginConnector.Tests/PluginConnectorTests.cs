@@ -36,6 +36,7 @@ public class PluginConnectorTests
             Assert.Equal("", ((NetworkCredential)ProxySettings.GetSettings(true, ProxySettings.DefaultProxyKey).Credentials).Password);
             Assert.Throws<System.Security.Cryptography.CryptographicException>(() => DPAPI.Decrypt(""));
         }
+        Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\WELLETEC\Welletec.Services\Proxy", false);
     }
 
     [Fact]
