@@ -381,15 +381,15 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                                             // around this block then drops only that display
                                             // device, and the others are still added.
                                             var list = n.ChildNodes.Cast<XmlNode>();
-                                            // "unknown" is swapped for a placeholder array so that
-                                            // the indexing below does not run on the literal word.
+                                            // "unknown" is swapped for a placeholder array of the
+                                            // same six parts, so every field reads "unknown".
                                             // Otherwise CurrentMode is split on spaces. For
                                             // example, "1920 x 1080 (32 bit) (60Hz)" becomes
                                             // [1920, x, 1080, (32, bit), (60Hz)]. That gives
                                             // height 1080 from index 2, width 1920 from index 0,
-                                            // "32 bit" from indexes 3 and 4, and "60Hz" from index
-                                            // 5.
-                                            var mode = (list.First(c => c.Name == "CurrentMode")?.InnerText == "unknown") ? new string[] { "unknown", "", "unknown", "unknown" } : list.First(c => c.Name == "CurrentMode")?.InnerText.Split(' ');
+                                            // refresh "60Hz" from index 5 and depth "32 bit" from
+                                            // indexes 3 and 4.
+                                            var mode = (list.First(c => c.Name == "CurrentMode")?.InnerText == "unknown") ? new string[] { "unknown", "", "unknown", "unknown", "", "unknown" } : list.First(c => c.Name == "CurrentMode")?.InnerText.Split(' ');
                                             MonitorInfo Monitor = new MonitorInfo().GetMonitorInfo
                                             (
                                                 list.First(c => c.Name == "MonitorName")?.InnerText ?? "",
@@ -397,8 +397,8 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                                                 list.First(c => c.Name == "MonitorId")?.InnerText ?? "",
                                                 mode[2] ?? "",
                                                 mode[0] ?? "",
-                                                mode[3].Trim('(') + " " + mode[4].Trim(')'),
-                                                mode[5].Trim('(', ')') ?? ""
+                                                mode[5].Trim('(', ')') ?? "",
+                                                (mode[3].Trim('(') + " " + mode[4].Trim(')')).Trim()
                                             );
                                             Monitors.Add(Monitor);
                                         }

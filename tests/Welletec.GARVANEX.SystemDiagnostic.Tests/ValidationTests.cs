@@ -1,0 +1,48 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Xunit;
+
+namespace Welletec.GARVANEX.SystemDiagnostic.Tests
+{
+    public class ValidationTests
+    {
+        /// <summary>
+        /// An installed product whose UpgradeCode is on the Secret Net list is reported under
+        /// "Программы"; the same report with another code has no errors.
+        /// </summary>
+        [Fact]
+        public void ValidateAllReportsAProductOnTheSecretNetList()
+        {
+            var secretNet = Guid.NewGuid();
+            IsSecretNetAttribute.Products.Value.UpgradeCodes.Add(secretNet);
+
+            var errors = ReportWith(secretNet).ValidateAll().Where(w => w != null).SelectMany(w => w.Errors.Select(e => (w.SectionName, e))).ToList();
+            var clean = ReportWith(Guid.NewGuid()).ValidateAll().Where(w => w != null).SelectMany(w => w.Errors).ToList();
+
+            var error = Assert.Single(errors);
+            Assert.Equal("Программы", error.SectionName);
+            Assert.Equal("UpgradeCode", error.e.MemberNames.Single());
+            Assert.Empty(clean);
+        }
+
+        static Report ReportWith(Guid upgradeCode)
+        {
+            var report = new Report();
+            report.Environment.Variables = new List<Variable>();
+            report.Environment.Processes = new List<ProcessInfo>();
+            report.Environment.Services = new List<ServiceInfo>();
+            report.Environment.Networks = new List<NetworkInfo>();
+            report.Environment.InstalledProducts = new INSTALLED_PRODUCTS();
+            report.Environment.InstalledProducts.Items.Add(new INSTALLED_PRODUCT
+            {
+                ProductName = "Product",
+                UpgradeCode = upgradeCode,
+                ProductVersion = new VersionInfo(1, 0, 0, 0),
+                Patches = new INSTALLED_PATCHES(),
+                Features = new INSTALLED_FEATURES(),
+            });
+            return report;
+        }
+    }
+}
