@@ -3,8 +3,10 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.ComponentModel.Composition.Hosting;
+using System.ComponentModel.Composition.Primitives;
 using System.ComponentModel.Composition.Registration;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows;
@@ -62,28 +64,28 @@ namespace Welletec.AU.ControlCenter
         /// <summary>
         /// The plug-ins are found with MEF: this assembly's built-in ones and every *.dll directly
         /// in a Plugins\&lt;folder&gt;\ beside the program. A type implementing IPlugin is taken
-        /// whether or not it carries [Export(typeof(IPlugin))]; one that fails to build is logged
-        /// and left out.
+        /// whether or not it carries [Export(typeof(IPlugin))]. A folder whose plug-ins fail to
+        /// load is logged and left out.
         /// </summary>
         private static List<IPlugin> FindPlugins()
         {
             var conventions = new RegistrationBuilder();
             conventions.ForTypesDerivedFrom<IPlugin>().Export<IPlugin>();
-            var catalog = new AggregateCatalog(new AssemblyCatalog(typeof(MainWindow).Assembly, conventions));
+            var folders = new List<string> { null };
             var plgdir = new DirectoryInfo(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Plugins"));
             if (plgdir.Exists)
             {
-                foreach (var dir in plgdir.GetDirectories())
-                {
-                    catalog.Catalogs.Add(new DirectoryCatalog(dir.FullName, "*.dll", conventions));
-                }
+                folders.AddRange(plgdir.GetDirectories().Select(dir => dir.FullName));
             }
             var plugins = new List<IPlugin>();
-            foreach (var export in new CompositionContainer(catalog).GetExports<IPlugin>())
+            foreach (var folder in folders)
             {
                 try
                 {
-                    plugins.Add(export.Value);
+                    ComposablePartCatalog catalog = folder == null
+                        ? new AssemblyCatalog(typeof(MainWindow).Assembly, conventions)
+                        : (ComposablePartCatalog)new DirectoryCatalog(folder, "*.dll", conventions);
+                    plugins.AddRange(new CompositionContainer(catalog).GetExportedValues<IPlugin>());
                 }
                 catch (Exception ex)
                 {
