@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using Welletec.SysDiagnostic.Sender;
 using Welletec.SysDiagnostic.Sender.Service;
+using Welletec.Coredump.Sender.Service;
 
 namespace Welletec.Coredump.Watcher.UI.Models;
 
