@@ -2,58 +2,17 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Serialization;
 using System.Text;
-using System.Threading;
 using Microsoft.Win32;
 using Welletec.AU.PluginConnector;
 using Welletec.AU.WhatsNew;
+using Welletec.Tests;
 using Xunit;
 
 namespace Welletec.AU.ControlCenter.Tests
 {
-    /// <summary>
-    /// A loopback update and news server: each request is recorded with its body and answered by
-    /// the test's handler (null answers 404).
-    /// </summary>
-    sealed class UpdateServer : IDisposable
-    {
-        readonly HttpListener listener = new HttpListener();
-        public readonly string Address;
-        public readonly List<(string Method, string Path, string UserAgent, string Body)> Requests = new List<(string, string, string, string)>();
-
-        public UpdateServer(Func<string, string, string> handler)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Address = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
-            probe.Stop();
-            listener.Prefixes.Add(Address + "/");
-            listener.Start();
-            new Thread(() =>
-            {
-                while (listener.IsListening)
-                {
-                    HttpListenerContext context;
-                    try { context = listener.GetContext(); } catch { return; }
-                    string body = new StreamReader(context.Request.InputStream).ReadToEnd();
-                    lock (Requests) Requests.Add((context.Request.HttpMethod, context.Request.Url.AbsolutePath, context.Request.UserAgent, body));
-                    string answer = handler(context.Request.Url.AbsolutePath, body);
-                    byte[] bytes = Encoding.UTF8.GetBytes(answer ?? "not found");
-                    context.Response.StatusCode = answer == null ? 404 : 200;
-                    context.Response.ContentLength64 = bytes.Length;
-                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                    context.Response.Close();
-                }
-            }) { IsBackground = true }.Start();
-        }
-
-        public void Dispose() => listener.Close();
-    }
-
     /// <summary>
     /// The test run's HOME is its output folder (test.runsettings), so the registry and the local
     /// application data written here are the tests' own.
@@ -63,6 +22,14 @@ namespace Welletec.AU.ControlCenter.Tests
         static RegistryKey ServicesKey => Registry.CurrentUser.CreateSubKey(@"SOFTWARE\WELLETEC\Welletec.Services");
         static readonly string MetaData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Welletec.AU.MetaData");
 
+        /// <summary>The handler answers a request's path and body; null answers 404.</summary>
+        static UpdateServer Server(Func<string, string, string> handler) => new UpdateServer((request, body, response) =>
+        {
+            string answer = handler(request.Url.AbsolutePath, body);
+            if (answer == null) response.StatusCode = 404;
+            return Encoding.UTF8.GetBytes(answer ?? "not found");
+        });
+
         static object Call(object target, string method, params object[] args) =>
             target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
 
@@ -70,7 +37,7 @@ namespace Welletec.AU.ControlCenter.Tests
         public void ConnectionCheckPostsToTheServerAndKeepsOnlyTheLastError()
         {
             bool up = false;
-            using (var server = new UpdateServer((path, body) => up ? "ok" : null))
+            using (var server = Server((path, body) => up ? "ok" : null))
             {
                 Assert.False(HTTPCommands.GetConnection(server.Address, "agent-1"));
                 Assert.Contains("404", HTTPCommands.HTTPLastError);
@@ -79,8 +46,8 @@ namespace Welletec.AU.ControlCenter.Tests
                 Assert.True(HTTPCommands.GetConnection(server.Address, "agent-1"));
                 Assert.Null(HTTPCommands.HTTPLastError);
                 var request = server.Requests.Last();
-                Assert.Equal(("POST", "Operation=GetConnection"), (request.Method, request.Body));
-                Assert.StartsWith("WelletecServices/", request.UserAgent);
+                Assert.Equal(("POST", "Operation=GetConnection"), (request.Request.HttpMethod, request.Body));
+                Assert.StartsWith("WelletecServices/", request.Request.UserAgent);
             }
         }
 
@@ -92,7 +59,7 @@ namespace Welletec.AU.ControlCenter.Tests
         public void SelfUpdatePicksTheNewestVersionAndDownloadsIt()
         {
             string offered = "*AUControl2.0.0.9.msi*AUControl2.0.0.10.msi*AUControl2.0.0.2.msi";
-            using (var server = new UpdateServer((path, body) =>
+            using (var server = Server((path, body) =>
                 body.Contains("Operation=GetSelfUpdate") ? offered
                 : path == "/patchstorage/welletec.cc.updates/AUControl2.0.0.10.msi" ? "msi bytes" : null))
             {
@@ -131,7 +98,7 @@ namespace Welletec.AU.ControlCenter.Tests
                 ["/news/older.json"] = News("Older", "01.02.2024 10:00 +03:00"),
                 ["/news/newer.json"] = News("Newer", "15.03.2024 09:30 +03:00"),
             };
-            using (var server = new UpdateServer((path, body) =>
+            using (var server = Server((path, body) =>
                 body.Contains("Operation=GetConnection") ? "ok"
                 : body.Contains("Operation=GetNews") ? string.Join("*", files.Keys)
                 : files.TryGetValue(path, out var json) ? json : null))
