@@ -22,7 +22,7 @@ public sealed class FtpServerFixture : IDisposable
 
     public FtpServerFixture()
     {
-        _lock = AcquireLock(Path.Combine(Path.GetTempPath(), "welletec-ftp-tests.lock"));
+        _lock = HoldLock();
         var script = "from pyftpdlib.authorizers import DummyAuthorizer\n" +
                      "from pyftpdlib.handlers import FTPHandler\nfrom pyftpdlib.servers import FTPServer\n" +
                      "a = DummyAuthorizer()\n";
@@ -49,8 +49,10 @@ public sealed class FtpServerFixture : IDisposable
     public string[] Uploaded(string user) =>
         Directory.GetFiles(Home(user), "*", SearchOption.AllDirectories);
 
-    private static FileStream AcquireLock(string path)
+    /// <summary>The lock a server holds while it runs; a test that needs no server up may hold it too.</summary>
+    public static FileStream HoldLock()
     {
+        var path = Path.Combine(Path.GetTempPath(), "welletec-ftp-tests.lock");
         for (var i = 0; ; i++)
         {
             try { return new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }

@@ -1,4 +1,5 @@
 using Welletec.Coredump.Sender.Service.Impls;
+using Welletec.Tests;
 
 namespace Welletec.Coredump.Sender.Tests;
 
@@ -19,10 +20,10 @@ public class SenderRulesTests
     {
         var pid = Random.Shared.Next(100000000, 999999999).ToString();
         var crash = DateTime.Now;
-        Directory.CreateDirectory(SenderJobTests.LogDir);
+        Directory.CreateDirectory(Crash.LogDir);
         string Log(string name, double minutesBefore)
         {
-            var path = Path.Combine(SenderJobTests.LogDir, name);
+            var path = Path.Combine(Crash.LogDir, name);
             File.WriteAllText(path, name);
             File.SetLastWriteTime(path, crash.AddMinutes(-minutesBefore));
             return path;

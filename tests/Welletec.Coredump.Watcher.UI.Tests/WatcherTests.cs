@@ -1,5 +1,3 @@
-using System.Diagnostics;
-using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -30,45 +28,25 @@ public class WatcherTests : IClassFixture<FtpServerFixture>
     [AvaloniaFact]
     public async Task SendWithConsentRunsTheSenderConsoleAndShowsSuccess()
     {
-        var sleeper = Process.Start("sleep", "300");
-        var dir = Directory.CreateTempSubdirectory("crash-").FullName;
-        try
-        {
-            var pid = sleeper.Id.ToString();
-            Run("gcore", $"-o {dir}/core {pid}");
-            Run("zstd", $"-q --rm {dir}/core.{pid}");
-            var json = Path.Combine(dir, $"coredumpinfo_2024-01-02_10-20-30_pid-{pid}.json");
-            File.WriteAllText(json, JsonSerializer.Serialize(new Dictionary<string, string>
-            {
-                ["pid"] = pid, ["uid"] = "1000", ["gid"] = "1000", ["signal"] = "11",
-                ["timestamp"] = (DateTimeOffset.Now.ToUnixTimeMilliseconds() * 1000).ToString(),
-                ["cmdline"] = "/usr/bin/sleep 300", ["executable"] = "/usr/bin/sleep", ["proc_name"] = "sleep",
-                ["owner_uid"] = "1000", ["hostname"] = "host", ["storage"] = $"{dir}/core.{pid}.zst",
-            }));
-            File.WriteAllText(Path.Combine(dir, $"dumpmessage_2024-01-02_10-20-30_pid-{pid}.txt"), "crash message");
-            // The window starts ./Welletec.SysDiagnostic.Sender.Console from the working folder.
-            Directory.SetCurrentDirectory(AppContext.BaseDirectory);
+        using var crash = new Crash("300");
+        var json = crash.Record;
+        // The window starts ./Welletec.SysDiagnostic.Sender.Console from the working folder.
+        Directory.SetCurrentDirectory(AppContext.BaseDirectory);
 
-            var window = new MainWindow { DataContext = new MainWindowViewModel(json) };
-            window.Show();
-            Assert.Contains(Texts(window), t => t == "В работе приложения sleep произошел сбой");
-            var send = window.GetVisualDescendants().OfType<Button>().Single(b => (string?)b.Content == "Отправить");
-            Assert.False(send.IsEffectivelyEnabled);
-            Click(window, window.GetVisualDescendants().OfType<CheckBox>().Single());
-            Click(window, send);
+        var window = new MainWindow { DataContext = new MainWindowViewModel(json) };
+        window.Show();
+        Assert.Contains(Texts(window), t => t == "В работе приложения KOMPAS-3D произошел сбой");
+        var send = window.GetVisualDescendants().OfType<Button>().Single(b => (string?)b.Content == "Отправить");
+        Assert.False(send.IsEffectivelyEnabled);
+        Click(window, window.GetVisualDescendants().OfType<CheckBox>().Single());
+        Click(window, send);
 
-            var model = (MainWindowViewModel)window.DataContext!;
-            for (var i = 0; i < 900 && model.Result is "" or "Выполняется отправка..."; i++)
-                await Task.Delay(100);
-            Assert.Contains("Информация отправлена успешно", Texts(window));
-            Assert.Contains(_ftp.Uploaded("reporter_linux"), f => f.EndsWith(Path.GetFileName(json)));
-            Assert.Contains(window.GetVisualDescendants().OfType<Button>(), b => (string?)b.Content == "Закрыть" && b.IsEffectivelyVisible);
-        }
-        finally
-        {
-            sleeper.Kill();
-            Directory.Delete(dir, true);
-        }
+        var model = (MainWindowViewModel)window.DataContext!;
+        for (var i = 0; i < 900 && model.Result is "" or "Выполняется отправка..."; i++)
+            await Task.Delay(100);
+        Assert.Contains("Информация отправлена успешно", Texts(window));
+        Assert.Contains(_ftp.Uploaded("reporter_linux"), f => f.EndsWith(Path.GetFileName(json)));
+        Assert.Contains(window.GetVisualDescendants().OfType<Button>(), b => (string?)b.Content == "Закрыть" && b.IsEffectivelyVisible);
     }
 
     [AvaloniaFact]
@@ -111,13 +89,5 @@ public class WatcherTests : IClassFixture<FtpServerFixture>
         window.MouseDown(point, MouseButton.Left);
         window.MouseUp(point, MouseButton.Left);
         Dispatcher.UIThread.RunJobs();
-    }
-
-    private static void Run(string file, string args)
-    {
-        using var process = Process.Start(new ProcessStartInfo(file, args) { RedirectStandardOutput = true })!;
-        process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        Assert.Equal(0, process.ExitCode);
     }
 }

@@ -1,3 +1,4 @@
+using Welletec.Tests;
 using System.ComponentModel.DataAnnotations;
 using System.Text.Json;
 using Welletec.SysDiagnostic.Sender.Service.Impls;
@@ -18,10 +19,10 @@ public class SenderRulesTests
             File.WriteAllText(app, "#!/bin/sh\n[ \"$1\" = \"-v\" ] && echo \"App 24.1.0.5\"\n");
             File.SetUnixFileMode(app, UnixFileMode.UserRead | UnixFileMode.UserExecute);
 
-            Assert.Equal(0, ConsoleJobTests.RunExe("Welletec.Coredump.VersionGetter.Console", new[] { app, dir }).Code);
+            Assert.Equal(0, Crash.RunExe("Welletec.Coredump.VersionGetter.Console", new[] { app, dir }).Code);
             Assert.Equal("App 24.1.0.5\n", File.ReadAllText(Path.Combine(dir, "kversion.txt")));
 
-            var wrong = ConsoleJobTests.RunExe("Welletec.Coredump.VersionGetter.Console", new[] { app });
+            var wrong = Crash.RunExe("Welletec.Coredump.VersionGetter.Console", new[] { app });
             Assert.Equal(255, wrong.Code);
             Assert.NotEmpty(wrong.Stderr);
         }
