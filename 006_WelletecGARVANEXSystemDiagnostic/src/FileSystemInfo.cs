@@ -509,10 +509,8 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             string PathProgrammCommons;
             try
             {
-                // There is no separator here, so the result is the install path followed directly
-                // by "Commons". It only forms a real folder when PathProgramm already ends with a
-                // backslash, as the registry value may.
-                PathProgrammCommons = PathProgramm + "Commons";
+                // The registry value may or may not end with a separator.
+                PathProgrammCommons = Path.Combine(PathProgramm, "Commons");
             }
             catch
             {
