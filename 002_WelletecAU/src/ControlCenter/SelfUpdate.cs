@@ -319,7 +319,7 @@ namespace Welletec.AU.ControlCenter
             Microsoft.Win32.RegistryKey AUSubKey = AURegistryKey.OpenSubKey("AU");
             this.ServerAddress = AUSubKey.GetValue("ServerAddress", "https://update.vendor.example").ToString();
             this.UseProxy = Convert.ToBoolean(AURegistryKey.GetValue("UseProxy"));
-            this.Proxy = SetProxySettings(AURegistryKey);
+            this.Proxy = PluginConnector.ProxySettings.GetSettings(this.UseProxy, AURegistryKey);
         }
 
 
