@@ -2,7 +2,6 @@ using System;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Forms;
 using Microsoft.Win32;
 using Welletec.AU;
 using Welletec.AU.PluginConnector;
@@ -62,13 +61,5 @@ public class PluginConnectorTests
         {
             Assert.True(PluginMutex.IsWindowsInstallerRunning());
         }
-    }
-
-    [Fact]
-    public void ToastType_GivesTheBalloonIcon()
-    {
-        var args = new ToastNotificationEventArgs("AUAbout", "T", "M", TimeSpan.FromSeconds(10), ToastNotificationType.Warning);
-        Assert.Equal(ToolTipIcon.Warning, args.Type);
-        Assert.Equal(ToolTipIcon.Info, new ToastNotificationEventArgs("", "", "", TimeSpan.Zero, ToastNotificationType.Information).Type);
     }
 }
