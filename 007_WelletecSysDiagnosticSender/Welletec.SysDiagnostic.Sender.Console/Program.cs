@@ -71,9 +71,12 @@ internal static class Program
         await AppVersionServiceImpl.MakeVersionFile(info.Executable, dir);
         await DependencyFactory.CreateSystemInfoService(identification).WriteSystemReportToFile(Path.Combine(dir, "system_info.json"));
         await DependencyFactory.CreateBuildIdGetter().MakeBuildIds(info, tmp);
-        // The timestamp is in microseconds since the epoch; log files carry local times.
-        var crashTime = DateTimeOffset.FromUnixTimeMilliseconds(long.Parse(info.Timestamp) / 1000).LocalDateTime;
-        CopyAppLogs(info.ProcName, info.PID, dir, crashTime);
+        // The timestamp is in microseconds since the epoch; log files carry local times. An unreadable
+        // one leaves the logs out, as in the earlier sender.
+        if (long.TryParse(info.Timestamp, out var timestamp))
+            CopyAppLogs(info.ProcName, info.PID, dir, DateTimeOffset.FromUnixTimeMilliseconds(timestamp / 1000).LocalDateTime);
+        else
+            Log.Warning("Application logs not copied: the timestamp {Timestamp} is not a number", info.Timestamp);
 
         return await Send(tmp, $"{tmp.DirInfo.Parent!.Name}/{info.ProcName}/{tmp.DirInfo.Name}_pid-{info.PID}");
     }

@@ -4,13 +4,13 @@ using System.Text.Json;
 namespace Welletec.Tests;
 
 /// <summary>
-/// A real core of a running "kompas" (a copy of sleep), compressed with zstd, its crash record
+/// A real core of a running "kompas" (a copy of sleep, in a folder whose name has a space), compressed with zstd, its crash record
 /// coredumpinfo_&lt;stamp&gt;_pid-&lt;PID&gt;.json, the dump message beside it and an application log.
 /// </summary>
 public sealed class Crash : IDisposable
 {
     public const string LogDir = "/tmp/welletec/KOMPAS-3D/Logs";
-    private readonly string _dir = Directory.CreateTempSubdirectory("crash-").FullName;
+    private readonly string _dir = Directory.CreateTempSubdirectory("crash dir-").FullName;
     private readonly Process _app;
     public string Pid => _app.Id.ToString();
     public string Exe => Path.Combine(_dir, "kompas");
@@ -21,13 +21,13 @@ public sealed class Crash : IDisposable
     {
         File.Copy("/usr/bin/sleep", Exe);
         _app = Process.Start(Exe, "300");
-        Run("gcore", $"-o {_dir}/core {Pid}");
-        Run("zstd", $"-q --rm {_dir}/core.{Pid}");
+        Run("gcore", $"-o \"{_dir}/core\" {Pid}");
+        Run("zstd", $"-q --rm \"{_dir}/core.{Pid}\"");
         File.WriteAllText(Record, JsonSerializer.Serialize(new Dictionary<string, string>
         {
             ["pid"] = Pid, ["uid"] = "0", ["gid"] = "0", ["signal"] = "11",
             ["timestamp"] = (DateTimeOffset.Now.ToUnixTimeMilliseconds() * 1000).ToString(),
-            ["cmdline"] = $"{Exe} {args}", ["executable"] = Exe, ["proc_name"] = "kompas", ["owner_uid"] = "0",
+            ["cmdline"] = $"kompas {args}", ["executable"] = Exe, ["proc_name"] = "kompas", ["owner_uid"] = "0",
             ["hostname"] = "host", ["storage"] = $"{_dir}/core.{Pid}.zst",
         }));
         File.WriteAllText(Path.Combine(_dir, MessageName), "Command Line: kompas /home/user/secret.cdw");

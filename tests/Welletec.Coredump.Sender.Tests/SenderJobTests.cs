@@ -27,7 +27,7 @@ public class SenderJobTests : IClassFixture<FtpServerFixture>
         var record = Assert.Single(_ftp.Uploaded("ftp_user"), f => f.EndsWith(Path.GetFileName(crash.Record)));
         var bundle = Path.GetDirectoryName(record)!;
         Assert.Matches($@"/kompas/\d{{4}}-\d\d-\d\d_\d\d-\d\d-\d\d_pid-{crash.Pid}$", bundle);
-        Assert.Equal($"{crash.Exe} *****.cdw ***** --flag",
+        Assert.Equal("kompas *****.cdw ***** --flag",
             JsonDocument.Parse(File.ReadAllText(record)).RootElement.GetProperty("cmdline").GetString());
         Assert.Equal("Command Line: kompas /home/user/secret.cdw", File.ReadAllText(Path.Combine(bundle, crash.MessageName)));
         Assert.Contains("libc", File.ReadAllText(Path.Combine(bundle, "build_ids.txt")));

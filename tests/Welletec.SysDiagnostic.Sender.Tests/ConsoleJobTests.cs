@@ -23,7 +23,7 @@ public class ConsoleJobTests : IClassFixture<FtpServerFixture>
         var record = Assert.Single(_ftp.Uploaded("reporter_linux"), f => f.EndsWith(Path.GetFileName(crash.Record)));
         var bundle = Path.GetDirectoryName(record)!;
         Assert.Matches($@"/kompas/\d{{4}}-\d\d-\d\d_\d\d-\d\d-\d\d_pid-{crash.Pid}$", bundle);
-        Assert.Equal($"{crash.Exe} *****.cdw *****",
+        Assert.Equal("kompas *****.cdw *****",
             JsonDocument.Parse(File.ReadAllText(record)).RootElement.GetProperty("cmdline").GetString());
         Assert.Equal("Command Line: kompas *****.cdw", File.ReadAllText(Path.Combine(bundle, crash.MessageName)));
         Assert.Contains("libc", File.ReadAllText(Path.Combine(bundle, "build_ids.txt")));

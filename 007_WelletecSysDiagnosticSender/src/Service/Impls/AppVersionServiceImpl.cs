@@ -13,9 +13,8 @@ public static class AppVersionServiceImpl {
             // Relative path, resolved against the current working directory and not the executable
             // location.
             var getter = "./Welletec.Coredump.VersionGetter.Console";
-            // Arguments are joined with a space and not quoted, so a path containing spaces splits
-            // into several arguments.
-            var command = $"{executableForApp} {distDirPath}";
+            // Each path is quoted, so a path containing spaces stays one argument.
+            var command = $"\"{executableForApp}\" \"{distDirPath}\"";
             // Any failure or timeout is swallowed, so a missing version file never stops the
             // caller.
             _ = await FileUtils.RunProcessAndLogAsync(getter, command, TimeSpan.FromSeconds(3), true);

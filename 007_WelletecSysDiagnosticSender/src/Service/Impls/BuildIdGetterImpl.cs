@@ -36,8 +36,8 @@ internal class BuildIdGetterImpl : IBuildIdGetter {
             Logger.Warning("No shared libraries found.");
         }
 
-        // Paths are joined unquoted, so a path with spaces becomes several arguments to file.
-        var cmdLine = "-L " + string.Join(" ", sharedLibraries) + " " + coredumpctlInfo.Executable;
+        // Each path is quoted, so a path with spaces stays one argument to file.
+        var cmdLine = "-L " + string.Join(" ", sharedLibraries.Select(library => $"\"{library}\"")) + $" \"{coredumpctlInfo.Executable}\"";
         var outputText = (await FileUtils.RunProcessAndLogAsync("file", cmdLine, TimeSpan.FromSeconds(3), true)).Item1;
 
         var path = Path.Combine(temporaryDirectory.DirInfo.FullName, "build_ids.txt");
