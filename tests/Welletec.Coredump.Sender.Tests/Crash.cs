@@ -10,19 +10,20 @@ namespace Welletec.Tests;
 public sealed class Crash : IDisposable
 {
     public const string LogDir = "/tmp/welletec/KOMPAS-3D/Logs";
-    private readonly string _dir = Directory.CreateTempSubdirectory("crash dir-").FullName;
+    private readonly string _dir = Directory.CreateTempSubdirectory("crash-").FullName;
     private readonly Process _app;
     public string Pid => _app.Id.ToString();
-    public string Exe => Path.Combine(_dir, "kompas");
+    public string Exe => Path.Combine(_dir, "app dir", "kompas");
     public string Record => Path.Combine(_dir, $"coredumpinfo_2024-01-02_10-20-30_pid-{Pid}.json");
     public string MessageName => $"dumpmessage_2024-01-02_10-20-30_pid-{Pid}.txt";
 
     public Crash(string args)
     {
+        Directory.CreateDirectory(Path.GetDirectoryName(Exe)!);
         File.Copy("/usr/bin/sleep", Exe);
         _app = Process.Start(Exe, "300");
-        Run("gcore", $"-o \"{_dir}/core\" {Pid}");
-        Run("zstd", $"-q --rm \"{_dir}/core.{Pid}\"");
+        Run("gcore", $"-o {_dir}/core {Pid}");
+        Run("zstd", $"-q --rm {_dir}/core.{Pid}");
         File.WriteAllText(Record, JsonSerializer.Serialize(new Dictionary<string, string>
         {
             ["pid"] = Pid, ["uid"] = "0", ["gid"] = "0", ["signal"] = "11",

@@ -41,6 +41,8 @@ public class SenderJobTests : IClassFixture<FtpServerFixture>
         Assert.Equal(255, Crash.RunExe(Sender, Array.Empty<string>()).Code);
         Assert.Equal(255, Crash.RunExe(Sender, new[] { "a.json", "b.json" }).Code);
 
+        // The log folder exists, so only validation can keep a record from being sent.
+        Directory.CreateDirectory(Crash.LogDir);
         var dir = Directory.CreateTempSubdirectory("crash-").FullName;
         try
         {

@@ -33,10 +33,12 @@ public class SenderRulesTests
         try
         {
             new AppLogServiceImpl().FindAndCopyLogs(pid, dest, crash);
-            new AppLogServiceImpl().FindAndCopyLogs(pid, dest, crash.AddHours(1), TimeSpan.FromMinutes(70));
-
             Assert.Equal(new[] { $"other_{pid}0x.log", $"recent_{pid}.log" },
                 Directory.GetFiles(dest).Select(Path.GetFileName).Order());
+
+            // A window given by the caller replaces the ten-minute default.
+            new AppLogServiceImpl().FindAndCopyLogs(pid, dest, crash, TimeSpan.FromMinutes(12));
+            Assert.True(File.Exists(Path.Combine(dest, $"old_{pid}.log")));
         }
         finally
         {

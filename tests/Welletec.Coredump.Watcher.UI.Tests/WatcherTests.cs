@@ -1,5 +1,7 @@
+using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
@@ -61,6 +63,31 @@ public class WatcherTests : IClassFixture<FtpServerFixture>
         Click(about, about.GetVisualDescendants().OfType<Button>().Single(b => (string?)b.Content == "Копировать"));
         Dispatcher.UIThread.RunJobs();
         Assert.Equal(id, await about.Clipboard!.GetTextAsync());
+    }
+
+    [AvaloniaFact]
+    public void ClosingDeletesFilesOlderThanADayBesideTheRecord()
+    {
+        var dir = Directory.CreateTempSubdirectory("records-").FullName;
+        var record = Path.Combine(dir, "coredumpinfo_2024-01-02_10-20-30_pid-1.json");
+        var old = Path.Combine(dir, "coredumpinfo_2023-01-01_00-00-00_pid-2.json");
+        File.WriteAllText(record, "{}");
+        File.WriteAllText(old, "{}");
+        File.SetLastWriteTime(old, DateTime.Now.AddHours(-25));
+        App.FilePath = record;
+        try
+        {
+            // What the desktop lifetime runs when the window closes.
+            typeof(App).GetMethod("DesktopOnShutdownRequested", BindingFlags.NonPublic | BindingFlags.Instance)!
+                .Invoke(Application.Current, new object?[] { null, new ShutdownRequestedEventArgs() });
+
+            Assert.Equal(new[] { record }, Directory.GetFiles(dir));
+        }
+        finally
+        {
+            App.FilePath = string.Empty;
+            Directory.Delete(dir, true);
+        }
     }
 
     [Fact]

@@ -13,14 +13,6 @@ internal static partial class ManagedDumpAnalyzer
         sb.AppendLine(SectionRuntime);
         sb.AppendLine($"CLR={clrInfo.Version}");
         sb.AppendLine($"Flavor={clrInfo.Flavor}");
-        try
-        {
-            sb.AppendLine($"Threads={runtime.Threads.Length}");
-        }
-        catch (InvalidOperationException ex)
-        {
-            Logger.Warning(ex, "Best-effort: thread list not readable");
-        }
         sb.AppendLine();
     }
 
