@@ -82,16 +82,24 @@ namespace Welletec.AU.PluginConnector
         }
 
         /// <summary>
-        /// Windows Installer holds the Global\_MSIExecute mutex while it installs.
+        /// Windows Installer holds the Global\_MSIExecute mutex while it installs; a mutex that
+        /// exists but may not be opened is held too.
         /// </summary>
         public static bool IsWindowsInstallerRunning()
         {
-            if (Mutex.TryOpenExisting(@"Global\_MSIExecute", out Mutex MsiMutex))
+            try
             {
-                MsiMutex.Dispose();
+                if (Mutex.TryOpenExisting(@"Global\_MSIExecute", out Mutex MsiMutex))
+                {
+                    MsiMutex.Dispose();
+                    return true;
+                }
+                return false;
+            }
+            catch (UnauthorizedAccessException)
+            {
                 return true;
             }
-            return false;
         }
     }
 }

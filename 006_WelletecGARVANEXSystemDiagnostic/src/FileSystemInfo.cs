@@ -509,8 +509,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             string PathProgrammCommons;
             try
             {
-                // The registry value may or may not end with a separator.
-                PathProgrammCommons = Path.Combine(PathProgramm, "Commons");
+                PathProgrammCommons = (PathProgramm + @"\Commons").Replace(@"\\", @"\");
             }
             catch
             {

@@ -75,9 +75,10 @@ namespace Welletec.GARVANEX.SystemDiagnostic
 
             var ini = System.IO.File.ReadAllLines(path);
             string host = ini.FirstOrDefault(item => item.StartsWith("host"))?.Split('=').LastOrDefault()?.Trim() ?? string.Empty;
-            // The port read from the file is kept only in this local and is not passed on;
-            // CheckServer receives the Port field.
+            // The port from the file replaces the default one.
             string port = ini.FirstOrDefault(item => item.StartsWith("port"))?.Split('=').LastOrDefault()?.Trim() ?? string.Empty;
+            if (!string.IsNullOrEmpty(port))
+                Port = port;
             // StartsWith is case-sensitive and also matches longer keys that share the prefix,
             // such as "hostname", so line order in the file matters.
             string s = ini.FirstOrDefault(item => item.StartsWith("enabled"))?.Split('=').LastOrDefault()?.Trim() ?? string.Empty;

@@ -38,7 +38,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             // the hive to get the subkey path. For example "HKEY_LOCAL_MACHINE\SOFTWARE\X" becomes
             // "SOFTWARE\X".
             Key = registryKey;
-            // Only the current-user and local-machine hives are recognised. Any other prefix
+            // The current-user, local-machine and users hives are recognised. Any other prefix
             // leaves the enum default, and the path is then opened under that hive.
             RegistryHive registryHive = default(RegistryHive);
             if (registryKey.Contains("HKEY_CURRENT_USER"))

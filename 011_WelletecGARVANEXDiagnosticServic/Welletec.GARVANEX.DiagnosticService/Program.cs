@@ -24,7 +24,7 @@ namespace Welletec.GARVANEX.DiagnosticService
             if (args.Length > 0 && args[0].Equals("install", StringComparison.OrdinalIgnoreCase))
             {
                 string exe = Process.GetCurrentProcess().MainModule.FileName;
-                using (var sc = Process.Start(new ProcessStartInfo("sc", $"create {Name} binPath= \"{exe}\" start= auto DisplayName= \"WELLETEC GARVANEX Diagnostic\"") { UseShellExecute = false }))
+                using (var sc = Process.Start(new ProcessStartInfo("sc", $"create {Name} binPath= \"\\\"{exe}\\\"\" start= auto DisplayName= \"WELLETEC GARVANEX Diagnostic\"") { UseShellExecute = false }))
                 {
                     sc.WaitForExit();
                     return sc.ExitCode;

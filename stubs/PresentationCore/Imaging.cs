@@ -17,13 +17,6 @@ namespace System.Windows.Media.Imaging
 
     public class BitmapFrame : BitmapSource
     {
-        /// <summary>
-        /// The encoded image, read when it is drawn.
-        /// </summary>
-        Stream BitmapStream { get; }
-
-        BitmapFrame(Stream bitmapStream) => BitmapStream = bitmapStream;
-
-        public static BitmapFrame Create(Stream bitmapStream) => new BitmapFrame(bitmapStream);
+        public static BitmapFrame Create(Stream bitmapStream) => new BitmapFrame();
     }
 }

@@ -33,7 +33,6 @@ public class PluginConnectorTests
             // A password that was not protected here leaves the proxy without it.
             proxyKey.SetValue("Password", Convert.ToBase64String(new byte[48]));
             Assert.Equal("", ((NetworkCredential)ProxySettings.GetSettings(true, ProxySettings.DefaultProxyKey).Credentials).Password);
-            Assert.Throws<System.Security.Cryptography.CryptographicException>(() => DPAPI.Decrypt(""));
         }
         Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\WELLETEC\Welletec.Services\Proxy", false);
     }

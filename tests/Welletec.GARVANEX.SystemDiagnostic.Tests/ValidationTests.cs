@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using Xunit;
 
 namespace Welletec.GARVANEX.SystemDiagnostic.Tests
@@ -24,6 +27,30 @@ namespace Welletec.GARVANEX.SystemDiagnostic.Tests
             Assert.Equal("Программы", error.SectionName);
             Assert.Equal("UpgradeCode", error.e.MemberNames.Single());
             Assert.Empty(clean);
+        }
+
+        /// <summary>
+        /// The licence server named in guardant_server.ini is checked on the ini's port.
+        /// </summary>
+        [Fact]
+        public void LicenseServerIsCheckedOnThePortOfTheIniFile()
+        {
+            var server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "WELLETEC");
+            string ini = Path.Combine(folder, "guardant_server.ini");
+            Directory.CreateDirectory(folder);
+            File.WriteAllLines(ini, new[] { "host=127.0.0.1", "port=" + ((IPEndPoint)server.LocalEndpoint).Port, "enabled=0" });
+            try
+            {
+                var license = new LicenseSystemInfo().GetLicenseSystemInfo();
+                Assert.Equal(("127.0.0.1", "Да"), (license.Host, license.IsAlive));
+            }
+            finally
+            {
+                server.Stop();
+                File.Delete(ini);
+            }
         }
 
         static Report ReportWith(Guid upgradeCode)
