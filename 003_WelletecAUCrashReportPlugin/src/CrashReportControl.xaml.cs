@@ -5,13 +5,11 @@ namespace Welletec.AU.CrashReportPlugin
     using System.IO;
     using System.Threading;
     using Welletec.AU.PluginConnector;
-    using System.ComponentModel.Composition;
     using System.Windows;
 
     /// <summary>
     /// Interaction logic for CrashReportControl.xaml
     /// </summary>
-    [Export(typeof(IPlugin))]
     public partial class CrashReportControl : System.Windows.Controls.UserControl, IPlugin
     {
         #region IPlugin member

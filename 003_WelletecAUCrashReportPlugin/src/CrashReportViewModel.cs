@@ -364,13 +364,13 @@ namespace Welletec.AU.CrashReportPlugin
         /// <summary>
         /// Метод сбора диагностической информации по требованию.
         /// </summary>
-        public void CollectDiagnosticUponRequest()
+        public async void CollectDiagnosticUponRequest()
         {
             try
             {
                 Logger.Info("Запущен сбор отчета по требованию");
-                // The mutex is taken from the connector and kept in onwork; nothing in this class
-                // releases it.
+                // The mutex is taken from the connector and kept in onwork until the collection
+                // ends or times out.
                 this.onwork = Welletec.AU.PluginConnector.PluginMutex.AddWorkMutex();
 
                 InProgress = true;
@@ -380,6 +380,12 @@ namespace Welletec.AU.CrashReportPlugin
                 // Starting the timer after the state changes means a timeout always follows a
                 // collection that has been marked in progress.
                 Timer.Start();
+
+                // The report the diagnostic service collects at its start, collected now.
+                await System.Threading.Tasks.Task.Run(() => Welletec.GARVANEX.DiagnosticService.Program.Collect());
+                Timer.Stop();
+                InProgress = false;
+                Welletec.AU.PluginConnector.PluginMutex.RemoveWorkMutex(onwork);
             }
             catch (Exception exc)
             {

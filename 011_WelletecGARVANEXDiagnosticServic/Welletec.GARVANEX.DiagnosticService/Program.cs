@@ -36,7 +36,10 @@ namespace Welletec.GARVANEX.DiagnosticService
 
         protected override void OnStart(string[] args) => new Thread(Collect) { IsBackground = true }.Start();
 
-        private static void Collect()
+        /// <summary>
+        /// Builds and saves the report; the crash-report plug-in runs it too, to collect on request.
+        /// </summary>
+        public static void Collect()
         {
             try
             {

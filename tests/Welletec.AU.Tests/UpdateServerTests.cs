@@ -105,7 +105,7 @@ namespace Welletec.AU.Tests
         }
 
         [Fact]
-        public void ACancelledDownloadKeepsThePartialFile()
+        public void ACancelledDownloadWritesNothing()
         {
             using (var server = new UpdateServer((request, body, response) => new byte[5000]))
             {

@@ -41,6 +41,9 @@ namespace Welletec.AU.ControlCenter
                 {
                     // The built-in plug-ins of this assembly cannot be switched off.
                     App.PluginManager.Add(plugin, OnShowToastNotification, plugin.GetType().Assembly == typeof(MainWindow).Assembly);
+                    // A switched-off plug-in is listed without its instance, which is stopped.
+                    if (App.PluginManager.Exists(plugin))
+                        plugin.Terminate();
                 }
                 catch (Exception ex)
                 {
@@ -136,6 +139,12 @@ namespace Welletec.AU.ControlCenter
                 plugin.NewNotification = false;
             }
         }
+
+        /// <summary>
+        /// The selected plug-in's update command; its control is the plug-in itself.
+        /// </summary>
+        private void UpdateCommand_Click(object sender, RoutedEventArgs e) =>
+            ((UIPluginsList.SelectedItem as UIPluginContainer)?.Plugin?.UC as IPlugin)?.UpdateCommand();
 
         private void PluginSwitch_Click(object sender, RoutedEventArgs e)
         {
