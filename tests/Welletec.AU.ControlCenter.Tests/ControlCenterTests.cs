@@ -127,7 +127,7 @@ namespace Welletec.AU.ControlCenter.Tests
         [Fact]
         public void UserSettingsAreSavedToTheRegistryAndReadBack()
         {
-            foreach (var name in new[] { "Name", "Organisation", "Email" }) ServicesKey.SetValue(name, "");
+            foreach (var name in new[] { "Name", "Organisation", "Email" }) ServicesKey.DeleteValue(name, false);
             var settings = new UserSettingsControlModel { Name = "Ivan", Organisation = "Works", Email = "not a mail", UseProxy = true };
             Assert.False(settings.Emailvalid);
             settings.Email = "ivan@example.com";

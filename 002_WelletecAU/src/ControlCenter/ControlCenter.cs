@@ -277,11 +277,10 @@ namespace Welletec.AU.ControlCenter
 
         public UserSettingsControlModel() 
         {
-            // GetValue returns null for a missing value, so Name, Organisation and Email must
-            // already be in the key or the constructor throws.
-            Name = ServiceRegistryKey.GetValue(nameof(Name)).ToString();
-            Organisation = ServiceRegistryKey.GetValue(nameof(Organisation)).ToString();
-            Email = ServiceRegistryKey.GetValue(nameof(Email)).ToString();
+            // A value not yet saved reads as an empty string.
+            Name = ServiceRegistryKey.GetValue(nameof(Name), "").ToString();
+            Organisation = ServiceRegistryKey.GetValue(nameof(Organisation), "").ToString();
+            Email = ServiceRegistryKey.GetValue(nameof(Email), "").ToString();
             // SetValue stores a bool as the string "True" or "False", which Convert.ToBoolean
             // parses back. A missing value gives null, which converts to false.
             UseProxy = Convert.ToBoolean(ServiceRegistryKey.GetValue(nameof(UseProxy)));
