@@ -56,12 +56,10 @@ namespace Welletec.GARVANEX.SystemDiagnostic
 
             try
             {
-                // The eight collectors run concurrently. Each one writes only its own property and
-                // its own pair of timing fields, so none of them shares state with another.
+                // The nine collectors run concurrently. Each one writes only its own property and
+                // its own timing fields, so none of them shares state with another.
                 // Parallel.Invoke waits for all of them. An exception that escapes any collector
-                // arrives here wrapped in an AggregateException and is logged. LicenseSystem is
-                // not gathered here, so GetLicenseSystem has to be called separately if that
-                // section is wanted.
+                // arrives here wrapped in an AggregateException and is logged.
                 Parallel.Invoke(() => GetVariables(),
                             () => GetProcesses(),
                             () => GetServices(),
@@ -69,7 +67,8 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                             () => GetInstalledProducts(),
                             () => GetKOMPAS3DX64(),
                             () => GetKOMPAS3DX86(),
-                            () => GetRegistry());
+                            () => GetRegistry(),
+                            () => GetLicenseSystem());
             }
             catch (Exception excep)
             {

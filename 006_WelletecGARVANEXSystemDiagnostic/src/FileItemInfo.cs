@@ -121,7 +121,8 @@ namespace Welletec.GARVANEX.SystemDiagnostic
 
         /// <summary>
         /// Fills this instance and returns it, so it can be chained after the constructor.
-        /// ChangeDate is parsed with the current culture, and an unparsable string throws here.
+        /// ChangeDate is parsed in the format and culture FileSystemInfo writes it in, and an
+        /// unparsable string throws here.
         /// </summary>
         public FileItemInfo GetFileItemInfo(string Name, string Path, string Extension, bool HasContent, string LocalPath, string Version = null, string ChangeDate = null)
         {
@@ -131,7 +132,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             this.LocalPath = LocalPath;
             this.HasContent = HasContent;
             this.Version = Version;
-            this.ChangeDate = ChangeDate != null ? DateTime.Parse(ChangeDate) : default(DateTime);
+            this.ChangeDate = ChangeDate != null ? DateTime.ParseExact(ChangeDate, "dd.MM.yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture) : default(DateTime);
             try
             {
                 this.FileEncoding = GetEncoding(LocalPath);

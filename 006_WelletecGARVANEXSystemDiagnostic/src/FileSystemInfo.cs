@@ -603,7 +603,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             Search.Add(new SearchPatternStorage(maskExec, PathPlmServerApi, true, true));
 
             // Файлы журналов регистрации
-            Search.Add(new SearchPatternStorage(maskLog, PathGARVANEXLogs, true, true));
+            Search.Add(new SearchPatternStorage(maskLog, PathGARVANEXLogs, true, true, false, true));
 
             // Application log folders are searched only when the report asks for them; the GARVANEXLogs
             // search above always runs.
@@ -623,8 +623,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             
             // Файлы HASP
             Search.Add(new SearchPatternStorage(maskAladdin, PathLocalApplicationData + @"\SafeNet Sentinel\Sentinel LDK", false, true));
-            // This is the only search with six arguments; the extra flags are what let this
-            // entry's file content be read.
+            // Unlike the GARVANEXLogs search, this one also reads the file version.
             Search.Add(new SearchPatternStorage(maskHASPLM , PathProgramFilesX86 + @"\Common Files\Aladdin Shared\HASP", false, true, true, true));
             Search.Add(new SearchPatternStorage(maskhaspvlib , PathProgramFilesX86 + @"\Common Files\Aladdin Shared\HASP"));
             Search.Add(new SearchPatternStorage(maskAll , PathProgramFilesX86 + @"\Common Files\Aladdin Shared\HASP\detached", true));

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Microsoft.Win32;
@@ -48,6 +49,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic.Tests
             Assert.False(report != loaded, "report != loaded");
             Assert.Contains(loaded.FileSystem.Files, f => f.Name == "Loodsman.ini");
             Assert.Contains("plm01", loaded.Environment.Registry.ToString());
+            Assert.NotNull(loaded.Environment.LicenseSystem);
 
             using (var key = Registry.CurrentUser.CreateSubKey(@"Software\WELLETEC\Loodsman\Test"))
                 key.SetValue("Server", "plm02");
@@ -60,6 +62,35 @@ namespace Welletec.GARVANEX.SystemDiagnostic.Tests
 
             Assert.True(changed != loaded);
             Assert.False(changed == loaded, "changed == loaded");
+        }
+
+        /// <summary>
+        /// Only GARVANEXLogs files changed within the period are kept. The fresh file's date has a
+        /// day past 12, so under en-US (month first) it reads back only in the format it was written in.
+        /// </summary>
+        [Fact]
+        public void ReportKeepsFreshGARVANEXLogsAndLeavesOutOlderOnes()
+        {
+            string logs = Environment.GetFolderPath(Environment.SpecialFolder.Windows) + @"\Temp\GARVANEXLogs";
+            Directory.CreateDirectory(logs);
+            string fresh = Path.Combine(logs, "fresh.log"), old = Path.Combine(logs, "old.log");
+            File.WriteAllText(fresh, "fresh");
+            File.WriteAllText(old, "old");
+            File.SetLastWriteTime(fresh, DateTime.Today.Day >= 13 ? DateTime.Now : DateTime.Today.AddDays(13 - DateTime.Today.Day));
+            File.SetLastWriteTime(old, DateTime.Now.AddDays(-30));
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("en-US");
+            try
+            {
+                var report = new Report().GetReport(false, false, false, false, false, true, false);
+                Assert.Contains(report.FileSystem.Files, f => f.Name == "fresh.log");
+                Assert.DoesNotContain(report.FileSystem.Files, f => f.Name == "old.log");
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+                Directory.Delete(logs, true);
+            }
         }
     }
 }
