@@ -315,13 +315,14 @@ namespace Welletec.AU.Start
         }
 
         /// <summary>
-        /// Mirrors each row's visibility onto its product; rows whose DataContext is not a product
-        /// are ignored.
+        /// Mirrors each row's visibility onto its product while the Start page itself is visible, so
+        /// hiding the page or the window keeps the type filter's flags; rows whose DataContext is
+        /// not a product are ignored.
         /// </summary>
         private void grdItem_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
             AU.ProductDiagnostic.WelletecProductInfo prod = (sender as FrameworkElement).DataContext as AU.ProductDiagnostic.WelletecProductInfo;
-            if (prod != null)
+            if (prod != null && IsVisible)
             {
                 if (!(Boolean)e.NewValue)
                 {
