@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Deployment.WindowsInstaller;
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Xml;
 
 namespace Welletec.GARVANEX.SystemDiagnostic
@@ -27,13 +26,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
 
         public XmlNode ToXml(XmlDocument Xml)
         {
-            XmlNode node = Xml.CreateNode(XmlNodeType.Element, "Feature", null);
-            foreach (var (name, value) in new[] { ("Name", Name), ("Display", Display), ("State", State.ToString()) })
-            {
-                XmlAttribute attr = Xml.CreateAttribute(name);
-                attr.InnerText = value;
-                node.Attributes.Append(attr);
-            }
+            XmlNode node = OsXml.Element(Xml, "Feature", ("Name", Name), ("Display", Display), ("State", State.ToString()));
             foreach (var child in Children)
                 node.AppendChild(child.ToXml(Xml));
             return node;
@@ -41,12 +34,11 @@ namespace Welletec.GARVANEX.SystemDiagnostic
 
         public object FromXml(XmlNode Node)
         {
-            var attributes = Node.Attributes.Cast<XmlAttribute>();
             var feature = new INSTALLED_FEATURE
             {
-                Name = attributes.First(c => c.Name == "Name").InnerText,
-                Display = attributes.First(c => c.Name == "Display").InnerText,
-                State = (InstallState)Enum.Parse(typeof(InstallState), attributes.First(c => c.Name == "State").InnerText),
+                Name = OsXml.Attr(Node, "Name"),
+                Display = OsXml.Attr(Node, "Display"),
+                State = (InstallState)Enum.Parse(typeof(InstallState), OsXml.Attr(Node, "State")),
             };
             foreach (XmlNode child in Node.ChildNodes)
                 feature.Children.Add(new INSTALLED_FEATURE().FromXml(child) as INSTALLED_FEATURE);

@@ -3,7 +3,6 @@ using Microsoft.Deployment.WindowsInstaller;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using System.Xml;
 
 namespace Welletec.GARVANEX.SystemDiagnostic
@@ -23,23 +22,15 @@ namespace Welletec.GARVANEX.SystemDiagnostic
 
         public XmlNode ToXml(XmlDocument Xml)
         {
-            XmlNode node = Xml.CreateNode(XmlNodeType.Element, "Patch", null);
-            foreach (var (name, value) in new[] {
+            return OsXml.Element(Xml, "Patch",
                 ("PatchCode", PatchCode.ToString()), ("DisplayName", DisplayName),
                 ("InstallDate", InstallDate.ToString("dd.MM.yyyy HH:mm:ss")), ("IsObsoleted", IsObsoleted.ToString()),
-                ("IsSuperseded", IsSuperseded.ToString()), ("LocalPackage", LocalPackage), ("State", State.ToString()) })
-            {
-                XmlAttribute attr = Xml.CreateAttribute(name);
-                attr.InnerText = value;
-                node.Attributes.Append(attr);
-            }
-            return node;
+                ("IsSuperseded", IsSuperseded.ToString()), ("LocalPackage", LocalPackage), ("State", State.ToString()));
         }
 
         public object FromXml(XmlNode Node)
         {
-            var attributes = Node.Attributes.Cast<XmlAttribute>();
-            string Get(string name) => attributes.First(c => c.Name == name).InnerText;
+            string Get(string name) => OsXml.Attr(Node, name);
             return new INSTALLED_PATCH
             {
                 PatchCode = new Guid(Get("PatchCode")),

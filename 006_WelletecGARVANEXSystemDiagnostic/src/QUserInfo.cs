@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Globalization;
-using System.Linq;
 using System.Xml;
 
 namespace Welletec.GARVANEX.SystemDiagnostic
@@ -39,21 +38,13 @@ namespace Welletec.GARVANEX.SystemDiagnostic
 
         public XmlNode ToXml(XmlDocument Xml)
         {
-            XmlNode node = Xml.CreateNode(XmlNodeType.Element, "QUser", null);
-            foreach (var (name, value) in new[] { ("UserName", UserName), ("SessionName", SessionName), ("Id", Id), ("State", State),
-                ("IdleTime", IdleTime), ("LogonTime", LogonTime.ToString("dd.MM.yyyy HH:mm", CultureInfo.InvariantCulture)) })
-            {
-                XmlAttribute attr = Xml.CreateAttribute(name);
-                attr.InnerText = value;
-                node.Attributes.Append(attr);
-            }
-            return node;
+            return OsXml.Element(Xml, "QUser", ("UserName", UserName), ("SessionName", SessionName), ("Id", Id), ("State", State),
+                ("IdleTime", IdleTime), ("LogonTime", LogonTime.ToString("dd.MM.yyyy HH:mm", CultureInfo.InvariantCulture)));
         }
 
         public object FromXml(XmlNode Node)
         {
-            var attributes = Node.Attributes.Cast<XmlAttribute>();
-            string Get(string name) => attributes.First(c => c.Name == name).InnerText;
+            string Get(string name) => OsXml.Attr(Node, name);
             return new QUserInfo().GetQUserInfo(Get("UserName"), Get("SessionName"), Get("Id"), Get("State"), Get("IdleTime"),
                 DateTime.ParseExact(Get("LogonTime"), "dd.MM.yyyy HH:mm", CultureInfo.InvariantCulture));
         }

@@ -25,14 +25,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
         /// </summary>
         public XmlNode ToXml(XmlDocument Xml)
         {
-            XmlNode node = Xml.CreateNode(XmlNodeType.Element, "DebugTime", null);
-            foreach (var (name, value) in new[] { ("StartTime", StartTime.ToString()), ("EndTime", EndTime.ToString()), ("ElapsedTime", (EndTime - StartTime).TotalSeconds.ToString()) })
-            {
-                XmlAttribute attribute = Xml.CreateAttribute(name);
-                attribute.InnerText = value;
-                node.Attributes.Append(attribute);
-            }
-            return node;
+            return OsXml.Element(Xml, "DebugTime", ("StartTime", StartTime.ToString()), ("EndTime", EndTime.ToString()), ("ElapsedTime", (EndTime - StartTime).TotalSeconds.ToString()));
         }
     }
 }
