@@ -107,6 +107,11 @@ namespace Welletec.AU.DiagnosticServiceManagement
         public static void StopService()
         {
             ExecuteProcess("sc", "stop " + ServiceName);
+            // sc stop returns while the stop is still pending; waits up to 30 seconds for it to end.
+            for (int i = 0; i < 30 && ExecuteProcess("sc", "query " + ServiceName, (str) => str.IndexOf("STOP_PENDING") >= 0); i++)
+            {
+                System.Threading.Thread.Sleep(1000);
+            }
         }
         public static void UninstallService()
         {
@@ -170,9 +175,12 @@ namespace Welletec.AU.DiagnosticServiceManagement
                         StandardErrorEncoding = Encoding.GetEncoding(866),
                     };
                     Process.Start();
-                    Process.WaitForExit();
+                    // Both pipes are read before the wait, stderr alongside, so a full pipe cannot
+                    // block the process.
+                    var ErrRead = Process.StandardError.ReadToEndAsync();
                     var Output = Process.StandardOutput.ReadToEnd();
-                    var Err = Process.StandardError.ReadToEnd();
+                    var Err = ErrRead.Result;
+                    Process.WaitForExit();
                     if (!string.IsNullOrEmpty(Output))
                     {
                         LogManager.GetCurrentClassLogger().Info(Output);

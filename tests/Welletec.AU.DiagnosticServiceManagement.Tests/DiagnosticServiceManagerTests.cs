@@ -6,8 +6,8 @@ using Welletec.AU.DiagnosticServiceManagement;
 using Xunit;
 
 /// <summary>
-/// Runs against a fake "sc" put first on PATH: it records its arguments, prints SC_OUT and exits
-/// with SC_EXIT.
+/// Runs against a fake "sc" put first on PATH: it records its arguments, prints SC_OUT (and SC_ERR
+/// to stderr) and exits with SC_EXIT; its first SC_PENDING queries answer STOP_PENDING.
 /// </summary>
 public class DiagnosticServiceManagerTests : IDisposable
 {
@@ -18,10 +18,14 @@ public class DiagnosticServiceManagerTests : IDisposable
     public DiagnosticServiceManagerTests()
     {
         Directory.CreateDirectory(Dir);
-        File.WriteAllText(Path.Combine(Dir, "sc"), "#!/bin/sh\necho \"$*\" >> \"$SC_LOG\"\nprintf '%s' \"$SC_OUT\"\nexit ${SC_EXIT:-0}\n");
+        File.WriteAllText(Path.Combine(Dir, "sc"), "#!/bin/sh\necho \"$*\" >> \"$SC_LOG\"\n" +
+            "[ \"$1\" = query ] && [ $(grep -c ^query \"$SC_LOG\") -le ${SC_PENDING:-0} ] && echo 'STATE : 3  STOP_PENDING'\n" +
+            "printf '%s' \"$SC_OUT\"\nprintf '%s' \"$SC_ERR\" >&2\nexit ${SC_EXIT:-0}\n");
         Process.Start("chmod", "+x " + Path.Combine(Dir, "sc")).WaitForExit();
         Environment.SetEnvironmentVariable("PATH", Dir + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         Environment.SetEnvironmentVariable("SC_LOG", ScLog);
+        Environment.SetEnvironmentVariable("SC_ERR", null);
+        Environment.SetEnvironmentVariable("SC_PENDING", null);
     }
 
     public void Dispose() => Directory.Delete(Dir, true);
@@ -50,6 +54,15 @@ public class DiagnosticServiceManagerTests : IDisposable
             "interrogate WelletecGARVANEXDiagnostic", "interrogate WelletecGARVANEXDiagnostic" }, ScCalls);
     }
 
+    [Fact]
+    public void ServiceChecks_ReadOutputLargerThanThePipeHolds()
+    {
+        Sc(0, new string('-', 100000) + "RUNNING");
+        Environment.SetEnvironmentVariable("SC_ERR", new string('-', 100000));
+        var started = System.Threading.Tasks.Task.Run(() => DiagnosticServiceManager.IsServiceStarted());
+        Assert.True(started.Wait(TimeSpan.FromSeconds(30)) && started.Result);
+    }
+
     int Updater(params string[] args)
     {
         Sc(0, "");
@@ -63,10 +76,12 @@ public class DiagnosticServiceManagerTests : IDisposable
     }
 
     [Fact]
-    public void Updater_Diag_RegistersTheServiceAnew()
+    public void Updater_Diag_RegistersTheServiceAnewOnceItHasStopped()
     {
+        Environment.SetEnvironmentVariable("SC_PENDING", "2");
         Assert.Equal(0, Updater("/diag"));
-        Assert.Equal(new[] { "stop WelletecGARVANEXDiagnostic", "delete WelletecGARVANEXDiagnostic", "start WelletecGARVANEXDiagnostic" }, ScCalls);
+        Assert.Equal(new[] { "stop WelletecGARVANEXDiagnostic", "query WelletecGARVANEXDiagnostic", "query WelletecGARVANEXDiagnostic",
+            "query WelletecGARVANEXDiagnostic", "delete WelletecGARVANEXDiagnostic", "start WelletecGARVANEXDiagnostic" }, ScCalls);
     }
 
     [Fact]
@@ -80,6 +95,6 @@ public class DiagnosticServiceManagerTests : IDisposable
         var package = Path.Combine(Dir, "Welletec Services.msi");
         File.WriteAllText(package, "");
         Assert.Equal(0, Updater("/update", package));
-        Assert.Equal(new[] { "stop WelletecGARVANEXDiagnostic", "delete WelletecGARVANEXDiagnostic" }, ScCalls);
+        Assert.Equal(new[] { "stop WelletecGARVANEXDiagnostic", "query WelletecGARVANEXDiagnostic", "delete WelletecGARVANEXDiagnostic" }, ScCalls);
     }
 }
