@@ -365,6 +365,13 @@ namespace Welletec.AU
 				req.AddRange(BytesDownloaded);
 
 				resp = req.GetResponse();
+				// Сервер, не поддерживающий докачку, присылает файл целиком: пишем его заново
+				if (BytesDownloaded > 0 && ((HttpWebResponse)resp).StatusCode != HttpStatusCode.PartialContent)
+				{
+					f_patch.Close();
+					f_patch = new FileStream(PatchLocal, FileMode.Create);
+					BytesDownloaded = 0;
+				}
 
 				using (Stream stream = resp.GetResponseStream())
 				{

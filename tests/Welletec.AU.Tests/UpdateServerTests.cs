@@ -105,6 +105,24 @@ namespace Welletec.AU.Tests
         }
 
         [Fact]
+        public void AResumeTheServerAnswersWithTheWholeFileStartsTheFileOver()
+        {
+            byte[] content = Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray();
+            using (var server = new UpdateServer((request, body, response) => content))
+            {
+                string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".msp");
+                File.WriteAllBytes(file, content.Take(1000).ToArray());
+                try
+                {
+                    new HTTPCommands().GetPatch(server.Address + "/patchstorage/d1/d2/Name.1.0.0.msp", file, CancellationToken.None);
+                    Assert.Equal("bytes=1000-", server.Requests.Single().Request.Headers["Range"]);
+                    Assert.Equal(content, File.ReadAllBytes(file));
+                }
+                finally { File.Delete(file); }
+            }
+        }
+
+        [Fact]
         public void ACancelledDownloadWritesNothing()
         {
             using (var server = new UpdateServer((request, body, response) => new byte[5000]))

@@ -414,6 +414,13 @@ namespace Welletec.AU.Models.HTTP
                 request.AddRange(CurrentLength);
 
                 response = request.GetResponse();
+                // A server that ignores the range sends the whole file, which then replaces the part on disk.
+                if (CurrentLength > 0 && ((HttpWebResponse)response).StatusCode != HttpStatusCode.PartialContent)
+                {
+                    fileStream.Close();
+                    fileStream = new FileStream(PatchLocal, FileMode.Create);
+                    CurrentLength = 0;
+                }
 
                 using (Stream stream = response.GetResponseStream())
                 {
