@@ -224,8 +224,8 @@ namespace Welletec.AU
 						// "CN=WELLETEC JSC, O=..." gives "WELLETEC JSC".
 						string X509DN = x509v2.Subject.Split(',')[0].Trim().Substring(3);
 						SignatuireInfo = X509DN ?? "";
-						// Both substrings must appear, and the match is case-sensitive.
-						if (X509DN.Contains("WELLETEC") && X509DN.Contains("JSC")) SignatuireStatus = PathSignCheckStatus.SignatureOK;
+						// The name must be the maker's exactly, case-sensitive.
+						if (X509DN == "WELLETEC JSC") SignatuireStatus = PathSignCheckStatus.SignatureOK;
 						else SignatuireStatus = PathSignCheckStatus.SignatureNotWelletec;
 					}
 				}

@@ -214,10 +214,11 @@ namespace Welletec.AU.ViewModels
                 else
                 {
                     X509Certificate2 x509v2 = new X509Certificate2(X509Certificate.CreateFromSignedFile(FileName));
-                    // The first Subject component without "CN=": "CN=WELLETEC JSC, O=..." gives "WELLETEC JSC".
+                    // The first Subject component without "CN=": "CN=WELLETEC JSC, O=..." gives "WELLETEC JSC",
+                    // the only name that counts as the maker's.
                     string X509DN = x509v2.Subject.Split(',')[0].Trim().Substring(3);
                     SignatuireInfo = X509DN;
-                    SignatuireStatus = X509DN.Contains("WELLETEC") && X509DN.Contains("JSC") ? PatchSignCheckStatus.SignatureOK : PatchSignCheckStatus.SignatureNotWelletec;
+                    SignatuireStatus = X509DN == "WELLETEC JSC" ? PatchSignCheckStatus.SignatureOK : PatchSignCheckStatus.SignatureNotWelletec;
                 }
             }
             catch
