@@ -85,7 +85,7 @@ namespace Welletec.AU
 						List<PatchInformation> Patches = HTTPCommands.GetMetadata(ServerAddress, AgentID, pr.ProductCode);
 						if (Patches.Count > 0)
 						{
-							InstallPackage installinfo = new InstallPackage(pr.LocalPackage, DatabaseOpenMode.ReadOnly);
+							using InstallPackage installinfo = new InstallPackage(pr.LocalPackage, DatabaseOpenMode.ReadOnly);
 							bool isproductx64 = installinfo.SummaryInfo.Template.Contains("64");
 							string ugradeCode = installinfo.Property["UpgradeCode"];
 							Patches.ForEach(pch =>
@@ -213,8 +213,6 @@ namespace Welletec.AU
 				Installer.SetInternalUI(InstallUIOptions.Basic);
 				Installer.EnableLog(InstallLogModes.Verbose | InstallLogModes.PropertyDump, sender.InstallLogFileName, appendToExisting: true, flush: false);
 				Installer.ApplyPatch(sender.LocalPath, $"REBOOT=R");
-				Installer.EnableLog(InstallLogModes.None, null);
-				Installer.SetInternalUI(InstallUIOptions.Default);
 				sender.OperationStatus = PathOperationStatus.InstallComlite;
 				try
 				{
@@ -248,6 +246,8 @@ namespace Welletec.AU
 			}
 			finally
 			{
+				Installer.EnableLog(InstallLogModes.None, null);
+				Installer.SetInternalUI(InstallUIOptions.Default);
 				PluginMutex.RemoveWorkMutex(mut);
 			}
 		}

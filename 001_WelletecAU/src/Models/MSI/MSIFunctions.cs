@@ -92,7 +92,7 @@ namespace Welletec.AU.Models.MSI
                         List<PatchInformation> patches = HTTPCommands.GetMetadata(ServerAddress, AgentID, p.ProductCode);
                         if (patches.Count > 0)
                         {
-                            InstallPackage ip = new InstallPackage(p.LocalPackage, DatabaseOpenMode.ReadOnly);
+                            using InstallPackage ip = new InstallPackage(p.LocalPackage, DatabaseOpenMode.ReadOnly);
                             bool isproductx64 = ip.SummaryInfo.Template.Contains("64");
                             string ugradeCode = ip.Property["UpgradeCode"];
                             patches.ForEach(pch =>
@@ -217,8 +217,6 @@ namespace Welletec.AU.Models.MSI
                 Installer.SetInternalUI(InstallUIOptions.Basic);
                 Installer.EnableLog(InstallLogModes.Verbose | InstallLogModes.PropertyDump, sender.InstallLogFileName, true, false);
                 Installer.ApplyPatch(sender.LocalPath, "REBOOT=R");
-                Installer.EnableLog(0, null);
-                Installer.SetInternalUI(InstallUIOptions.Default);
                 sender.OperationStatus = PatchOperationStatus.InstallComplete;
                 try
                 {
@@ -260,6 +258,8 @@ namespace Welletec.AU.Models.MSI
             }
             finally
             {
+                Installer.EnableLog(0, null);
+                Installer.SetInternalUI(InstallUIOptions.Default);
                 PluginMutex.RemoveWorkMutex(MsiMutex);
             }
             
