@@ -45,7 +45,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                     FileName = @"dxdiag.exe",
                     CreateNoWindow = true,
                     WindowStyle = ProcessWindowStyle.Hidden,
-                    Arguments = @"/whql:off /dontskip /x " + filepath
+                    Arguments = "/whql:off /dontskip /x \"" + filepath + "\""
                 };
                 try
                 {
@@ -57,9 +57,10 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                     {
                         FileInfo fileInfo = new FileInfo(filepath);
                         // The exit code can arrive before dxdiag has finished writing the file, so
-                        // this polls every 700 ms until it is non-empty and parses as XML. The
-                        // loop has no limit: a file that never becomes readable keeps the method
-                        // waiting forever.
+                        // this polls every 700 ms until it is non-empty and parses as XML. After
+                        // two minutes the last parse error, or a timeout for a file still empty,
+                        // goes to the catch below and DxDiagReport stays null.
+                        DateTime deadline = DateTime.Now.AddMinutes(2);
                         while (true)
                         {
                             if (fileInfo.Length > 0)
@@ -80,8 +81,10 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                                     xmlWriter.Close(); memoryStream.Close();
                                     break;
                                 }
-                                catch { }
+                                catch when (DateTime.Now < deadline) { }
                             }
+                            else if (DateTime.Now >= deadline)
+                                throw new TimeoutException("dxdiag не записал отчет в " + filepath);
                             Thread.Sleep(700);
                             fileInfo.Refresh();
                         }
@@ -207,16 +210,16 @@ namespace Welletec.GARVANEX.SystemDiagnostic
         /// <returns>XML-код</returns>
         public static string WriteDxDiagIntoFile()
         {
-            // Получение данных из dxdiag
-            XmlDocument doc = new XmlDocument();
-            var DxDiagNode = new DxDiagInfo().GetDxDiagInfo().ToXml(doc);
-            doc.AppendChild(DxDiagNode);
-
-            // Сохранение данных в файл
             string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "WELLETEC", "DiagnosticService", "SD_Info_dxdiag.xml");
             FileInfo file = new FileInfo(path);
             try
             {
+                // Получение данных из dxdiag
+                XmlDocument doc = new XmlDocument();
+                var DxDiagNode = new DxDiagInfo().GetDxDiagInfo().ToXml(doc);
+                doc.AppendChild(DxDiagNode);
+
+                // Сохранение данных в файл
                 // FileMode.Create truncates an existing report, so each call fully replaces the
                 // previous one.
                 using (FileStream fs = file.Open(FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite))
@@ -232,8 +235,8 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             }
             catch (Exception ex)
             {
-                // Write errors are only logged; the path is still returned even when the file was
-                // not written.
+                // Collection and write errors are only logged; the path is still returned even
+                // when the file was not written.
                 ReportLogger.SendLogMessage(" " + ex.Message + "\r\n" + ex.StackTrace + "\r\n", MessageTypes.Error);
             }
 

@@ -10,26 +10,26 @@ namespace Welletec.GARVANEX.SystemDiagnostic
     {
         public static string WriteDxDiagIntoFile()
         {
-            XmlDocument xmlDocument = new XmlDocument();
-            DxDiagInfo dxDiagInfo = new DxDiagInfo();
-            XmlNode newChild = dxDiagInfo.GetDxDiagInfo().ToXml(xmlDocument);
-            xmlDocument.AppendChild(newChild);
-            // The path is returned even when writing fails, so callers cannot assume the file
-            // exists or is current.
+            // The path is returned even when collecting or writing fails, so callers cannot
+            // assume the file exists or is current.
             string result = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "WELLETEC", "DiagnosticService", "SD_Info_dxdiag.xml");
             var file = new FileInfo(result);
             try
             {
+                XmlDocument xmlDocument = new XmlDocument();
+                DxDiagInfo dxDiagInfo = new DxDiagInfo();
+                XmlNode newChild = dxDiagInfo.GetDxDiagInfo().ToXml(xmlDocument);
+                xmlDocument.AppendChild(newChild);
                 // FileMode.Create truncates any earlier report, so each call fully replaces it.
                 using (var stream = file.Open(FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite))
                 {
                     using (StreamWriter streamWriter = new StreamWriter(stream))
                     {
-                        // The rule granting Authenticated Users full control is applied after the
-                        // file is opened, so it is set on every write, letting any signed-in user
-                        // read or replace the report.
+                        // The rule granting Authenticated Users read access is applied after the
+                        // file is opened, so it is set on every write and replaces any wider rule
+                        // they had: any signed-in user can read the report, not replace it.
                         FileSecurity fileSecurity = file.GetAccessControl();
-                        fileSecurity.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), FileSystemRights.FullControl, AccessControlType.Allow));
+                        fileSecurity.SetAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), FileSystemRights.Read, AccessControlType.Allow));
                         file.SetAccessControl(fileSecurity);
                         xmlDocument.Save(streamWriter);
                     }

@@ -65,6 +65,17 @@ namespace Welletec.GARVANEX.SystemDiagnostic.Tests
         }
 
         /// <summary>
+        /// Without dxdiag (as here) collection fails; writing its file logs that and still
+        /// returns the file's path.
+        /// </summary>
+        [Fact]
+        public void DxDiagFileWriteSurvivesAFailedCollection()
+        {
+            Assert.EndsWith("SD_Info_dxdiag.xml", DxDiagInfo.WriteDxDiagIntoFile());
+            Assert.EndsWith("SD_Info_dxdiag.xml", DxDiagInfoExternal.WriteDxDiagIntoFile());
+        }
+
+        /// <summary>
         /// Only GARVANEXLogs files changed within the period are kept. The fresh file's date has a
         /// day past 12, so under en-US (month first) it reads back only in the format it was written in.
         /// </summary>
