@@ -102,21 +102,21 @@ namespace Welletec.GARVANEX.SystemDiagnostic
         }
 
         /// <summary>
-        /// Takes a product code and looks up which upgrade code lists it; First throws
-        /// InvalidOperationException when no upgrade code contains it.
+        /// Takes a product code and looks up which upgrade code lists it; a code that no upgrade
+        /// code lists gives Guid.Empty, which is on no list, so the answer is false.
         /// </summary>
         public bool IsWelletec(Guid uid)
         {
-            Guid productGuid = registryCodes.First(c => c.Value.Any(x => x.Equals(uid))).Key;
+            Guid productGuid = registryCodes.FirstOrDefault(c => c.Value.Any(x => x.Equals(uid))).Key;
             return AllItems.Contains(productGuid);
         }
         /// <summary>
-        /// Same lookup as IsWelletec, but checked against the complex set; it throws the same way
-        /// when the code is unknown.
+        /// Same lookup as IsWelletec, but checked against the complex set; an unknown code gives
+        /// false the same way.
         /// </summary>
         public bool IsWelletecComplex(Guid uid)
         {
-            Guid productGuid = registryCodes.First(c => c.Value.Contains(uid)).Key;
+            Guid productGuid = registryCodes.FirstOrDefault(c => c.Value.Contains(uid)).Key;
             return ComplexItems.Contains(productGuid);
         }
     }

@@ -53,6 +53,17 @@ namespace Welletec.GARVANEX.SystemDiagnostic.Tests
             }
         }
 
+        /// <summary>
+        /// A product code that no upgrade code lists is neither a Welletec product nor a suite.
+        /// </summary>
+        [Fact]
+        public void ProductCodeUnderNoUpgradeCodeIsNotWelletec()
+        {
+            var upgradeProducts = new WelletecUpgradeProducts();
+            Assert.False(upgradeProducts.IsWelletec(Guid.NewGuid()));
+            Assert.False(upgradeProducts.IsWelletecComplex(Guid.NewGuid()));
+        }
+
         static Report ReportWith(Guid upgradeCode)
         {
             var report = new Report();
