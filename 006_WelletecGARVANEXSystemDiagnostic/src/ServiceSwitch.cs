@@ -55,9 +55,9 @@ namespace Welletec.GARVANEX.SystemDiagnostic
 			string keyAddress = @"SYSTEM\CurrentControlSet\Services\" + serviceName;
 			try
 			{
-				// CreateSubKey opens the key or creates it, so an unknown service name leaves a
-				// new empty key under Services instead of failing.
-				rKey = Registry.LocalMachine.CreateSubKey(keyAddress);
+				// OpenSubKey returns null for an unknown service name, which the catch reports
+				// instead of creating a bogus key under Services.
+				rKey = Registry.LocalMachine.OpenSubKey(keyAddress, true) ?? throw new ArgumentException("Служба не найдена: " + serviceName);
 
 				// The value is written as given, with no range check; the service manager reads
 				// Start as 0 to 4.
@@ -110,16 +110,21 @@ namespace Welletec.GARVANEX.SystemDiagnostic
 
 			try
 			{
-				// true means only that sc was launched; its exit code is never read, so a rejected
-				// change still returns true and msg stays empty.
+				// true here means only that sc was launched; its exit code is checked below.
 				proc = System.Diagnostics.Process.Start(startInfo);
 				bRes = true;
 			}
 			// The user does not have permission.
 			catch (Win32Exception) { }
 
-			// Start can return null when the shell reuses a process, so the wait is guarded.
-			if (bRes && proc != null) proc.WaitForExit();
+			// Start can return null when the shell reuses a process, so the wait is guarded. sc
+			// exits with the system error code of a rejected change, e.g. an unknown service.
+			if (bRes && proc != null)
+			{
+				proc.WaitForExit();
+				bRes = proc.ExitCode == 0;
+				if (!bRes) msg = new Win32Exception(proc.ExitCode).Message;
+			}
 			return bRes;
 		}
 

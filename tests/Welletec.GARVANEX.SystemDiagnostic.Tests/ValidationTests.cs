@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Welletec.GARVANEX.SystemDiagnostic.Tests
@@ -62,6 +63,38 @@ namespace Welletec.GARVANEX.SystemDiagnostic.Tests
             var upgradeProducts = new WelletecUpgradeProducts();
             Assert.False(upgradeProducts.IsWelletec(Guid.NewGuid()));
             Assert.False(upgradeProducts.IsWelletecComplex(Guid.NewGuid()));
+        }
+
+        /// <summary>
+        /// A start type is written only for a service that exists; an unknown name fails, both in
+        /// the registry and through sc (here a stand-in that exits with an error as sc does).
+        /// </summary>
+        [Fact]
+        public void StartTypeOfAnUnknownServiceIsNotSet()
+        {
+            string services = @"SYSTEM\CurrentControlSet\Services\", known = "SdTest" + Guid.NewGuid().ToString("N"), unknown = "SdTest" + Guid.NewGuid().ToString("N");
+            string bin = Path.Combine(Path.GetTempPath(), "sd-sc-" + Guid.NewGuid().ToString("N")), path = Environment.GetEnvironmentVariable("PATH");
+            Registry.LocalMachine.CreateSubKey(services + known).Dispose();
+            Directory.CreateDirectory(bin);
+            File.WriteAllText(Path.Combine(bin, "sc"), "#!/bin/sh\nexit 1\n");
+            System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(bin, "sc")).WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
+            try
+            {
+                Assert.True(ServiceSwitch.SetServiceStartTypeRegistry(known, 3, out _));
+                Assert.Equal(3, Registry.LocalMachine.OpenSubKey(services + known).GetValue("Start"));
+                Assert.False(ServiceSwitch.SetServiceStartTypeRegistry(unknown, 3, out string msg));
+                Assert.Null(Registry.LocalMachine.OpenSubKey(services + unknown));
+                Assert.False(ServiceSwitch.SetServiceStartType(unknown, 3, out msg));
+                Assert.NotEmpty(msg);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+                Directory.Delete(bin, true);
+                Registry.LocalMachine.DeleteSubKeyTree(services + known, false);
+                Registry.LocalMachine.DeleteSubKeyTree(services + unknown, false);
+            }
         }
 
         static Report ReportWith(Guid upgradeCode)
