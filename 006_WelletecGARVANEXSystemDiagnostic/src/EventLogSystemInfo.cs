@@ -180,9 +180,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
 
         public WarningModel Validate()
         {
-            // Validation runs again after the child errors are gathered, and the returned Errors
-            // come from the base class. The list built from the children is not included in what
-            // is returned.
+            // The returned Errors are this object's own errors followed by those of each log.
             base.ValidateAllProperties();
 
             List<ValidationResult> list = new List<ValidationResult>(base.GetErrors());
@@ -194,7 +192,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             {
                 SectionName = "Журналы событий",
                 SectionParentName = null,
-                Errors = base.GetErrors()
+                Errors = list
             };
         }
 

@@ -194,8 +194,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
 
         public WarningModel Validate()
         {
-            // Errors gathered from keys and sections into subSectionErrors are not returned; only
-            // this object's own GetErrors result goes into the model.
+            // This object's own errors and those of its keys and sections all go into the model.
             ValidateAllProperties();
             List<System.ComponentModel.DataAnnotations.ValidationResult> subSectionErrors = new List<System.ComponentModel.DataAnnotations.ValidationResult>(GetErrors());
             foreach (RegistryKeyInfo regKey in RegistryKeys)
@@ -211,7 +210,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             {
                 SectionName = "Реестр",
                 SectionParentName = "Окружение",
-                Errors = GetErrors()
+                Errors = subSectionErrors
             };
         }
         /// <summary>
