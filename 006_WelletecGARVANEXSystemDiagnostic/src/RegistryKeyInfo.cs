@@ -38,8 +38,9 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             // the hive to get the subkey path. For example "HKEY_LOCAL_MACHINE\SOFTWARE\X" becomes
             // "SOFTWARE\X".
             Key = registryKey;
-            // The current-user, local-machine and users hives are recognised. Any other prefix
-            // leaves the enum default, and the path is then opened under that hive.
+            // The current-user, local-machine, users and classes-root hives are recognised. Any
+            // other prefix leaves the enum default, which is no hive: opening it fails in the try
+            // below and the key stays empty.
             RegistryHive registryHive = default(RegistryHive);
             if (registryKey.Contains("HKEY_CURRENT_USER"))
             {
@@ -53,17 +54,20 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             {
                 registryHive = RegistryHive.Users;
             }
+            else if (registryKey.Contains("HKEY_CLASSES_ROOT"))
+            {
+                registryHive = RegistryHive.ClassesRoot;
+            }
             // Both lists are created before the registry is opened, so a key that cannot be read
             // still has empty lists for ToXml, ToString and Validate.
             RegistryValues = new List<RegistryItemInfo>();
             RegistrySubKeys = new List<RegistryKeyInfo>();
 
-            // OpenSubKey returns null for a missing key or a denied one. The null dereference then
-            // lands in the catch below, and the key stays with no values or subkeys.
-            RegKey = RegistryKey.OpenBaseKey(registryHive, view).OpenSubKey(String.Join("\\", registryKey.Split('\\').Skip(1)));
-
             try
             {
+                // OpenSubKey returns null for a missing key and throws for a denied one. Either way
+                // the catch below is reached, and the key stays with no values or subkeys.
+                RegKey = RegistryKey.OpenBaseKey(registryHive, view).OpenSubKey(String.Join("\\", registryKey.Split('\\').Skip(1)));
                 var names = RegKey.GetValueNames();
                 if (names.Length > 0)
                 {
