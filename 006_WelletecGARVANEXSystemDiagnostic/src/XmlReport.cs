@@ -79,11 +79,11 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                     // The XML is named after the archive, so SD_info.zip holds SD_info.xml at its
                     // root. The loader takes the first .xml entry.
                     XmlReport.Save(tempDir + "\\" + Path.GetFileNameWithoutExtension(FileName) + ".xml");
-                    if (WelletecReport.FileSystem != null)
+                    if (File && WelletecReport.FileSystem != null)
                     {
                         WelletecReport.FileSystem.SaveFiles(tempDir);
                     }
-                    if (WelletecReport.FileSystemSystemLogs != null)
+                    if (SystemLogs && WelletecReport.FileSystemSystemLogs != null)
                     {
                         WelletecReport.FileSystemSystemLogs.SaveFiles(tempDir);
                     }
@@ -122,9 +122,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                     compressor.FastCompression = false;
 
                     Report.WriteContentIntoXml = false;
-                    // Called without the section flags, so the .7z/.sd3 output does not depend on
-                    // the Id, OS, Env, Hard, User, File or SystemLogs arguments.
-                    XmlReport.AppendChild(WelletecReport.ToXml(XmlReport));
+                    XmlReport.AppendChild(WelletecReport.ToXml(XmlReport, Id, OS, Env, Hard, User, File, SystemLogs));
 
                     FileInfo fInfo = new FileInfo(FileName);
                     DirectoryInfo dirInfo;
@@ -139,13 +137,13 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                     ReportLogger.SendLogMessage("XmlReport.CreateReport. Файл сохранен(tempDir)\r\n", MessageTypes.Warning);
 
                     
-                    if (WelletecReport.FileSystem != null)
+                    if (File && WelletecReport.FileSystem != null)
                     {
                         WelletecReport.FileSystem.SaveFiles(tempDir);
                         ReportLogger.SendLogMessage("XmlReport.CreateReport. FileSystem сохранены(tempDir)\r\n", MessageTypes.Warning);
                     }
 
-                    if (WelletecReport.FileSystemSystemLogs != null)
+                    if (SystemLogs && WelletecReport.FileSystemSystemLogs != null)
                     {
                         WelletecReport.FileSystemSystemLogs.SaveFiles(tempDir);
                         ReportLogger.SendLogMessage("XmlReport.CreateReport. FileSystemSystemLogs сохранены(tempDir)\r\n", MessageTypes.Warning);
