@@ -332,10 +332,15 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                                 nullErrors++;
                             }
 
+                            try
                             {
-                                // A failure here or anywhere else in the body skips the event
-                                // silently, so Events may hold fewer records than the log.
                                 EventTypes[5] = eventInstance.FormatDescription();
+                            }
+                            catch
+                            {
+                                // A description that cannot be formatted, e.g. with no message
+                                // resource, is left empty and the event is still kept.
+                                EventTypes[5] = "";
                             }
 
                             EventInfo vs = new EventInfo();

@@ -149,20 +149,21 @@ namespace Welletec.GARVANEX.SystemDiagnostic {
 				// The registry view follows the package bitness read above, so this block must
 				// stay after the package is opened; a 32-bit product is looked up under the 32-bit
 				// Uninstall view.
-				var hk = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, IsX64 ? Microsoft.Win32.RegistryView.Registry64 : Microsoft.Win32.RegistryView.Registry32);
+				using (var baseKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, IsX64 ? Microsoft.Win32.RegistryView.Registry64 : Microsoft.Win32.RegistryView.Registry32))
 				//Make Registry keyUninstall 
-				hk = hk.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall");
+				using (var hk = baseKey.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall"))
 				//For all SubKeys  
 				foreach (string sbKeyName in hk.GetSubKeyNames()) {
 					// For a suite, only the first Uninstall subkey named "<ProductName>.SP..."
 					// whose ParentKeyName equals ProductName is added as a pseudo-patch. It has no
 					// patch code and reuses the product's install date and local package.
 					if (sbKeyName.StartsWith(ProductName + ".SP")) {
-						object k = hk.OpenSubKey(sbKeyName).GetValue("ParentKeyName");
+						object k;
+						using (var sbKey = hk.OpenSubKey(sbKeyName)) k = sbKey.GetValue("ParentKeyName");
 						if (k != null) {
 							if (ProductName.Equals(k.ToString())) {
-								var rkey = hk.OpenSubKey(sbKeyName);
-								Patches.Items.Add(new INSTALLED_PATCH { DisplayName = rkey.GetValue("DisplayName").ToString(), InstallDate = InstallDate.JustDateTime(), IsObsoleted = false, IsSuperseded = false, LocalPackage = LocalPackage, PatchCode = Guid.Empty, State = PatchStates.Applied });
+								using (var rkey = hk.OpenSubKey(sbKeyName))
+									Patches.Items.Add(new INSTALLED_PATCH { DisplayName = rkey.GetValue("DisplayName").ToString(), InstallDate = InstallDate.JustDateTime(), IsObsoleted = false, IsSuperseded = false, LocalPackage = LocalPackage, PatchCode = Guid.Empty, State = PatchStates.Applied });
 								break;
 							}
 						}
@@ -170,19 +171,20 @@ namespace Welletec.GARVANEX.SystemDiagnostic {
 				}
 			}
 			//Search patches for current product
-			foreach (var patch in PatchInstallation.GetPatches(null, product.ProductCode, null, UserContexts.All, PatchStates.All)) {
+			foreach (var patch in PatchInstallation.GetPatches(null, product.ProductCode, "s-1-1-0", UserContexts.All, PatchStates.All)) {
 				var isParentWelletec = false;
 				// For a suite, every MSI patch is kept only if at least one "<ProductName>." child
 				// key with a matching ParentKeyName exists; that search does not depend on the
 				// patch itself. For any other product every patch is kept.
 				if (welletecProducts.IsWelletecComplex(ProductCode)) {
-					var hk = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, IsX64 ? Microsoft.Win32.RegistryView.Registry64 : Microsoft.Win32.RegistryView.Registry32);
+					using (var baseKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, IsX64 ? Microsoft.Win32.RegistryView.Registry64 : Microsoft.Win32.RegistryView.Registry32))
 					//Make Registry keyUninstall 
-					hk = hk.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall");
+					using (var hk = baseKey.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall"))
 					//For all SubKeys 
 					foreach (string sbKeyName in hk.GetSubKeyNames()) {
 						if (sbKeyName.StartsWith(ProductName + ".")) {
-							object k = hk.OpenSubKey(sbKeyName).GetValue("ParentKeyName");
+							object k;
+							using (var sbKey = hk.OpenSubKey(sbKeyName)) k = sbKey.GetValue("ParentKeyName");
 							if (k != null) {
 								if (ProductName.Equals(k.ToString())) {
 									isParentWelletec = true;

@@ -37,9 +37,9 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                 WelletecProducts Products = new WelletecProducts();
                 WelletecUpgradeProducts UpgradeProducts = new WelletecUpgradeProducts();
 
-                // The query covers per-user and per-machine installations for all users. A null
-                // product code and null user SID mean no filter.
-                foreach (ProductInstallation prod in ProductInstallation.GetProducts(null, null, UserContexts.All))
+                // The query covers per-user and per-machine installations for all users: a null
+                // product code means no filter, the user SID "s-1-1-0" means every user.
+                foreach (ProductInstallation prod in ProductInstallation.GetProducts(null, "s-1-1-0", UserContexts.All))
                 {
                     try
                     {
