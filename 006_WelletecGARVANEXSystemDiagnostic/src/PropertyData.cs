@@ -77,7 +77,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
 			return
 				type.IsPrimitive ||
 				SimpleTypes.Contains(type) ||
-				Convert.GetTypeCode(type) != TypeCode.Object ||
+				Type.GetTypeCode(type) != TypeCode.Object ||
 				(type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Nullable<>)
 				&& IsSimpleType(type.GetGenericArguments()[0]))
 				;
@@ -88,9 +88,8 @@ namespace Welletec.GARVANEX.SystemDiagnostic
 		{
 
 
-			// Only the first attribute is examined; if it is some other attribute the cast gives
-			// null and reading Header throws.
-			object[] attrsInfo = propInfo.GetCustomAttributes(false);
+			// Only PropertyHeaderAttribute is looked for, so other attributes are passed over.
+			object[] attrsInfo = propInfo.GetCustomAttributes(typeof(PropertyHeaderAttribute), false);
 			if (attrsInfo.Count() > 0)
 			{
 				return (attrsInfo[0] as PropertyHeaderAttribute).Header;

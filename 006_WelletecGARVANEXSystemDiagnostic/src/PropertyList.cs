@@ -23,6 +23,13 @@ namespace Welletec.GARVANEX.SystemDiagnostic
         /// Дополнительная нформация
         /// </summary>
         public string infa { get; set; } = "";
+
+        /// <summary>
+        /// Objects on the way from the root to the one being walked, so a back-reference is not
+        /// walked again.
+        /// </summary>
+        private readonly List<object> walkPath = new List<object>();
+
         /// <summary>
         /// Collects the rows for source at level 0, using sourceName as the root name and an empty
         /// parent path.
@@ -75,10 +82,13 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                 return all;
             }
 
+            if (walkPath.Any(o => ReferenceEquals(o, source))) return all;
+            walkPath.Add(source);
+
             bool bList = sourceType.IsGenericType && sourceType.GetGenericTypeDefinition() == typeof(List<>);
             bool bEnumerable = sourceType.GetInterface("IEnumerable", true) != null;
 
-            if (source.GetType() == typeof(List<>))
+            if (bList)
             {
                 if (bList) infa += "  !LIST!";
                 foreach (var item in (IEnumerable)source)
@@ -87,14 +97,15 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                     break;
                 }
 
-                if (PropertyQuestion.IsSimpleType(objRealType))
+                a.PropInfo = "".PadLeft(level * 2) + sourceName + "(" + sourceType.ToString() + ")";
+                // An empty list has no item type and gets one empty row.
+                if (objRealType == null || PropertyQuestion.IsSimpleType(objRealType))
                 {
                     string str = "";
                     foreach (var item in (IEnumerable)source)
                     {
                         str += item.ToString() + ";";
                     }
-                    a.PropInfo = "".PadLeft(level * 2) + sourceName + "(" + sourceType.ToString() + ")";
                     a.StrValue = str;
                     a.Level = level;
                     all.Add(a);
@@ -126,8 +137,9 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                 {
                     infa += " CLASS";
                     // DeclaredOnly means inherited public properties are not collected; only those
-                    // declared on the runtime type itself are walked.
-                    var sourceProperties = sourceType.GetProperties(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.GetProperty);
+                    // declared on the runtime type itself are walked. Indexers have no value without
+                    // an index and are left out.
+                    var sourceProperties = sourceType.GetProperties(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.GetProperty).Where(p => p.GetIndexParameters().Length == 0);
                     foreach (var prop in sourceProperties)
                     {
                         a = new PropertyData(prop.Name);
@@ -248,6 +260,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                 }
             }
 
+            walkPath.RemoveAt(walkPath.Count - 1);
             return all;
 
           
