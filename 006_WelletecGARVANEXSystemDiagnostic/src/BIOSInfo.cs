@@ -44,7 +44,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             try
             {
                 ObjectQuery query = new ObjectQuery("SELECT * FROM Win32_BIOS");
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher(query);
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
                 using (var objReturnCollection = searcher.Get())
                 {
                     // If WMI returns several BIOS objects, each pass overwrites the fields, so the

@@ -836,7 +836,8 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                     {
                         // Each mask is searched separately, so a file that matches two masks of
                         // the same storage is added twice.
-                        IEnumerable<string> FileNames = Directory.EnumerateFiles(Storage.Path, pattern, SearchOption);
+                        // An unreadable subfolder is skipped and the files found elsewhere kept.
+                        IEnumerable<string> FileNames = SafeEnumerateFiles(Storage.Path, pattern, SearchOption);
 
                         List<FileItemInfo> FileItems = new List<FileItemInfo>();
 

@@ -18,8 +18,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                 return ((object)f2 == null);
             }
 
-            // Both null Folders count as equal here; but then the Count() call in the loop below
-            // throws.
+            // Both null Folders count as equal here, and the loop below then compares none.
             if (f1.Folders?.Count != f2.Folders?.Count)
             {
                 ReportLogger.SendLogMessage($"FileSystemInfo operator == :  Folders1.Count != Folders2.Count\n", MessageTypes.Warning);
@@ -32,7 +31,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             List<FolderInfo> Folders1 = f1.Folders?.OrderBy(c => c.Name).ToList();
             List<FolderInfo> Folders2 = f2.Folders?.OrderBy(c => c.Name).ToList();
 
-            for (int i = 0; i < Folders1.Count(); ++i)
+            for (int i = 0; i < Folders1?.Count(); ++i)
             {
                 if (Folders1[i] != Folders2[i])
                 {
@@ -43,7 +42,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
 
             // The Tag is compared last and only logged; Files are not compared directly, only
             // through the folders.
-            if (f1.Tag != f2.Tag) ReportLogger.SendLogMessage($"FileSystemInfo operator == :  Tag1({f1.Tag.ToString().Left(15)}) != Tag2({f2.Tag.ToString().Left(15)})\n", MessageTypes.Warning);
+            if (f1.Tag != f2.Tag) ReportLogger.SendLogMessage($"FileSystemInfo operator == :  Tag1({f1.Tag.Left(15)}) != Tag2({f2.Tag.Left(15)})\n", MessageTypes.Warning);
 
             return f1.Tag == f2.Tag;
         }
@@ -73,7 +72,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             List<FolderInfo> Folders1 = f1.Folders?.OrderBy(c => c.Name).ToList();
             List<FolderInfo> Folders2 = f2.Folders?.OrderBy(c => c.Name).ToList();
 
-            for (int i = 0; i < Folders1.Count(); ++i)
+            for (int i = 0; i < Folders1?.Count(); ++i)
             {
                 if (Folders1[i] != Folders2[i])
                 {
@@ -85,8 +84,8 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             // Every call that gets this far logs at Warning level, even when the two objects turn
             // out to be equal.
             ReportLogger.SendLogMessage($"FileSystemInfo operator != : Folders1 == Folders2\n", MessageTypes.Warning);
-            if (f1.Tag == f2.Tag) ReportLogger.SendLogMessage($"FileSystemInfo operator != :  Tag1({f1.Tag.ToString().Left(15)}) ==  Tag2({f2.Tag.ToString().Left(15)})\n", MessageTypes.Warning);
-            else ReportLogger.SendLogMessage($"FileSystemInfo operator != :  Tag1({f1.Tag.ToString().Left(15)}) != Tag2({f2.Tag.ToString().Left(15)})\n", MessageTypes.Warning);
+            if (f1.Tag == f2.Tag) ReportLogger.SendLogMessage($"FileSystemInfo operator != :  Tag1({f1.Tag.Left(15)}) ==  Tag2({f2.Tag.Left(15)})\n", MessageTypes.Warning);
+            else ReportLogger.SendLogMessage($"FileSystemInfo operator != :  Tag1({f1.Tag.Left(15)}) != Tag2({f2.Tag.Left(15)})\n", MessageTypes.Warning);
             return f1.Tag != f2.Tag;
         }
     }

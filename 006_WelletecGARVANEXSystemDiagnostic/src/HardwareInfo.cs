@@ -313,7 +313,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                                         (mo["CurrentScanMode"] ?? "").ToString(),
                                         (mo["CurrentVerticalResolution"] ?? "").ToString(),
                                         (mo["DeviceID"] ?? "").ToString(),
-                                        (ManagementDateTimeConverter.ToDateTime(mo["DriverDate"].ToString()).ToString() ?? "").ToString(),
+                                        (mo["DriverDate"] == null ? "" : ManagementDateTimeConverter.ToDateTime(mo["DriverDate"].ToString()).ToString()),
                                         (mo["DriverVersion"] ?? "").ToString(),
                                         (mo["InfFilename"] ?? "").ToString(),
                                         (mo["InfSection"] ?? "").ToString(),
@@ -502,8 +502,8 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                                         (mo["DeviceID"] ?? "").ToString(),
                                         (mo["DriveType"] ?? "").ToString(),
                                         (mo["FileSystem"] ?? "").ToString(),
-                                        Translation.ByteToGB(Double.Parse(mo["FreeSpace"].ToString())) ?? "",
-                                        Translation.ByteToGB(Double.Parse(mo["Size"].ToString())) ?? "",
+                                        Translation.ByteToGB(Double.Parse((mo["FreeSpace"] ?? "0").ToString())) ?? "",
+                                        Translation.ByteToGB(Double.Parse((mo["Size"] ?? "0").ToString())) ?? "",
                                         (mo["VolumeDirty"] ?? false).ToString(),
                                         (mo["VolumeName"] ?? "").ToString()
                                     )

@@ -80,7 +80,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
         {
             // The process must still be running at collection time. An exited or unknown id makes
             // GetProcessById throw ArgumentException, and a non-numeric id makes int.Parse throw.
-            Process process = Process.GetProcessById(int.Parse(ProcessId)); 
+            using Process process = Process.GetProcessById(int.Parse(ProcessId)); 
             this.Name = Name;
             this.ProcessId = ProcessId;
             this.ParentProcessId = ParentProcessId;
