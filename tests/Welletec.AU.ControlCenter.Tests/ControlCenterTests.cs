@@ -22,9 +22,10 @@ namespace Welletec.AU.ControlCenter.Tests
         static RegistryKey ServicesKey => Registry.CurrentUser.CreateSubKey(@"SOFTWARE\WELLETEC\Welletec.Services");
         static readonly string MetaData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Welletec.AU.MetaData");
 
-        /// <summary>The handler answers a request's path and body; null answers 404.</summary>
-        static UpdateServer Server(Func<string, string, string> handler) => new UpdateServer((request, body, response) =>
+        /// <summary>The handler answers a request's path and body; null answers 404. Chunked replies carry no length.</summary>
+        static UpdateServer Server(Func<string, string, string> handler, bool chunked = false) => new UpdateServer((request, body, response) =>
         {
+            response.SendChunked = chunked;
             string answer = handler(request.Url.AbsolutePath, body);
             if (answer == null) response.StatusCode = 404;
             return Encoding.UTF8.GetBytes(answer ?? "not found");
@@ -88,11 +89,12 @@ namespace Welletec.AU.ControlCenter.Tests
             }
         }
 
+        static string News(string title, string time) =>
+            $"{{\"Title\":\"{title}\",\"CreationTime\":\"{time}\",\"ContentType\":\"text/plain\",\"Body\":\"Body of {title}\",\"Link\":\"https://example.com/{title}\"}}";
+
         [Fact]
         public void WhatsNewSyncsTheServersNewsAndMarksOnlyUnseenOnesAsLatest()
         {
-            string News(string title, string time) =>
-                $"{{\"Title\":\"{title}\",\"CreationTime\":\"{time}\",\"ContentType\":\"text/plain\",\"Body\":\"Body of {title}\",\"Link\":\"https://example.com/{title}\"}}";
             var files = new Dictionary<string, string>
             {
                 ["/news/older.json"] = News("Older", "01.02.2024 10:00 +03:00"),
@@ -121,6 +123,28 @@ namespace Welletec.AU.ControlCenter.Tests
 
                 model = new WhatsNewModel().GetWhatsNewModel().Result;
                 Assert.False(model.HasLatestNews);
+            }
+        }
+
+        [Fact]
+        public void WhatsNewReadsChunkedRepliesAndKeepsItsNewsWhenTheListFails()
+        {
+            bool listed = true;
+            using (var server = Server((path, body) =>
+                body.Contains("Operation=GetConnection") ? "ok"
+                : body.Contains("Operation=GetNews") ? (listed ? "/news/chunked.json" : null)
+                : path == "/news/chunked.json" ? News("Chunked", "01.04.2024 12:00 +03:00") : null, chunked: true))
+            {
+                using (var au = ServicesKey.CreateSubKey("AU")) au.SetValue("ServerAddress", server.Address);
+                ServicesKey.SetValue("UseProxy", false);
+
+                WhatsNewModel model = new WhatsNewModel().GetWhatsNewModel().Result;
+                Assert.Equal(new[] { "Chunked" }, model.News.Select(n => n.Title));
+
+                listed = false;
+                model = new WhatsNewModel().GetWhatsNewModel().Result;
+                Assert.True(model.IsHTTPError);
+                Assert.Equal(new[] { "Chunked" }, model.News.Select(n => n.Title));
             }
         }
 

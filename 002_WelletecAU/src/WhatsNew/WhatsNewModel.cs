@@ -170,7 +170,7 @@ namespace Welletec.AU.WhatsNew {
 						var files = Directory.EnumerateFiles(PathToMetaDataNews, "*.json", SearchOption.AllDirectories).ToList();
 						files.ForEach(fileR => {
 							try {
-								if(!Headers.Any(h => fileR.Contains(h.Split('/').Last()))) {
+								if(!Model.IsHTTPError && !Headers.Any(h => fileR.Contains(h.Split('/').Last()))) {
 									File.Delete(fileR);
 								}
 							}
@@ -364,7 +364,7 @@ namespace Welletec.AU.WhatsNew {
 					WebResponse response = request.GetResponse();
 					// Read the response.
 					try {
-						if(response.ContentLength > 0) {
+						if(response.ContentLength != 0) {
 							using(Stream rs = response.GetResponseStream()) {
 								using(StreamReader sr = new StreamReader(rs)) {
 									string data = sr.ReadToEnd();
@@ -377,6 +377,7 @@ namespace Welletec.AU.WhatsNew {
 					}
 					catch(Exception e) {
 						LogManager.GetCurrentClassLogger().Error(e);
+						HTTPError = e.Message;
 					}
 					finally {
 						// Close the response.
@@ -415,12 +416,12 @@ namespace Welletec.AU.WhatsNew {
 					if(NewsFileLocal.Exists && response.ContentLength == NewsFileLocal.Length) {
 						return true;
 					}
-					Byte[] buffer = new Byte[response.ContentLength];
+					Byte[] buffer = new Byte[response.ContentLength >= 0 && response.ContentLength < 10240000 ? response.ContentLength : 10240000];
 					long ByteCounter = 0;
-					int bytecount = response.ContentLength < 10240000 ? (int)response.ContentLength : 10240000;
+					int bytecount = buffer.Length;
 					try {
 						using(FileStream sw = new FileStream(NewsFileLocal.FullName, FileMode.Create)) {
-							while(ByteCounter < response.ContentLength) {
+							while(response.ContentLength < 0 || ByteCounter < response.ContentLength) {
 								int dataWasRead = rs.Read(buffer, 0, bytecount);
 								if(dataWasRead == 0) {
 									break;
