@@ -180,6 +180,10 @@ namespace Welletec.AU.ControlCenter.Tests
             Assert.Equal((2, 2), (shown, queue.Count));
             queue.Dequeue();
             Assert.Equal(1, queue.Count);
+            queue.ClearQueue();
+            Assert.Equal(0, queue.Count);
+            // Cleared before the icon is ready, a queue has nothing to clear.
+            new ToastNotifcationQueue<ToastNotificationObject>().ClearQueue();
         }
     }
 }

@@ -82,7 +82,7 @@ namespace Welletec.AU.ControlCenter
             }
             else
             {
-                item = _prestartedBag.FirstOrDefault();
+                _prestartedBag.TryTake(out item);
             }
 
             
@@ -113,7 +113,7 @@ namespace Welletec.AU.ControlCenter
 
         public void ClearQueue()
         {
-            while (!_queue.IsEmpty)
+            while (_queue != null && !_queue.IsEmpty)
             {
                 _queue.TryDequeue(out T item);
                 item = null;
