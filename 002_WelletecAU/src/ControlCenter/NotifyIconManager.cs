@@ -13,6 +13,8 @@ namespace Welletec.AU.ControlCenter
 	{
 		private ProductDiagnostic.WelletecProductsInfo bufModel;
 
+		private DispatcherTimer timer;
+
 		/// <summary>
 		/// Получаем версию программы
 		/// </summary>
@@ -49,8 +51,8 @@ namespace Welletec.AU.ControlCenter
 		public NotifyIconManager()
 		{
 			// Ticks every 10 seconds on the dispatcher of the creating thread and stops itself at
-			// the first tick that finds the notification queue empty.
-			var timer = new DispatcherTimer();
+			// the first tick that finds the notification queue empty, or when the manager is disposed.
+			timer = new DispatcherTimer();
 			timer.Tick += new EventHandler(dispatcherTimer_Tick);
 			timer.Interval = new TimeSpan(0, 0, 10);
 			timer.Start();
@@ -206,12 +208,13 @@ namespace Welletec.AU.ControlCenter
 
 
 		/// <summary>
-		/// Handlers are detached and the menu disposed before the icon itself; the property is then
-		/// nulled, so a second call only logs.
+		/// The timer is stopped, handlers are detached and the menu disposed before the icon itself;
+		/// the property is then nulled, so a second call only logs.
 		/// </summary>
 		public void Dispose()
 		{
 			LogManager.GetCurrentClassLogger().Info("Идет очистка ресурсов менеджера иконки");
+			timer.Stop();
 			#region Очистка ресурсов иконки
 			if (NotifyIcon != null)
 			{

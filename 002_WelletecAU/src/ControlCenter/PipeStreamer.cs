@@ -13,7 +13,7 @@ namespace Welletec.AU.ControlCenter
 		private static string serverName = "asconservices";
 		/// <summary>
 		/// Only signals a running instance: it connects and sends nothing. It uses the per-user
-		/// pipe name, and any connection failure is ignored.
+		/// pipe name, and any connection failure, or no server within 5 seconds, is ignored.
 		/// </summary>
 		public static void PipeClient()
 		{
@@ -22,7 +22,7 @@ namespace Welletec.AU.ControlCenter
 			{
 				try
 				{
-					pipeClient.Connect();
+					pipeClient.Connect(5000);
 				}
 				catch
 				{
