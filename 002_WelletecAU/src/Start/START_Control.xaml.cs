@@ -216,10 +216,15 @@ namespace Welletec.AU.Start
         {
             this.Cursor = Cursors.Wait;
             // Invoke returns once the async lambda reaches its first await, not when Refresh ends;
-            // the arrow cursor comes back only if Refresh returns true.
+            // the arrow cursor comes back when Refresh ends, also when it throws (the application's
+            // dispatcher handler logs that).
             this.Dispatcher.Invoke(new Action(async () =>
             {
-                if (await Model.Refresh())
+                try
+                {
+                    await Model.Refresh();
+                }
+                finally
                 {
                     this.Cursor = Cursors.Arrow;
                 }
