@@ -22,6 +22,7 @@ namespace Welletec.AU.ControlCenter.Launcher
         public LauncherModel Model;
         public bool IsDeactivated = false;
         public int LastDeactivationTick;
+        private bool isClosing = false;
         private TimeSpan animationTime = TimeSpan.FromSeconds(0.1);
         private int fps = 120;
         public LauncherWindow()
@@ -92,6 +93,8 @@ namespace Welletec.AU.ControlCenter.Launcher
             {
                 DisplayContainer.RenderTransform = new System.Windows.Media.TranslateTransform();
                 var opacityanimation = new System.Windows.Media.Animation.DoubleAnimation(1, 0, new Duration(animationTime));
+                // Once faded out, the window is hidden so it no longer takes the mouse.
+                opacityanimation.Completed += Opacityanimation_Completed;
                 var leftanimation = new System.Windows.Media.Animation.DoubleAnimation { From = 0, To = RenderSize.Width, Duration = new Duration(animationTime)};
                 ((System.Windows.Media.TranslateTransform)DisplayContainer.RenderTransform).BeginAnimation(System.Windows.Media.TranslateTransform.XProperty, leftanimation);
                 DisplayContainer.BeginAnimation(OpacityProperty, opacityanimation);
@@ -108,7 +111,9 @@ namespace Welletec.AU.ControlCenter.Launcher
         {
             try
             {
-                this.Visibility = Visibility.Hidden;
+                // A window that lost activation meanwhile has closed and is left as it is.
+                if (!isClosing)
+                    this.Visibility = Visibility.Hidden;
             }
             catch (Exception ex)
             {
@@ -235,9 +240,13 @@ namespace Welletec.AU.ControlCenter.Launcher
             ShowWindow();
         }
 
+        /// <summary>
+        /// Handles Closing: a window that is already closing is not closed again when it loses
+        /// activation.
+        /// </summary>
         private void lwnd_Closed(object sender, EventArgs e)
         {
-
+            isClosing = true;
         }
         protected override void OnDeactivated(EventArgs e)
         {
@@ -248,7 +257,8 @@ namespace Welletec.AU.ControlCenter.Launcher
             IsDeactivated = true;
             // Losing focus closes the window rather than hiding it, so showing it again requires a
             // new instance.
-            Close();
+            if (!isClosing)
+                Close();
         }
 
         private void Plugin_Click(object sender, RoutedEventArgs e)
