@@ -26,7 +26,7 @@ namespace Welletec.AU.ControlCenter
         {
             get
             {
-                var currentUserKey = Microsoft.Win32.RegistryKey
+                using var currentUserKey = Microsoft.Win32.RegistryKey
                     .OpenBaseKey(Microsoft.Win32.RegistryHive.CurrentUser, Microsoft.Win32.RegistryView.Default)
                     .OpenSubKey(@"SOFTWARE\WELLETEC\Welletec.Services\AU");
 

@@ -210,8 +210,8 @@ namespace Welletec.AU.ControlCenter
             Process.GetProcessesByName("Welletec.AU.ControlCenter").ToList().ForEach(p =>
             {
                 var processSearcher = String.Format("Select * From Win32_Process Where ProcessID = {0}", p.Id);
-                var processSearcherObject = new ManagementObjectSearcher(processSearcher);
-                var processCollection = processSearcherObject.Get();
+                using var processSearcherObject = new ManagementObjectSearcher(processSearcher);
+                using var processCollection = processSearcherObject.Get();
 
                 foreach (ManagementObject obj in processCollection)
                 {
@@ -414,12 +414,12 @@ namespace Welletec.AU.ControlCenter
                 // runs net use Z: "\\host\share". Quotes are stripped so the path stays one
                 // argument. The processes are started without waiting, and failures are logged at
                 // Info level.
-                var ndroot = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Default).OpenSubKey("Network");
+                using var ndroot = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Default).OpenSubKey("Network");
                 if (ndroot != null)
                 {
                     ndroot.GetSubKeyNames().ToList().ForEach(ndname =>
                     {
-                        var registry = ndroot.OpenSubKey(ndname);
+                        using var registry = ndroot.OpenSubKey(ndname);
                         string path = registry.GetValue("RemotePath", null)?.ToString();
                         if (!string.IsNullOrEmpty(path) && ndname.Length == 1 && char.IsLetter(ndname[0]))
                             Process.Start("net.exe", $"use {ndname}: \"{path.Replace("\"", "")}\"");
