@@ -82,11 +82,9 @@ namespace Welletec.AU.ControlCenter
 				#region Чтение контента файла, с последующей его удалением
 				try
 				{
-					// The marker is deleted before the plugin is built. If a later step throws,
-					// the error is only logged, the marker stays gone, and the next start treats
-					// the plugin as on.
+					// The marker is deleted only once the plugin is built and initialized. If a
+					// step throws, the error is logged, the marker stays and the plugin stays off.
 					var split = File.ReadAllText(filename).Split('\t');
-					File.Delete(filename);
 
 					var _DisplayName = split[0];
 					var _DisplayIconSymbol = split[1];
@@ -126,9 +124,11 @@ namespace Welletec.AU.ControlCenter
 					plugin_descriptor.OnShowToastNotification += OnShowToastNotification;
 
 					plugin_descriptor.Initialize();
+					File.Delete(filename);
 				}
 				catch (Exception ex)
 				{
+					container.Plugin = null;
 					LogManager.GetCurrentClassLogger().Error(ex.Message + ex.StackTrace);
 				}
 				#endregion
@@ -328,7 +328,7 @@ namespace Welletec.AU.ControlCenter
 			}
 			if (assemblyQualifiedName.Contains("[["))
 			{
-				Type type = ConstructGenericType(assemblyQualifiedName, throwOnError);
+				Type type = ConstructGenericType(assemblyQualifiedName, throwOnError, referencedAssemblies);
 				if (type != null)
 					return type;
 			}
@@ -343,7 +343,7 @@ namespace Welletec.AU.ControlCenter
 			return null;
 		}
 
-		private static Type ConstructGenericType(string assemblyQualifiedName, bool throwOnError = true)
+		private static Type ConstructGenericType(string assemblyQualifiedName, bool throwOnError = true, params Assembly[] referencedAssemblies)
 		{
 			// count is a single digit, so types with ten or more generic arguments do not match.
 			// For "List`1[[System.Int32, mscorlib, ...]], mscorlib, ...", name is List, count is 1
@@ -363,9 +363,9 @@ namespace Welletec.AU.ControlCenter
 			string subtypes = match.Groups["subtypes"].Value;
 
 			name += string.Format("`{0}", count);
-			// The generic definition is resolved without referencedAssemblies, so only
-			// Type.GetType can find it (calling assembly or mscorlib).
-			Type type = ReconstructType(name, throwOnError);
+			// The generic definition is looked up by name in referencedAssemblies, the calling
+			// assembly and mscorlib, then in the assembly its qualified name gives.
+			Type type = ReconstructType(name, false, referencedAssemblies) ?? ReconstructType(name + ", " + assembly, throwOnError);
 			if (type == null)
 				return null;
 
@@ -404,7 +404,7 @@ namespace Welletec.AU.ControlCenter
 				try
 				{
 					// Recursive, so the arguments may themselves be generic.
-					subTypes[i] = ReconstructType(subtypeNames[i], throwOnError);
+					subTypes[i] = ReconstructType(subtypeNames[i], throwOnError, referencedAssemblies);
 					if (subTypes[i] == null)
 						return null;
 				}
