@@ -355,6 +355,7 @@ namespace Welletec.AU.ControlCenter
                 {
                     NLog.LogManager.GetCurrentClassLogger().Error(ex.Message + ex.StackTrace);
                 }
+                result.Credentials = new NetworkCredential(UserName, Password);
             }
 
             return result;
