@@ -81,6 +81,9 @@ namespace Welletec.AU.ControlCenter.Tests
                     Assert.True((bool)Call(update, "GetPatch", server.Address + "/patchstorage/welletec.cc.updates/" + name, local));
                     Assert.Equal("msi bytes", File.ReadAllText(local.FullName));
                     Assert.False((bool)Call(update, "GetPatch", server.Address + "/patchstorage/welletec.cc.updates/missing.msi", local));
+                    using (var chunked = Server((path, body) => "chunked msi bytes", chunked: true))
+                        Assert.True((bool)Call(update, "GetPatch", chunked.Address + "/patchstorage/welletec.cc.updates/" + name, local));
+                    Assert.Equal("chunked msi bytes", File.ReadAllText(local.FullName));
                 }
                 finally { local.Delete(); }
 

@@ -247,15 +247,16 @@ namespace Welletec.AU.ControlCenter
                     if (PatchLocal.Exists && response.ContentLength == PatchLocal.Length)
                         return true;
 
-                    byte[] buffWithData = new byte[response.ContentLength];
+                    byte[] buffWithData = new byte[response.ContentLength >= 0 && response.ContentLength < 10240000 ? response.ContentLength : 10240000];
                     long alreadyLoadedData = 0;
-                    int count = response.ContentLength < 10240000 ? (int)response.ContentLength : 10240000;
+                    int count = buffWithData.Length;
 
                     try
                     {
                         using (FileStream fileStream = new FileStream(PatchLocal.FullName, FileMode.Create))
                         {
-                            while (alreadyLoadedData < response.ContentLength)
+                            // A chunked reply has no length (-1) and is read to its end.
+                            while (response.ContentLength < 0 || alreadyLoadedData < response.ContentLength)
                             {
                                 int loadBuffSize = dataStream.Read(buffWithData, 0, count);
                                 if (loadBuffSize == 0)
@@ -264,7 +265,7 @@ namespace Welletec.AU.ControlCenter
                                 alreadyLoadedData += loadBuffSize;
                             }
                         }
-                        result = alreadyLoadedData == response.ContentLength;
+                        result = response.ContentLength < 0 || alreadyLoadedData == response.ContentLength;
                     }
                     catch (Exception ex2)
                     {
