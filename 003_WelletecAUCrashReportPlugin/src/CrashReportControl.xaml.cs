@@ -398,6 +398,10 @@ namespace Welletec.AU.CrashReportPlugin
             /// already existed are ignored.
             /// </summary>
             private readonly DateTime _start = DateTime.Now;
+            /// <summary>
+            /// Dumps already reported, so a restarted watcher does not report them again.
+            /// </summary>
+            private readonly HashSet<string> _reported = new HashSet<string>();
 
             public DirectoryMonitor(string targetPath, string processName)
             {
@@ -440,8 +444,8 @@ namespace Welletec.AU.CrashReportPlugin
                 _isMonitoring = true;
 
                 // Catches dumps that appeared before the watcher was attached, for example while
-                // the folder was missing. A file caught both here and by Created is reported
-                // twice.
+                // the folder was missing or after a buffer overflow. A file caught both here and
+                // by Created is reported once.
                 CheckExistingFiles();
             }
 
@@ -493,6 +497,8 @@ namespace Welletec.AU.CrashReportPlugin
                     // and the file is skipped.
                     if (File.GetCreationTime(e.FullPath) > _start)
                     {
+                        lock (_reported)
+                            if (!_reported.Add(e.FullPath)) return;
                         OnFileCreatedCallback?.Invoke(e.FullPath, _processName);
                     }
                 }
@@ -503,9 +509,10 @@ namespace Welletec.AU.CrashReportPlugin
             private void OnWatcherError(object sender, ErrorEventArgs e)
             {
                 // Recreates the watcher after a buffer overflow or a lost folder. If the folder is
-                // gone, StartFileSystemWatcher throws on this watcher thread.
+                // gone, the watcher stays stopped and the folder check starts it when it is back.
                 StopFileSystemWatcher();
-                StartFileSystemWatcher();
+                try { StartFileSystemWatcher(); }
+                catch { }
             }
 
             public void StopMonitoring()
