@@ -83,6 +83,7 @@ namespace Welletec.AU.CrashReportPlugin
             // address. The URL is handed to the shell, which opens it with the default handler.
             hyperlinkProcess.StartInfo = new System.Diagnostics.ProcessStartInfo(((System.Windows.Documents.Hyperlink)sender).NavigateUri.AbsoluteUri);
             hyperlinkProcess.Start();
+            hyperlinkProcess.Dispose();
             // The window closes only after the process has started; if Start throws, the window
             // stays open.
             this.Close();
