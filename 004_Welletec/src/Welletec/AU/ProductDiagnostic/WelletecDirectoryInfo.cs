@@ -159,7 +159,9 @@ namespace Welletec.AU.ProductDiagnostic
                 // Files that yield no product info are left out.
                 if (tmpproduct != null) { Products.Add(tmpproduct); }
             }
-            System.Collections.IList ValuesList = LocalPackage.ExecuteQuery("SELECT `Directory`, `DefaultDir` FROM `Directory` WHERE `Directory_Parent`=?", ShortcutName);
+            // Below the first level ShortcutName joins the parent keys as a path, which the product
+            // type reads; the folder's own Directory key is its last part.
+            System.Collections.IList ValuesList = LocalPackage.ExecuteQuery("SELECT `Directory`, `DefaultDir` FROM `Directory` WHERE `Directory_Parent`=?", Path.GetFileName(ShortcutName));
             if (ValuesList.Count > 0)
             {
                 // The query returns one flat list with two values per row, Directory then
@@ -167,9 +169,9 @@ namespace Welletec.AU.ProductDiagnostic
                 // row.
                 for (int value = 0; value < ValuesList.Count; value += 2)
                 {
-                    string skip = ValuesList[value + 1].ToString();
-                    // DefaultDir can hold "short|long" names; only the long name after the bar is
-                    // used to build the path on disk.
+                    string skip = ValuesList[value + 1].ToString().Split(':')[0];
+                    // DefaultDir can hold "target:source" and "short|long" names; only the
+                    // target's long name after the bar is used to build the path on disk.
                     if (skip.Contains('|')) { skip = skip.Split('|')[1]; }
                     string tmpdir = Path.Combine(DirectoryDisplayName, skip);
                     // Subfolders recorded in the package are added only when they exist on disk.
@@ -258,9 +260,9 @@ namespace Welletec.AU.ProductDiagnostic
                     System.Collections.IList ValuesList = package.ExecuteQuery("SELECT `Directory_Parent`, `DefaultDir` FROM `Directory` WHERE `Directory` = ?", dir);
                     string tmpdir = "";
                     // DefaultDir can have the form "target:source". Only the target part is kept,
-                    // and then its long name. Example: "a|aa:b|bb" gives "b|bb", which becomes
-                    // "bb".
-                    if (ValuesList[1].ToString().Contains(':')) { tmpdir = ValuesList[1].ToString().Split(':')[1]; }
+                    // and then its long name. Example: "a|aa:b|bb" gives "a|aa", which becomes
+                    // "aa".
+                    if (ValuesList[1].ToString().Contains(':')) { tmpdir = ValuesList[1].ToString().Split(':')[0]; }
                     else { tmpdir = ValuesList[1].ToString(); }
                     if (tmpdir.Contains('|')) { tmpdir = tmpdir.Split('|')[1]; }
                     return Path.Combine(GetDirFromPackage(package, rootDir, ValuesList[0].ToString()), tmpdir);

@@ -316,10 +316,10 @@ namespace Welletec.AU.ProductDiagnostic
                 // dt[i] is the Directory key and dt[i + 1] is its DefaultDir.
                 for (int i = 0; i < dt.Count; i = i + 2)
                 {
-                    var value = dt[i + 1].ToString();
-                    // A Windows Installer DefaultDir may hold "short|long" names; only the long
-                    // name matches the folder on disk, e.g. "PRODUC~1|Product Name" gives "Product
-                    // Name".
+                    var value = dt[i + 1].ToString().Split(':')[0];
+                    // A Windows Installer DefaultDir may hold "target:source" and "short|long"
+                    // names; only the target's long name matches the folder on disk, e.g.
+                    // "PRODUC~1|Product Name" gives "Product Name".
                     if (value.Contains('|'))
                     {
                         value = value.Split('|')[1];
@@ -351,7 +351,7 @@ namespace Welletec.AU.ProductDiagnostic
                                 {
                                     for (int j = 0; j < ldt.Count; j = j + 2)
                                     {
-                                        var lvalue = ldt[j + 1].ToString();
+                                        var lvalue = ldt[j + 1].ToString().Split(':')[0];
                                         if (lvalue.Contains('|'))
                                         {
                                             lvalue = lvalue.Split('|')[1];
