@@ -149,6 +149,7 @@ namespace Welletec.AU.ProductDiagnostic
             {
                 MemoryStream ms = new MemoryStream();
                 bmap.Save(ms, ImageFormat.Png);
+                ms.Position = 0;
                 this.Icon = BitmapFrame.Create(ms);
             }
             // A missing or inaccessible folder yields no files instead of throwing.

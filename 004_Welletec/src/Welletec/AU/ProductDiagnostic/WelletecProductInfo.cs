@@ -113,6 +113,7 @@ namespace Welletec.AU.ProductDiagnostic
                                 // default cache option may read from it after this call.
                                 var memory = new MemoryStream();
                                 bitmap.Save(memory, ImageFormat.Png);
+                                memory.Position = 0;
                                 icoSrc = BitmapFrame.Create(memory);
                             }
 
@@ -143,6 +144,7 @@ namespace Welletec.AU.ProductDiagnostic
                             {
                                 var memory = new MemoryStream();
                                 bitmap.Save(memory, ImageFormat.Png);
+                                memory.Position = 0;
                                 icoSrc = BitmapFrame.Create(memory);
                             }
 
@@ -207,6 +209,7 @@ namespace Welletec.AU.ProductDiagnostic
                                 {
                                     var memory = new MemoryStream();
                                     bitmap.Save(memory, ImageFormat.Png);
+                                    memory.Position = 0;
                                     icoSrc = BitmapFrame.Create(memory);
                                 }
 
@@ -345,6 +348,7 @@ namespace Welletec.AU.ProductDiagnostic
                     {
                         var memory = new MemoryStream();
                         bitmap.Save(memory, ImageFormat.Png);
+                        memory.Position = 0;
                         icoSrc = BitmapFrame.Create(memory);
                     }
 
@@ -644,6 +648,7 @@ namespace Welletec.AU.ProductDiagnostic
                             {
                                 var memory = new MemoryStream();
                                 bitmap.Save(memory, ImageFormat.Png);
+                                memory.Position = 0;
                                 icoSrc = BitmapFrame.Create(memory);
                             }
 
