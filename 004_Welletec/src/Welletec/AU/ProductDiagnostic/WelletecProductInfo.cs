@@ -427,7 +427,7 @@ namespace Welletec.AU.ProductDiagnostic
                                 if (selectednode != null)
                                 {
                                     selectednode.Attributes["Path"].InnerText = ShortcutPath;
-                                    selectednode.Attributes["TargetPath"].InnerText = TargetPath;
+                                    ((XmlElement)selectednode).SetAttribute("TargetPath", TargetPath);
                                     selectednode.Attributes["DirectoryPath"].InnerText = DirectoryPath;
                                     selectednode.Attributes["Arguments"].InnerText = Arguments;
                                     selectednode.Attributes["Name"].InnerText = Name;
@@ -494,7 +494,7 @@ namespace Welletec.AU.ProductDiagnostic
                                 if (selectednode != null)
                                 {
                                     selectednode.Attributes["Path"].InnerText = ShortcutPath;
-                                    selectednode.Attributes["TargetPath"].InnerText = TargetPath;
+                                    ((XmlElement)selectednode).SetAttribute("TargetPath", TargetPath);
                                     selectednode.Attributes["DirectoryPath"].InnerText = DirectoryPath;
                                     selectednode.Attributes["Arguments"].InnerText = Arguments;
                                     selectednode.Attributes["Name"].InnerText = Name;

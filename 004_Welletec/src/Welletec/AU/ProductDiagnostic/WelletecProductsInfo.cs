@@ -425,9 +425,7 @@ namespace Welletec.AU.ProductDiagnostic
             {
                 XmlDocument xDoc = new XmlDocument();
                 xDoc.Load(FavoriteFileName);
-                // Same assumption as in TryParseFavoriteXml: the second child node is the root
-                // element.
-                var root = xDoc.ChildNodes[1];
+                var root = xDoc.DocumentElement;
                 var nodes = root.ChildNodes.Cast<XmlNode>().ToList();
                 foreach (XmlNode node in nodes)
                 {
@@ -459,9 +457,7 @@ namespace Welletec.AU.ProductDiagnostic
                 //Если файл 1.0, то просто считываем элементы пользовательского списка
                 if (FavoriteDocument.DocumentElement.Name == "Favorites")
                 {
-                    // ChildNodes[1] assumes the first child is the XML declaration and the second
-                    // is the root element.
-                    var root = FavoriteDocument.ChildNodes[1];
+                    var root = FavoriteDocument.DocumentElement;
                     var nodes = root.ChildNodes.Cast<XmlNode>().ToList();
                     foreach (XmlNode node in nodes)
                     {
