@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Welletec.Coredump.Sender.Models;
 using Welletec.Tests;
 
 namespace Welletec.Coredump.Sender.Tests;
@@ -60,6 +61,20 @@ public class SenderJobTests : IClassFixture<FtpServerFixture>
         {
             Directory.Delete(dir, true);
         }
+    }
+
+    [Fact]
+    public void UploadKeepsReportsAlreadyInTheTargetFolder()
+    {
+        var folder = Path.Combine(_ftp.Home("ftp_user"), "agent", "kompas");
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "earlier.txt"), "earlier report");
+        using var tmp = new TemporaryDirectory(Guid.NewGuid(), DateTime.Now);
+        File.WriteAllText(Path.Combine(tmp.TmpDirPath, "new.txt"), "new report");
+
+        DependencyFactory.CreateSender().Send(tmp, "agent/kompas");
+
+        Assert.Equal(new[] { "earlier.txt", "new.txt" }, Directory.GetFiles(folder).Select(Path.GetFileName).Order());
     }
 
     private static string WriteRecord(string dir, string pid, string cmdline, string storage, long timestampUs)

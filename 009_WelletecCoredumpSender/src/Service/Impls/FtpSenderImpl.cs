@@ -29,8 +29,8 @@ namespace Welletec.Coredump.Sender.Service.Impls
             {
                 client.AutoConnect();
                 _logger.Information($"FTP: connect");
-                // Mirror mode with Skip leaves files already on the server untouched.
-                client.UploadDirectory(source.DirInfo.FullName, target, FtpFolderSyncMode.Mirror, FtpRemoteExists.Skip);
+                // Update mode with Skip leaves files already on the server untouched.
+                client.UploadDirectory(source.DirInfo.FullName, target, FtpFolderSyncMode.Update, FtpRemoteExists.Skip);
                 _logger.Information($"FTP: upload");
             }
             catch (Exception ex)
