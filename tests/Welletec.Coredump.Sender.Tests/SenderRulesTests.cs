@@ -16,6 +16,21 @@ public class SenderRulesTests
     }
 
     [Fact]
+    public async Task SystemReportGivenAsABareFileNameIsWrittenInTheWorkingFolder()
+    {
+        var name = $"system_info_{Guid.NewGuid()}.json";
+        try
+        {
+            await DependencyFactory.CreateSystemInfoProxy().WriteSystemReportToFile(name);
+            Assert.True(new FileInfo(Path.Combine(Directory.GetCurrentDirectory(), name)).Length > 0);
+        }
+        finally
+        {
+            File.Delete(name);
+        }
+    }
+
+    [Fact]
     public void OnlyLogsOfThePidWrittenWithinTheWindowAreCopied()
     {
         var pid = Random.Shared.Next(100000000, 999999999).ToString();

@@ -88,7 +88,7 @@ namespace Welletec.Coredump.Sender.Service.Impls
                 throw new ArgumentException("Path cannot be empty or null.");
 
             string directory = Path.GetDirectoryName(path);
-            if (!Directory.Exists(directory))
+            if (!string.IsNullOrEmpty(directory) && !Directory.Exists(directory))
                 Directory.CreateDirectory(directory);
 
             SystemInfoReport systemInfo = SystemInfoService.MakeSystemInfoReport();
