@@ -48,8 +48,7 @@ public class SenderRulesTests
         try
         {
             new AppLogServiceImpl().FindAndCopyLogs(pid, dest, crash);
-            Assert.Equal(new[] { $"other_{pid}0x.log", $"recent_{pid}.log" },
-                Directory.GetFiles(dest).Select(Path.GetFileName).Order());
+            Assert.Equal(new[] { $"recent_{pid}.log" }, Directory.GetFiles(dest).Select(Path.GetFileName));
 
             // A window given by the caller replaces the ten-minute default.
             new AppLogServiceImpl().FindAndCopyLogs(pid, dest, crash, TimeSpan.FromMinutes(12));

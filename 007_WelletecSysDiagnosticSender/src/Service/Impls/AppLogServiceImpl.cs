@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Welletec.SysDiagnostic.Sender.Utils;
 
 namespace Welletec.SysDiagnostic.Sender.Service.Impls;
@@ -44,10 +45,11 @@ internal sealed class AppLogServiceImpl : IAppLogService {
         // Example: fromTime 12:00 with the default delta gives a cutoff of 11:50; older files are
         // skipped.
         var minModifiedTime = fromTime - delta;
-        // Matches by substring, so any top-level file whose name contains the pid text is a
-        // candidate.
+        // A top-level file whose name holds the pid not touching other digits is a candidate, so
+        // pid "12" does not match "123".
         var filesWithPid = Directory.GetFiles(kompasLogDir, $"*{pid}*", SearchOption.TopDirectoryOnly)
-            .Where(file => new FileInfo(file).LastWriteTime >= minModifiedTime);
+            .Where(file => new FileInfo(file).LastWriteTime >= minModifiedTime
+                && Regex.IsMatch(Path.GetFileName(file), $@"(?<!\d){pid}(?!\d)"));
 
         foreach (var src in filesWithPid) {
             // Only the file name is kept, so sources with equal names would overwrite one another.

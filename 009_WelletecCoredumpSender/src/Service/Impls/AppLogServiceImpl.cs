@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Serilog;
 using Welletec.Coredump.Sender.Utils;
 
@@ -8,8 +9,9 @@ namespace Welletec.Coredump.Sender.Service.Impls;
 internal class AppLogServiceImpl : IAppLogService
 {
     /// <summary>
-    /// Copies the log files whose name contains PID and that were written no earlier than delta
-    /// before fromTime. A zero delta counts as unset and becomes the ten-minute default.
+    /// Copies the log files whose name contains PID, not within a longer number, and that were
+    /// written no earlier than delta before fromTime. A zero delta counts as unset and becomes the
+    /// ten-minute default.
     /// </summary>
     public void FindAndCopyLogs(string PID, string distDir, DateTime fromTime, TimeSpan delta = default)
     {
@@ -20,12 +22,12 @@ internal class AppLogServiceImpl : IAppLogService
 
         var minModifiedTime = fromTime - delta;
 
-        // A PID of "12" also matches names containing "123", so logs of other processes can be
-        // copied.
+        // The PID must not touch other digits, so a PID of "12" does not match names containing
+        // "123".
         var files = Directory.GetFiles(_logDir, $"*{PID}*").Where(file =>
         {
             var info = new FileInfo(file);
-            return info.LastWriteTime >= minModifiedTime;
+            return info.LastWriteTime >= minModifiedTime && Regex.IsMatch(info.Name, $@"(?<!\d){PID}(?!\d)");
         });
 
         foreach (var file in files)
