@@ -67,6 +67,7 @@ internal static partial class ManagedDumpAnalyzer
                 sb.AppendLine($"# Failed to create runtime: {ex.Message}");
                 return sb.ToString();
             }
+            using var runtimeToDispose = runtime;
 
             AppendRuntimeInfo(sb, clrInfo, runtime);
             // Stacks are written before exceptions, so the crashed thread's stack comes ahead of

@@ -103,9 +103,8 @@ internal sealed class LinuxEnricher : IOsEnricher
 			{
 				string? flagsLine = cpuInfo.Split('\n')
 					.FirstOrDefault(l => l.StartsWith("flags"));
-				// The spaces around the word require a middle token; "hypervisor" as the last flag
-				// on the line is not matched here.
-				if (flagsLine is not null && flagsLine.Contains(" hypervisor "))
+				// Matches the whole token, wherever it stands on the line, including last.
+				if (flagsLine is not null && flagsLine.Split(' ', StringSplitOptions.RemoveEmptyEntries).Contains("hypervisor"))
 				{
 					return true;
 				}

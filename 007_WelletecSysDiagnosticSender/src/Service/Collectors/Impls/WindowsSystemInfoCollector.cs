@@ -216,7 +216,7 @@ internal sealed class WindowsSystemInfoCollector : IOsSpecificCollector
 
         return new WindowsUpdatesInfo
         {
-            Count = updates.Count,
+            Count = withHotfix.Count,
             LastInstalledUtc = maxDate,
             LastKb = kbs.Length > 0 ? kbs : null
         };
