@@ -823,7 +823,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
         /// </summary>
         List<FileItemInfo> GetFiles(SearchPatternStorage Storage)
         {
-            List<FileItemInfo> List = new List<FileItemInfo>();
+            List<FileItemInfo> result = new List<FileItemInfo>();
 
             string[] patterns = Storage.Mask;
             SearchOption SearchOption = Storage.IsRecursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
@@ -837,22 +837,22 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                         // Each mask is searched separately, so a file that matches two masks of
                         // the same storage is added twice.
                         // An unreadable subfolder is skipped and the files found elsewhere kept.
-                        IEnumerable<string> FileNames = SafeEnumerateFiles(Storage.Path, pattern, SearchOption);
+                        IEnumerable<string> filePaths = SafeEnumerateFiles(Storage.Path, pattern, SearchOption);
 
                         List<FileItemInfo> FileItems = new List<FileItemInfo>();
 
-                        foreach (string FileName in FileNames)
+                        foreach (string filePath in filePaths)
                         {
                             // Параметры файла
                             string fileVersion = "";
-                            string fileFormat = Path.GetExtension(FileName);
+                            string fileFormat = Path.GetExtension(filePath);
                             // The version is read for every file whose extension contains "exe",
                             // including ".exe1", even when GetVersion is off.
                             if (Storage.GetVersion || fileFormat.Contains("exe"))
                             {
                                 try
                                 {
-                                    FileVersionInfo fileVersionInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(@FileName);
+                                    FileVersionInfo fileVersionInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(filePath);
                                     fileVersion = $"{fileVersionInfo.FileMajorPart}.{fileVersionInfo.FileMinorPart}.{fileVersionInfo.FileBuildPart}.{fileVersionInfo.FilePrivatePart}";
                                 }
                                 catch
@@ -865,21 +865,21 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                                 fileVersion = null;
                             }
 
-                            string fileName = Path.GetFileName(FileName);
+                            string fileName = Path.GetFileName(filePath);
 
                             string fileDate = "";
                             if (Storage.GetChangeDate)
                             {
                                 try
                                 {
-                                    fileDate = File.GetLastWriteTime(FileName).ToString("dd.MM.yyyy HH:mm:ss", CultureInfo.InvariantCulture);
+                                    fileDate = File.GetLastWriteTime(filePath).ToString("dd.MM.yyyy HH:mm:ss", CultureInfo.InvariantCulture);
                                 }
                                 catch
                                 {
                                     // If the last-write time cannot be read, the creation time is
                                     // used instead; the dates use a fixed dd.MM.yyyy format
                                     // regardless of the system culture.
-                                    fileDate = File.GetCreationTime(FileName).ToString("dd.MM.yyyy HH:mm:ss", CultureInfo.InvariantCulture);
+                                    fileDate = File.GetCreationTime(filePath).ToString("dd.MM.yyyy HH:mm:ss", CultureInfo.InvariantCulture);
                                 }
                             }
                             else
@@ -887,16 +887,12 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                                 fileDate = null;
                             }
 
-                            bool GetContent = Storage.GetContent;
-
-                            string LocalPath = FileName;
-
-                            FileItemInfo item = new FileItemInfo().GetFileItemInfo(fileName, FileName, fileFormat, GetContent, LocalPath, fileVersion, fileDate);
+                            FileItemInfo item = new FileItemInfo().GetFileItemInfo(fileName, filePath, fileFormat, Storage.GetContent, filePath, fileVersion, fileDate);
 
                             FileItems.Add(item);
                         }
 
-                        List.AddRange(FileItems);
+                        result.AddRange(FileItems);
                     }
                     catch(Exception e)
                     {
@@ -904,7 +900,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                         ReportLogger.SendLogMessage($"{this.GetType().Name}: {e.Message}\r\n{e.StackTrace}\r\n", MessageTypes.Error);
                     }
                 }
-                return List;
+                return result;
             }
             else
             {

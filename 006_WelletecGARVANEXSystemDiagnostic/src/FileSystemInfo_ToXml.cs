@@ -16,11 +16,11 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             // Count comes from Files, so Files must not be null before this is called.
             XmlNode Node = Xml.CreateNode(XmlNodeType.Element, "FileSystem", null);
 
-            XmlAttribute xtg = Xml.CreateAttribute("Tag"); xtg.InnerText = Tag;
-            Node.Attributes.Append(xtg);
+            XmlAttribute attribute = Xml.CreateAttribute("Tag"); attribute.InnerText = Tag;
+            Node.Attributes.Append(attribute);
 
-            xtg = Xml.CreateAttribute("Count"); xtg.InnerText = Files.Count.ToString();
-            Node.Attributes.Append(xtg);
+            attribute = Xml.CreateAttribute("Count"); attribute.InnerText = Files.Count.ToString();
+            Node.Attributes.Append(attribute);
 
             try
             {
@@ -57,28 +57,28 @@ namespace Welletec.GARVANEX.SystemDiagnostic
         /// <returns></returns>
         public object FromXml(XmlNode Node)
         {
-            FileSystemInfo FileSystized = new FileSystemInfo();
+            FileSystemInfo fileSystem = new FileSystemInfo();
 
             // The Tag is read by position, so it must stay the first attribute that ToXml writes.
-            FileSystized.Tag = Node.Attributes[0].InnerText;
+            fileSystem.Tag = Node.Attributes[0].InnerText;
 
-            FileSystized.Folders = new System.Collections.Generic.List<FolderInfo>();
-            FileSystized.Files = new System.Collections.Generic.List<FileItemInfo>();
+            fileSystem.Folders = new System.Collections.Generic.List<FolderInfo>();
+            fileSystem.Files = new System.Collections.Generic.List<FileItemInfo>();
 
             foreach (XmlNode childNode in Node.ChildNodes)
             {
                 if (childNode.Name == "Folder")
-                    FileSystized.Folders.Add(new FolderInfo().FromXml(childNode) as FolderInfo);
+                    fileSystem.Folders.Add(new FolderInfo().FromXml(childNode) as FolderInfo);
             }
 
-            foreach (var folder in FileSystized.Folders)
+            foreach (var folder in fileSystem.Folders)
             {
                 // Files are rebuilt only from the folders' files, so a file that belongs to no
                 // folder is lost, and a file that belongs to two folders appears twice.
-                FileSystized.Files.AddRange(folder.Files);
+                fileSystem.Files.AddRange(folder.Files);
             }
 
-            return FileSystized;
+            return fileSystem;
         }
     }
 }
