@@ -114,7 +114,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                     () => GetBIOS(),
                     () => GetProcessors(),
                     () => GetMemory(),
-                    () => GetVideoConrollers(),
+                    () => GetVideoControllers(),
                     () => GetPrinters(),
                     () => GetHardDrives(),
                     () => GetDxDiag()
@@ -159,7 +159,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                     () => GetBIOS(),
                     () => GetProcessors(),
                     () => GetMemory(),
-                    () => GetVideoConrollers(),
+                    () => GetVideoControllers(),
                     () => GetPrinters(),
                     () => GetHardDrives()
                 );
@@ -280,7 +280,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
         /// <summary>
         /// Получить информацию о видеоконтроллерах.
         /// </summary>
-        public void  GetVideoConrollers()
+        public void GetVideoControllers()
         {
             if (VideoControllers == null)
             {
@@ -820,9 +820,9 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                 HI.DxDiag = new DxDiagInfo().FromXml(Nodes.First(c => c.Name == "DxDiag")) as DxDiagInfo;
                 HI.GetMonitors();
             }
-            catch (Exception t)
+            catch (Exception ex)
             {
-                ReportLogger.SendLogMessage($"{GetType().Name}: {t.Message}\r\n{t.StackTrace}\r\n", MessageTypes.Warning);
+                ReportLogger.SendLogMessage($"{GetType().Name}: {ex.Message}\r\n{ex.StackTrace}\r\n", MessageTypes.Warning);
             }
 
             return HI;
@@ -1132,14 +1132,12 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             List<ValidationResult> ErrorsContext = new List<ValidationResult>(GetErrors(null));
 
             // Заполнение объекта ошибок.
-            WarningModel WarMod = new WarningModel()
+            return new WarningModel()
             {
                 SectionName = "Оборудование",
                 SectionParentName = null,
                 Errors = ErrorsContext
             };
-
-            return WarMod;
         }
     }
 }
