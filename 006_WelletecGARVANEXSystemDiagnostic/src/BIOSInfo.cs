@@ -93,26 +93,26 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             {
                 To_xml.AppendChild(base.ToXml(Xml));
             }
-            XmlNode x_Major_Version = Xml.CreateNode(XmlNodeType.Element, "SMBIOSBIOSVersion", null);
-            x_Major_Version.InnerText = SMBIOSBIOSVersion;
-            To_xml.AppendChild(x_Major_Version);
+            XmlNode element = Xml.CreateNode(XmlNodeType.Element, "SMBIOSBIOSVersion", null);
+            element.InnerText = SMBIOSBIOSVersion;
+            To_xml.AppendChild(element);
 
-            x_Major_Version = Xml.CreateNode(XmlNodeType.Element, "Manufacturer", null);
-            x_Major_Version.InnerText = Manufacturer;
-            To_xml.AppendChild(x_Major_Version);
+            element = Xml.CreateNode(XmlNodeType.Element, "Manufacturer", null);
+            element.InnerText = Manufacturer;
+            To_xml.AppendChild(element);
 
-            x_Major_Version = Xml.CreateNode(XmlNodeType.Element, "Name", null);
-            x_Major_Version.InnerText = Name;
-            To_xml.AppendChild(x_Major_Version);
+            element = Xml.CreateNode(XmlNodeType.Element, "Name", null);
+            element.InnerText = Name;
+            To_xml.AppendChild(element);
 
 
-            x_Major_Version = Xml.CreateNode(XmlNodeType.Element, "SerialNumber", null);
-            x_Major_Version.InnerText = SerialNumber;
-            To_xml.AppendChild(x_Major_Version);
+            element = Xml.CreateNode(XmlNodeType.Element, "SerialNumber", null);
+            element.InnerText = SerialNumber;
+            To_xml.AppendChild(element);
 
-            x_Major_Version = Xml.CreateNode(XmlNodeType.Element, "Version", null);
-            x_Major_Version.InnerText = Version;
-            To_xml.AppendChild(x_Major_Version);
+            element = Xml.CreateNode(XmlNodeType.Element, "Version", null);
+            element.InnerText = Version;
+            To_xml.AppendChild(element);
 
             return To_xml;
         }
@@ -123,26 +123,26 @@ namespace Welletec.GARVANEX.SystemDiagnostic
         /// </summary>
         public object FromXml(XmlNode Node)
         {
-            var bIOS_Info = new BIOSInfo();
-            var child_Nodes = Node.ChildNodes.Cast<XmlNode>();
+            var biosInfo = new BIOSInfo();
+            var childNodes = Node.ChildNodes.Cast<XmlNode>();
 
-            bIOS_Info.SMBIOSBIOSVersion = child_Nodes.First(c => c.Name == "SMBIOSBIOSVersion").InnerText;
-            bIOS_Info.Manufacturer = child_Nodes.First(c => c.Name == "Manufacturer").InnerText;
-            bIOS_Info.Name = child_Nodes.First(c => c.Name == "Name").InnerText;
-            bIOS_Info.SerialNumber = child_Nodes.First(c => c.Name == "SerialNumber").InnerText;
-            bIOS_Info.Version = child_Nodes.First(c => c.Name == "Version").InnerText;
+            biosInfo.SMBIOSBIOSVersion = childNodes.First(c => c.Name == "SMBIOSBIOSVersion").InnerText;
+            biosInfo.Manufacturer = childNodes.First(c => c.Name == "Manufacturer").InnerText;
+            biosInfo.Name = childNodes.First(c => c.Name == "Name").InnerText;
+            biosInfo.SerialNumber = childNodes.First(c => c.Name == "SerialNumber").InnerText;
+            biosInfo.Version = childNodes.First(c => c.Name == "Version").InnerText;
 
-            return bIOS_Info;
+            return biosInfo;
         }
         public override string ToString()
         {
-            var a = new StringBuilder();
-            a.Append("Версия SMBIOS = " + SMBIOSBIOSVersion + "\n");
-            a.Append("Изготовитель = " + Manufacturer + "\n");
-            a.Append("Название = " + Name + "\n");
-            a.Append("Серийной номер = " + SerialNumber + "\n");
-            a.Append("Версия = " + Version);
-            return a.ToString();
+            var str = new StringBuilder();
+            str.Append("Версия SMBIOS = " + SMBIOSBIOSVersion + "\n");
+            str.Append("Изготовитель = " + Manufacturer + "\n");
+            str.Append("Название = " + Name + "\n");
+            str.Append("Серийной номер = " + SerialNumber + "\n");
+            str.Append("Версия = " + Version);
+            return str.ToString();
         }
         public WarningModel Validate()
         {

@@ -67,9 +67,9 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             {
                 // Takes the first character of DeviceID, e.g. "C:" gives "C". A null or empty
                 // DeviceID throws here and ends up as HDD.
-                var device_id = DeviceID.Substring(0, 1);
+                var driveLetter = DeviceID.Substring(0, 1);
                 var scope = new ManagementScope(@"\\localhost\ROOT\Microsoft\Windows\Storage");
-                var op = new ObjectQuery("SELECT DiskNumber FROM MSFT_Partition WHERE DriveLetter='" + device_id + "'");
+                var op = new ObjectQuery("SELECT DiskNumber FROM MSFT_Partition WHERE DriveLetter='" + driveLetter + "'");
                 using (var searcher2 = new ManagementObjectSearcher(scope, op))
                 {
                     // Single requires exactly one partition for the letter; zero or several
@@ -154,64 +154,64 @@ namespace Welletec.GARVANEX.SystemDiagnostic
         /// </summary>
         public object FromXml(XmlNode Node)
         {
-            var hard_drive_info = new HardDriveInfo();
-            var child_Nodes = Node.ChildNodes.Cast<XmlNode>();
+            var hardDriveInfo = new HardDriveInfo();
+            var childNodes = Node.ChildNodes.Cast<XmlNode>();
 
-            hard_drive_info.Access = child_Nodes.First(c => c.Name == "Access").InnerText;
-            hard_drive_info.Compressed = child_Nodes.First(c => c.Name == "Compressed").InnerText;
-            hard_drive_info.Description = child_Nodes.First(c => c.Name == "Description").InnerText;
-            hard_drive_info.DeviceID = child_Nodes.First(c => c.Name == "DeviceID").InnerText;
-            hard_drive_info.DriveType = child_Nodes.First(c => c.Name == "DriveType").InnerText;
-            hard_drive_info.FileSystem = child_Nodes.First(c => c.Name == "FileSystem").InnerText;
-            hard_drive_info.FreeSpace = child_Nodes.First(c => c.Name == "FreeSpace").InnerText;
-            hard_drive_info.Size = child_Nodes.First(c => c.Name == "Size").InnerText;
-            hard_drive_info.VolumeDirty = child_Nodes.First(c => c.Name == "VolumeDirty").InnerText;
-            hard_drive_info.VolumeName = child_Nodes.First(c => c.Name == "VolumeName").InnerText;
-            hard_drive_info.SystemDrive = child_Nodes.First(c => c.Name == "SystemDrive").InnerText;
+            hardDriveInfo.Access = childNodes.First(c => c.Name == "Access").InnerText;
+            hardDriveInfo.Compressed = childNodes.First(c => c.Name == "Compressed").InnerText;
+            hardDriveInfo.Description = childNodes.First(c => c.Name == "Description").InnerText;
+            hardDriveInfo.DeviceID = childNodes.First(c => c.Name == "DeviceID").InnerText;
+            hardDriveInfo.DriveType = childNodes.First(c => c.Name == "DriveType").InnerText;
+            hardDriveInfo.FileSystem = childNodes.First(c => c.Name == "FileSystem").InnerText;
+            hardDriveInfo.FreeSpace = childNodes.First(c => c.Name == "FreeSpace").InnerText;
+            hardDriveInfo.Size = childNodes.First(c => c.Name == "Size").InnerText;
+            hardDriveInfo.VolumeDirty = childNodes.First(c => c.Name == "VolumeDirty").InnerText;
+            hardDriveInfo.VolumeName = childNodes.First(c => c.Name == "VolumeName").InnerText;
+            hardDriveInfo.SystemDrive = childNodes.First(c => c.Name == "SystemDrive").InnerText;
 
-            return hard_drive_info;
+            return hardDriveInfo;
         }
 
         public override string ToString()
         {
-            var a = new StringBuilder();
+            var str = new StringBuilder();
             try
             {
                 // Access and DriveType are parsed as integer codes to look up a readable label; a
                 // non-numeric value or a code missing from the table falls back to the raw text.
-                a.Append("Способ доступа = " + Translation.Access[int.Parse(Access)] + "\n");
+                str.Append("Способ доступа = " + Translation.Access[int.Parse(Access)] + "\n");
             }
-            catch { a.Append("Способ доступа = " + Access + "\n"); }
+            catch { str.Append("Способ доступа = " + Access + "\n"); }
 
             try
             {
                 // Compressed and VolumeDirty are looked up in the shared Translations table; an
                 // unknown key, or null, which the lookup rejects, prints the raw value instead.
-                a.Append("Признак того, что том имеет сжатие = " + Translation.Translations[Compressed] + "\n");
+                str.Append("Признак того, что том имеет сжатие = " + Translation.Translations[Compressed] + "\n");
             }
-            catch { a.Append("Признак того, что том имеет сжатие = " + Compressed + "\n"); }
+            catch { str.Append("Признак того, что том имеет сжатие = " + Compressed + "\n"); }
 
-            a.Append("Описание объекта = " + Description + "\n");
-            a.Append("Уникальный идентификатор локального диска в системе = " + DeviceID + "\n");
+            str.Append("Описание объекта = " + Description + "\n");
+            str.Append("Уникальный идентификатор локального диска в системе = " + DeviceID + "\n");
             try
             {
-                a.Append("Тип привода = " + Translation.DriveType[int.Parse(DriveType)] + "\n");
+                str.Append("Тип привода = " + Translation.DriveType[int.Parse(DriveType)] + "\n");
             }
-            catch { a.Append("Тип привода = " + DriveType + "\n"); }
+            catch { str.Append("Тип привода = " + DriveType + "\n"); }
 
-            a.Append("Файловая система = " + FileSystem + "\n");
-            a.Append("Размер свободного места = " + FreeSpace + "\n");
-            a.Append("Размер тома = " + Size + "\n");
+            str.Append("Файловая система = " + FileSystem + "\n");
+            str.Append("Размер свободного места = " + FreeSpace + "\n");
+            str.Append("Размер тома = " + Size + "\n");
             try
             {
-                a.Append("Нужна ли проверка диска = " + Translation.Translations[VolumeDirty] + "\n");
+                str.Append("Нужна ли проверка диска = " + Translation.Translations[VolumeDirty] + "\n");
             }
-            catch { a.Append("Нужна ли проверка диска = " + VolumeDirty + "\n"); }
+            catch { str.Append("Нужна ли проверка диска = " + VolumeDirty + "\n"); }
 
-            a.Append("Метка тома = " + VolumeName + "\n");
-            a.Append("Тип диска = " + SystemDrive);
+            str.Append("Метка тома = " + VolumeName + "\n");
+            str.Append("Тип диска = " + SystemDrive);
 
-            return a.ToString();
+            return str.ToString();
         }
         public WarningModel Validate()
         {
@@ -234,7 +234,6 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                 h1.DriveType == h2.DriveType &&
                 h1.FileSystem == h2.FileSystem &&
                 h1.FreeSpace == h2.FreeSpace &&
-                h1.FreeSpace == h2.FreeSpace &&
                 h1.Size == h2.Size &&
                 h1.VolumeDirty == h2.VolumeDirty &&
                 h1.VolumeName == h2.VolumeName &&
@@ -253,7 +252,6 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                 h1.DeviceID != h2.DeviceID ||
                 h1.DriveType != h2.DriveType ||
                 h1.FileSystem != h2.FileSystem ||
-                h1.FreeSpace != h2.FreeSpace ||
                 h1.FreeSpace != h2.FreeSpace ||
                 h1.Size != h2.Size ||
                 h1.VolumeDirty != h2.VolumeDirty ||
