@@ -274,32 +274,32 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             SystemTime = Time;
             Events = new List<EventInfo>();
             int nullErrors = 0;
-            int Events1000 = 1000;
+            int maxNullErrors = 1000;
             int EventCount = 0;
             using (EventLogSession session = new EventLogSession())
             {
-                string SysTime = "";
+                string query = "";
                 // SystemTime is in milliseconds for timediff; zero means no time filter and
                 // selects every event.
                 if (SystemTime != 0)
                 {
-                    SysTime = string.Format("<QueryList><Query Id=\"0\" Path=\"{0}\"><Select Path=\"{1}\">*[System[TimeCreated[timediff(@SystemTime) &lt;={2}]]]</Select></Query></QueryList>", EventLogName, EventLogName, SystemTime);
+                    query = string.Format("<QueryList><Query Id=\"0\" Path=\"{0}\"><Select Path=\"{1}\">*[System[TimeCreated[timediff(@SystemTime) &lt;={2}]]]</Select></Query></QueryList>", EventLogName, EventLogName, SystemTime);
                 }
                 else
                 {
-                    SysTime = "<QueryList><Query Id=\"0\" Path=\"" + EventLogName + "\"><Select Path=\"" + EventLogName + "\">*</Select></Query></QueryList>";
+                    query = "<QueryList><Query Id=\"0\" Path=\"" + EventLogName + "\"><Select Path=\"" + EventLogName + "\">*</Select></Query></QueryList>";
                 }
 
                 // With GetPath false the name is treated as a .evtx file path, and the time query
                 // is not applied.
-                using (EventLogReader logReader = GetPath ? new EventLogReader(new EventLogQuery(EventLogName, PathType.LogName, SysTime)) : new EventLogReader(EventLogName, PathType.FilePath))
+                using (EventLogReader logReader = GetPath ? new EventLogReader(new EventLogQuery(EventLogName, PathType.LogName, query)) : new EventLogReader(EventLogName, PathType.FilePath))
                 {
                     EventRecord eventInstance;
-                    string[] EventTypes = new string[6];
-                    Events1000 = 1000;
+                    string[] fields = new string[6];
+                    maxNullErrors = 1000;
                     // Stops early once 1000 events have failed to provide a task name; the
-                    // Events1000 == 0 branch never applies because the value is fixed at 1000.
-                    while ((eventInstance = logReader.ReadEvent()) != null && (Events1000 == 0 || nullErrors < Events1000))
+                    // maxNullErrors == 0 branch never applies because the value is fixed at 1000.
+                    while ((eventInstance = logReader.ReadEvent()) != null && (maxNullErrors == 0 || nullErrors < maxNullErrors))
                     {
                         try
                         {
@@ -307,45 +307,45 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                             // levels 1 and 2 (critical, error) are both shown as errors.
                             switch (eventInstance.Level)
                             {
-                                case 0: EventTypes[0] = "Сведения"; break;
-                                case 1: EventTypes[0] = "Ошибка"; break;
-                                case 2: EventTypes[0] = "Ошибка"; break;
-                                case 3: EventTypes[0] = "Предупреждение"; break;
-                                case 4: EventTypes[0] = "Сведения"; break;
-                                case 5: EventTypes[0] = "Длительная операция/Сообщение"; break;
-                                default: EventTypes[0] = "Сведения"; break;
+                                case 0: fields[0] = "Сведения"; break;
+                                case 1: fields[0] = "Ошибка"; break;
+                                case 2: fields[0] = "Ошибка"; break;
+                                case 3: fields[0] = "Предупреждение"; break;
+                                case 4: fields[0] = "Сведения"; break;
+                                case 5: fields[0] = "Длительная операция/Сообщение"; break;
+                                default: fields[0] = "Сведения"; break;
                             }
-                            EventTypes[1] = eventInstance.TimeCreated.ToString();
+                            fields[1] = eventInstance.TimeCreated.ToString();
                             // The ";" suffix becomes part of the stored provider name and appears
                             // again in XML and on comparison.
-                            EventTypes[2] = eventInstance.ProviderName + ";";
-                            EventTypes[3] = eventInstance.Id.ToString();
+                            fields[2] = eventInstance.ProviderName + ";";
+                            fields[3] = eventInstance.Id.ToString();
                             try
                             {
-                                EventTypes[4] = eventInstance.TaskDisplayName;
+                                fields[4] = eventInstance.TaskDisplayName;
                             }
                             catch
                             {
                                 // The "?" marks a name that could not be read, as opposed to the
                                 // "Отсутствует" used when the name is null.
-                                EventTypes[4] = "Отсутствует?";
+                                fields[4] = "Отсутствует?";
                                 nullErrors++;
                             }
 
                             try
                             {
-                                EventTypes[5] = eventInstance.FormatDescription();
+                                fields[5] = eventInstance.FormatDescription();
                             }
                             catch
                             {
                                 // A description that cannot be formatted, e.g. with no message
                                 // resource, is left empty and the event is still kept.
-                                EventTypes[5] = "";
+                                fields[5] = "";
                             }
 
-                            EventInfo vs = new EventInfo();
-                            vs.GetEventInfo(EventTypes[0], EventTypes[1], EventTypes[2], EventTypes[3], EventTypes[4], EventTypes[5]);
-                            Events.Add(vs);
+                            EventInfo eventInfo = new EventInfo();
+                            eventInfo.GetEventInfo(fields[0], fields[1], fields[2], fields[3], fields[4], fields[5]);
+                            Events.Add(eventInfo);
                             EventCount++;
                             if (EventCount % 100 == 0)
                             {

@@ -76,7 +76,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             return this;
         }
 
-        public void GetArchiveLogs(ZipArchive ZipName)
+        public void GetArchiveLogs(ZipArchive archive)
         {
             EventLogs = new List<EventLogInfo>();
             foreach (var name in Names)
@@ -86,7 +86,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                     // The temporary file is fixed per log name and is overwritten on each
                     // extraction, so two reads running at the same time would share it.
                     string tempFile = Path.GetTempPath() + $"tempSD_{name}.evtx";
-                    ZipArchiveEntry Entry = ZipName.GetEntry("SD_" + name + ".evtx");
+                    ZipArchiveEntry Entry = archive.GetEntry("SD_" + name + ".evtx");
                     // When the archive has no entry of this name, GetEntry returns null and the
                     // exception is logged, so that log is skipped while the others are still read.
                     Entry.ExtractToFile(tempFile, true);
@@ -143,10 +143,10 @@ namespace Welletec.GARVANEX.SystemDiagnostic
         {
             var eventLogSystemInfo = new EventLogSystemInfo();
 
-            var temp = Node.Attributes.Cast<XmlAttribute>();
+            var attributes = Node.Attributes.Cast<XmlAttribute>();
             // First throws when the Tag or SystemTime attribute is missing.
-            eventLogSystemInfo.Tag = temp.First(c => c.Name == "Tag").InnerText;
-            var TimeString = temp.First(c => c.Name == "SystemTime").InnerText;
+            eventLogSystemInfo.Tag = attributes.First(c => c.Name == "Tag").InnerText;
+            var TimeString = attributes.First(c => c.Name == "SystemTime").InnerText;
             try
             {
                 // The stored text is first matched against the display names of preset periods.
