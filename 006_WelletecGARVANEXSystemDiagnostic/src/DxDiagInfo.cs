@@ -40,7 +40,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                 // GetTempFileName creates an empty file, which is why the loop below waits for a
                 // non-zero length rather than for the file to exist.
                 var filepath = Path.GetTempFileName();
-                ProcessStartInfo pr = new ProcessStartInfo()
+                ProcessStartInfo startInfo = new ProcessStartInfo()
                 {
                     FileName = @"dxdiag.exe",
                     CreateNoWindow = true,
@@ -49,11 +49,11 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                 };
                 try
                 {
-                    var p = Process.Start(pr);
-                    p.WaitForExit();
+                    var process = Process.Start(startInfo);
+                    process.WaitForExit();
                     // A non-zero exit skips reading entirely and leaves DxDiagReport null without
                     // logging an error.
-                    if (p.ExitCode == 0)
+                    if (process.ExitCode == 0)
                     {
                         FileInfo fileInfo = new FileInfo(filepath);
                         // The exit code can arrive before dxdiag has finished writing the file, so
@@ -142,7 +142,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
         /// <returns>Класс информации по Direct X из XML-формата</returns>
         public object FromXml(XmlNode Node)
         {
-            DxDiagInfo programs = new DxDiagInfo();
+            DxDiagInfo dxDiagInfo = new DxDiagInfo();
             using (StringWriter stringWriter = new StringWriter())
             {
                 using (XmlTextWriter xmlWriter = new XmlTextWriter(stringWriter))
@@ -157,9 +157,9 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                 }
                 // The declaration is re-added so the string matches what ToXml expects at
                 // ChildNodes[0] and [1] when it is loaded again.
-                programs.DxDiagReport = "<?xml version=\"1.0\"?>\n" + stringWriter.ToString();
+                dxDiagInfo.DxDiagReport = "<?xml version=\"1.0\"?>\n" + stringWriter.ToString();
             }
-            return programs;
+            return dxDiagInfo;
         }
 
         /// <summary>
@@ -255,8 +255,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                 doc.Load(PathToFile);
                 // Index 1 assumes the saved file starts with an XML declaration, which doc.Save
                 // writes.
-                DxDiagInfo DxDiag = new DxDiagInfo().FromXml(doc.ChildNodes[1]) as DxDiagInfo;
-                return DxDiag;
+                return new DxDiagInfo().FromXml(doc.ChildNodes[1]) as DxDiagInfo;
             }
             catch (Exception ex)
             {

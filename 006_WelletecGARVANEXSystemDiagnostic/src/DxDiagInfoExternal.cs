@@ -12,14 +12,13 @@ namespace Welletec.GARVANEX.SystemDiagnostic
         {
             // The path is returned even when collecting or writing fails, so callers cannot
             // assume the file exists or is current.
-            string result = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "WELLETEC", "DiagnosticService", "SD_Info_dxdiag.xml");
-            var file = new FileInfo(result);
+            string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "WELLETEC", "DiagnosticService", "SD_Info_dxdiag.xml");
+            var file = new FileInfo(path);
             try
             {
                 XmlDocument xmlDocument = new XmlDocument();
-                DxDiagInfo dxDiagInfo = new DxDiagInfo();
-                XmlNode newChild = dxDiagInfo.GetDxDiagInfo().ToXml(xmlDocument);
-                xmlDocument.AppendChild(newChild);
+                XmlNode dxDiagNode = new DxDiagInfo().GetDxDiagInfo().ToXml(xmlDocument);
+                xmlDocument.AppendChild(dxDiagNode);
                 // FileMode.Create truncates any earlier report, so each call fully replaces it.
                 using (var stream = file.Open(FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite))
                 {
@@ -39,7 +38,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             {
                 ReportLogger.SendLogMessage(" " + e.Message + "\r\n" + e.StackTrace + "\r\n", MessageTypes.Error);
             }
-            return result;
+            return path;
         }
     }
 }

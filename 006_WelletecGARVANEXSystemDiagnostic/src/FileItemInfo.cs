@@ -174,22 +174,22 @@ namespace Welletec.GARVANEX.SystemDiagnostic
 
         public XmlNode ToXml(XmlDocument Xml)
         {
-            XmlNode Files = Xml.CreateNode(XmlNodeType.Element, "File", null);
+            XmlNode FileNode = Xml.CreateNode(XmlNodeType.Element, "File", null);
 
             XmlAttribute Attribute = Xml.CreateAttribute("Path");
             Attribute.InnerText = Path;
-            Files.Attributes.Append(Attribute);
+            FileNode.Attributes.Append(Attribute);
             Attribute = Xml.CreateAttribute("Name");
             Attribute.InnerText = Name;
-            Files.Attributes.Append(Attribute);
+            FileNode.Attributes.Append(Attribute);
             Attribute = Xml.CreateAttribute("Extension");
             Attribute.InnerText = Extension;
-            Files.Attributes.Append(Attribute);
+            FileNode.Attributes.Append(Attribute);
             if (Version != null)
             {
                 Attribute = Xml.CreateAttribute("Version");
                 Attribute.InnerText = Version;
-                Files.Attributes.Append(Attribute);
+                FileNode.Attributes.Append(Attribute);
             }
             // DateTime is a value type and is never null, so LastWriteDate is always written. When
             // the date is unknown it is written as 01.01.0001 00:00:00.
@@ -197,13 +197,13 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             {
                 Attribute = Xml.CreateAttribute("LastWriteDate");
                 Attribute.InnerText = ChangeDate.ToString("dd.MM.yyyy HH:mm:ss");
-                Files.Attributes.Append(Attribute);
+                FileNode.Attributes.Append(Attribute);
             }
             if (MD5 != null)
             {
                 Attribute = Xml.CreateAttribute("MD5");
                 Attribute.InnerText = MD5;
-                Files.Attributes.Append(Attribute);
+                FileNode.Attributes.Append(Attribute);
             }
             if (Report.WriteContentIntoXml)
             {
@@ -212,10 +212,10 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                 {
                     XmlNode Cont = Xml.CreateNode(XmlNodeType.Element, "Content", null);
                     Cont.InnerText = this.Content;
-                    Files.AppendChild(Cont);
+                    FileNode.AppendChild(Cont);
                 }
             }
-            return Files;
+            return FileNode;
         }
 
         /// <summary>
@@ -323,15 +323,13 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                 return (object)f1 == null;
             if ((object)f1 == null)
                 return (object)f2 == null;
-            var comparation = (f1.Name == f2.Name &&
+            return (f1.Name == f2.Name &&
                         f1.Path == f2.Path &&
                         f1.Extension == f2.Extension &&
                         f1.Version == f2.Version &&
                         f1.ChangeDate == f2.ChangeDate &&
                         f1.MD5 == f2.MD5 &&
                         f1.Content == f2.Content);
-
-            return comparation;
         }
         public static bool operator !=(FileItemInfo f1, FileItemInfo f2)
         {
@@ -339,14 +337,13 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                 return (object)f1 != null;
             if ((object)f1 == null)
                 return (object)f2 != null;
-            var comparation = (f1.Name != f2.Name ||
+            return (f1.Name != f2.Name ||
                         f1.Path != f2.Path ||
                         f1.Extension != f2.Extension ||
                         f1.Version != f2.Version ||
                         f1.ChangeDate != f2.ChangeDate ||
                         f1.MD5 != f2.MD5 ||
-                        f1.Content != f2.Content);         
-            return comparation;
+                        f1.Content != f2.Content);
         }
     }
 }

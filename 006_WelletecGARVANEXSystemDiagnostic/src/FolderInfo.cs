@@ -38,10 +38,10 @@ namespace Welletec.GARVANEX.SystemDiagnostic
         {
             foreach (var tag in Tag)
             {
-                var Filelist = from file in FileList
+                var matching = from file in FileList
                                where file.Path.Contains(tag)
                                select file;
-                Files.AddRange(Filelist);
+                Files.AddRange(matching);
             }
             Files.ForEach(f => f.Folder = this);
         }
@@ -64,12 +64,12 @@ namespace Welletec.GARVANEX.SystemDiagnostic
 
             if (Files != null && Files.Count > 0)
             {
-                XmlNode Files = Xml.CreateNode(XmlNodeType.Element, "Files", null);
+                XmlNode FilesNode = Xml.CreateNode(XmlNodeType.Element, "Files", null);
                 foreach (var item in this.Files)
                 {
-                    Files.AppendChild(item.ToXml(Xml));
+                    FilesNode.AppendChild(item.ToXml(Xml));
                 }
-                Folder.AppendChild(Files);
+                Folder.AppendChild(FilesNode);
             }
             return Folder;
         }
@@ -146,12 +146,12 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             //если количество файлов разное, то сразу false
             if (f1.Files?.Count != f2.Files?.Count)
                 return false;
-            var temp1 = f1.Files?.OrderBy(c => c.Path).ToList();
-            var temp2 = f2.Files?.OrderBy(c => c.Path).ToList();
+            var sorted1 = f1.Files?.OrderBy(c => c.Path).ToList();
+            var sorted2 = f2.Files?.OrderBy(c => c.Path).ToList();
             //сравниваем по очереди все файлы
             for (int i = 0; i < f1.Files?.Count; i++)
             {
-                if (temp1[i] != temp2[i])
+                if (sorted1[i] != sorted2[i])
                 {
                     return false;
                 }
@@ -168,12 +168,12 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             //если количество файлов разное, то сразу true
             if (f1.Files?.Count != f2.Files?.Count)
                 return true;
-            var temp1 = f1.Files?.OrderBy(c => c.Path).ToList();
-            var temp2 = f2.Files?.OrderBy(c => c.Path).ToList();
+            var sorted1 = f1.Files?.OrderBy(c => c.Path).ToList();
+            var sorted2 = f2.Files?.OrderBy(c => c.Path).ToList();
             //сравниваем по очереди все файлы
             for (int i = 0; i < f1.Files?.Count; i++)
             {
-                if (temp1[i] != temp2[i])
+                if (sorted1[i] != sorted2[i])
                 {
                     return true;
                 }
