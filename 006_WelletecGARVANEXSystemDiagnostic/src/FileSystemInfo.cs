@@ -826,7 +826,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             List<FileItemInfo> result = new List<FileItemInfo>();
 
             string[] patterns = Storage.Mask;
-            SearchOption SearchOption = Storage.IsRecursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
+            SearchOption searchOption = Storage.IsRecursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
             
             if (Directory.Exists(Storage.Path))
             {
@@ -837,7 +837,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                         // Each mask is searched separately, so a file that matches two masks of
                         // the same storage is added twice.
                         // An unreadable subfolder is skipped and the files found elsewhere kept.
-                        IEnumerable<string> filePaths = SafeEnumerateFiles(Storage.Path, pattern, SearchOption);
+                        IEnumerable<string> filePaths = SafeEnumerateFiles(Storage.Path, pattern, searchOption);
 
                         List<FileItemInfo> FileItems = new List<FileItemInfo>();
 
