@@ -136,7 +136,7 @@ namespace Welletec.AU.ProductDiagnostic
                     targetapi.FavoriteProducts = new ObservableCollection<WelletecProductInfo>();
                     targetapi.Directories = new ObservableCollection<WelletecDirectoryInfo>();
                     // Получение ответа от WI
-                    var products = INSTALLED_PRODUCTS_Extrenal.GetInstalledProducts();
+                    var products = INSTALLED_PRODUCTS_External.GetInstalledProducts();
                     // Выбор собственных продуктов
                     var welletecProducts = products.Items.Where(c => c.IsWelletecProduct);
                     // Получение структуры каталогов                   
@@ -235,7 +235,7 @@ namespace Welletec.AU.ProductDiagnostic
             targetapi.Directories = new ObservableCollection<WelletecDirectoryInfo>();
             targetapi.RootDirectory = sb.ToString();
             // Получение ответа от WI
-            var products = await Task.FromResult(INSTALLED_PRODUCTS_Extrenal.GetInstalledProducts());
+            var products = await Task.FromResult(INSTALLED_PRODUCTS_External.GetInstalledProducts());
             // Выбор собственных продуктов
             var welletecProducts = products.Items.Where(c => c.IsWelletecProduct);
             // Получение структуры каталогов                   

@@ -1,6 +1,6 @@
 namespace Welletec.GARVANEX.SystemDiagnostic
 {
-    public static class INSTALLED_PRODUCTS_Extrenal
+    public static class INSTALLED_PRODUCTS_External
     {
         /// <summary>
         /// Each call creates a new INSTALLED_PRODUCTS and returns what its own GetInstalledProducts
