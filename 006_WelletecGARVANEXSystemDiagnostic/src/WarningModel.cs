@@ -11,10 +11,10 @@ namespace Welletec.GARVANEX.SystemDiagnostic
         /// </summary>
         public WarningModel() { }
 
-        public WarningModel(Boolean i, String m)
+        public WarningModel(Boolean hasWarning, String message)
         {
-            HasWarning = i;
-            Message = m;
+            HasWarning = hasWarning;
+            Message = message;
         }
 
         public Boolean HasWarning { get; set; }
