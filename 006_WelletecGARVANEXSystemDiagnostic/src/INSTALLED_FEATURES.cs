@@ -45,7 +45,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
         /// <returns>Возвращает объект</returns>
         public object FromXml(XmlNode Node)
         {
-            INSTALLED_FEATURES ifs = new INSTALLED_FEATURES();
+            INSTALLED_FEATURES features = new INSTALLED_FEATURES();
             if (Node.HasChildNodes)
                 foreach (XmlNode node in Node.ChildNodes)
                 {
@@ -55,10 +55,10 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                     // The parent name is set to an empty string so that features read back compare
                     // equal with the empty string used elsewhere rather than with null.
                     item.ParentName = ""; // Для совместимости со старыми версиями, в классе INSTALLED_FEATURE имя родительской компоненты инициализируется NULL.
-                    ifs.Items.Add(item);
+                    features.Items.Add(item);
                 }
 
-            return ifs;
+            return features;
         }
 
         /// <summary>

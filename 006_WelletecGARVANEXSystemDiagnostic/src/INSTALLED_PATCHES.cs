@@ -30,9 +30,9 @@ namespace Welletec.GARVANEX.SystemDiagnostic
         {
             // The whole list is scanned even after a match is found. The result is true if any
             // patch code is equal.
-            var r = false;
-            Items.ForEach(p => { if (p.PatchCode.Equals(PatchCode)) r = true; });
-            return r;
+            var found = false;
+            Items.ForEach(p => { if (p.PatchCode.Equals(PatchCode)) found = true; });
+            return found;
         }
 
         /// <summary>
@@ -59,12 +59,12 @@ namespace Welletec.GARVANEX.SystemDiagnostic
         /// <returns>Возвращает объект</returns>
         public object FromXml(XmlNode Node)
         {
-            INSTALLED_PATCHES ips = new INSTALLED_PATCHES();
+            INSTALLED_PATCHES patches = new INSTALLED_PATCHES();
             if (Node.HasChildNodes)
                 foreach (XmlNode node in Node.ChildNodes)
-                    ips.Items.Add(new INSTALLED_PATCH().FromXml(node) as INSTALLED_PATCH);
+                    patches.Items.Add(new INSTALLED_PATCH().FromXml(node) as INSTALLED_PATCH);
 
-            return ips;
+            return patches;
         }
 
         /// <summary>

@@ -158,10 +158,10 @@ namespace Welletec.GARVANEX.SystemDiagnostic {
 					// whose ParentKeyName equals ProductName is added as a pseudo-patch. It has no
 					// patch code and reuses the product's install date and local package.
 					if (sbKeyName.StartsWith(ProductName + ".SP")) {
-						object k;
-						using (var sbKey = hk.OpenSubKey(sbKeyName)) k = sbKey.GetValue("ParentKeyName");
-						if (k != null) {
-							if (ProductName.Equals(k.ToString())) {
+						object parentKeyName;
+						using (var sbKey = hk.OpenSubKey(sbKeyName)) parentKeyName = sbKey.GetValue("ParentKeyName");
+						if (parentKeyName != null) {
+							if (ProductName.Equals(parentKeyName.ToString())) {
 								using (var rkey = hk.OpenSubKey(sbKeyName))
 									Patches.Items.Add(new INSTALLED_PATCH { DisplayName = rkey.GetValue("DisplayName").ToString(), InstallDate = InstallDate.JustDateTime(), IsObsoleted = false, IsSuperseded = false, LocalPackage = LocalPackage, PatchCode = Guid.Empty, State = PatchStates.Applied });
 								break;
@@ -183,10 +183,10 @@ namespace Welletec.GARVANEX.SystemDiagnostic {
 					//For all SubKeys 
 					foreach (string sbKeyName in hk.GetSubKeyNames()) {
 						if (sbKeyName.StartsWith(ProductName + ".")) {
-							object k;
-							using (var sbKey = hk.OpenSubKey(sbKeyName)) k = sbKey.GetValue("ParentKeyName");
-							if (k != null) {
-								if (ProductName.Equals(k.ToString())) {
+							object parentKeyName;
+							using (var sbKey = hk.OpenSubKey(sbKeyName)) parentKeyName = sbKey.GetValue("ParentKeyName");
+							if (parentKeyName != null) {
+								if (ProductName.Equals(parentKeyName.ToString())) {
 									isParentWelletec = true;
 									break;
 								}
@@ -289,10 +289,10 @@ namespace Welletec.GARVANEX.SystemDiagnostic {
 				foreach (INSTALLED_FEATURE feature in Features.Items) {
 					// Example: items A, B(parent A), C(parent B). Visiting A moves B under A;
 					// visiting B moves C under B; the top level ends as just A.
-					var a = new List<INSTALLED_FEATURE>(Features.Items.Where(c => c.ParentName.Equals(feature.Name, StringComparison.OrdinalIgnoreCase)));
-					feature.Children.AddRange(a);
-					if (a.Count > 0) {
-						string parentName = a.FirstOrDefault().ParentName;
+					var children = new List<INSTALLED_FEATURE>(Features.Items.Where(c => c.ParentName.Equals(feature.Name, StringComparison.OrdinalIgnoreCase)));
+					feature.Children.AddRange(children);
+					if (children.Count > 0) {
+						string parentName = children.FirstOrDefault().ParentName;
 						Features.Items = new List<INSTALLED_FEATURE>(Features.Items.Where(c => !c.ParentName.Equals(parentName, StringComparison.OrdinalIgnoreCase)));
 					}
 				}
@@ -420,8 +420,8 @@ namespace Welletec.GARVANEX.SystemDiagnostic {
 			// Example: "05.03.2021 14:07:09" splits into day 05, month 03, year 2021 and 14:07:09;
 			// without the space-separated time part, indexing InstallDate[1] throws.
 			var InstallDateOnly = InstallDate[0].Split(new char[] { '.' });
-			var InstallDayOnly = InstallDate[1].Split(new char[] { ':' });
-			uniqueProgramm.InstallDate = new DateTime(int.Parse(InstallDateOnly[2]), int.Parse(InstallDateOnly[1]), int.Parse(InstallDateOnly[0]), int.Parse(InstallDayOnly[0]), int.Parse(InstallDayOnly[1]), int.Parse(InstallDayOnly[2]));
+			var InstallTimeOnly = InstallDate[1].Split(new char[] { ':' });
+			uniqueProgramm.InstallDate = new DateTime(int.Parse(InstallDateOnly[2]), int.Parse(InstallDateOnly[1]), int.Parse(InstallDateOnly[0]), int.Parse(InstallTimeOnly[0]), int.Parse(InstallTimeOnly[1]), int.Parse(InstallTimeOnly[2]));
 			//Language
 			uniqueProgramm.Language = int.Parse(xmlNodeList.First(c => c.Name == "Language").InnerText);
 			//InstallLocation
@@ -484,12 +484,11 @@ namespace Welletec.GARVANEX.SystemDiagnostic {
 			errors.AddRange(Patches.Validate().Errors);
 			errors.AddRange(Features.Validate().Errors);
 
-			var warning = new WarningModel() {
+			return new WarningModel() {
 				SectionName = "Программы",
 				SectionParentName = "Окружение",
 				Errors = errors
 			};
-			return warning;
 		}
 
 
