@@ -53,7 +53,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
 			SimpleTypes = new Type[] { typeof(Enum), typeof(String), typeof(Decimal), typeof(DateTime), typeof(DateTimeOffset), typeof(TimeSpan), typeof(Guid) };
 		}
 
-		public static bool isCollection(PropertyInfo p)
+		public static bool IsCollection(PropertyInfo p)
 		{
 
 			try

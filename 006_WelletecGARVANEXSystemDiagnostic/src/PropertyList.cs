@@ -22,7 +22,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
         /// <summary>
         /// Дополнительная нформация
         /// </summary>
-        public string infa { get; set; } = "";
+        public string WalkTrace { get; set; } = "";
 
         /// <summary>
         /// Objects on the way from the root to the one being walked, so a back-reference is not
@@ -63,22 +63,22 @@ namespace Welletec.GARVANEX.SystemDiagnostic
 
             // This row serves as the entry for the source itself when it is simple, a list or an
             // array. In the class branch it is replaced per property and never added.
-            PropertyData a = new PropertyData(sourceName);
-            a.Header = sourceName;
+            PropertyData row = new PropertyData(sourceName);
+            row.Header = sourceName;
 
-            // infa grows with every visited path and marker; it is diagnostic text only and never
+            // WalkTrace grows with every visited path and marker; it is diagnostic text only and never
             // cleared.
-            infa += "\n" + parentInfo + "/" + sourceName;
+            WalkTrace += "\n" + parentInfo + "/" + sourceName;
 
             // A simple root value produces exactly one row, and no properties are walked.
             if (PropertyQuestion.IsSimpleType(sourceType))
             {
-                infa += " IsValueType ";
-                a.StrValue = source.ToString();
-                a.Level = level;
+                WalkTrace += " IsValueType ";
+                row.StrValue = source.ToString();
+                row.Level = level;
                 // Indentation is two spaces per level, so level 3 gives six leading spaces.
-                a.PropInfo = "".PadLeft(level * 2) + sourceName + "(" + sourceType.ToString() + ")";
-                all.Add(a);
+                row.PropInfo = "".PadLeft(level * 2) + sourceName + "(" + sourceType.ToString() + ")";
+                all.Add(row);
                 return all;
             }
 
@@ -90,14 +90,14 @@ namespace Welletec.GARVANEX.SystemDiagnostic
 
             if (bList)
             {
-                if (bList) infa += "  !LIST!";
+                if (bList) WalkTrace += "  !LIST!";
                 foreach (var item in (IEnumerable)source)
                 {
                     objRealType = item.GetType();
                     break;
                 }
 
-                a.PropInfo = "".PadLeft(level * 2) + sourceName + "(" + sourceType.ToString() + ")";
+                row.PropInfo = "".PadLeft(level * 2) + sourceName + "(" + sourceType.ToString() + ")";
                 // An empty list has no item type and gets one empty row.
                 if (objRealType == null || PropertyQuestion.IsSimpleType(objRealType))
                 {
@@ -106,56 +106,56 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                     {
                         str += item.ToString() + ";";
                     }
-                    a.StrValue = str;
-                    a.Level = level;
-                    all.Add(a);
+                    row.StrValue = str;
+                    row.Level = level;
+                    all.Add(row);
                 }
                 else
                 {
-                    a.Headline = true;
-                    all.Add(a);
+                    row.Headline = true;
+                    all.Add(row);
                     foreach (var item in (IEnumerable)source)
                     {
-                        all.AddRange(GetPropertyList(item, sourceName, a.PropInfo, level + 1));
+                        all.AddRange(GetPropertyList(item, sourceName, row.PropInfo, level + 1));
                     }
                 }
             }
             else
             {
-                infa += " NOT LIST";
+                WalkTrace += " NOT LIST";
                 if (source.GetType().IsArray)
                 {
-                    infa += " ARRAY";
+                    WalkTrace += " ARRAY";
                     /// тут код на случай обработки массива
 
-                    a.PropInfo = "".PadLeft(level * 2) + sourceName + "(" + sourceType.ToString() + ")";
-                    a.Level = level;
+                    row.PropInfo = "".PadLeft(level * 2) + sourceName + "(" + sourceType.ToString() + ")";
+                    row.Level = level;
 
-                    all.Add(a);
+                    all.Add(row);
                 }
                 else if (sourceType.IsClass)
                 {
-                    infa += " CLASS";
+                    WalkTrace += " CLASS";
                     // DeclaredOnly means inherited public properties are not collected; only those
                     // declared on the runtime type itself are walked. Indexers have no value without
                     // an index and are left out.
                     var sourceProperties = sourceType.GetProperties(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.GetProperty).Where(p => p.GetIndexParameters().Length == 0);
                     foreach (var prop in sourceProperties)
                     {
-                        a = new PropertyData(prop.Name);
+                        row = new PropertyData(prop.Name);
                         Type propType = prop.PropertyType;
 
                         // Once the parent path grows past 300 characters, only its last 100 are
                         // kept, so a 350-character path shrinks to its final 100. This bounds the
-                        // length of the path text appended to infa at deep nesting.
+                        // length of the path text appended to WalkTrace at deep nesting.
                         if (parentInfo.Length > 300) parentInfo = parentInfo.Substring(parentInfo.Length - 100);
 
-                        a.PropInfo = "".PadLeft(level * 2) + prop.Name + "(" + propType.ToString() + ")";
-                        infa += "\n" + parentInfo + "/" + prop.Name + "(" + propType.ToString() + ")";
+                        row.PropInfo = "".PadLeft(level * 2) + prop.Name + "(" + propType.ToString() + ")";
+                        WalkTrace += "\n" + parentInfo + "/" + prop.Name + "(" + propType.ToString() + ")";
                         
-                        a.Header = PropertyQuestion.GetPropertyHeader(prop);
+                        row.Header = PropertyQuestion.GetPropertyHeader(prop);
 
-                        a.Level = level;
+                        row.Level = level;
 
                         if (PropertyQuestion.IsSimpleType(propType))
                         {
@@ -163,16 +163,16 @@ namespace Welletec.GARVANEX.SystemDiagnostic
 
                             // A null simple value is stored as an empty string, so the row keeps
                             // its place.
-                            a.StrValue = (obj == null) ? "" : obj.ToString();
+                            row.StrValue = (obj == null) ? "" : obj.ToString();
 
-                            a.Level = level;
-                            all.Add(a);
+                            row.Level = level;
+                            all.Add(row);
                             continue;
                         }
 
                         if (propType.IsClass)
                         {
-                            a.StrValue = "";
+                            row.StrValue = "";
                             // Only a closed List<T> counts as a list here. Arrays, dictionaries
                             // and other enumerable classes fall through to the generic recursion
                             // below.
@@ -181,8 +181,8 @@ namespace Welletec.GARVANEX.SystemDiagnostic
 
                             if (bPropList)
                             {
-                                infa += "  !LIST!";
-                                a.PropInfo += " LIST";
+                                WalkTrace += "  !LIST!";
+                                row.PropInfo += " LIST";
                             }
 
                             if (bPropList)
@@ -193,7 +193,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                                     // The item kind is decided by the declared generic argument,
                                     // not by each element's runtime type.
                                     Type itemType = propType.GetGenericArguments()[0];
-                                    infa += " itemType: " + itemType.ToString();
+                                    WalkTrace += " itemType: " + itemType.ToString();
 
                                     if (PropertyQuestion.IsSimpleType(itemType))
                                     {
@@ -206,27 +206,27 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                                             // separator.
                                             str += item.ToString() + ", ";
                                         }
-                                        a.StrValue = str;
-                                        all.Add(a);
+                                        row.StrValue = str;
+                                        all.Add(row);
                                     }
                                     else
                                     {
                                         // Элементы списка - объекты сложных классов
-                                        a.Headline = true;
-                                        all.Add(a);
+                                        row.Headline = true;
+                                        all.Add(row);
                                         foreach (var item in objList)
                                         {
-                                            all.AddRange(GetPropertyList(item, prop.Name, a.PropInfo, level + 1));
+                                            all.AddRange(GetPropertyList(item, prop.Name, row.PropInfo, level + 1));
                                         }
                                     }
                                 }
                                 else
                                 {
-                                    infa += " objList = NULL!!";
+                                    WalkTrace += " objList = NULL!!";
                                     // A null list still gets a row, marked with "????", so it
                                     // stays visible in the summary.
-                                    a.StrValue = "????";
-                                    all.Add(a);
+                                    row.StrValue = "????";
+                                    all.Add(row);
                                 }
                             }
                             else
@@ -235,28 +235,28 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                                 // its value is walked one level deeper. A null value adds only the
                                 // headline, because the recursive call returns an empty list for
                                 // null.
-                                a.Headline = true;
-                                all.Add(a);
-                                var fff = prop.GetValue(source, null);
-                                all.AddRange(GetPropertyList(fff, prop.Name, a.PropInfo, level + 1));
+                                row.Headline = true;
+                                all.Add(row);
+                                var value = prop.GetValue(source, null);
+                                all.AddRange(GetPropertyList(value, prop.Name, row.PropInfo, level + 1));
                             }
                             continue;
                         }
                         // This row is for properties that are neither simple types nor classes,
                         // such as interfaces or non-simple structs. They are recorded with a
                         // marker and their value is not read.
-                        infa += " NOT CLASS/NOT VALUE TYPE (Х/З?) ";
-                        a.PropInfo += " NOT CLASS/NOT VALUE TYPE (Х/З?) ";
-                        all.Add(a);
+                        WalkTrace += " NOT CLASS/NOT VALUE TYPE (Х/З?) ";
+                        row.PropInfo += " NOT CLASS/NOT VALUE TYPE (Х/З?) ";
+                        all.Add(row);
                     }
                 }
                 else
                 {
 
-                    infa += " NOT CLASS/NOT VALUE TYPE (Х/З?) ";
-                    a.StrValue = " NOT CLASS/NOT VALUE TYPE (Х/З?) ";
-                    a.PropInfo += " NOT CLASS/NOT VALUE TYPE (Х/З?) ";
-                    all.Add(a);
+                    WalkTrace += " NOT CLASS/NOT VALUE TYPE (Х/З?) ";
+                    row.StrValue = " NOT CLASS/NOT VALUE TYPE (Х/З?) ";
+                    row.PropInfo += " NOT CLASS/NOT VALUE TYPE (Х/З?) ";
+                    all.Add(row);
                 }
             }
 
