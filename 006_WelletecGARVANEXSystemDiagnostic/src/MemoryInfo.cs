@@ -84,32 +84,32 @@ namespace Welletec.GARVANEX.SystemDiagnostic
         /// </summary>
         public XmlNode ToXml(XmlDocument Xml)
         {
-            XmlNode To_xml = Xml.CreateNode(XmlNodeType.Element, "Memory", null);
+            XmlNode node = Xml.CreateNode(XmlNodeType.Element, "Memory", null);
             if (Report.GetTime)
             {
-                To_xml.AppendChild(base.ToXml(Xml));
+                node.AppendChild(base.ToXml(Xml));
             }
             XmlNode x_FreePhysicalMemory = Xml.CreateNode(XmlNodeType.Element, "FreePhysicalMemory", null);
             x_FreePhysicalMemory.InnerText = FreePhysicalMemory;
-            To_xml.AppendChild(x_FreePhysicalMemory);
+            node.AppendChild(x_FreePhysicalMemory);
 
             XmlNode x_FreeSpaceInPagingFiles = Xml.CreateNode(XmlNodeType.Element, "FreeSpaceInPagingFiles", null);
             x_FreeSpaceInPagingFiles.InnerText = FreeSpaceInPagingFiles;
-            To_xml.AppendChild(x_FreeSpaceInPagingFiles);
+            node.AppendChild(x_FreeSpaceInPagingFiles);
 
             XmlNode x_FreeVirtualMemory = Xml.CreateNode(XmlNodeType.Element, "FreeVirtualMemory", null);
             x_FreeVirtualMemory.InnerText = FreeVirtualMemory;
-            To_xml.AppendChild(x_FreeVirtualMemory);
+            node.AppendChild(x_FreeVirtualMemory);
 
             XmlNode x_TotalVirtualMemorySize = Xml.CreateNode(XmlNodeType.Element, "TotalVirtualMemorySize", null);
             x_TotalVirtualMemorySize.InnerText = TotalVirtualMemorySize;
-            To_xml.AppendChild(x_TotalVirtualMemorySize);
+            node.AppendChild(x_TotalVirtualMemorySize);
 
             XmlNode x_TotalVisibleMemorySize = Xml.CreateNode(XmlNodeType.Element, "TotalVisibleMemorySize", null);
             x_TotalVisibleMemorySize.InnerText = TotalVisibleMemorySize;
-            To_xml.AppendChild(x_TotalVisibleMemorySize);
+            node.AppendChild(x_TotalVisibleMemorySize);
 
-            return To_xml;
+            return node;
         }
         /// <summary>
         /// Returns a new instance; First throws if any of the five elements is absent.
@@ -127,13 +127,13 @@ namespace Welletec.GARVANEX.SystemDiagnostic
         }
         public override string ToString()
         {
-            var a = new StringBuilder();
-            a.Append("Объём свободной физической памяти = " + FreePhysicalMemory + "\n");
-            a.Append("Свободно в файле подкачки = " + FreeSpaceInPagingFiles + "\n");
-            a.Append("Объём свободной виртуальной памяти = " + FreeVirtualMemory + "\n");
-            a.Append("Общий объем виртуальной памяти (объём видимой физической память + объём файла подкачки) = " + TotalVirtualMemorySize + "\n");
-            a.Append("Объём видимой физической памяти (за вычетом неадресуемых участков) = " + TotalVisibleMemorySize);
-            return a.ToString();
+            var text = new StringBuilder();
+            text.Append("Объём свободной физической памяти = " + FreePhysicalMemory + "\n");
+            text.Append("Свободно в файле подкачки = " + FreeSpaceInPagingFiles + "\n");
+            text.Append("Объём свободной виртуальной памяти = " + FreeVirtualMemory + "\n");
+            text.Append("Общий объем виртуальной памяти (объём видимой физической память + объём файла подкачки) = " + TotalVirtualMemorySize + "\n");
+            text.Append("Объём видимой физической памяти (за вычетом неадресуемых участков) = " + TotalVisibleMemorySize);
+            return text.ToString();
         }
 
         public WarningModel Validate()

@@ -46,15 +46,15 @@ namespace Welletec.GARVANEX.SystemDiagnostic
 
         public override string ToString()
         {
-            var a = new StringBuilder();
-            a.Append("Название = " + MonitorName + "\n");
-            a.Append("Модель = " + MonitorModel + "\n");
-            a.Append("Идентификатор = " + MonitorId + "\n");
-            a.Append("Высота экрана = " + ScreenHeight + "\n");
-            a.Append("Ширина экрана = " + ScreenWidth + "\n");
-            a.Append("Частота развертки = " + RefreshRate + "\n");
-            a.Append("Глубина цвета = " + ColorDepth);
-            return a.ToString();
+            var text = new StringBuilder();
+            text.Append("Название = " + MonitorName + "\n");
+            text.Append("Модель = " + MonitorModel + "\n");
+            text.Append("Идентификатор = " + MonitorId + "\n");
+            text.Append("Высота экрана = " + ScreenHeight + "\n");
+            text.Append("Ширина экрана = " + ScreenWidth + "\n");
+            text.Append("Частота развертки = " + RefreshRate + "\n");
+            text.Append("Глубина цвета = " + ColorDepth);
+            return text.ToString();
         }
 
 
