@@ -54,9 +54,9 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             {
                 // GetCodPath is consulted only when the common application data copy is absent, so
                 // a copy there always takes precedence.
-                string mpath = GetCodPath();
-                if (!string.IsNullOrEmpty(mpath))
-                    path = System.IO.Path.Combine(mpath, iniFileName);
+                string codPath = GetCodPath();
+                if (!string.IsNullOrEmpty(codPath))
+                    path = System.IO.Path.Combine(codPath, iniFileName);
                 else
                     path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "WELLETEC", iniFileName);
             }
@@ -81,14 +81,14 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                 Port = port;
             // StartsWith is case-sensitive and also matches longer keys that share the prefix,
             // such as "hostname", so line order in the file matters.
-            string s = ini.FirstOrDefault(item => item.StartsWith("enabled"))?.Split('=').LastOrDefault()?.Trim() ?? string.Empty;
+            string enabled = ini.FirstOrDefault(item => item.StartsWith("enabled"))?.Split('=').LastOrDefault()?.Trim() ?? string.Empty;
             LicenseType type = LicenseType.Guardant;
             // When "enabled" is absent or empty, the type stays Guardant.
-            if (!string.IsNullOrEmpty(s))
+            if (!string.IsNullOrEmpty(enabled))
             {
                 // A non-numeric "enabled" value makes int.Parse throw a FormatException out of
                 // this method.
-                int i = int.Parse(s);
+                int i = int.Parse(enabled);
                 // Any value other than 0 maps to enum value 1. For example, "0" gives value 0 and
                 // "2" gives value 1, so this depends on the numeric order of LicenseType.
                 type = (LicenseType)(i == 0 ? 0 : 1);
@@ -109,13 +109,13 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             // ValidateAllProperties must run before GetErrors, otherwise the error list reflects
             // the previous validation pass.
             ValidateAllProperties();
-            var s = new WarningModel
+            var warning = new WarningModel
             {
                 SectionName = "Система защиты Guardant",
                 SectionParentName = "Окружение",
                 Errors = GetErrors()
             };
-            return s;
+            return warning;
         }
         /// <summary>
         /// Конвертер в XML для формирования отчета
@@ -207,10 +207,10 @@ namespace Welletec.GARVANEX.SystemDiagnostic
         {
             // The machine-level variable takes priority; the process environment is used only when
             // the machine value is null or empty.
-            string mpath = Environment.GetEnvironmentVariable("WELLETEC_COD_PATH", EnvironmentVariableTarget.Machine);
-            if (string.IsNullOrEmpty(mpath))
-                mpath = Environment.GetEnvironmentVariable("WELLETEC_COD_PATH");
-            return mpath;
+            string codPath = Environment.GetEnvironmentVariable("WELLETEC_COD_PATH", EnvironmentVariableTarget.Machine);
+            if (string.IsNullOrEmpty(codPath))
+                codPath = Environment.GetEnvironmentVariable("WELLETEC_COD_PATH");
+            return codPath;
         }
     }
 }
