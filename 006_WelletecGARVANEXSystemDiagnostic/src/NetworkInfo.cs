@@ -259,13 +259,12 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             // ValidateAllProperties must run before GetErrors, otherwise the error list reflects
             // the previous validation pass.
             ValidateAllProperties();
-            var s = new WarningModel
+            return new WarningModel
             {
                 SectionName = "Сеть",
                 SectionParentName = "Окружение",
                 Errors = GetErrors()
             };
-            return s;
         }
 
         /// <summary>

@@ -205,13 +205,12 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             // ValidateAllProperties must run before GetErrors, otherwise the error list reflects
             // the previous validation pass.
             ValidateAllProperties();
-            var s = new WarningModel
+            return new WarningModel
             {
                 SectionName = "Процессы",
                 SectionParentName = "Окружение",
                 Errors = GetErrors()
             };
-            return s;
         }
         /// <summary>
         /// Перегрузка оператора равенства экземпляров класса
@@ -264,7 +263,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             {
                 // This repeats the equality expression and negates it, so the field list must be
                 // kept identical to the one in ==.
-                bool ne = ((p1.Name == p2.Name) &&
+                bool equal = ((p1.Name == p2.Name) &&
                 (p1.ProcessId == p2.ProcessId) &&
                 (p1.ParentProcessId == p2.ParentProcessId) &&
                 (p1.SessionId == p2.SessionId) &&
@@ -272,7 +271,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                 (p1.Version == p2.Version) &&
                 (p1.CommandLine == p2.CommandLine) &&
                 p1.WorkingSetSize == p2.WorkingSetSize);
-                return ne == false;
+                return equal == false;
             }
         }
     }

@@ -120,13 +120,12 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             // ValidateAllProperties must run before GetErrors, otherwise the error list reflects
             // the previous validation pass.
             ValidateAllProperties();
-            var s = new WarningModel
+            return new WarningModel
             {
                 SectionName = "Реестр",
                 SectionParentName = "Окружение",
                 Errors = GetErrors()
             };
-            return s;
         }
         /// <summary>
         /// Перегрузка оператора равенства экземпляров класса

@@ -348,8 +348,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             {
                 errors.AddRange(subkeys.Validate().Errors);
             }
-            WarningModel warningModel = new WarningModel { SectionName = "Реестр", SectionParentName = "Окружение", Errors = errors };
-            return warningModel;
+            return new WarningModel { SectionName = "Реестр", SectionParentName = "Окружение", Errors = errors };
         }
 
         /// <summary>

@@ -291,8 +291,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
         public WarningModel Validate()
         {
             ValidateAllProperties();
-            WarningModel warningModel = new WarningModel { SectionName = "Службы", SectionParentName = "Окружение", Errors = GetErrors() };
-            return warningModel;
+            return new WarningModel { SectionName = "Службы", SectionParentName = "Окружение", Errors = GetErrors() };
         }
 
         /// <summary>

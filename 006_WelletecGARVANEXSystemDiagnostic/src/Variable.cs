@@ -55,16 +55,14 @@ namespace Welletec.GARVANEX.SystemDiagnostic
         }
         public override string ToString()
         {
-            string str = $"Название переменной = {this.Name}\n" +
+            return $"Название переменной = {this.Name}\n" +
                 $"Значение переменной = {this.Value}";
-            return str;
         }
 
         public WarningModel Validate()
         {
             ValidateAllProperties();
-            WarningModel warningModel = new WarningModel { SectionName = "Переменные", SectionParentName = "Окружение", Errors = GetErrors() };
-            return warningModel;
+            return new WarningModel { SectionName = "Переменные", SectionParentName = "Окружение", Errors = GetErrors() };
         }
 
         /// <summary>

@@ -190,9 +190,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             {
                 // FromXml returns object. The "as" cast yields null instead of throwing when the
                 // result is not a Report.
-                Report WelletecReport = new Report().FromXml(rootNode) as Report;
-
-                return WelletecReport;
+                return new Report().FromXml(rootNode) as Report;
             }
             catch (Exception ex)
             {
