@@ -54,7 +54,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                         RegistryKeys.Add(new RegistryKeyInfo().GetRegistryKeyInfo(BranchName,
                             RegistryView.Default));
                     }
-                    EndTime = DateTime.Now; ;
+                    EndTime = DateTime.Now;
                 }
                 catch (Exception ex)
                 {
@@ -136,7 +136,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
 
             // ToXml requires GetRegistryInfo or FromXml to have run first; with RegistryKeys null
             // this throws.
-            RegistryKeysCount.InnerText = RegistryKeys.Count.ToString().ToString();
+            RegistryKeysCount.InnerText = RegistryKeys.Count.ToString();
             RegistryNode.Attributes.Append(RegistryKeysCount);
             // The timing node is named DebugTime by the base class and is skipped by FromXml, so
             // it never turns into a registry key on restore.
@@ -173,23 +173,23 @@ namespace Welletec.GARVANEX.SystemDiagnostic
         ///<inheritdoc/>
         public override string ToString()
         {
-            StringBuilder String = new StringBuilder();
+            StringBuilder text = new StringBuilder();
             foreach (var regKey in RegistryKeys)
             {
-                String.Append((regKey).ToString() + "\n");
+                text.Append((regKey).ToString() + "\n");
             }
-            return String.ToString();
+            return text.ToString();
         }
 
         public string ToStringKeysOnly()
         {
-            string String = "";
+            string text = "";
             foreach (var regKey in RegistryKeys)
             {
-                String += regKey.ToStringKeysOnly() + "\n";
+                text += regKey.ToStringKeysOnly() + "\n";
 
             }
-            return String;
+            return text;
         }
 
         public WarningModel Validate()
@@ -201,9 +201,9 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             {
                 subSectionErrors.AddRange(regKey.Validate().Errors);
             }
-            foreach (WelletecAppRegistry asconregKey in WelletecAppRegistrySections)
+            foreach (WelletecAppRegistry appSection in WelletecAppRegistrySections)
             {
-                subSectionErrors.AddRange(asconregKey.Validate().Errors);
+                subSectionErrors.AddRange(appSection.Validate().Errors);
             }
             ValidateAllProperties();
             return new WarningModel()
