@@ -669,10 +669,10 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             // Matches any child whose name contains "SD_Info", so version elements with other
             // suffixes are also accepted. Only the first such element is used. If none is found or
             // it has no "Version" attribute, the version stays "??".
-            XmlNode vers = NodeList.Where(c => c.Name.Contains("SD_Info")).DefaultIfEmpty(null).First();
-            if (vers != null)
+            XmlNode versionNode = NodeList.Where(c => c.Name.Contains("SD_Info")).DefaultIfEmpty(null).First();
+            if (versionNode != null)
             {
-                foreach (XmlAttribute attr in vers.Attributes)
+                foreach (XmlAttribute attr in versionNode.Attributes)
                 {
                     if (attr.Name == "Version")
                     {
@@ -775,12 +775,12 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                     // one list and rebuilt into a single FileSystemInfo. Each group is read
                     // separately and its failure is swallowed, so a missing group does not drop
                     // the others.
-                    var lst = new List<FileItemInfo>();
-                    try { ReadOldFileInfoTo(lst, "Исполняемые файлы", NodeList); } catch { }
-                    try { ReadOldFileInfoTo(lst, "Конфигурационные файлы", NodeList); } catch { }
-                    try { ReadOldFileInfoTo(lst, "Журналы приложений", NodeList); } catch { }
-                    try { ReadOldFileInfoTo(lst, "Файлы HASP", NodeList); } catch { }
-                    report.FileSystem = new FileSystemInfo().GetFileSystemInfo(lst);
+                    var files = new List<FileItemInfo>();
+                    try { ReadOldFileInfoTo(files, "Исполняемые файлы", NodeList); } catch { }
+                    try { ReadOldFileInfoTo(files, "Конфигурационные файлы", NodeList); } catch { }
+                    try { ReadOldFileInfoTo(files, "Журналы приложений", NodeList); } catch { }
+                    try { ReadOldFileInfoTo(files, "Файлы HASP", NodeList); } catch { }
+                    report.FileSystem = new FileSystemInfo().GetFileSystemInfo(files);
                 }
             }
             report.Informator.AddPercent(5, "Файловая система(старый вариант) - информация прочитана");
@@ -817,13 +817,13 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             var node = NodeList.First(c => c.Name == "FileSystem" && c.Attributes[0].InnerText == Tag);
             if (node.HasChildNodes)
             {   // логи приложений
-                foreach (XmlNode children in node.ChildNodes)
+                foreach (XmlNode group in node.ChildNodes)
                 {
-                    if (children.HasChildNodes)
+                    if (group.HasChildNodes)
                     {   // собственно логи
-                        foreach (XmlNode children2 in children.ChildNodes[0].ChildNodes)
+                        foreach (XmlNode fileNode in group.ChildNodes[0].ChildNodes)
                         {
-                            try { List.Add(new FileItemInfo().FromXml(children2) as FileItemInfo); }    // старый формат - это полный файл
+                            try { List.Add(new FileItemInfo().FromXml(fileNode) as FileItemInfo); }    // старый формат - это полный файл
                             catch { }
 
                         }
