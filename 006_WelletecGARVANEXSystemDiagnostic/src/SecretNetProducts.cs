@@ -24,13 +24,13 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             // As with the product list, ChildNodes[1] expects a declaration before the root
             // element, and each "GUID…" element must have an "UpgradeCode" attribute or the
             // constructor throws.
-            foreach (XmlNode SecretNet in xml.ChildNodes[1].ChildNodes)
+            foreach (XmlNode group in xml.ChildNodes[1].ChildNodes)
             {
-                foreach (XmlNode SecretNet_GUID in SecretNet.ChildNodes)
+                foreach (XmlNode item in group.ChildNodes)
                 {
-                    if (SecretNet_GUID.Name.StartsWith("GUID"))
+                    if (item.Name.StartsWith("GUID"))
                     {
-                        UpgradeCodes.Add(new Guid(SecretNet_GUID.Attributes["UpgradeCode"].InnerText));
+                        UpgradeCodes.Add(new Guid(item.Attributes["UpgradeCode"].InnerText));
                     }
                 }
             }

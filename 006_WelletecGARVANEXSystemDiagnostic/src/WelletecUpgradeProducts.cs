@@ -51,19 +51,19 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                         xml.LoadXml(Properties.Resources.Welletec_UpgradeCodes);
                         // ChildNodes[1] assumes the resource starts with an XML declaration
                         // followed by the root element.
-                        foreach (XmlNode EDH_ECAD_EIC in xml.ChildNodes[1].ChildNodes)
+                        foreach (XmlNode group in xml.ChildNodes[1].ChildNodes)
                         {
-                            bool IsEIC = EDH_ECAD_EIC.Name.Equals("EIC");
-                            foreach (XmlNode EDH_ECAD_EIC_GUID in EDH_ECAD_EIC.ChildNodes)
+                            bool isComplex = group.Name.Equals("EIC");
+                            foreach (XmlNode item in group.ChildNodes)
                             {
                                 // Only child elements whose names start with "GUID" are read, and
                                 // each must carry a "Guid" attribute.
-                                if (EDH_ECAD_EIC_GUID.Name.StartsWith("GUID"))
+                                if (item.Name.StartsWith("GUID"))
                                 {
-                                    _ = AllItems.Add(new Guid(EDH_ECAD_EIC_GUID.Attributes["Guid"].InnerText));
+                                    _ = AllItems.Add(new Guid(item.Attributes["Guid"].InnerText));
                                     // Products listed under an "EIC" element go into both AllItems
                                     // and ComplexItems.
-                                    if (IsEIC) { _ = ComplexItems.Add(new Guid(EDH_ECAD_EIC_GUID.Attributes["Guid"].InnerText)); }
+                                    if (isComplex) { _ = ComplexItems.Add(new Guid(item.Attributes["Guid"].InnerText)); }
                                 }
                             }
                         }
@@ -107,8 +107,8 @@ namespace Welletec.GARVANEX.SystemDiagnostic
         /// </summary>
         public bool IsWelletec(Guid uid)
         {
-            Guid productGuid = registryCodes.FirstOrDefault(c => c.Value.Any(x => x.Equals(uid))).Key;
-            return AllItems.Contains(productGuid);
+            Guid upgradeCode = registryCodes.FirstOrDefault(c => c.Value.Any(x => x.Equals(uid))).Key;
+            return AllItems.Contains(upgradeCode);
         }
         /// <summary>
         /// Same lookup as IsWelletec, but checked against the complex set; an unknown code gives
@@ -116,8 +116,8 @@ namespace Welletec.GARVANEX.SystemDiagnostic
         /// </summary>
         public bool IsWelletecComplex(Guid uid)
         {
-            Guid productGuid = registryCodes.FirstOrDefault(c => c.Value.Contains(uid)).Key;
-            return ComplexItems.Contains(productGuid);
+            Guid upgradeCode = registryCodes.FirstOrDefault(c => c.Value.Contains(uid)).Key;
+            return ComplexItems.Contains(upgradeCode);
         }
     }
 }
