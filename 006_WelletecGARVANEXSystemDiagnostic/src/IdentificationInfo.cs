@@ -127,8 +127,8 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                                 int i = 0;
                                 while (reader.Peek() >= 0)
                                 {
-                                    string s = reader.ReadLine();
-                                    ReportLogger.SendLogMessage(s, MessageTypes.Debug);
+                                    string line = reader.ReadLine();
+                                    ReportLogger.SendLogMessage(line, MessageTypes.Debug);
                                     if (i > 0)
                                     {
                                         try
@@ -139,7 +139,7 @@ namespace Welletec.GARVANEX.SystemDiagnostic
                                             // there are 6 fields, and the name is passed as an
                                             // empty string. Logon date and time are the last two
                                             // fields joined.
-                                            string[] split = s.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                                            string[] split = line.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                                             ReportLogger.SendLogMessage(string.Join("\t", split) + "\r\n", MessageTypes.Debug);
                                             // A user name containing a space, or a date format
                                             // other than the current culture's, shifts the fields.
