@@ -201,91 +201,91 @@ namespace Welletec.GARVANEX.SystemDiagnostic
         {
             // Status-like fields are shown through the Translation lookup. An unknown value makes
             // the indexer throw, and the raw value is printed instead.
-            StringBuilder enUs = new StringBuilder();
+            StringBuilder text = new StringBuilder();
 
-            enUs.Append($"Имя службы = {this.Name}\n");
+            text.Append($"Имя службы = {this.Name}\n");
             try
             {
                 // A null field also lands in the catch, because a dictionary key cannot be null.
-                enUs.Append($"Статус = {Translation.Translations[this.Status]}\n");
+                text.Append($"Статус = {Translation.Translations[this.Status]}\n");
             }
             catch
             {
-                enUs.Append($"Статус = {this.Status}\n");
+                text.Append($"Статус = {this.Status}\n");
             }
-            enUs.Append($"Код завершения = {this.ExitCode}\n");
+            text.Append($"Код завершения = {this.ExitCode}\n");
             try
             {
-                enUs.Append($"Разрешение на взаимодействие с рабочим столом = {Translation.Translations[this.DesktopInteract]}\n");
+                text.Append($"Разрешение на взаимодействие с рабочим столом = {Translation.Translations[this.DesktopInteract]}\n");
             }
             catch
             {
-                enUs.Append($"Разрешение на взаимодействие с рабочим столом = {this.DesktopInteract}\n");
-            }
-            try
-            {
-                enUs.Append($"Способ реакции на ошибку при запуске службы = {Translation.Translations[this.ErrorControl]}\n");
-            }
-            catch
-            {
-                enUs.Append($"Способ реакции на ошибку при запуске службы = {this.ErrorControl}\n");
-            }
-            enUs.Append($"Путь к исполняемому файлу = {this.PathName}\n");
-            try
-            {
-                enUs.Append($"Способ размещения службы в хост-процессе = {Translation.Translations[this.ServiceType]}\n");
-            }
-            catch
-            {
-                enUs.Append($"Способ размещения службы в хост-процессе = {this.ServiceType}\n");
+                text.Append($"Разрешение на взаимодействие с рабочим столом = {this.DesktopInteract}\n");
             }
             try
             {
-                enUs.Append($"Режим запуска = {Translation.Translations[this.StartMode]}\n");
+                text.Append($"Способ реакции на ошибку при запуске службы = {Translation.Translations[this.ErrorControl]}\n");
             }
             catch
             {
-                enUs.Append($"Режим запуска = {this.StartMode}\n");
+                text.Append($"Способ реакции на ошибку при запуске службы = {this.ErrorControl}\n");
+            }
+            text.Append($"Путь к исполняемому файлу = {this.PathName}\n");
+            try
+            {
+                text.Append($"Способ размещения службы в хост-процессе = {Translation.Translations[this.ServiceType]}\n");
+            }
+            catch
+            {
+                text.Append($"Способ размещения службы в хост-процессе = {this.ServiceType}\n");
             }
             try
             {
-                enUs.Append($"Служба допускает установку на паузу = {Translation.Translations[this.AcceptPause]}\n");
+                text.Append($"Режим запуска = {Translation.Translations[this.StartMode]}\n");
             }
             catch
             {
-                enUs.Append($"Служба допускает установку на паузу = {this.AcceptPause}\n");
+                text.Append($"Режим запуска = {this.StartMode}\n");
             }
             try
             {
-                enUs.Append($"Служба допускает остановку = {Translation.Translations[this.AcceptStop]}\n");
+                text.Append($"Служба допускает установку на паузу = {Translation.Translations[this.AcceptPause]}\n");
             }
             catch
             {
-                enUs.Append($"Служба допускает остановку = {this.AcceptStop}\n");
+                text.Append($"Служба допускает установку на паузу = {this.AcceptPause}\n");
             }
-            enUs.Append($"Описание = {this.Description}\n");
-            enUs.Append($"Отображаемое имя = {this.DisplayName}\n");
-            enUs.Append($"Идентификатор хост-процесса службы = {this.ProcessId}\n");
             try
             {
-                enUs.Append($"Признак того, что служба была запущена = {Translation.Translations[this.Started]}\n");
+                text.Append($"Служба допускает остановку = {Translation.Translations[this.AcceptStop]}\n");
             }
             catch
             {
-                enUs.Append($"Признак того, что служба была запущена = {this.Started}\n");
+                text.Append($"Служба допускает остановку = {this.AcceptStop}\n");
             }
-            enUs.Append($"Учетная запись, используемая для входа в систему = {this.StartName}\n");
+            text.Append($"Описание = {this.Description}\n");
+            text.Append($"Отображаемое имя = {this.DisplayName}\n");
+            text.Append($"Идентификатор хост-процесса службы = {this.ProcessId}\n");
+            try
+            {
+                text.Append($"Признак того, что служба была запущена = {Translation.Translations[this.Started]}\n");
+            }
+            catch
+            {
+                text.Append($"Признак того, что служба была запущена = {this.Started}\n");
+            }
+            text.Append($"Учетная запись, используемая для входа в систему = {this.StartName}\n");
             try
             {
                 // The last line has no trailing newline, so callers add the separator between
                 // services.
-                enUs.Append($"Текущее состояние = {Translation.Translations[this.State]}");
+                text.Append($"Текущее состояние = {Translation.Translations[this.State]}");
             }
             catch
             {
-                enUs.Append($"Текущее состояние = {this.State}");
+                text.Append($"Текущее состояние = {this.State}");
             }
-            return enUs.ToString();
+            return text.ToString();
         }
 
         public WarningModel Validate()
