@@ -92,14 +92,14 @@ namespace Welletec.GARVANEX.SystemDiagnostic
 			ProcessStartInfo startInfo = new ProcessStartInfo();
 			startInfo.FileName = @"sc";
 			// Values 0 and other values outside 1 to 4 fall back to demand.
-			string _start = "demand";
-			if (iStartType == 1) _start = "delayed-auto ";
-			if (iStartType == 2) _start = "auto";
-			if (iStartType == 3) _start = "demand";
-			if (iStartType == 4) _start = "disabled";
+			string startMode = "demand";
+			if (iStartType == 1) startMode = "delayed-auto ";
+			if (iStartType == 2) startMode = "auto";
+			if (iStartType == 3) startMode = "demand";
+			if (iStartType == 4) startMode = "disabled";
 			// sc expects a space after "start=" and the mode as a separate token; quotes are
 			// stripped from the name so it cannot end the quoted argument.
-			startInfo.Arguments = "config \"" + (serviceName ?? "").Replace("\"", "") + "\" start= " + _start;
+			startInfo.Arguments = "config \"" + (serviceName ?? "").Replace("\"", "") + "\" start= " + startMode;
 			// The runas verb only takes effect through the shell, so UseShellExecute must stay
 			// true.
 			startInfo.UseShellExecute = true;
