@@ -173,9 +173,9 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             }
             if (RegistrySubKeys.Count > 0)
             {
-                foreach (RegistryKeyInfo subKeys in RegistrySubKeys)
+                foreach (RegistryKeyInfo subKey in RegistrySubKeys)
                 {
-                    KeyNode.AppendChild(subKeys.ToXml(Xml));
+                    KeyNode.AppendChild(subKey.ToXml(Xml));
                 }
             }
             return KeyNode;
@@ -344,9 +344,9 @@ namespace Welletec.GARVANEX.SystemDiagnostic
             {
                 errors.AddRange(value.Validate().Errors);
             }
-            foreach (RegistryKeyInfo subkeys in RegistrySubKeys)
+            foreach (RegistryKeyInfo subKey in RegistrySubKeys)
             {
-                errors.AddRange(subkeys.Validate().Errors);
+                errors.AddRange(subKey.Validate().Errors);
             }
             return new WarningModel { SectionName = "Реестр", SectionParentName = "Окружение", Errors = errors };
         }
