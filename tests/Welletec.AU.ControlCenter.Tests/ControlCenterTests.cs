@@ -172,7 +172,7 @@ namespace Welletec.AU.ControlCenter.Tests
         [Fact]
         public void ToastsQueuedBeforeTheTrayIconIsReadyAreShownOnceItIs()
         {
-            var queue = new ToastNotifcationQueue<ToastNotificationObject>();
+            var queue = new ToastNotificationQueue<ToastNotificationObject>();
             int shown = 0;
             queue.Enqueued += (s, e) => shown++;
             queue.Enqueue(new ToastNotificationObject());
@@ -186,7 +186,7 @@ namespace Welletec.AU.ControlCenter.Tests
             queue.ClearQueue();
             Assert.Equal(0, queue.Count);
             // Cleared before the icon is ready, a queue has nothing to clear.
-            new ToastNotifcationQueue<ToastNotificationObject>().ClearQueue();
+            new ToastNotificationQueue<ToastNotificationObject>().ClearQueue();
         }
     }
 }

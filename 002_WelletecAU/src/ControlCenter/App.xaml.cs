@@ -42,7 +42,7 @@ namespace Welletec.AU.ControlCenter
         #region Свойства
         public event PropertyChangedEventHandler PropertyChanged;
         public DispatcherTimer SelfUpdateTimer { get; set; }
-        public static ToastNotifcationQueue<ToastNotificationObject> NotificationQueue;
+        public static ToastNotificationQueue<ToastNotificationObject> NotificationQueue;
         private bool isautoupdateon = false;
         /// <summary>
         /// The value is stored as "True" or "False" and also starts or stops the timer, so
@@ -151,17 +151,17 @@ namespace Welletec.AU.ControlCenter
         }
         public void DeinitializeNotificationQueue()
         {
-            NotificationQueue.Enqueued -= NotifcationQueue_Enqueued;
-            NotificationQueue.Dequeued -= NotifcationQueue_Dequeued;
+            NotificationQueue.Enqueued -= NotificationQueue_Enqueued;
+            NotificationQueue.Dequeued -= NotificationQueue_Dequeued;
         }
         public void InitializeNotificationQueue()
         {
             if (NotificationQueue == null)
             {
-                NotificationQueue = new ToastNotifcationQueue<ToastNotificationObject>();
+                NotificationQueue = new ToastNotificationQueue<ToastNotificationObject>();
             }
-            NotificationQueue.Enqueued += NotifcationQueue_Enqueued;
-            NotificationQueue.Dequeued += NotifcationQueue_Dequeued;
+            NotificationQueue.Enqueued += NotificationQueue_Enqueued;
+            NotificationQueue.Dequeued += NotificationQueue_Dequeued;
         }
         private void SelfUpdateTimer_Elapsed(object sender, EventArgs e)
         {
@@ -286,7 +286,7 @@ namespace Welletec.AU.ControlCenter
         /// <summary>
         /// Открыть toast, если есть сообщение в очереди
         /// </summary>
-        private void NotifcationQueue_Enqueued(object sender, EventArgs e)
+        private void NotificationQueue_Enqueued(object sender, EventArgs e)
         {
             if (NotificationQueue.Count > 0)
             {
@@ -299,7 +299,7 @@ namespace Welletec.AU.ControlCenter
         /// <summary>
         /// Открыть toast с очередным сообщением
         /// </summary>
-        private void NotifcationQueue_Dequeued(object sender, EventArgs e)
+        private void NotificationQueue_Dequeued(object sender, EventArgs e)
         {
             ShowNotificationMessage(sender, e);
         }
@@ -312,7 +312,7 @@ namespace Welletec.AU.ControlCenter
         {
             try
             {
-                var SenderQueue = sender as ToastNotifcationQueue<ToastNotificationObject>;
+                var SenderQueue = sender as ToastNotificationQueue<ToastNotificationObject>;
                 ToastNotificationObject o = null;
                 if (SenderQueue.TryPeek(out o))
                 {

@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace Welletec.AU.ControlCenter
 {
-    public class ToastNotifcationQueue<T> where T : class
+    public class ToastNotificationQueue<T> where T : class
     {
         private ConcurrentQueue<T> _queue;
         private ConcurrentBag<T> _prestartedBag = new ConcurrentBag<T>();
