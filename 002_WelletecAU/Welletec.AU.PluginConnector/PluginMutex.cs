@@ -66,7 +66,7 @@ namespace Welletec.AU.PluginConnector
         /// <summary>
         /// Waits until no plug-in job runs, 15 minutes at most. True when they all ended.
         /// </summary>
-        public static bool WaitForPluginsIsSlip()
+        public static bool WaitForPluginsToFinish()
         {
             DateTime Deadline = DateTime.UtcNow + WaitForPluginsTime;
             lock (WorkMutexes)

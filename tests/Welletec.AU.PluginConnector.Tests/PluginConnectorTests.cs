@@ -41,13 +41,13 @@ public class PluginConnectorTests
     public async Task PluginMutex_TracksJobsUntilEndedOnAnyThread()
     {
         Assert.False(PluginMutex.AreServicesRunning());
-        Assert.True(PluginMutex.WaitForPluginsIsSlip());
+        Assert.True(PluginMutex.WaitForPluginsToFinish());
 
         Mutex job = PluginMutex.AddWorkMutex();
         Assert.True(PluginMutex.AreServicesRunning());
         // The job ends on another thread while the self-update waits for it.
         var end = Task.Run(() => { Thread.Sleep(300); PluginMutex.RemoveWorkMutex(job); });
-        Assert.True(PluginMutex.WaitForPluginsIsSlip());
+        Assert.True(PluginMutex.WaitForPluginsToFinish());
         await end;
         Assert.False(PluginMutex.AreServicesRunning());
     }

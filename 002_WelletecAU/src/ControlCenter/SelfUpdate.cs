@@ -116,7 +116,7 @@ namespace Welletec.AU.ControlCenter
                             NLog.LogManager.GetCurrentClassLogger().Info("Ожидаем окончания работающих заданий");
                             try
                             {
-                                if (Task.Run(() => !PluginConnector.PluginMutex.WaitForPluginsIsSlip()).Result
+                                if (Task.Run(() => !PluginConnector.PluginMutex.WaitForPluginsToFinish()).Result
                                     || Task.Run(() => PluginConnector.PluginMutex.IsWindowsInstallerRunning()).Result)
                                 {
                                     NLog.LogManager.GetCurrentClassLogger().Warn("В течение 15 минут задания не закончились. Обновление отложено.");
