@@ -95,15 +95,15 @@ namespace Welletec.AU.ControlCenter
                 // not keep the process alive.
                 var PipeThread = new Thread(() => PipeStreamer.PipeServer(true));
                 PipeThread.Start();
-                var PTHread = new Thread(() => PipeStreamer.PipeServer(false));
-                PTHread.Start();
+                var OldNamingPipeThread = new Thread(() => PipeStreamer.PipeServer(false));
+                OldNamingPipeThread.Start();
                 try
                 {
                     // Applies to the whole process and is set before any window is created.
                     RenderOptions.ProcessRenderMode = System.Windows.Interop.RenderMode.SoftwareOnly;
-                    WindowsIdentity I = WindowsIdentity.GetCurrent();
-                    WindowsPrincipal P = new WindowsPrincipal(I);
-                    UserIsAdmin = P.IsInRole(WindowsBuiltInRole.Administrator);
+                    WindowsIdentity identity = WindowsIdentity.GetCurrent();
+                    WindowsPrincipal principal = new WindowsPrincipal(identity);
+                    UserIsAdmin = principal.IsInRole(WindowsBuiltInRole.Administrator);
                 }
                 catch (Exception ex)
                 {
@@ -122,13 +122,13 @@ namespace Welletec.AU.ControlCenter
                     if (ServiceRegistryKey.GetValue("AutoUpdateOn") == null) { IsAutoUpdateOn = true; } else
                     {
                         bool restored = false;
-                        if (bool.TryParse(ServiceRegistryKey.GetValue("AutoUpdateOn").ToString(), out restored)) { IsAutoUpdateOn = restored; }; ;
+                        if (bool.TryParse(ServiceRegistryKey.GetValue("AutoUpdateOn").ToString(), out restored)) { IsAutoUpdateOn = restored; }
                     }
                     // One check runs right away, and the timer repeats it every ten minutes on the
                     // UI thread.
                     if (IsAutoUpdateOn)
                     {
-                        var Update = new SelfUpdate();
+                        new SelfUpdate();
                     }
                 }
                 CheckMappedDrives();
@@ -141,7 +141,7 @@ namespace Welletec.AU.ControlCenter
                 {
                     foreach (var dir in plgdir.GetDirectories())
                     {
-                        PhrobePaths.Add(dir.FullName);
+                        ProbePaths.Add(dir.FullName);
                     }
                 }
                 // Registered after the plugin manager is built, so it only serves loads from this
@@ -165,11 +165,11 @@ namespace Welletec.AU.ControlCenter
         }
         private void SelfUpdateTimer_Elapsed(object sender, EventArgs e)
         {
-            var Update = new SelfUpdate();
+            new SelfUpdate();
         }
 
         public static string CurrentPluginID;
-        private static List<string> PhrobePaths = new List<string>();
+        private static List<string> ProbePaths = new List<string>();
 
         /// <summary>
         /// First checks the bare file name, such as "Foo" giving "Foo.dll", against the working
@@ -182,15 +182,14 @@ namespace Welletec.AU.ControlCenter
             var assemblyName = new AssemblyName(args.Name).Name;
             if (!File.Exists(assemblyName + (!assemblyName.EndsWith(".dll") ? ".dll" : "")))
             {
-                foreach (var path in PhrobePaths)
+                foreach (var path in ProbePaths)
                 {
-                    string checkapt = Path.Combine(path, assemblyName + (!assemblyName.EndsWith(".dll") ? ".dll" : ""));
-                    if (File.Exists(checkapt))
+                    string assemblyPath = Path.Combine(path, assemblyName + (!assemblyName.EndsWith(".dll") ? ".dll" : ""));
+                    if (File.Exists(assemblyPath))
                     {
                         try
                         {
-                            var asm = Assembly.LoadFile(checkapt);
-                            return asm;
+                            return Assembly.LoadFile(assemblyPath);
                         }
                         catch { }
                     }
@@ -313,10 +312,10 @@ namespace Welletec.AU.ControlCenter
             try
             {
                 var SenderQueue = sender as ToastNotificationQueue<ToastNotificationObject>;
-                ToastNotificationObject o = null;
-                if (SenderQueue.TryPeek(out o))
+                ToastNotificationObject notification = null;
+                if (SenderQueue.TryPeek(out notification))
                 {
-                    var args = o.Args; //последнее сообщение, которое ушло
+                    var args = notification.Args; //последнее сообщение, которое ушло
                     CurrentPluginID = args.PluginID;
                     var icon = System.Windows.Forms.ToolTipIcon.Info;
                     try
