@@ -178,9 +178,9 @@ namespace Welletec.AU.ControlCenter.Launcher
 
                 // Matches by Equals so both lists agree even if they hold different instances.
                 // First throws when nothing matches, and the catch logs it.
-                var fi = Model.ProductModel.Products.First(c => c.Equals(prod));
+                var listed = Model.ProductModel.Products.First(c => c.Equals(prod));
 
-                fi.IsFavorite = prod.IsFavorite;
+                listed.IsFavorite = prod.IsFavorite;
 
                 if (prod.IsFavorite)
                 {
@@ -244,7 +244,7 @@ namespace Welletec.AU.ControlCenter.Launcher
         /// Handles Closing: a window that is already closing is not closed again when it loses
         /// activation.
         /// </summary>
-        private void lwnd_Closed(object sender, EventArgs e)
+        private void lwnd_Closing(object sender, EventArgs e)
         {
             isClosing = true;
         }
