@@ -86,16 +86,16 @@ namespace Welletec.AU.ControlCenter
 					// step throws, the error is logged, the marker stays and the plugin stays off.
 					var split = File.ReadAllText(filename).Split('\t');
 
-					var _DisplayName = split[0];
-					var _DisplayIconSymbol = split[1];
-					var _PluginName = split[2];
-					var _AssemblyName = split[3].Trim(new char[] { '\n', '\r' }).Split(',')[1].Trim(' ');
+					var displayName = split[0];
+					var displayIconSymbol = split[1];
+					var typeName = split[2];
+					var assemblyName = split[3].Trim(new char[] { '\n', '\r' }).Split(',')[1].Trim(' ');
 
 					// Only assemblies already loaded are searched; if none matches, First throws
 					// and the catch below logs it.
-					var pluginAssembly = AppDomain.CurrentDomain.GetAssemblies().First(assembly => assembly.GetName().Name == _AssemblyName);
+					var pluginAssembly = AppDomain.CurrentDomain.GetAssemblies().First(assembly => assembly.GetName().Name == assemblyName);
 
-					Type type = pluginAssembly.GetType(_PluginName);
+					Type type = pluginAssembly.GetType(typeName);
 
 					// A new instance is created. It must be both a UserControl and an IPlugin, and
 					// its GetPlugin() result becomes the displayed control.
@@ -160,14 +160,14 @@ namespace Welletec.AU.ControlCenter
 			if (isCanOff)
 			{
 				//получаем соответствующий плагин
-				var plugin = this[PluginID];
+				var container = this[PluginID];
 				//если мы находим его в ассоциативном массиве, то отключаем его
-				if (plugin != null)
+				if (container != null)
 				{
 					//создаем папку, в которой храняться спец. файлы управления плагинами, если ее еще нет
 					CreatePluginManagementMetaData();
 					//определяем путь к файлу состояния плагина
-					string filename = Path.Combine(PathToMetaData, plugin.PluginID + ".off");
+					string filename = Path.Combine(PathToMetaData, container.PluginID + ".off");
 					//создаем файл состояния плагина
 					using (var fs = new FileStream(filename, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite))
 					{
@@ -175,16 +175,16 @@ namespace Welletec.AU.ControlCenter
 						// if Terminate throws.
 						using (var sw = new StreamWriter(fs, Encoding.UTF8))
 						{
-							sw.WriteLine(plugin.DisplayName + "\t" +
-										plugin.DisplayIconSymbol + "\t" +
-										plugin.PluginType.FullName + "\t" +
-										plugin.PluginType.AssemblyQualifiedName);
+							sw.WriteLine(container.DisplayName + "\t" +
+										container.DisplayIconSymbol + "\t" +
+										container.PluginType.FullName + "\t" +
+										container.PluginType.AssemblyQualifiedName);
 						}
 					}
 
 					//освобождаем User Control плагина
-					(plugin.Plugin.UC as PluginConnector.IPlugin).Terminate();
-					plugin.Plugin = null;
+					(container.Plugin.UC as PluginConnector.IPlugin).Terminate();
+					container.Plugin = null;
 				}
 			}
 			else
@@ -294,18 +294,18 @@ namespace Welletec.AU.ControlCenter
 		{
 			get
 			{
-				UIPluginContainer tmp;
+				UIPluginContainer container;
 				try
 				{
 					// With duplicate IDs the first wins; when none matches, First throws and null
 					// is returned.
-					tmp = Plugins.First(c => c.PluginID == ID);
+					container = Plugins.First(c => c.PluginID == ID);
 				}
 				catch
 				{
-					tmp = null;
+					container = null;
 				}
-				return tmp;
+				return container;
 			}
 		}
 
