@@ -35,11 +35,11 @@ namespace Welletec.AU.ControlCenter
                 return currentUserKey?.GetValue("ServerAddress", @"https://update.example")?.ToString() ?? @"https://update.example";
             }
         }
-        public Version ProgrammVersion { get; set; } = new Version(2, 0, 0, 1);
+        public Version ProgramVersion { get; set; } = new Version(2, 0, 0, 1);
         #endregion
 
         #region модули
-        public struct PluginsInfoFileds
+        public struct PluginsInfoFields
         {
             public String Name { get; set; }
             public String Version { get; set; }

@@ -19,12 +19,12 @@ namespace Welletec.AU.ControlCenter
 		/// Получаем версию программы
 		/// </summary>
 		/// <returns></returns>
-		private Version ProgrammVersion
+		private Version ProgramVersion
 		{
 			get
 			{
 				//фиксируем версию на некоторое время
-				return new Version(2, 0, 0, 1); ;
+				return new Version(2, 0, 0, 1);
 			}
 		}
 
@@ -35,7 +35,7 @@ namespace Welletec.AU.ControlCenter
 		{
 			get
 			{
-				return Properties.Resources.ServiceName + " " + ProgrammVersion?.ToString();
+				return Properties.Resources.ServiceName + " " + ProgramVersion?.ToString();
 			}
 		}
 
