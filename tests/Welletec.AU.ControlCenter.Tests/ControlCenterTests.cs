@@ -156,9 +156,9 @@ namespace Welletec.AU.ControlCenter.Tests
         {
             foreach (var name in new[] { "Name", "Organisation", "Email" }) ServicesKey.DeleteValue(name, false);
             var settings = new UserSettingsControlModel { Name = "Ivan", Organisation = "Works", Email = "not a mail", UseProxy = true };
-            Assert.False(settings.Emailvalid);
+            Assert.False(settings.EmailValid);
             settings.Email = "ivan@example.com";
-            Assert.True(settings.Emailvalid);
+            Assert.True(settings.EmailValid);
 
             var read = new UserSettingsControlModel();
             Assert.Equal(("Ivan", "Works", "ivan@example.com", true), (read.Name, read.Organisation, read.Email, read.UseProxy));

@@ -205,13 +205,13 @@ namespace Welletec.AU.ControlCenter
         }
 
         private bool emailvalid { get; set; }
-        public bool Emailvalid
+        public bool EmailValid
         {
             get => emailvalid;
             set
             {
                 emailvalid = value;
-                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Emailvalid)));
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(EmailValid)));
             }
         }
 
@@ -223,15 +223,15 @@ namespace Welletec.AU.ControlCenter
             {
                 email = value;
                 // MailAddress throws on null, empty or malformed input. Only the outcome is kept,
-                // and Emailvalid changes before Email is announced.
+                // and EmailValid changes before Email is announced.
                 try
                 {
-                    var mail = new System.Net.Mail.MailAddress(value);
-                    Emailvalid = true;
+                    new System.Net.Mail.MailAddress(value);
+                    EmailValid = true;
                 }
                 catch
                 {
-                    Emailvalid = false;
+                    EmailValid = false;
                 }
                 // The address is saved whether or not it is valid.
                 ServiceRegistryKey.SetValue(nameof(Email), value);
