@@ -142,7 +142,7 @@ namespace Welletec.AU.ControlCenter
                                         NLog.LogManager.GetCurrentClassLogger().Error(ex.Message + ex.StackTrace);
                                     }
                                 }
-                                startUpdater("/update \"" + localPatch.FullName + "\"", true);
+                                StartUpdater("/update \"" + localPatch.FullName + "\"", true);
                             }
                             catch (Exception ex)
                             {
@@ -362,7 +362,7 @@ namespace Welletec.AU.ControlCenter
             return result;
         }
 
-        private void startUpdater(string arguments, bool initiateShutdown)
+        private void StartUpdater(string arguments, bool initiateShutdown)
         {
             NLog.LogManager.GetCurrentClassLogger().Info($"Запуск Welletec.AU.Updater.exe с аргументами \"{arguments}\". " +
                 $"Приложение Welletec.AU.ControlCenter.exe {(initiateShutdown ? "" : "не")} будет завершено.");
