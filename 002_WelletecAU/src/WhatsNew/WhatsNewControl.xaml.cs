@@ -140,8 +140,8 @@ namespace Welletec.AU.WhatsNew {
 		/// Если указатель мыши попал в область WhatsNewControl, убираем пометку IsLatest со всех новостей
 		/// </summary>
 		private void UserControl_MouseEnter(object sender, MouseEventArgs e) {
-			WhatsNewModel Model = ((FrameworkElement)sender).DataContext as WhatsNewModel;
-			Model?.News.ToList().ForEach(f => f.IsLatest = false);
+			WhatsNewModel model = ((FrameworkElement)sender).DataContext as WhatsNewModel;
+			model?.News.ToList().ForEach(f => f.IsLatest = false);
 		}
 	}
 }

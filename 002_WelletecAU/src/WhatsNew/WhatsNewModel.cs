@@ -168,10 +168,10 @@ namespace Welletec.AU.WhatsNew {
 					if(Model.GetConnection(Model.ServerAddress, Model.AgentID)) {
 						List<string> Headers = Model.GetNewsHeaders(Model.ServerAddress, Model.AgentID);
 						var files = Directory.EnumerateFiles(PathToMetaDataNews, "*.json", SearchOption.AllDirectories).ToList();
-						files.ForEach(fileR => {
+						files.ForEach(localFile => {
 							try {
-								if(!Model.IsHTTPError && !Headers.Any(h => fileR.Contains(h.Split('/').Last()))) {
-									File.Delete(fileR);
+								if(!Model.IsHTTPError && !Headers.Any(h => localFile.Contains(h.Split('/').Last()))) {
+									File.Delete(localFile);
 								}
 							}
 							catch {
@@ -420,13 +420,13 @@ namespace Welletec.AU.WhatsNew {
 					long ByteCounter = 0;
 					int bytecount = buffer.Length;
 					try {
-						using(FileStream sw = new FileStream(NewsFileLocal.FullName, FileMode.Create)) {
+						using(FileStream fileStream = new FileStream(NewsFileLocal.FullName, FileMode.Create)) {
 							while(response.ContentLength < 0 || ByteCounter < response.ContentLength) {
 								int dataWasRead = rs.Read(buffer, 0, bytecount);
 								if(dataWasRead == 0) {
 									break;
 								}
-								sw.Write(buffer, 0, dataWasRead);
+								fileStream.Write(buffer, 0, dataWasRead);
 								ByteCounter += dataWasRead;
 							}
 						}
@@ -585,8 +585,7 @@ namespace Welletec.AU.WhatsNew {
 		}
 		public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer) {
 			Newtonsoft.Json.Linq.JObject jObject = Newtonsoft.Json.Linq.JObject.Load(reader);
-			T target = Create(objectType, jObject);
-			return target;
+			return Create(objectType, jObject);
 		}
 	}
 	/// <summary>
