@@ -55,9 +55,9 @@ namespace Welletec.AU
 
                 using (System.IO.Stream stream = webResponse.GetResponseStream())
                 {
-                    using (System.IO.StreamReader stremReaderResponse = new System.IO.StreamReader(stream))
+                    using (System.IO.StreamReader streamReader = new System.IO.StreamReader(stream))
                     {
-                        String result = stremReaderResponse.ReadToEnd();
+                        streamReader.ReadToEnd();
                         // Success means only that a response body was read; its content is not
                         // checked.
                         isOk = true;

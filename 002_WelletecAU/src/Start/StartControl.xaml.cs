@@ -32,7 +32,7 @@ namespace Welletec.AU.Start
         }
         #endregion
 
-        #region propeties
+        #region properties
 
         private Welletec.AU.ProductDiagnostic.WelletecProductsInfo model;
         public Welletec.AU.ProductDiagnostic.WelletecProductsInfo Model
