@@ -128,7 +128,7 @@ namespace Welletec.AU.ProductDiagnostic
                     // Определение корня для поиска файлов
                     //ppszPath  - путь к папке
                     var sb = new StringBuilder(260);
-                    var b = SHGetSpecialFolderPath(IntPtr.Zero, sb, (int)23, false);
+                    SHGetSpecialFolderPath(IntPtr.Zero, sb, WelletecDirectoryInfo.CSIDL_COMMON_STARTMENU, false);
                     // All Start-menu folder names from the packages are combined with this root.
                     targetapi.RootDirectory = sb.ToString();
                     // Инициализация объекта
@@ -222,7 +222,7 @@ namespace Welletec.AU.ProductDiagnostic
             // Определение корня для поиска файлов
             //ppszPath  - путь к папке
             var sb = new StringBuilder(260);
-            var b = SHGetSpecialFolderPath(IntPtr.Zero, sb, (int)23, false);
+            SHGetSpecialFolderPath(IntPtr.Zero, sb, WelletecDirectoryInfo.CSIDL_COMMON_STARTMENU, false);
             // The root is stored on this instance as well as on the temporary one.
             RootDirectory = sb.ToString();
 
