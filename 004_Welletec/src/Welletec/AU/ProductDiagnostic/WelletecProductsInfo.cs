@@ -123,18 +123,18 @@ namespace Welletec.AU.ProductDiagnostic
 
                     // The result is built on a new instance and returned; the caller's own lists
                     // aren't changed.
-                    WelletecProductsInfo targetapi = new WelletecProductsInfo();
+                    WelletecProductsInfo loaded = new WelletecProductsInfo();
 
                     // Определение корня для поиска файлов
                     //ppszPath  - путь к папке
                     var sb = new StringBuilder(260);
                     SHGetSpecialFolderPath(IntPtr.Zero, sb, WelletecDirectoryInfo.CSIDL_COMMON_STARTMENU, false);
                     // All Start-menu folder names from the packages are combined with this root.
-                    targetapi.RootDirectory = sb.ToString();
+                    loaded.RootDirectory = sb.ToString();
                     // Инициализация объекта
-                    targetapi.Products = new ObservableCollection<WelletecProductInfo>();
-                    targetapi.FavoriteProducts = new ObservableCollection<WelletecProductInfo>();
-                    targetapi.Directories = new ObservableCollection<WelletecDirectoryInfo>();
+                    loaded.Products = new ObservableCollection<WelletecProductInfo>();
+                    loaded.FavoriteProducts = new ObservableCollection<WelletecProductInfo>();
+                    loaded.Directories = new ObservableCollection<WelletecDirectoryInfo>();
                     // Получение ответа от WI
                     var products = INSTALLED_PRODUCTS_External.GetInstalledProducts();
                     // Выбор собственных продуктов
@@ -144,17 +144,17 @@ namespace Welletec.AU.ProductDiagnostic
                     {
                         // An exception from any package aborts the whole load and is logged and
                         // rethrown below; Refresh skips that package instead.
-                        targetapi.GetDirectories(prod.LocalPackage);
+                        loaded.GetDirectories(prod.LocalPackage);
                     }
                     // Очистка каталогов от неиспользуемых
-                    targetapi.Directories = CleanDirectories(targetapi.Directories);
+                    loaded.Directories = CleanDirectories(loaded.Directories);
                     // Получение списка продуктов
-                    foreach (WelletecDirectoryInfo adi in targetapi.Directories)
+                    foreach (WelletecDirectoryInfo directory in loaded.Directories)
                     {
-                        targetapi.GetProducts(adi);
+                        loaded.GetProducts(directory);
                     }
                     //Получение элементов из Избранного, которые являются элементами "по умолчанию"
-                    var DefaultFavorite = new ObservableCollection<WelletecProductInfo>(targetapi.Products.Where(c => DefaultProducts.Any(x => c.TargetPath.IndexOf(x, StringComparison.OrdinalIgnoreCase) >= 0)));
+                    var DefaultFavorite = new ObservableCollection<WelletecProductInfo>(loaded.Products.Where(c => DefaultProducts.Any(x => c.TargetPath.IndexOf(x, StringComparison.OrdinalIgnoreCase) >= 0)));
                     // Snapshot taken before exclusions, so IsDefault stays set on a default the
                     // user removed from Favorites.
                     var AllDefaultFavorite = new ObservableCollection<WelletecProductInfo>(DefaultFavorite);
@@ -171,7 +171,7 @@ namespace Welletec.AU.ProductDiagnostic
                         }
                     }
 
-                    foreach (var item in targetapi.Products)
+                    foreach (var item in loaded.Products)
                     {
                         //Если элемент входит в список "по умолчанию", то выставляем флаг и для Избранного (потом поменяем часть флагов)
                         if (AllDefaultFavorite.Any(c => c.Equals(item)))
@@ -190,21 +190,21 @@ namespace Welletec.AU.ProductDiagnostic
                     }
 
                     // Favorites are listed in order of Name.
-                    targetapi.FavoriteProducts = new ObservableCollection<WelletecProductInfo>(targetapi.Products.Where(c => c.IsFavorite).OrderBy(c => c.Name));
-                    foreach (WelletecProductInfo pr in targetapi.Products)
+                    loaded.FavoriteProducts = new ObservableCollection<WelletecProductInfo>(loaded.Products.Where(c => c.IsFavorite).OrderBy(c => c.Name));
+                    foreach (WelletecProductInfo pr in loaded.Products)
                     {
                         // Visibility follows this instance's CurrentType, not the new instance's,
                         // so the chosen tab carries over.
                         pr.IsProductVisible = pr.ProductType == CurrentType;
                     }
-                    foreach (WelletecDirectoryInfo dr in targetapi.Directories)
+                    foreach (WelletecDirectoryInfo dr in loaded.Directories)
                     {
                         // Directories are updated after products, the same order the CurrentType
                         // setter uses.
                         dr.IsDirectoryVisible = dr.HasVisibleChildren();
                     }
 
-                    return targetapi;
+                    return loaded;
                 }
                 catch (Exception ex)
                 {
@@ -228,12 +228,12 @@ namespace Welletec.AU.ProductDiagnostic
 
             // A temporary instance is filled first and its lists are copied into this one only at
             // the end.
-            WelletecProductsInfo targetapi = new WelletecProductsInfo();
+            WelletecProductsInfo loaded = new WelletecProductsInfo();
             // Инициализация объекта
-            targetapi.Products = new ObservableCollection<WelletecProductInfo>();
-            targetapi.FavoriteProducts = new ObservableCollection<WelletecProductInfo>();
-            targetapi.Directories = new ObservableCollection<WelletecDirectoryInfo>();
-            targetapi.RootDirectory = sb.ToString();
+            loaded.Products = new ObservableCollection<WelletecProductInfo>();
+            loaded.FavoriteProducts = new ObservableCollection<WelletecProductInfo>();
+            loaded.Directories = new ObservableCollection<WelletecDirectoryInfo>();
+            loaded.RootDirectory = sb.ToString();
             // Получение ответа от WI
             var products = await Task.FromResult(INSTALLED_PRODUCTS_External.GetInstalledProducts());
             // Выбор собственных продуктов
@@ -244,19 +244,19 @@ namespace Welletec.AU.ProductDiagnostic
                 // A package that fails to open or read is skipped and the rest still load.
                 try
                 {
-                    targetapi.GetDirectories(prod.LocalPackage);
+                    loaded.GetDirectories(prod.LocalPackage);
                 }
                 catch { }
             }
             // Очистка каталогов от неиспользуемых
-            targetapi.Directories = targetapi.CleanDirectories(targetapi.Directories);
+            loaded.Directories = loaded.CleanDirectories(loaded.Directories);
             // Получение списка продуктов
-            foreach (WelletecDirectoryInfo adi in targetapi.Directories)
+            foreach (WelletecDirectoryInfo directory in loaded.Directories)
             {
-                targetapi.GetProducts(adi);
+                loaded.GetProducts(directory);
             }
             //Получение элементов из Избранного, которые являются элементами "по умолчанию"
-            var DefaultFavorite = new ObservableCollection<WelletecProductInfo>(targetapi.Products.Where(c => DefaultProducts.Any(x => c.TargetPath.IndexOf(x, StringComparison.OrdinalIgnoreCase) >= 0)));
+            var DefaultFavorite = new ObservableCollection<WelletecProductInfo>(loaded.Products.Where(c => DefaultProducts.Any(x => c.TargetPath.IndexOf(x, StringComparison.OrdinalIgnoreCase) >= 0)));
             var AllDefaultFavorite = new ObservableCollection<WelletecProductInfo>(DefaultFavorite);
             //Если нашли файл с пользовательскими настройками
             if (TryParseFavoriteXml(FavoriteFileName, out ObservableCollection<WelletecProductInfo> UserFavorite, out ObservableCollection<WelletecProductInfo> DefFavoriteExcluded))
@@ -268,7 +268,7 @@ namespace Welletec.AU.ProductDiagnostic
                 }
             }
 
-            foreach (var item in targetapi.Products)
+            foreach (var item in loaded.Products)
             {
                 //Если элемент входит в список "по умолчанию", то выставляем флаг и для Избранного (потом поменяем часть флагов)
                 if (AllDefaultFavorite.Any(c => c.Equals(item)))
@@ -285,22 +285,22 @@ namespace Welletec.AU.ProductDiagnostic
                     }
                 }
             }
-            targetapi.FavoriteProducts = new ObservableCollection<WelletecProductInfo>(targetapi.Products.Where(c => c.IsFavorite).OrderBy(c => c.Name));
+            loaded.FavoriteProducts = new ObservableCollection<WelletecProductInfo>(loaded.Products.Where(c => c.IsFavorite).OrderBy(c => c.Name));
 
             //update current tab
-            foreach (var pr in targetapi.Products)
+            foreach (var pr in loaded.Products)
             {
                 pr.IsProductVisible = pr.ProductType == CurrentType;
             }
-            foreach (var dr in targetapi.Directories)
+            foreach (var dr in loaded.Directories)
             {
                 dr.IsDirectoryVisible = dr.HasVisibleChildren();
             }
             // Assigning new collections raises PropertyChanged for each list, so bound views pick
             // up the refreshed data.
-            Products = new ObservableCollection<WelletecProductInfo>(targetapi.Products);
-            FavoriteProducts = new ObservableCollection<WelletecProductInfo>(targetapi.FavoriteProducts);
-            Directories = new ObservableCollection<WelletecDirectoryInfo>(targetapi.Directories);
+            Products = new ObservableCollection<WelletecProductInfo>(loaded.Products);
+            FavoriteProducts = new ObservableCollection<WelletecProductInfo>(loaded.FavoriteProducts);
+            Directories = new ObservableCollection<WelletecDirectoryInfo>(loaded.Directories);
             return true;
         }
         /// <summary>
@@ -343,7 +343,7 @@ namespace Welletec.AU.ProductDiagnostic
                             }
                             else
                             {
-                                var tempdir = Directories.First(c => c.DirectoryPath == dir);
+                                var existingDirectory = Directories.First(c => c.DirectoryPath == dir);
                                 // Reads the child folders of the current row's Directory key,
                                 // passed as a query parameter through the Record.
                                 var ldt = db.ExecuteQuery("SELECT `Directory`, `DefaultDir` FROM `Directory` WHERE `Directory_Parent`=?", new Record(dt[i].ToString()));
@@ -359,7 +359,7 @@ namespace Welletec.AU.ProductDiagnostic
                                         var ldir = System.IO.Path.Combine(dir, lvalue);
                                         if (Directory.Exists(ldir))
                                         {
-                                            tempdir.Directories.Add(
+                                            existingDirectory.Directories.Add(
                                                     new WelletecDirectoryInfo().GetWelletecDirectoryInfo(db,
                                                                                            System.IO.Path.Combine(dt[i].ToString(), ldt[j].ToString()),
                                                                                            ldir,
@@ -383,16 +383,16 @@ namespace Welletec.AU.ProductDiagnostic
         /// <summary>
         /// Метод заполняет информацию о продуктах
         /// </summary>
-        /// <param name="adi"></param>
-        private void GetProducts(WelletecDirectoryInfo adi)
+        /// <param name="directory"></param>
+        private void GetProducts(WelletecDirectoryInfo directory)
         {
-            foreach (WelletecProductInfo pr in adi.Products)
+            foreach (WelletecProductInfo pr in directory.Products)
             {
                 Products.Add(pr);
             }
-            foreach (WelletecDirectoryInfo _adi in adi.Directories)
+            foreach (WelletecDirectoryInfo subdirectory in directory.Directories)
             {
-                GetProducts(_adi);
+                GetProducts(subdirectory);
             }
         }
         /// <summary>
@@ -429,10 +429,10 @@ namespace Welletec.AU.ProductDiagnostic
                 var nodes = root.ChildNodes.Cast<XmlNode>().ToList();
                 foreach (XmlNode node in nodes)
                 {
-                    var method = new WelletecProductInfo().FromXml(node);
-                    if (method != null)
+                    var product = new WelletecProductInfo().FromXml(node);
+                    if (product != null)
                     {
-                        ListOfInstalledProductsinFavorite.Add(method);
+                        ListOfInstalledProductsinFavorite.Add(product);
                     }
                 }
             }
@@ -461,20 +461,20 @@ namespace Welletec.AU.ProductDiagnostic
                     var nodes = root.ChildNodes.Cast<XmlNode>().ToList();
                     foreach (XmlNode node in nodes)
                     {
-                        var method = new WelletecProductInfo().FromXml(node);
-                        if (method != null)
+                        var product = new WelletecProductInfo().FromXml(node);
+                        if (product != null)
                         {
-                            UserFavorite.Add(method);
+                            UserFavorite.Add(product);
                         }
                     }
                     UserFavorite = new ObservableCollection<WelletecProductInfo>(UserFavorite.OrderBy(c => c.Name));
                     //А затем перезаписываем в файле для последующих запусков
                     FavoriteDocument.RemoveChild(root);
-                    var doc = FavoriteDocument.CreateElement("Start");
-                    doc.AppendChild(root);
+                    var startElement = FavoriteDocument.CreateElement("Start");
+                    startElement.AppendChild(root);
                     var RemovedDefs = FavoriteDocument.CreateElement("RemovedDefaults");
-                    doc.AppendChild(RemovedDefs);
-                    FavoriteDocument.AppendChild(doc);
+                    startElement.AppendChild(RemovedDefs);
+                    FavoriteDocument.AppendChild(startElement);
                     // The converted document replaces the old file in place.
                     FavoriteDocument.Save(FileName);
                 }
@@ -494,10 +494,10 @@ namespace Welletec.AU.ProductDiagnostic
                         var nodes = Favorites.ChildNodes.Cast<XmlNode>().ToList();
                         foreach (XmlNode node in nodes)
                         {
-                            var method = new WelletecProductInfo().FromXml(node);
-                            if (method != null)
+                            var product = new WelletecProductInfo().FromXml(node);
+                            if (product != null)
                             {
-                                UserFavorite.Add(method);
+                                UserFavorite.Add(product);
                             }
                         }
                         UserFavorite = new ObservableCollection<WelletecProductInfo>(UserFavorite.OrderBy(c => c.Name));
@@ -508,10 +508,10 @@ namespace Welletec.AU.ProductDiagnostic
                         var nodes = RemDefs.ChildNodes.Cast<XmlNode>().ToList();
                         foreach (XmlNode node in nodes)
                         {
-                            var method = new WelletecProductInfo().FromXml(node);
-                            if (method != null)
+                            var product = new WelletecProductInfo().FromXml(node);
+                            if (product != null)
                             {
-                                DefaultFavoriteExculded.Add(method);
+                                DefaultFavoriteExculded.Add(product);
                             }
                         }
                         DefaultFavoriteExculded = new ObservableCollection<WelletecProductInfo>(DefaultFavoriteExculded.OrderBy(c => c.Name));
