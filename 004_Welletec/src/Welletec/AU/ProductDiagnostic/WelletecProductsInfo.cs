@@ -96,10 +96,10 @@ namespace Welletec.AU.ProductDiagnostic
         {
             // Runs once per process. When the file is missing or unreadable, PreLoadFavoriteItems
             // stays null.
-            if (TryParseFavoriteXml(FavoriteFileName, out ObservableCollection<WelletecProductInfo> UserFavorite, out ObservableCollection<WelletecProductInfo> DefaultFavoriteExculded))
+            if (TryParseFavoriteXml(FavoriteFileName, out ObservableCollection<WelletecProductInfo> UserFavorite, out ObservableCollection<WelletecProductInfo> DefaultFavoriteExcluded))
             {
                 // User favorites without the defaults the user removed.
-                PreLoadFavoriteItems = new ObservableCollection<WelletecProductInfo>(UserFavorite.Except(DefaultFavoriteExculded, new WelletecProductComparer()));
+                PreLoadFavoriteItems = new ObservableCollection<WelletecProductInfo>(UserFavorite.Except(DefaultFavoriteExcluded, new WelletecProductComparer()));
             }
         }
         /// <summary>
@@ -444,12 +444,12 @@ namespace Welletec.AU.ProductDiagnostic
         /// </summary>
         /// <param name="FileName"></param>
         /// <param name="UserFavorite"></param>
-        /// <param name="DefaultFavoriteExculded"></param>
+        /// <param name="DefaultFavoriteExcluded"></param>
         /// <returns></returns>
-        public static Boolean TryParseFavoriteXml(String FileName, out ObservableCollection<WelletecProductInfo> UserFavorite, out ObservableCollection<WelletecProductInfo> DefaultFavoriteExculded)
+        public static Boolean TryParseFavoriteXml(String FileName, out ObservableCollection<WelletecProductInfo> UserFavorite, out ObservableCollection<WelletecProductInfo> DefaultFavoriteExcluded)
         {
             UserFavorite = new ObservableCollection<WelletecProductInfo>();
-            DefaultFavoriteExculded = new ObservableCollection<WelletecProductInfo>();
+            DefaultFavoriteExcluded = new ObservableCollection<WelletecProductInfo>();
             try
             {
                 XmlDocument FavoriteDocument = new XmlDocument();
@@ -511,10 +511,10 @@ namespace Welletec.AU.ProductDiagnostic
                             var product = new WelletecProductInfo().FromXml(node);
                             if (product != null)
                             {
-                                DefaultFavoriteExculded.Add(product);
+                                DefaultFavoriteExcluded.Add(product);
                             }
                         }
-                        DefaultFavoriteExculded = new ObservableCollection<WelletecProductInfo>(DefaultFavoriteExculded.OrderBy(c => c.Name));
+                        DefaultFavoriteExcluded = new ObservableCollection<WelletecProductInfo>(DefaultFavoriteExcluded.OrderBy(c => c.Name));
                     }
                 }
                 // True even when neither section was found. False when the file is missing or
