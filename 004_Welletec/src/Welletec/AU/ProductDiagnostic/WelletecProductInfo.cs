@@ -191,19 +191,19 @@ namespace Welletec.AU.ProductDiagnostic
                     TargetPath = ShortcutPath;
                     try
                     {
-                        string[] readtext = File.ReadAllLines(ShortcutPath);
-                        for (int i = 0; i < readtext.Length; i++)
+                        string[] lines = File.ReadAllLines(ShortcutPath);
+                        for (int i = 0; i < lines.Length; i++)
                         {
                             // Every matching line is processed, so with several IconFile lines the
                             // last one loaded wins.
-                            if (readtext[i].IndexOf("IconFile", StringComparison.OrdinalIgnoreCase) >= 0)
+                            if (lines[i].IndexOf("IconFile", StringComparison.OrdinalIgnoreCase) >= 0)
                             {
                                 // Takes only the text between the first and second '=', expands
                                 // environment variables, strips quotes and resolves "\.."
                                 // segments. The result is loaded as an icon file, not a resource
                                 // of an executable.
-                                string icoashortcutpath = ParseURLShortcutPath(Environment.ExpandEnvironmentVariables(readtext[i].Split('=')[1]).Trim('\"'));
-                                var ico = new System.Drawing.Icon(icoashortcutpath);
+                                string iconPath = ParseURLShortcutPath(Environment.ExpandEnvironmentVariables(lines[i].Split('=')[1]).Trim('\"'));
+                                var ico = new System.Drawing.Icon(iconPath);
                                 System.Windows.Media.ImageSource icoSrc;
                                 using (var bitmap = ico.ToBitmap())
                                 {
@@ -580,14 +580,14 @@ namespace Welletec.AU.ProductDiagnostic
         public int GetHashCodeWelletecProduct()
         {
             int hash = ShortcutPath == null ? 0 : ShortcutPath.GetHashCode();
-            int hast1 = DirectoryPath == null ? 0 : DirectoryPath.GetHashCode();
+            int hash1 = DirectoryPath == null ? 0 : DirectoryPath.GetHashCode();
             int hash2 = Arguments == null ? 0 : Arguments.GetHashCode();
             int hash3 = Name == null ? 0 : Name.GetHashCode();
             int hash4 = ProductType.GetHashCode();
 
             int p = 17;
             p = (p * 23) + hash;
-            p = (p * 23) + hast1;
+            p = (p * 23) + hash1;
             p = (p * 23) + hash2;
             p = (p * 23) + hash3;
             p = (p * 23) + hash4;
@@ -671,9 +671,8 @@ namespace Welletec.AU.ProductDiagnostic
         public static bool IsURI(string Path)
         {
             Uri uriResult;
-            bool result = Uri.TryCreate(Path, UriKind.Absolute, out uriResult)
+            return Uri.TryCreate(Path, UriKind.Absolute, out uriResult)
                 && (uriResult.Scheme == Uri.UriSchemeHttp || uriResult.Scheme == Uri.UriSchemeHttps);
-            return result;
         }
 
         /// <summary>
