@@ -128,8 +128,7 @@ namespace Welletec.AU.ProductDiagnostic
             }
             bool hasvisibleproducts = Products.Any(c => c.IsProductVisible);
             bool hasvisibledirectories = Directories.Any(c => c.IsDirectoryVisible);
-            bool hasvisiblechildren = hasvisibleproducts || hasvisibledirectories;
-            return hasvisiblechildren;
+            return hasvisibleproducts || hasvisibledirectories;
         }
         public WelletecDirectoryInfo() { }
 
@@ -137,12 +136,12 @@ namespace Welletec.AU.ProductDiagnostic
         /// Fills this instance in place and returns it. It replaces both collections, lists only
         /// the top-level files of the folder and then recurses into the subfolders.
         /// </summary>
-        public WelletecDirectoryInfo GetWelletecDirectoryInfo(InstallPackage LocalPackage, string ShortcutName, string DirectoryDisplayName, ObservableCollection<WelletecProductInfo> SourceProducts)
+        public WelletecDirectoryInfo GetWelletecDirectoryInfo(InstallPackage LocalPackage, string DirectoryKeyPath, string FolderPath, ObservableCollection<WelletecProductInfo> SourceProducts)
         {
             this.Products = new ObservableCollection<WelletecProductInfo>();
             this.Directories = new ObservableCollection<WelletecDirectoryInfo>();
-            this.DirectoryPath = DirectoryDisplayName;
-            this.DirectoryName = Path.GetFileName(DirectoryDisplayName);
+            this.DirectoryPath = FolderPath;
+            this.DirectoryName = Path.GetFileName(FolderPath);
             // The PNG stream is left open because the frame may still decode from it after this
             // block.
             using (Bitmap bmap = FolderLarge.ToBitmap())
@@ -153,35 +152,35 @@ namespace Welletec.AU.ProductDiagnostic
                 this.Icon = BitmapFrame.Create(ms);
             }
             // A missing or inaccessible folder yields no files instead of throwing.
-            List<string> ModuleList = SafeEnumerateFiles(DirectoryDisplayName).ToList();
+            List<string> ModuleList = SafeEnumerateFiles(FolderPath).ToList();
             foreach (var module in ModuleList)
             {
-                var tmpproduct = new WelletecProductInfo().GetWelletecProductInfo(module, ShortcutName);
+                var product = new WelletecProductInfo().GetWelletecProductInfo(module, DirectoryKeyPath);
                 // Files that yield no product info are left out.
-                if (tmpproduct != null) { Products.Add(tmpproduct); }
+                if (product != null) { Products.Add(product); }
             }
-            // Below the first level ShortcutName joins the parent keys as a path, which the product
+            // Below the first level DirectoryKeyPath joins the parent keys as a path, which the product
             // type reads; the folder's own Directory key is its last part.
-            System.Collections.IList ValuesList = LocalPackage.ExecuteQuery("SELECT `Directory`, `DefaultDir` FROM `Directory` WHERE `Directory_Parent`=?", Path.GetFileName(ShortcutName));
+            System.Collections.IList ValuesList = LocalPackage.ExecuteQuery("SELECT `Directory`, `DefaultDir` FROM `Directory` WHERE `Directory_Parent`=?", Path.GetFileName(DirectoryKeyPath));
             if (ValuesList.Count > 0)
             {
                 // The query returns one flat list with two values per row, Directory then
-                // DefaultDir, so the index steps by 2 and value + 1 is the DefaultDir of the same
+                // DefaultDir, so the index steps by 2 and i + 1 is the DefaultDir of the same
                 // row.
-                for (int value = 0; value < ValuesList.Count; value += 2)
+                for (int i = 0; i < ValuesList.Count; i += 2)
                 {
-                    string skip = ValuesList[value + 1].ToString().Split(':')[0];
+                    string subfolderName = ValuesList[i + 1].ToString().Split(':')[0];
                     // DefaultDir can hold "target:source" and "short|long" names; only the
                     // target's long name after the bar is used to build the path on disk.
-                    if (skip.Contains('|')) { skip = skip.Split('|')[1]; }
-                    string tmpdir = Path.Combine(DirectoryDisplayName, skip);
+                    if (subfolderName.Contains('|')) { subfolderName = subfolderName.Split('|')[1]; }
+                    string subfolderPath = Path.Combine(FolderPath, subfolderName);
                     // Subfolders recorded in the package are added only when they exist on disk.
                     // Missing ones are skipped silently.
-                    if (Directory.Exists(tmpdir))
+                    if (Directory.Exists(subfolderPath))
                     {
                         Directories.Add(new WelletecDirectoryInfo().GetWelletecDirectoryInfo(LocalPackage,
-                            Path.Combine(ShortcutName, ValuesList[value].ToString()),
-                            tmpdir, SourceProducts));
+                            Path.Combine(DirectoryKeyPath, ValuesList[i].ToString()),
+                            subfolderPath, SourceProducts));
                     }
                 }
             }
