@@ -316,15 +316,15 @@ namespace Welletec.AU.ProductDiagnostic
                 // dt[i] is the Directory key and dt[i + 1] is its DefaultDir.
                 for (int i = 0; i < dt.Count; i = i + 2)
                 {
-                    var value = dt[i + 1].ToString().Split(':')[0];
+                    var folderName = dt[i + 1].ToString().Split(':')[0];
                     // A Windows Installer DefaultDir may hold "target:source" and "short|long"
                     // names; only the target's long name matches the folder on disk, e.g.
                     // "PRODUC~1|Product Name" gives "Product Name".
-                    if (value.Contains('|'))
+                    if (folderName.Contains('|'))
                     {
-                        value = value.Split('|')[1];
+                        folderName = folderName.Split('|')[1];
                     }
-                    var dir = System.IO.Path.Combine(RootDirectory, value);
+                    var dir = System.IO.Path.Combine(RootDirectory, folderName);
                     if (Directory.Exists(dir))
                     {
                         try
@@ -351,18 +351,18 @@ namespace Welletec.AU.ProductDiagnostic
                                 {
                                     for (int j = 0; j < ldt.Count; j = j + 2)
                                     {
-                                        var lvalue = ldt[j + 1].ToString().Split(':')[0];
-                                        if (lvalue.Contains('|'))
+                                        var subfolderName = ldt[j + 1].ToString().Split(':')[0];
+                                        if (subfolderName.Contains('|'))
                                         {
-                                            lvalue = lvalue.Split('|')[1];
+                                            subfolderName = subfolderName.Split('|')[1];
                                         }
-                                        var ldir = System.IO.Path.Combine(dir, lvalue);
-                                        if (Directory.Exists(ldir))
+                                        var subfolderPath = System.IO.Path.Combine(dir, subfolderName);
+                                        if (Directory.Exists(subfolderPath))
                                         {
                                             existingDirectory.Directories.Add(
                                                     new WelletecDirectoryInfo().GetWelletecDirectoryInfo(db,
                                                                                            System.IO.Path.Combine(dt[i].ToString(), ldt[j].ToString()),
-                                                                                           ldir,
+                                                                                           subfolderPath,
                                                                                            Products)
                                                                                                );
                                         }
