@@ -213,7 +213,7 @@ namespace Welletec.AU
 			}
 			return retval;
 		}
-		public static long GetPatchLenght(string PatchURI)
+		public static long GetPatchLength(string PatchURI)
 		{
 			long retval = 0;
 			HTTPLastError = null;
@@ -270,7 +270,7 @@ namespace Welletec.AU
 			}
 			return retval;
 		}
-		public static string GetPatсhReadmeURI(string PatchURI)
+		public static string GetPatchReadmeURI(string PatchURI)
 		{
 			string retval = "";
 			HTTPLastError = null;

@@ -176,7 +176,7 @@ namespace Welletec.AU
 			long patchcount = 0;
 			retval.ToList().ForEach(t =>
 			{
-				t.PatchLenght = HTTPCommands.GetPatchLenght(t.Transform.Filename);
+				t.PatchLenght = HTTPCommands.GetPatchLength(t.Transform.Filename);
 				patchcount += t.PatchLenght;
 			});
 			if (patchcount > 0)

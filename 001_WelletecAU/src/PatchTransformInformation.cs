@@ -86,7 +86,7 @@ namespace Welletec.AU
 				// A file already in the cache marks the patch as notified.
 				if (File.Exists(LocalPath)) IsNotificationSended = true;
 				PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(LocalPath)));
-				string PDFFile = HTTPCommands.GetPatсhReadmeURI(Transform.Filename);
+				string PDFFile = HTTPCommands.GetPatchReadmeURI(Transform.Filename);
 				if (!string.IsNullOrEmpty(PDFFile))
 				{
 					ReadmePDFExist = true;

@@ -49,7 +49,7 @@ namespace Welletec.AU.ViewModels
                 // A file already in the cache marks the patch as notified.
                 if (File.Exists(LocalPath)) IsNotificationSended = true;
                 OnPropertyChanged(nameof(LocalPath));
-                string PDFFile = HTTPCommands.GetPatсhReadmeURI(value.Filename);
+                string PDFFile = HTTPCommands.GetPatchReadmeURI(value.Filename);
                 if (!string.IsNullOrEmpty(PDFFile))
                 {
                     ReadmePDFExist = true;

@@ -232,9 +232,9 @@ namespace Welletec.AU.Models.HTTP
         /// Returns 0 on any failure or empty response, so 0 cannot be told apart from a zero-length
         /// patch.
         /// </summary>
-        public static long GetPatchLenght(String PatchURI)
+        public static long GetPatchLength(String PatchURI)
         {
-            long PatchLenght = 0;
+            long PatchLength = 0;
 
             HTTPLastError = null;
 
@@ -272,7 +272,7 @@ namespace Welletec.AU.Models.HTTP
                                 {
                                     // The length is the third '='-separated field. For example,
                                     // "x=y=123" gives 123.
-                                    PatchLenght = Convert.ToInt64(reader.ReadToEnd().Split('=')[2]);
+                                    PatchLength = Convert.ToInt64(reader.ReadToEnd().Split('=')[2]);
                                 }
                             }
                         }
@@ -294,13 +294,13 @@ namespace Welletec.AU.Models.HTTP
                 HTTPLastError = Except.Message;
             }
 
-            return PatchLenght;
+            return PatchLength;
         }
 
         /// <summary>
         /// Returns an empty string on failure or empty response; otherwise the raw response body.
         /// </summary>
-        public static string GetPatсhReadmeURI(string PatchURI)
+        public static string GetPatchReadmeURI(string PatchURI)
         {
             string ReadURI = "";
 

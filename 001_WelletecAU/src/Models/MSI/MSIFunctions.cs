@@ -174,7 +174,7 @@ namespace Welletec.AU.Models.MSI
             long patchcount = 0;
             Result.ToList().ForEach(t =>
             {
-                t.PatchLenght = HTTPCommands.GetPatchLenght(t.Transform.Filename);
+                t.PatchLenght = HTTPCommands.GetPatchLength(t.Transform.Filename);
                 patchcount += t.PatchLenght;
             });
             if (patchcount > 0)
