@@ -122,11 +122,11 @@ namespace Welletec.AU.Models.HTTP
                             {
                                 using (StreamReader reader = new StreamReader(responseStream))
                                 {
-                                    string TempStr = reader.ReadToEnd();
+                                    string ResponseText = reader.ReadToEnd();
                                     // Entries are separated by '*', and only the part from the
                                     // first '{' is kept. For example, "a{x}*b*c{y}" gives "{x}"
                                     // and "{y}"; "b" is dropped.
-                                    foreach (string str in TempStr.Split('*'))
+                                    foreach (string str in ResponseText.Split('*'))
                                     {
                                         if (str.Contains("{"))
                                             ProductsReleases.Add(str.Substring(str.IndexOf('{')));
@@ -188,21 +188,20 @@ namespace Welletec.AU.Models.HTTP
                             {
                                 using (StreamReader reader = new StreamReader(responseStream))
                                 {
-                                    string TempStr = reader.ReadToEnd();
+                                    string ResponseText = reader.ReadToEnd();
                                     // An empty array returns early; the finally block below still
                                     // closes the response and removes the handler.
-                                    if (TempStr.Equals("[]"))
+                                    if (ResponseText.Equals("[]"))
                                         return PatchInformationCollection;
-                                    LogManager.GetCurrentClassLogger().Info("Response " + TempStr);
-                                    JArray PatchArray = JsonConvert.DeserializeObject<JArray>(TempStr);
+                                    LogManager.GetCurrentClassLogger().Info("Response " + ResponseText);
+                                    JArray PatchArray = JsonConvert.DeserializeObject<JArray>(ResponseText);
                                     // Each array element is itself a JSON string holding one
                                     // serialized PatchInformation, so it is deserialized twice.
                                     foreach (var Item in PatchArray)
                                     {
                                         // A non-string element throws here. The inner catch then
                                         // returns the patches parsed so far.
-                                        string TempString = (string)Item;
-                                        PatchInformationCollection.Add(JsonConvert.DeserializeObject<PatchInformation>(TempString));
+                                        PatchInformationCollection.Add(JsonConvert.DeserializeObject<PatchInformation>((string)Item));
                                     }
                                 }
                             }
@@ -240,11 +239,11 @@ namespace Welletec.AU.Models.HTTP
 
             try
             {
-                Uri ProductURI = new Uri(PatchURI);
+                Uri ParsedPatchURI = new Uri(PatchURI);
 
                 // The query goes to the https root of the patch host, whatever the scheme or path
                 // of PatchURI.
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://" + ProductURI.Host);
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://" + ParsedPatchURI.Host);
                 request.Method = "POST";
                 request.Proxy = Proxy;
                 request.ContentType = "application/x-www-form-urlencoded";
@@ -255,8 +254,7 @@ namespace Welletec.AU.Models.HTTP
                     // methods above.
                     writer.Write("AgentID=" + Commons.AgentID + "&");
                     writer.Write("Operation=GetPatchLenght&");
-                    string Uri = "URI=" + ProductURI.Segments[2] + ProductURI.Segments[3] + ProductURI.Segments[4];
-                    writer.Write(Uri);
+                    writer.Write("URI=" + ParsedPatchURI.Segments[2] + ParsedPatchURI.Segments[3] + ParsedPatchURI.Segments[4]);
                     writer.Flush();
                     writer.Close();
                     ServicePointManager.ServerCertificateValidationCallback += ValidateServerCertificate;
@@ -302,15 +300,15 @@ namespace Welletec.AU.Models.HTTP
         /// </summary>
         public static string GetPatchReadmeURI(string PatchURI)
         {
-            string ReadURI = "";
+            string ReadmeURI = "";
 
             HTTPLastError = null;
 
             try
             {
-                Uri ProductURI = new Uri(PatchURI);
+                Uri ParsedPatchURI = new Uri(PatchURI);
 
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://" + ProductURI.Host);
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://" + ParsedPatchURI.Host);
                 request.Method = "POST";
                 request.Proxy = Proxy;
                 request.ContentType = "application/x-www-form-urlencoded";
@@ -319,7 +317,7 @@ namespace Welletec.AU.Models.HTTP
                 {
                     writer.Write("AgentID=" + Commons.AgentID + "&");
                     writer.Write("Operation=GetReadmeURI&");
-                    writer.Write("URI=" + ProductURI.Segments[2] + ProductURI.Segments[3]);
+                    writer.Write("URI=" + ParsedPatchURI.Segments[2] + ParsedPatchURI.Segments[3]);
                     writer.Flush();
                     writer.Close();
                     ServicePointManager.ServerCertificateValidationCallback += ValidateServerCertificate;
@@ -333,7 +331,7 @@ namespace Welletec.AU.Models.HTTP
                             {
                                 using (StreamReader reader = new StreamReader(responseStream))
                                 {
-                                    ReadURI = reader.ReadToEnd();
+                                    ReadmeURI = reader.ReadToEnd();
                                 }
                             }
                         }
@@ -355,7 +353,7 @@ namespace Welletec.AU.Models.HTTP
                 HTTPLastError = Except.Message;
             }
 
-            return ReadURI;
+            return ReadmeURI;
         }
 
         /// <summary>
@@ -376,24 +374,24 @@ namespace Welletec.AU.Models.HTTP
             {
                 ServicePointManager.ServerCertificateValidationCallback += ValidateServerCertificate;
 
-                FileInfo TempFile = new FileInfo(PatchLocal);
+                FileInfo PatchFile = new FileInfo(PatchLocal);
 
                 // A non-empty existing file is treated as a partial download and resumed from its
                 // length.
                 if (System.IO.File.Exists(PatchLocal))
                 {
-                    if (TempFile.Length > 0)
-                        CurrentLength = TempFile.Length;
+                    if (PatchFile.Length > 0)
+                        CurrentLength = PatchFile.Length;
                 }
                 else
                 {
-                    DirectoryInfo TempDI = new DirectoryInfo(Path.GetDirectoryName(TempFile.FullName));
-                    if (!TempDI.Exists)
-                        TempDI.Create();
+                    DirectoryInfo PatchFolder = new DirectoryInfo(Path.GetDirectoryName(PatchFile.FullName));
+                    if (!PatchFolder.Exists)
+                        PatchFolder.Create();
 
                     // An empty file is created so the append stream below always opens an existing
                     // file.
-                    System.IO.File.WriteAllBytes(TempFile.FullName, new Byte[0]);
+                    System.IO.File.WriteAllBytes(PatchFile.FullName, new Byte[0]);
                 }
 
                 // Append mode places writes after any bytes already on disk, matching the range
@@ -403,8 +401,7 @@ namespace Welletec.AU.Models.HTTP
                 Byte[] buffer = new Byte[1048576];
 
                 // Braces are percent-encoded by hand before the URI is built.
-                var tempUri = PatchURI.Replace("{", "%7b").Replace("}", "%7d");
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(tempUri);
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(PatchURI.Replace("{", "%7b").Replace("}", "%7d"));
                 request.Method = "GET";
                 request.Proxy = Proxy;
                 request.ContentType = "application/x-www-form-urlencoded";
@@ -424,8 +421,8 @@ namespace Welletec.AU.Models.HTTP
 
                 using (Stream stream = response.GetResponseStream())
                 {
-                    int bytesSize = 0;
-                    while ((bytesSize = stream.Read(buffer, 0, buffer.Length)) > 0)
+                    int bytesRead = 0;
+                    while ((bytesRead = stream.Read(buffer, 0, buffer.Length)) > 0)
                     {
                         // Cancellation is checked after each read, so the chunk just read is not
                         // written. The partial file stays on disk for a later resume.
@@ -434,8 +431,8 @@ namespace Welletec.AU.Models.HTTP
                         {
                             try
                             {
-                                fileStream.Write(buffer, 0, bytesSize);
-                                CurrentLength += bytesSize;
+                                fileStream.Write(buffer, 0, bytesRead);
+                                CurrentLength += bytesRead;
                                 // DownloadedBytes includes bytes present before this call, so it
                                 // is the total on disk, not the bytes received in this call.
                                 OnDownloadProgressChanged?.Invoke(this, new ProgressDownloadEventArgs(CurrentLength, PatchOperationStatus.DownloadRunning));
