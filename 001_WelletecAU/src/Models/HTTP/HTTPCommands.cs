@@ -428,24 +428,22 @@ namespace Welletec.AU.Models.HTTP
                         // written. The partial file stays on disk for a later resume.
                         if (ct.IsCancellationRequested)
                             throw new TaskCanceledException();
+                        try
                         {
-                            try
-                            {
-                                fileStream.Write(buffer, 0, bytesRead);
-                                CurrentLength += bytesRead;
-                                // DownloadedBytes includes bytes present before this call, so it
-                                // is the total on disk, not the bytes received in this call.
-                                OnDownloadProgressChanged?.Invoke(this, new ProgressDownloadEventArgs(CurrentLength, PatchOperationStatus.DownloadRunning));
-                            }
-                            catch (Exception Except)
-                            {
-                                OnDownloadProgressChanged?.Invoke(this, new ProgressDownloadEventArgs(CurrentLength, PatchOperationStatus.DownloadFailed, Except));
-                                LogManager.GetCurrentClassLogger().Error(Except.Message + Except.StackTrace);
-                                // The write failure has already been reported, so it is rethrown
-                                // as a cancellation to avoid a second DownloadFailed from the
-                                // outer catch.
-                                throw new TaskCanceledException();
-                            }
+                            fileStream.Write(buffer, 0, bytesRead);
+                            CurrentLength += bytesRead;
+                            // DownloadedBytes includes bytes present before this call, so it
+                            // is the total on disk, not the bytes received in this call.
+                            OnDownloadProgressChanged?.Invoke(this, new ProgressDownloadEventArgs(CurrentLength, PatchOperationStatus.DownloadRunning));
+                        }
+                        catch (Exception Except)
+                        {
+                            OnDownloadProgressChanged?.Invoke(this, new ProgressDownloadEventArgs(CurrentLength, PatchOperationStatus.DownloadFailed, Except));
+                            LogManager.GetCurrentClassLogger().Error(Except.Message + Except.StackTrace);
+                            // The write failure has already been reported, so it is rethrown
+                            // as a cancellation to avoid a second DownloadFailed from the
+                            // outer catch.
+                            throw new TaskCanceledException();
                         }
                     }
                 }
