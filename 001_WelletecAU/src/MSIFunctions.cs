@@ -87,7 +87,7 @@ namespace Welletec.AU
 						{
 							using InstallPackage installinfo = new InstallPackage(pr.LocalPackage, DatabaseOpenMode.ReadOnly);
 							bool isproductx64 = installinfo.SummaryInfo.Template.Contains("64");
-							string ugradeCode = installinfo.Property["UpgradeCode"];
+							string upgradeCode = installinfo.Property["UpgradeCode"];
 							Patches.ForEach(pch =>
 							{
 								pch.Transforms.ForEach(t =>
@@ -96,7 +96,7 @@ namespace Welletec.AU
 										Convert.ToInt32(pr.AdvertisedLanguage).Equals(t.TargetLanguage) &&
 										isproductx64 == t.IsX64 &&
 										pr.ProductCode == t.TargetProductCode &&
-										ugradeCode == t.UpgradeCode)
+										upgradeCode == t.UpgradeCode)
 									{
 										bool IsInstalled = false;
 										PatchInstallation.GetPatches(pch.PatchCode, pr.ProductCode, null, UserContexts.All, PatchStates.Applied).ToList().ForEach(pi =>
@@ -173,13 +173,13 @@ namespace Welletec.AU
 					}
 				}
 			});
-			long patchcount = 0;
+			long totalLength = 0;
 			retval.ToList().ForEach(t =>
 			{
 				t.PatchLenght = HTTPCommands.GetPatchLength(t.Transform.Filename);
-				patchcount += t.PatchLenght;
+				totalLength += t.PatchLenght;
 			});
-			if (patchcount > 0)
+			if (totalLength > 0)
 			{
 				File.WriteAllText(Path.Combine(new DirectoryInfo(retval[0].LocalPath).Parent.Parent.FullName, "metadata.cache"), JsonConvert.SerializeObject(retval.ToList()));
 				return retval;

@@ -25,12 +25,12 @@ namespace Welletec.AU.Models.MSI
         public static ObservableCollection<PatchTransformInformation> GetPublished(string ServerAddress, string AgentID)
         {
             ObservableCollection<PatchTransformInformation> transforms = new ObservableCollection<PatchTransformInformation>();
-                WelletecProducts ap = new WelletecProducts();
+                WelletecProducts welletecProducts = new WelletecProducts();
                 ProductInstallation.GetProducts(null, null, UserContexts.All).ToList().ForEach(p =>
                 {
                     try
                     {
-                        if (ap.IsWelletec(new Guid(p.ProductCode)))
+                        if (welletecProducts.IsWelletec(new Guid(p.ProductCode)))
                         {
                             List<PatchInformation> patches = HTTPCommands.GetMetadata(ServerAddress, AgentID, p.ProductCode);
                             if (patches.Count > 0)
@@ -49,8 +49,8 @@ namespace Welletec.AU.Models.MSI
                                             if (!IsInstalled)
                                             {
                                                 ComplexPatchInfo cpi = new ComplexPatchInfo(t.Filename);
-                                                t.Filename = (ServerAddress + "/" + "patchstorage" + "/" + t.Filename).Replace('\\', '/');
-                                                PatchTransformInformation ct = new PatchTransformInformation()
+                                                t.Filename = (ServerAddress + "/patchstorage/" + t.Filename).Replace('\\', '/');
+                                                PatchTransformInformation pti = new PatchTransformInformation()
                                                 {
                                                     PatchName = t.UpgradeProductVersion,
                                                     PatchCode = pch.PatchCode,
@@ -58,8 +58,8 @@ namespace Welletec.AU.Models.MSI
                                                     Version = cpi.Version,
                                                     Transform = t,
                                                 };
-                                                ct.BytesDownloadedRefresh();
-                                                transforms.Add(ct);
+                                                pti.BytesDownloadedRefresh();
+                                                transforms.Add(pti);
                                             }
                                         }
                                     });
@@ -79,7 +79,7 @@ namespace Welletec.AU.Models.MSI
         public static ObservableCollection<PatchTransformInformation> GetApplicable(string ServerAddress, string AgentID)
         {
             ObservableCollection<PatchTransformInformation> Result = new ObservableCollection<PatchTransformInformation>();
-            WelletecProducts ap = new WelletecProducts();
+            WelletecProducts welletecProducts = new WelletecProducts();
             List<string> publishedProducts = HTTPCommands.GetPublishProducts(ServerAddress, AgentID);
             publishedProducts.ForEach(published =>
             {
@@ -94,12 +94,12 @@ namespace Welletec.AU.Models.MSI
                         {
                             using InstallPackage ip = new InstallPackage(p.LocalPackage, DatabaseOpenMode.ReadOnly);
                             bool isproductx64 = ip.SummaryInfo.Template.Contains("64");
-                            string ugradeCode = ip.Property["UpgradeCode"];
+                            string upgradeCode = ip.Property["UpgradeCode"];
                             patches.ForEach(pch =>
                             {
                                 pch.Transforms.ForEach(t =>
                                 {
-                                    if (p.ProductVersion < new Version(t.UpgradeProductVersion) && Convert.ToInt32(p.AdvertisedLanguage).Equals(t.TargetLanguage) && isproductx64 == t.IsX64 && p.ProductCode == t.TargetProductCode && ugradeCode == t.UpgradeCode)
+                                    if (p.ProductVersion < new Version(t.UpgradeProductVersion) && Convert.ToInt32(p.AdvertisedLanguage).Equals(t.TargetLanguage) && isproductx64 == t.IsX64 && p.ProductCode == t.TargetProductCode && upgradeCode == t.UpgradeCode)
                                     {
                                         bool IsInstalled = false;
                                         PatchInstallation.GetPatches(pch.PatchCode, p.ProductCode, null, UserContexts.All, PatchStates.Applied).ToList().ForEach(pi =>
@@ -107,9 +107,9 @@ namespace Welletec.AU.Models.MSI
                                             if (pi.IsInstalled) IsInstalled = true;
                                         });
                                         ComplexPatchInfo cpi = new ComplexPatchInfo(t.Filename);
-                                        t.Filename = (ServerAddress + "/" + "patchstorage" + "/" + t.Filename).Replace('\\', '/');  
+                                        t.Filename = (ServerAddress + "/patchstorage/" + t.Filename).Replace('\\', '/');  
                                 
-                                        PatchTransformInformation ct = new PatchTransformInformation()
+                                        PatchTransformInformation pti = new PatchTransformInformation()
                                         {
                                             TargetProductName = p.ProductName,
                                             PatchName = t.UpgradeProductVersion,
@@ -119,11 +119,11 @@ namespace Welletec.AU.Models.MSI
                                             Transform = t,
                                             IsInstalled = IsInstalled
                                         };
-                                        transforms.Add(ct);
+                                        transforms.Add(pti);
                                     }
                                 });
                             });
-                            if (ap.IsWelletecComplex(new Guid(p.ProductCode)))
+                            if (welletecProducts.IsWelletecComplex(new Guid(p.ProductCode)))
                             {
                                 if (transforms.Count > 0)
                                 {
@@ -171,13 +171,13 @@ namespace Welletec.AU.Models.MSI
                 }
             });
 
-            long patchcount = 0;
+            long totalLength = 0;
             Result.ToList().ForEach(t =>
             {
                 t.PatchLenght = HTTPCommands.GetPatchLength(t.Transform.Filename);
-                patchcount += t.PatchLenght;
+                totalLength += t.PatchLenght;
             });
-            if (patchcount > 0)
+            if (totalLength > 0)
             {
                 File.WriteAllText(Path.Combine(new DirectoryInfo(Result[0].LocalPath).Parent.Parent.FullName, "metadata.cache"), JsonConvert.SerializeObject(Result.ToList()));
                 return Result;
@@ -258,7 +258,7 @@ namespace Welletec.AU.Models.MSI
             }
             finally
             {
-                Installer.EnableLog(0, null);
+                Installer.EnableLog(InstallLogModes.None, null);
                 Installer.SetInternalUI(InstallUIOptions.Default);
                 PluginMutex.RemoveWorkMutex(MsiMutex);
             }

@@ -14,17 +14,17 @@ namespace Welletec.AU.Models.MSI
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(Resources.Complex_Install_Checker_Obsolete);
             // Index 1 skips the first top-level node, such as an XML declaration.
-            foreach (XmlNode nd in doc.ChildNodes[1].ChildNodes)
+            foreach (XmlNode groupNode in doc.ChildNodes[1].ChildNodes)
             {
                 // Every listed GUID goes into AllItems; those under an EIC element also go into
                 // ComplexItems.
-                var complex = nd.Name.Equals("EIC");
-                foreach (XmlNode iUid in nd.ChildNodes)
+                var complex = groupNode.Name.Equals("EIC");
+                foreach (XmlNode guidNode in groupNode.ChildNodes)
                 {
-                    if (iUid.Name.StartsWith("GUID"))
+                    if (guidNode.Name.StartsWith("GUID"))
                     {
-                        AllItems.Add(new Guid(iUid.Name.Substring(4)));
-                        if (complex) ComplexItems.Add(new Guid(iUid.Name.Substring(4)));
+                        AllItems.Add(new Guid(guidNode.Name.Substring(4)));
+                        if (complex) ComplexItems.Add(new Guid(guidNode.Name.Substring(4)));
                     }
                 }
             }
@@ -45,10 +45,10 @@ namespace Welletec.AU.Models.MSI
         {
             try
             {
-                string[] ter = FileName.Split('.');
-                string[] nameNode = ter[ter.Length - 5].Split('\\');
-                NameId = nameNode[nameNode.Length - 1];
-                Version = new Version(ter[ter.Length - 4] + "." + ter[ter.Length - 3] + "." + ter[ter.Length - 2]);
+                string[] parts = FileName.Split('.');
+                string[] pathParts = parts[parts.Length - 5].Split('\\');
+                NameId = pathParts[pathParts.Length - 1];
+                Version = new Version(parts[parts.Length - 4] + "." + parts[parts.Length - 3] + "." + parts[parts.Length - 2]);
             }
             catch { }
         }
