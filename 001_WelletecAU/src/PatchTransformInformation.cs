@@ -151,13 +151,13 @@ namespace Welletec.AU
 		}
 		public void BytesDownloadedRefresh()
 		{
-			long d = 0;
+			long length = 0;
 			if (LocalPath != null)
 			{
 				FileInfo fi = new FileInfo(LocalPath);
-				if (fi.Exists) d = new FileInfo(LocalPath).Length;
+				if (fi.Exists) length = new FileInfo(LocalPath).Length;
 			}
-			BytesDownloaded = d;
+			BytesDownloaded = length;
 		}
 		public bool IsNotificationSended = false;
 		public double BytesDownloadedPercentage { get; set; }
@@ -245,7 +245,7 @@ namespace Welletec.AU
 			await Task.Run(() =>
 			{
 				HTTPCommands httpcommands = new HTTPCommands();
-				httpcommands.OnDownloadProgressChanged += C_OnDownloadProgressChanged;
+				httpcommands.OnDownloadProgressChanged += HttpCommands_OnDownloadProgressChanged;
 				httpcommands.GetPatch(Transform.Filename, LocalPath, DownloadCancellationTokenSource.Token);
 				OperationStatus = PathOperationStatus.DownloadNone;
 			}, DownloadCancellationTokenSource.Token);
@@ -265,7 +265,7 @@ namespace Welletec.AU
 				PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(OperationErrorMessage)));
 			}
 		}
-		public void InstallPath(PluginUserControl sender)
+		public void InstallPatch(PluginUserControl sender)
 		{
 			Task.Run(() =>
 			{
@@ -276,7 +276,7 @@ namespace Welletec.AU
 				sender.Dispatcher.Invoke(() => { sender.Model.IsInstallProgress = false; });
 			});
 		}
-		private void C_OnDownloadProgressChanged(object sender, ProgressDownloadEventArgs e)
+		private void HttpCommands_OnDownloadProgressChanged(object sender, ProgressDownloadEventArgs e)
 		{
 			BytesDownloaded = e.DownloadedBytes;
 			// Any non-error progress event clears the previous error message.

@@ -254,7 +254,7 @@ namespace Welletec.AU.ViewModels
             await Task.Run(() =>
             {
                 HTTPCommands httpcommands = new HTTPCommands();
-                httpcommands.OnDownloadProgressChanged += C_OnDownloadProgressChanged;
+                httpcommands.OnDownloadProgressChanged += HttpCommands_OnDownloadProgressChanged;
                 httpcommands.GetPatch(Transform.Filename, LocalPath, DownloadCancellationTokenSource.Token);
             }, DownloadCancellationTokenSource.Token);
             // Status must leave DownloadRunning first so this refresh can mark the file complete or partial.
@@ -265,7 +265,7 @@ namespace Welletec.AU.ViewModels
         /// <summary>
         /// Installs the downloaded patch in the background, showing the page's progress meanwhile.
         /// </summary>
-        public void InstallPath(PluginUserControl sender)
+        public void InstallPatch(PluginUserControl sender)
         {
             Task.Run(() =>
             {
@@ -275,7 +275,7 @@ namespace Welletec.AU.ViewModels
             });
         }
 
-        private void C_OnDownloadProgressChanged(object sender, ProgressDownloadEventArgs e)
+        private void HttpCommands_OnDownloadProgressChanged(object sender, ProgressDownloadEventArgs e)
         {
             BytesDownloaded = e.DownloadedBytes;
             // Any non-error progress event clears the previous error message.

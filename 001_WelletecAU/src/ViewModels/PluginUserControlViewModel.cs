@@ -202,7 +202,7 @@ namespace Welletec.AU.ViewModels
         private void Install(PatchTransformInformation p)
         {
             if (p.OperationStatus == PatchOperationStatus.DownloadComplete && p.SignatuireStatus == PatchSignCheckStatus.SignatureOK)
-                p.InstallPath(Parent);
+                p.InstallPatch(Parent);
         }
     }
 }
