@@ -280,7 +280,7 @@ namespace Welletec.AU
 		{
 			BytesDownloaded = e.DownloadedBytes;
 			// Any non-error progress event clears the previous error message.
-			OperationErrorMessage = (e.Status == DownloadStatus.Error) ? e.DownloadException.Message : "";
+			OperationErrorMessage = (e.Status == PathOperationStatus.DownloadFailed) ? e.DownloadException.Message : "";
 		}
 	}
 }
