@@ -25,7 +25,7 @@ namespace Welletec.AU.CrashReportPlugin
         public SendInfoDlgViewModel dlgModel => (SendInfoDlgViewModel)this.DataContext;
         public string DumpPath { get; set; }
 
-        bool ReportSended = false;
+        bool ReportSent = false;
 
         public int ServerType {get;set;}
 
@@ -195,7 +195,7 @@ namespace Welletec.AU.CrashReportPlugin
 
             // Only a sent report is marked, and the shared list view model is updated only when
             // the window was opened by a click.
-            if (ReportSended)
+            if (ReportSent)
             {
                 dlgModel.ReportContainer.IsSent = true;
                 if (IsUponClick)
@@ -249,7 +249,7 @@ namespace Welletec.AU.CrashReportPlugin
             // Gives the minidump up to 5 s to appear; sending goes ahead whether or not it does.
             Wait(() => File.Exists(dlgModel.ReportContainer.MinidumpPath));
             var pathToJson = SenderConsole.WriteJson(dlgModel.ReportContainer, ProblemDetails);
-            ReportSended = SendReport(pathToJson);
+            ReportSent = SendReport(pathToJson);
             CloseSendWindow();
         }
 
