@@ -269,13 +269,13 @@ namespace Welletec.AU.CrashReportPlugin
                 // created on the UI thread. BeginInvoke queues it without waiting.
                 System.Windows.Application.Current.Dispatcher.BeginInvoke(new System.Action(() =>
                 {
-                    var viewModel = new DiagnosticReportContainer
+                    var report = new DiagnosticReportContainer
                     {
                         ProcessName = processName,
                         MinidumpPath = path
                     };
-                    ViewModel.AddReport(viewModel);
-                    var window = new SendSDReportWindow(viewModel,false);
+                    ViewModel.AddReport(report);
+                    var window = new SendSDReportWindow(report,false);
                     window.Show();
                 }));
             }
