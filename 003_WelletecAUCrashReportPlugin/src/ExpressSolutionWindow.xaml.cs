@@ -56,18 +56,18 @@ namespace Welletec.AU.CrashReportPlugin
             // panel. Any change to that nesting in the template makes one of these casts yield
             // null and throws here.
             var sln_txtblck = (System.Windows.Controls.TextBlock)sender;
-            var hlnk = sln_txtblck.Parent as System.Windows.Documents.InlineUIContainer;
-            var hyper = hlnk.Parent as System.Windows.Documents.Hyperlink;
+            var inlineContainer = sln_txtblck.Parent as System.Windows.Documents.InlineUIContainer;
+            var hyper = inlineContainer.Parent as System.Windows.Documents.Hyperlink;
             var txt_blck = hyper.Parent as System.Windows.Controls.TextBlock;
             var element = txt_blck.Parent as System.Windows.FrameworkElement;
 
             // FindName is called on the panel inside the DataTemplate, so it finds the name in the
             // template's namescope; the window itself cannot find msg_txtblck by name.
-            var res = element.FindName("msg_txtblck") as System.Windows.Controls.TextBlock;
+            var msg_txtblck = element.FindName("msg_txtblck") as System.Windows.Controls.TextBlock;
 
             // Toggles the message: a collapsed message becomes visible, and any other state
             // becomes collapsed.
-            res.Visibility = res.Visibility == System.Windows.Visibility.Collapsed ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+            msg_txtblck.Visibility = msg_txtblck.Visibility == System.Windows.Visibility.Collapsed ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
         }
 
         /// <summary>
