@@ -2,17 +2,13 @@ using System;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
-using System.Reflection;
 using System.Windows.Forms;
 using NLog;
 using Welletec.GARVANEX.DiagnosticService.Common;
-using Microsoft.Win32;
 using System.Diagnostics;
-using System.Runtime.Serialization;
 using Application = System.Windows.Application;
 using Button = System.Windows.Controls.Button;
 using MessageBox = System.Windows.MessageBox;
-using System.Runtime.Serialization.Json;
 using System.Threading;
 
 namespace Welletec.AU.CrashReportPlugin
