@@ -17,7 +17,7 @@ public bool IsClipboardAvailable=>_clipboard!=null;/// <summary>
 /// </summary>
 /// <remarks>Для работы превью в редакторе.</remarks>
 public AboutWindowViewModel():this(null){}public ReactiveCommand<Unit,Unit> CloseCommand { get; } = ReactiveCommand.Create(
-()=>{},null,null);
+()=>{});
 /// <summary>
 /// Ctor.
 /// </summary>
@@ -32,7 +32,7 @@ CopyComputerIdCommand=ReactiveCommand.CreateFromTask(async()=>
 // The command copies whatever AgentUID holds when it runs, which is the "Загрузка..." initial
 // value until the ID observable has delivered. Without a clipboard it only logs, and the command
 // still completes without an error.
-await _clipboard.SetTextAsync(AgentUID);},null,null);
+await _clipboard.SetTextAsync(AgentUID);});
 // Подключаем IObservable как обработчик свойства
 _agentUID=thisPcIdObservable.ToProperty(this,x=>x.AgentUID,"Загрузка...");}
 /// <summary>

@@ -31,7 +31,7 @@ public string DontSendContent{get=>_dontSendContent;set=>this.RaiseAndSetIfChang
 /// </summary>
 /// <param name="filePath">Путь к файлу отчета.</param>
 public MainWindowViewModel(string filePath){_crashInfoModel=new(filePath);SendCommand=ReactiveCommand.CreateFromTask(
-async()=>{IsSent=true;DontSendContent=StringResourceGetter.Get("Close");Result=StringResourceGetter.Get("Sending");Result=await _crashInfoModel.SendCrashInfo();},null,null);
+async()=>{IsSent=true;DontSendContent=StringResourceGetter.Get("Close");Result=StringResourceGetter.Get("Sending");Result=await _crashInfoModel.SendCrashInfo();});
 // Устанавливаем текст кнопки Отмена из файла ресурсов приложения
 DontSendContent=StringResourceGetter.Get("DontSend");}
 /// <summary>
@@ -42,4 +42,4 @@ public MainWindowViewModel():this("Empty filePath"){}
 /// <summary>
 /// Событие, отвечающее за обработку команд кнопок Отправить и Отмена.
 /// </summary>
-public ReactiveCommand<Unit,Unit> SendCommand { get; } = ReactiveCommand.Create(()=>{});}
+public ReactiveCommand<Unit,Unit> SendCommand { get; }}
