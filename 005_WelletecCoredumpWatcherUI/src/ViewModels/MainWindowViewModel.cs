@@ -9,13 +9,13 @@ public class MainWindowViewModel:ViewModelBase{private readonly CrashInfoModel _
 /// </summary>
 public string AppName=>_crashInfoModel.GetAppName();
 /// <summary>
-/// Свойство, сохраняющее состояние - "Выбран" или "Не выбран" RadioButton, определяющий предыдущее свойство IsAgreed,
-/// отвечая на вопрос - нужно ли клиенту содержимое файла отчета(пользователь предупрежден о содержимом и цели использования).
+/// Свойство, сохраняющее состояние CheckBox согласия на сбор и отправку отчета (пользователь предупрежден о содержимом
+/// и цели использования). Кнопка Отправить доступна только при согласии.
  /// </summary>
 public bool IsAgreed{get=>_isAgreed;set=>this.RaiseAndSetIfChanged(ref _isAgreed,value);}private bool _isAgreed;
 /// <summary>
-/// Свойство, сохраняющее логическое значение, определяющее, был ли RadioButton программно "Выбран", для Нажатия кнопки Отмена,
-/// при выборе "Не согласен". Нужно для предотвращения сохранения этого выбора в ресурсе реестра.
+/// Свойство, показывающее, что отправка начата: вместо описания отчета окно показывает результат отправки,
+/// а кнопка Отмена становится кнопкой Закрыть.
 /// </summary>
 public bool IsSent{get=>_isSent;set=>this.RaiseAndSetIfChanged(ref _isSent,value);}private bool _isSent;
 /// <summary>
@@ -40,6 +40,6 @@ DontSendContent=StringResourceGetter.Get("DontSend");}
 /// <remarks>конструктор нужен только для превью в Avalonia</remarks>
 public MainWindowViewModel():this("Empty filePath"){}
 /// <summary>
-/// Событие, отвечающее за обработку команд кнопок Отправить и Отмена.
+/// Команда кнопки Отправить.
 /// </summary>
 public ReactiveCommand<Unit,Unit> SendCommand { get; }}
