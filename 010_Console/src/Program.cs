@@ -17,7 +17,7 @@ class Program
         }
 
 
-        var senderInfo = new InfoForVersion
+        var versionInfo = new InfoForVersion
         {
             AppExecutablePath = args[0],
             OutputFilePath = args[1],
@@ -25,9 +25,9 @@ class Program
 
         IVersionService versionService = new VersionServiceImpl();
 
-        var appVersion = await versionService.GetAppVersionAsync(senderInfo.AppExecutablePath);
+        var appVersion = await versionService.GetAppVersionAsync(versionInfo.AppExecutablePath);
         // Runs only after the version has been read.
-        await versionService.SaveVersionContentToFileAsync(senderInfo.OutputFilePath, appVersion);
+        await versionService.SaveVersionContentToFileAsync(versionInfo.OutputFilePath, appVersion);
 
     }
 }

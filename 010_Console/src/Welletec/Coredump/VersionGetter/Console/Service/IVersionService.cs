@@ -4,10 +4,10 @@ namespace Welletec.Coredump.VersionGetter.Console.Service;
 
 public interface IVersionService
 {
-    public Task SaveVersionContentToFileAsync(string fullPath, string versionContent);
+    public Task SaveVersionContentToFileAsync(string fullDistDir, string versionContent);
     
     /// <summary>
     /// Program passes this result straight to SaveVersionContentToFileAsync.
     /// </summary>
-    public Task<string> GetAppVersionAsync(string executableForApp);
+    public Task<string> GetAppVersionAsync(string executablePathForApp);
 }

@@ -32,8 +32,7 @@ public class KompasVersionServiceImpl: IVersionService
             true);
 
         // Only standard output is returned, and error output is dropped.
-        var version = runProcessOutput.output;
-        return version;
+        return runProcessOutput.output;
     }
 
     /// <summary>
