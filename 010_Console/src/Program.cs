@@ -20,14 +20,14 @@ class Program
         var versionInfo = new InfoForVersion
         {
             AppExecutablePath = args[0],
-            OutputFilePath = args[1],
+            OutputDirectoryPath = args[1],
         };
 
         IVersionService versionService = new VersionServiceImpl();
 
         var appVersion = await versionService.GetAppVersionAsync(versionInfo.AppExecutablePath);
         // Runs only after the version has been read.
-        await versionService.SaveVersionContentToFileAsync(versionInfo.OutputFilePath, appVersion);
+        await versionService.SaveVersionContentToFileAsync(versionInfo.OutputDirectoryPath, appVersion);
 
     }
 }

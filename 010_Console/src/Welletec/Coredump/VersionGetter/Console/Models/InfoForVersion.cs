@@ -10,6 +10,6 @@ public class InfoForVersion
     [Required(ErrorMessage = "AppExecutablePath is required")]
     public string AppExecutablePath { get; set; }
 
-    [Required(ErrorMessage = "OutputFilePath is required")]
-    public string OutputFilePath { get; set; }
+    [Required(ErrorMessage = "OutputDirectoryPath is required")]
+    public string OutputDirectoryPath { get; set; }
 }
