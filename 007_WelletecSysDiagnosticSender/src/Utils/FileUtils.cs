@@ -126,12 +126,12 @@ public static class FileUtils
     }
 
     /// <summary>
-    /// distDirPath is passed as the whole argument string, unquoted. Timeout defaults to 20
+    /// arguments is passed as the whole argument string, unquoted. Timeout defaults to 20
     /// seconds; on timeout stdout is empty and stderr holds a timeout note.
     /// </summary>
     public static async Task<(string Stdout, string Stderr)> RunProcessAndLogAsync(
-        string executableForApp,
-        string distDirPath,
+        string executable,
+        string arguments,
         TimeSpan? timeout = null, 
         bool silentInfo = true)
         {
@@ -143,8 +143,8 @@ public static class FileUtils
         {
             var psi = new ProcessStartInfo
             {
-                FileName = executableForApp,
-                Arguments = distDirPath,
+                FileName = executable,
+                Arguments = arguments,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 UseShellExecute = false,
@@ -181,26 +181,26 @@ public static class FileUtils
                     {
                         Log.Warning("Process stderr: {Stderr}", stderr);
                     }
-                    Log.Error("Process {Executable} exited with code {ExitCode}", executableForApp, process.ExitCode);
+                    Log.Error("Process {Executable} exited with code {ExitCode}", executable, process.ExitCode);
                 }
             }
             else
             {
                 // Таймаут истёк, процесс не завершился
                 Log.Warning("Process {Executable} did not exit within {Timeout}, killing it...", 
-                    executableForApp, actualTimeout);
+                    executable, actualTimeout);
                 
                 try
                 {
                     // Kills the whole tree so helper children do not keep running after the
                     // timeout.
                     process.Kill(entireProcessTree: true);
-                    Log.Warning("Process {Executable} was killed due to timeout.", executableForApp);
+                    Log.Warning("Process {Executable} was killed due to timeout.", executable);
                 }
                 catch (Exception killEx)
                 {
                     Log.Error(killEx, "Error killing process {Executable} after timeout {Timeout}", 
-                        executableForApp, actualTimeout);
+                        executable, actualTimeout);
                 }
                 
                 stdout = string.Empty;
@@ -209,7 +209,7 @@ public static class FileUtils
         }
         catch (Exception ex)
         {
-            Log.Warning(ex, "Error running process {Executable}: {Message}", executableForApp, ex.Message);
+            Log.Warning(ex, "Error running process {Executable}: {Message}", executable, ex.Message);
             stderr = "Exception: " + ex.Message;
         }
         
