@@ -87,11 +87,11 @@ public static class FileUtils
 
             // GetDirectoryName returns an empty string for a bare file name, and CreateDirectory
             // then throws into the general handler.
-            var destInfo = Path.GetDirectoryName(destinationPath);
-            if (!Directory.Exists(destInfo))
+            var destinationDir = Path.GetDirectoryName(destinationPath);
+            if (!Directory.Exists(destinationDir))
             {
-                _logger.Debug("Creating destination directory: {Directory}", destInfo);
-                Directory.CreateDirectory(destInfo);
+                _logger.Debug("Creating destination directory: {Directory}", destinationDir);
+                Directory.CreateDirectory(destinationDir);
             }
 
             File.Copy(sourcePath, destinationPath, overwrite);
@@ -128,10 +128,9 @@ public static class FileUtils
     }
 
     /// <summary>
-    /// Despite its parameter names, this runs any executable with the given argument string. The
-    /// default timeout is 20 seconds.
+    /// Runs the executable with the given argument string. The default timeout is 20 seconds.
     /// </summary>
-    public static async Task<(string stdout, string error)> RunProcessAndLogAsync(string executableForApp, string distDirPath,
+    public static async Task<(string stdout, string error)> RunProcessAndLogAsync(string executable, string arguments,
         TimeSpan? timeout = default, bool silentInfo = true)
     {
         TimeSpan actualTimeout = timeout ?? TimeSpan.FromSeconds(20);
@@ -140,7 +139,7 @@ public static class FileUtils
         string error = string.Empty;
         try
         {
-            var startInfo = new ProcessStartInfo(executableForApp, distDirPath)
+            var startInfo = new ProcessStartInfo(executable, arguments)
             {
                 RedirectStandardOutput = true,//можно получить stdout
                 RedirectStandardError = true,
@@ -148,16 +147,16 @@ public static class FileUtils
                 CreateNoWindow = true
             };
 
-            using var p = new Process { StartInfo = startInfo };
+            using var process = new Process { StartInfo = startInfo };
 
-            p.Start();
+            process.Start();
 
             // Both streams are read before waiting for exit, so a process that fills a pipe buffer
             // cannot block forever.
-            var stdoutTask = p.StandardOutput.ReadToEndAsync();
-            var stderrTask = p.StandardError.ReadToEndAsync();
+            var stdoutTask = process.StandardOutput.ReadToEndAsync();
+            var stderrTask = process.StandardError.ReadToEndAsync();
 
-            var exitTask = p.WaitForExitAsync();
+            var exitTask = process.WaitForExitAsync();
             // The delay task is not cancelled when the process exits first, and it simply runs
             // out.
             var finished = await Task.WhenAny(exitTask, Task.Delay(actualTimeout));
@@ -173,35 +172,35 @@ public static class FileUtils
                 {
                     Log.Information("Process stdout: {Stdout}", stdout);
                 }
-                if (p.ExitCode != 0)
+                if (process.ExitCode != 0)
                 {
                     if (!string.IsNullOrWhiteSpace(error))
                     {
                         Log.Warning("Process stderr: {Stderr}", error);
                     }
-                    Log.Error("Process {Executable} exited with code {ExitCode}", executableForApp, p.ExitCode);
+                    Log.Error("Process {Executable} exited with code {ExitCode}", executable, process.ExitCode);
                 }
             }
             else
             {
-                Log.Warning($"Process {executableForApp} did not exit within {actualTimeout}, killing it...", executableForApp, actualTimeout);
+                Log.Warning($"Process {executable} did not exit within {actualTimeout}, killing it...", executable, actualTimeout);
                 try
                 {
                     // Kills children too, so helper processes started by the tool do not outlive
                     // the timeout. Output read so far is dropped.
-                    p.Kill(entireProcessTree: true);
-                    Log.Warning("Process {Executable} was killed due to timeout.", executableForApp);
+                    process.Kill(entireProcessTree: true);
+                    Log.Warning("Process {Executable} was killed due to timeout.", executable);
                 }
                 catch (Exception killEx)
                 {
-                    Log.Error(killEx, "Error killing process {Executable} after timeout {Timeout}", executableForApp, actualTimeout);
+                    Log.Error(killEx, "Error killing process {Executable} after timeout {Timeout}", executable, actualTimeout);
                 }
                 error = $"Process timed out after {actualTimeout}. It was killed.";
             }
         }
         catch (Exception ex)
         {
-            Log.Warning(ex, "Error running process {Executable}: {Message}", executableForApp, ex.Message);
+            Log.Warning(ex, "Error running process {Executable}: {Message}", executable, ex.Message);
             error = "Exception: " + ex.Message;
         }
 
