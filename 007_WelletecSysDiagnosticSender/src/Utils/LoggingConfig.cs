@@ -62,18 +62,18 @@ public static class LoggingConfig
     /// </summary>
     private static string GetLogPath(string subDir, string fileName)
     {
-        string runningFolder;
+        string logsFolder;
         
         if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
         {
-            var progData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            runningFolder = Path.Combine(progData, "WELLETEC", SystemDiagnosticCollectorName, "logs");
+            var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            logsFolder = Path.Combine(localAppData, "WELLETEC", SystemDiagnosticCollectorName, "logs");
         }
         else
         {
-            runningFolder = Path.Combine("/tmp", "welletec", "coredump-watcher", "logs");
+            logsFolder = Path.Combine("/tmp", "welletec", "coredump-watcher", "logs");
         }
         
-        return Path.Combine(runningFolder, subDir, fileName);
+        return Path.Combine(logsFolder, subDir, fileName);
     }
 }

@@ -28,11 +28,11 @@ internal sealed class AppLogServiceImpl : IAppLogService {
         }
         // A missing key and a blank configured path both count as unconfigured, so each AppKind
         // needs an entry in the table.
-        if (!_logDirs.TryGetValue(app, out var kompasLogDir) || string.IsNullOrWhiteSpace(kompasLogDir)) {
+        if (!_logDirs.TryGetValue(app, out var logDir) || string.IsNullOrWhiteSpace(logDir)) {
             throw new InvalidOperationException($"Log directory is not configured for app '{app}'.");
         }
-        if (!Directory.Exists(kompasLogDir)) {
-            throw new DirectoryNotFoundException($"Log directory does not exist: '{kompasLogDir}' (app '{app}').");
+        if (!Directory.Exists(logDir)) {
+            throw new DirectoryNotFoundException($"Log directory does not exist: '{logDir}' (app '{app}').");
         }
 
         // Created before any search, so the destination exists even when no log matches.
@@ -47,7 +47,7 @@ internal sealed class AppLogServiceImpl : IAppLogService {
         var minModifiedTime = fromTime - delta;
         // A top-level file whose name holds the pid not touching other digits is a candidate, so
         // pid "12" does not match "123".
-        var filesWithPid = Directory.GetFiles(kompasLogDir, $"*{pid}*", SearchOption.TopDirectoryOnly)
+        var filesWithPid = Directory.GetFiles(logDir, $"*{pid}*", SearchOption.TopDirectoryOnly)
             .Where(file => new FileInfo(file).LastWriteTime >= minModifiedTime
                 && Regex.IsMatch(Path.GetFileName(file), $@"(?<!\d){pid}(?!\d)"));
 

@@ -14,10 +14,10 @@ public static class AppVersionServiceImpl {
             // location.
             var getter = "./Welletec.Coredump.VersionGetter.Console";
             // Each path is quoted, so a path containing spaces stays one argument.
-            var command = $"\"{executableForApp}\" \"{distDirPath}\"";
+            var arguments = $"\"{executableForApp}\" \"{distDirPath}\"";
             // Any failure or timeout is swallowed, so a missing version file never stops the
             // caller.
-            _ = await FileUtils.RunProcessAndLogAsync(getter, command, TimeSpan.FromSeconds(3), true);
+            _ = await FileUtils.RunProcessAndLogAsync(getter, arguments, TimeSpan.FromSeconds(3), true);
         }
         catch (Exception) { }
     }

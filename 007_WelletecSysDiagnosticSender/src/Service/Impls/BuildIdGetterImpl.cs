@@ -38,7 +38,7 @@ internal class BuildIdGetterImpl : IBuildIdGetter {
 
         // Each path is quoted, so a path with spaces stays one argument to file.
         var cmdLine = "-L " + string.Join(" ", sharedLibraries.Select(library => $"\"{library}\"")) + $" \"{coredumpctlInfo.Executable}\"";
-        var outputText = (await FileUtils.RunProcessAndLogAsync("file", cmdLine, TimeSpan.FromSeconds(3), true)).Item1;
+        var outputText = (await FileUtils.RunProcessAndLogAsync("file", cmdLine, TimeSpan.FromSeconds(3), true)).Stdout;
 
         var path = Path.Combine(temporaryDirectory.DirInfo.FullName, "build_ids.txt");
         // A trailing newline is appended, so the file ends with one line break even when the

@@ -27,7 +27,7 @@ internal static class MinidumpAnalysisService
     private static readonly TimeSpan Phase2Timeout = TimeSpan.FromSeconds(30);
     private static readonly TimeSpan Phase3Timeout = TimeSpan.FromSeconds(20);
 
-    internal static async Task<(DumpAnalysisReport structured, string rawOutput, string? ntPath)> AnalyzeStructuredAsync(
+    internal static async Task<(DumpAnalysisReport structured, string rawOutput, string? nativeText)> AnalyzeStructuredAsync(
         string dmpPath, int maxStackLines = 50, CancellationToken ct = default)
     {
         if (!DumpTextInterop.IsAvailable())
@@ -63,7 +63,7 @@ internal static class MinidumpAnalysisService
         // text, so WhenAll only faults on cancellation.
         await Task.WhenAll(phase2Task, phase3Task).ConfigureAwait(false);
 
-        // The raw output keeps both phases' text; ntPath is the native stack text.
+        // The raw output keeps both phases' text; nativeText is the native stack text.
         var (report, nativeText, _) = DumpTextParser.Parse(phase2Task.Result, phase3Task.Result);
         return (report, phase2Task.Result + "\n" + phase3Task.Result, nativeText);
     }
