@@ -64,10 +64,9 @@ internal static class DumpTextParser
             // A key such as "ThreadStack:1234" becomes the header "=== THREAD_STACK 1234 ===".
             if (key.StartsWith("ThreadStack:", StringComparison.OrdinalIgnoreCase))
             {
-                var (sKey, sValue) = (key, value);
-                var tidPart = sKey.Substring("ThreadStack:".Length);
+                var tidPart = key.Substring("ThreadStack:".Length);
                 sb.AppendLine($"=== THREAD_STACK {tidPart} ===");
-                sb.AppendLine(sValue.Trim());
+                sb.AppendLine(value.Trim());
                 sb.AppendLine();
             }
         }
@@ -96,13 +95,11 @@ internal static class DumpTextParser
 
         foreach (var (key, value) in sections)
         {
-            var (sKey, sValue) = (key, value);
-            if (sKey.StartsWith("ManagedThreadStack:", StringComparison.OrdinalIgnoreCase))
+            if (key.StartsWith("ManagedThreadStack:", StringComparison.OrdinalIgnoreCase))
             {
-                var (sKey2, sValue2) = (sKey, sValue);
-                var tidPart = sKey2.Substring("ManagedThreadStack:".Length);
+                var tidPart = key.Substring("ManagedThreadStack:".Length);
                 sb.AppendLine($"=== MANAGED_THREAD_STACK {tidPart} ===");
-                sb.AppendLine(sValue2.Trim());
+                sb.AppendLine(value.Trim());
                 sb.AppendLine();
             }
         }
@@ -138,9 +135,8 @@ internal static class DumpTextParser
                 if (currentKey != null)
                     sections[currentKey] = sb.ToString();
 
-                var section = line;
                 // Strips the surrounding brackets: "[Modules]" gives "Modules".
-                currentKey = section.Substring(1, section.Length - 1 - 1);
+                currentKey = line.Substring(1, line.Length - 2);
                 sb.Clear();
             }
             else if (currentKey != null)

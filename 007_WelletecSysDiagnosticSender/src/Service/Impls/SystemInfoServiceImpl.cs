@@ -68,7 +68,7 @@ internal sealed class SystemInfoServiceImpl : ISystemInfoService
         // DebugTimeMs covers collection only, not serialization or writing.
         sw.Stop();
 
-        var report = new SystemInfoReport
+        return new SystemInfoReport
         {
             Timestamp = timestamp,
             TimeZoneId = timeZoneId,
@@ -85,8 +85,6 @@ internal sealed class SystemInfoServiceImpl : ISystemInfoService
             System = common,
             OsSpecific = specific
         };
-
-        return report;
     }
 
     public async Task WriteSystemReportToFile(string path)
@@ -102,13 +100,13 @@ internal sealed class SystemInfoServiceImpl : ISystemInfoService
 
         // The report is collected before the extension check, so a non-.json path still pays the
         // full collection cost before throwing.
-        var sys = MakeSystemInfoReport();
+        var report = MakeSystemInfoReport();
         
         // Дальнейшая логика для записи файла
         if (path.EndsWith(".json", StringComparison.OrdinalIgnoreCase))
         {
             var json = JsonSerializer.Serialize(
-                sys,
+                report,
                 JsonDefaults.Options
             );
             await File.WriteAllTextAsync(path, json);
@@ -125,25 +123,23 @@ internal sealed class SystemInfoServiceImpl : ISystemInfoService
     private CommonSystemInfo Anonymize(CommonSystemInfo common)
     {
         // A null locale becomes an empty string, while null printer and display names stay null.
-        var c1 = common with
+        var withLocale = common with
         {
             SystemLocale = common.SystemLocale is null ? string.Empty : _anonymizer.Sanitize(common.SystemLocale)
         };
 
-        var c2 = c1 with
+        var withPrinters = withLocale with
         {
-            Printers = [..c1.Printers.Select(p => p with {
+            Printers = [..withLocale.Printers.Select(p => p with {
                 Name = p.Name is null ? null : _anonymizer.Sanitize(p.Name) } )]
         };
 
 
-        var c3 = c2 with
+        return withPrinters with
         {
-            DisplayDevices = [.. c2.DisplayDevices.Select(d => d with {
+            DisplayDevices = [.. withPrinters.DisplayDevices.Select(d => d with {
                 Name = d.Name is null ? null : _anonymizer.Sanitize(d.Name) })]
         };
-
-        return c3;
     }
     
     /// <summary>
