@@ -93,17 +93,17 @@ internal static partial class DumpTextInterop {
     {
         ValidatePath(dumpPath);
 
-        var t = timeout ?? DefaultExtractTimeout;
-        var ts = ToMs(t);
+        var effectiveTimeout = timeout ?? DefaultExtractTimeout;
+        var timeoutMs = ToMs(effectiveTimeout);
 
         return InvokeWithTimeoutAsync(
             funcName: "DumpExtractEx",
             nativeCall: () =>
             {
-                var hr = DumpExtractEx(dumpPath, maxStackLines, (uint)flags, ts);
+                var hr = DumpExtractEx(dumpPath, maxStackLines, (uint)flags, timeoutMs);
                 return ReadOutcome(hr, "DumpExtractEx");
             },
-            timeout: t + ManagedTimeoutBuffer,
+            timeout: effectiveTimeout + ManagedTimeoutBuffer,
             ct: ct);
     }
 
@@ -118,7 +118,7 @@ internal static partial class DumpTextInterop {
     {
         ValidatePath(dumpPath);
 
-        var t = timeout ?? DefaultRawTimeout;
+        var effectiveTimeout = timeout ?? DefaultRawTimeout;
 
         return InvokeWithTimeoutAsync(
             funcName: "DumpExtractRaw",
@@ -127,7 +127,7 @@ internal static partial class DumpTextInterop {
                 var hr = DumpExtractRaw(dumpPath);
                 return ReadOutcome(hr, "DumpExtractRaw");
             },
-            timeout: t,
+            timeout: effectiveTimeout,
             ct: ct);
     }
 
@@ -144,17 +144,17 @@ internal static partial class DumpTextInterop {
             throw new ArgumentException("Commands cannot be null or empty", nameof(commands));
         }
 
-        var t = timeout ?? DefaultCommandsTimeout;
-        var ts = ToMs(t);
+        var effectiveTimeout = timeout ?? DefaultCommandsTimeout;
+        var timeoutMs = ToMs(effectiveTimeout);
 
         return InvokeWithTimeoutAsync(
             funcName: "DumpExtractCommandsEx",
             nativeCall: () =>
             {
-                var hr = DumpExtractCommandsEx(dumpPath, commands, ts);
+                var hr = DumpExtractCommandsEx(dumpPath, commands, timeoutMs);
                 return ReadOutcome(hr, "DumpExtractCommandsEx");
             },
-            timeout: t + ManagedTimeoutBuffer,
+            timeout: effectiveTimeout + ManagedTimeoutBuffer,
             ct: ct);
     }
 

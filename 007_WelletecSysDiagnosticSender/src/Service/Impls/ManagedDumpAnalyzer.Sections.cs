@@ -26,9 +26,9 @@ internal static partial class ManagedDumpAnalyzer
         {
             frames = ex.StackTrace;
         }
-        catch (InvalidOperationException ex2)
+        catch (InvalidOperationException readError)
         {
-            Logger.Warning(ex2, "Best-effort: exception stack trace not readable");
+            Logger.Warning(readError, "Best-effort: exception stack trace not readable");
             return;
         }
 

@@ -435,9 +435,9 @@ internal static partial class ManagedDumpAnalyzer
         {
             message = ex.Message;
         }
-        catch (InvalidOperationException ex2)
+        catch (InvalidOperationException readError)
         {
-            Logger.Warning(ex2, "Best-effort: exception message not readable");
+            Logger.Warning(readError, "Best-effort: exception message not readable");
         }
 
         if (string.IsNullOrEmpty(message))
@@ -468,9 +468,9 @@ internal static partial class ManagedDumpAnalyzer
                 sb.AppendLine($"{indent}HResult=0x{hr:X8}");
             }
         }
-        catch (InvalidOperationException ex2)
+        catch (InvalidOperationException readError)
         {
-            Logger.Warning(ex2, "Best-effort: HResult not available");
+            Logger.Warning(readError, "Best-effort: HResult not available");
         }
     }
 
@@ -481,9 +481,9 @@ internal static partial class ManagedDumpAnalyzer
         {
             inner = ex.Inner;
         }
-        catch (InvalidOperationException ex2)
+        catch (InvalidOperationException readError)
         {
-            Logger.Warning(ex2, "Best-effort: inner exception not readable");
+            Logger.Warning(readError, "Best-effort: inner exception not readable");
         }
 
         if (inner is not null)
