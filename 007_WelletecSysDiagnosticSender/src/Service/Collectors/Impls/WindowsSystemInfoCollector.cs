@@ -28,12 +28,12 @@ internal sealed class WindowsSystemInfoCollector : IOsSpecificCollector
             return new UnknownSpecificInfo { Reason = "Not Windows" };
         }
 
-        var (build, displayVersion) = TryReadOsVersions();
+        var (osVersion, displayVersion) = TryReadOsVersions();
         return new WindowsSpecificInfo
         {
             Os = new WindowsOsInfo
             {
-                OsVersion = build,
+                OsVersion = osVersion,
                 DisplayVersion = displayVersion,
                 AeroEnabled = TryReadAeroEnabled()
             },
@@ -237,16 +237,16 @@ internal sealed class WindowsSystemInfoCollector : IOsSpecificCollector
             enumOptions);
 
         var updates = new List<UpdateEntry>();
-        foreach (var o in searcher.Get())
+        foreach (var result in searcher.Get())
         {
             // Each result is disposed as soon as it has been read, rather than when the loop ends.
-            using var obj = o;
-            var hotFixId = obj["HotFixID"]?.ToString() ?? string.Empty;
+            using var hotFix = result;
+            var hotFixId = hotFix["HotFixID"]?.ToString() ?? string.Empty;
 
             DateTimeOffset? parsedDate = null;
             try
             {
-                var raw = obj["InstalledOn"]?.ToString();
+                var raw = hotFix["InstalledOn"]?.ToString();
                 if (!string.IsNullOrWhiteSpace(raw))
                 {
                     // Values of 14 or more characters containing a dot are taken as WMI datetime
@@ -274,7 +274,7 @@ internal sealed class WindowsSystemInfoCollector : IOsSpecificCollector
         return updates;
     }
 
-    private static (string? build, string? displayVersion) TryReadOsVersions()
+    private static (string? osVersion, string? displayVersion) TryReadOsVersions()
     {
         if (!OperatingSystem.IsWindows())
         {
@@ -295,19 +295,17 @@ internal sealed class WindowsSystemInfoCollector : IOsSpecificCollector
             var major = key.GetValue("CurrentMajorVersionNumber");
             var minor = key.GetValue("CurrentMinorVersionNumber");
 
-            // The null-forgiving operator only silences the compiler; the helper handles a null
-            // name itself.
-            productName = PatchProductNameForWin11(productName!, buildNumber);
+            productName = PatchProductNameForWin11(productName, buildNumber);
 
-            string? build = null;
-            // The build string is set only when all four values are present with the expected
+            string? osVersion = null;
+            // The version string is set only when all four values are present with the expected
             // types, e.g. "Windows 11 Pro 10.0.22631".
             if (!string.IsNullOrEmpty(productName) && !string.IsNullOrEmpty(buildNumber) && major is int majInt && minor is int minInt)
             {
-                build = $"{productName} {majInt}.{minInt}.{buildNumber}";
+                osVersion = $"{productName} {majInt}.{minInt}.{buildNumber}";
             }
 
-            return (build, displayVersion);
+            return (osVersion, displayVersion);
         }
         catch (SystemException)
         {
