@@ -81,14 +81,14 @@ namespace Welletec.Coredump.Sender.Service.Impls
             {
                 if (Environment.OSVersion.Platform == PlatformID.Unix)
                 {
-                    var process = new ProcessStartInfo
+                    var startInfo = new ProcessStartInfo
                     {
                         FileName = "last",
                         Arguments = "-n 1",
                         RedirectStandardOutput = true,
                         UseShellExecute = false
                     };
-                    using (var proc = Process.Start(process))
+                    using (var proc = Process.Start(startInfo))
                     {
                         var output = proc.StandardOutput.ReadToEnd();
                         proc.WaitForExit();

@@ -118,8 +118,8 @@ namespace Welletec.Coredump.Sender.Service.Impls
 
         private static DateTime GetCrashTime(CoredumpctlInfo coredumpctlInfo)
         {
-            if (long.TryParse(coredumpctlInfo.Timestamp, out var javaUnixTimeStamp))
-                return DateTimeOffset.FromUnixTimeMilliseconds(javaUnixTimeStamp / 1000).LocalDateTime;
+            if (long.TryParse(coredumpctlInfo.Timestamp, out var timestamp))
+                return DateTimeOffset.FromUnixTimeMilliseconds(timestamp / 1000).LocalDateTime;
             throw new ValidationException("Failed to parse timestamp: " + coredumpctlInfo.Timestamp + ".");
         }
 
