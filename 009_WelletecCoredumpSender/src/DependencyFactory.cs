@@ -12,8 +12,7 @@ public static class DependencyFactory
 {
     internal static IBuildIdGetter CreateBuildIdGetter()
     {
-        var gdbSharedLibraryProxy = new GdbSharedLibraryProxy();
-        return new BuildIdGetterImpl(gdbSharedLibraryProxy);
+        return new BuildIdGetterImpl(new GdbSharedLibraryProxy());
     }
 
     internal static IDataAnonymizer CreateDataAnonymizer()

@@ -20,7 +20,7 @@ public static class AppVersionServiceImpl
             string executable = "./Welletec.Coredump.VersionGetter.Console";
             string arguments = $"\"{executableForApp}\" \"{distDirPath}\"";
 
-            (string stdout, string error) = await FileUtils.RunProcessAndLogAsync(executable, arguments, timeout: TimeSpan.FromSeconds(3), silentInfo: true);
+            await FileUtils.RunProcessAndLogAsync(executable, arguments, timeout: TimeSpan.FromSeconds(3), silentInfo: true);
 
         }
         catch (Exception)

@@ -14,10 +14,10 @@ internal class CommandLineAnonymizer : IDataAnonymizer
         {
             return inputText;
         }
-        var strings = inputText.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        for (int i = 1; i < strings.Length; i++)
+        var parts = inputText.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        for (int i = 1; i < parts.Length; i++)
         {
-            var currentParameter = strings[i].Trim();
+            var currentParameter = parts[i].Trim();
             string fileExtension;
             try
             {
@@ -32,13 +32,13 @@ internal class CommandLineAnonymizer : IDataAnonymizer
             // an extension stay as they are.
             if (!string.IsNullOrEmpty(fileExtension))
             {
-                strings[i] = "*****" + fileExtension;
+                parts[i] = "*****" + fileExtension;
             }
             else if (!currentParameter.StartsWith('-'))
             {
-                strings[i] = "*****";
+                parts[i] = "*****";
             }
         }
-        return string.Join(" ", strings);
+        return string.Join(" ", parts);
     }
 }
