@@ -40,10 +40,10 @@ internal sealed class SystemInfoAnonymizer : IAnonymizer
     {
         try
         {
-            var v = fn();
+            var value = fn();
             // Names of two characters or fewer are ignored, so very short values are never masked
             // and common letter pairs in the text are left alone.
-            return v?.Length > 2 ? v : null;
+            return value?.Length > 2 ? value : null;
         }
         catch (InvalidOperationException)
         {
