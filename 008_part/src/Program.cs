@@ -20,7 +20,7 @@ class Program
         }
 
 
-        string coredumpCtlInfoJson = args[0];
+        string coredumpJsonPath = args[0];
         var systemInfo = DependencyFactory.CreateSystemInfoProxy();
         var dataCollector = DependencyFactory.CreateDataCollector(systemInfo);
         var sender = DependencyFactory.CreateSender();
@@ -29,12 +29,12 @@ class Program
         {
             using (var temporaryDirectory = new TemporaryDirectory(systemInfo.GetAgentId().Result, DateTime.Now))
             {
-                var targetDirectory = await dataCollector.CollectUserDataAsync(temporaryDirectory, coredumpCtlInfoJson);
+                var targetDirectory = await dataCollector.CollectUserDataAsync(temporaryDirectory, coredumpJsonPath);
 
                 // An empty path is how the collector reports failure, so nothing is sent.
                 if (targetDirectory == string.Empty)
                 {
-                    Log.Error("There are errors while collecting user data, couldn't send coredump from " + coredumpCtlInfoJson);
+                    Log.Error("There are errors while collecting user data, couldn't send coredump from " + coredumpJsonPath);
                     return;
                 }
 
