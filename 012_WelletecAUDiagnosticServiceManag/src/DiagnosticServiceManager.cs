@@ -192,7 +192,7 @@ namespace Welletec.AU.DiagnosticServiceManagement
                     // With a predicate, success is decided only by the combined stdout and stderr
                     // text, and the exit code is ignored.
                     return ExtraCondition != null ? ExtraCondition(Output + Err) :
-                        (Process.ExitCode == 0 ? true : false);
+                        Process.ExitCode == 0;
                 }
             }
             catch (Exception ex)
@@ -211,7 +211,7 @@ namespace Welletec.AU.DiagnosticServiceManagement
                 if (Debugger.IsAttached)
                 {
                     return Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),
-                        "Plugins", "DiagnosticServicePlugin", "Welletec.GARVANEX.DiagnosticService.exe"); ;
+                        "Plugins", "DiagnosticServicePlugin", "Welletec.GARVANEX.DiagnosticService.exe");
                 }
                 else
                 {
