@@ -130,7 +130,7 @@ namespace Welletec.AU.CrashReportPlugin
             // A missing DestinationType value falls back to Ftp.
             ServerType = DestinationTypeRegister != null ? Convert.ToInt32(DestinationTypeRegister) : (int)DiagnosticServerType.Ftp;
 
-            var readPath = RegistryData.GetLocalMachineReadOnly("ReportsPath", "DiagnosticSettings"); ;
+            var readPath = RegistryData.GetLocalMachineReadOnly("ReportsPath", "DiagnosticSettings");
             // A missing or empty ReportsPath falls back to
             // CommonApplicationData\WELLETEC\ApplicationCrashReports, which counts as valid only
             // once that folder exists.
